@@ -8,16 +8,43 @@ namespace TorraNor.FODDs.eicFOD
 	public static class Common
 	{
 		/// <summary>
-		/// Late-bound creation. For an unregistered ProgID, GetTypeFromProgID returns null and
-		/// CreateInstance throws ArgumentNullException.
+		/// Late-bound creation. Where GetTypeFromProgID gives no type (Mono has no COM registry and
+		/// throws), the class whose ProgId attribute matches among the loaded and referenced
+		/// assemblies is taken. For an unknown ProgID the type is null and CreateInstance throws
+		/// ArgumentNullException.
 		/// </summary>
 		public static object CreateObject( string ProgID )
 		{
 			//Build a Type object from the ProgID and create the object from it
-			Type type	= Type.GetTypeFromProgID( ProgID );
+			Type type	= null;
+			try { type	= Type.GetTypeFromProgID( ProgID ); } catch ( NotImplementedException ) { }
+			if ( type == null )
+				type	= FindProgIdType( ProgID );
 			object o	= Activator.CreateInstance( type );
 
 			return o;
+		}
+
+		private static Type FindProgIdType( string ProgID )
+		{
+			foreach ( System.Reflection.AssemblyName name in System.Reflection.Assembly.GetExecutingAssembly().GetReferencedAssemblies() )
+			{
+				try { System.Reflection.Assembly.Load( name ); } catch ( Exception ) { }
+			}
+			foreach ( System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies() )
+			{
+				Type[]	types;
+				try { types = assembly.GetTypes(); } catch ( System.Reflection.ReflectionTypeLoadException e ) { types = e.Types; }
+				foreach ( Type t in types )
+				{
+					if ( t == null )
+						continue;
+					object[]	attributes	= t.GetCustomAttributes( typeof( System.Runtime.InteropServices.ProgIdAttribute ), false );
+					if ( attributes.Length > 0 && ( (System.Runtime.InteropServices.ProgIdAttribute)attributes[0] ).Value == ProgID )
+						return t;
+				}
+			}
+			return null;
 		}
 
 		public static bool IsLogFileHarvest( string logFile )

@@ -17,6 +17,10 @@ using System.Collections;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _GS3RCDAppFile
+    {
+    }
+
     [ProgId("eicFOD.GS3RCDAppFile")]
     [Guid("8DBFE150-CAC4-44b6-B2E8-95C85F34658A")]
     [ClassInterfaceAttribute(ClassInterfaceType.AutoDispatch)]

@@ -14,6 +14,9 @@ using JohnDeere.EIC.SpatialTools.Interfaces;
 using JohnDeere.RepresentationSystem;
 
 namespace TorraNor.FODDs.eicFOD {
+    public interface _GS3RCDCottonFile {
+    }
+
     /// <summary>
     /// COM-visible cotton harvest file. It is valid only for a cotton-harvest task and reads each
     /// harvest log block into the summary as FCD sites.

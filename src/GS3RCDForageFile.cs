@@ -20,6 +20,10 @@ using JohnDeere.EIC.Models.RCD.VRS;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _GS3RCDForageFile
+    {
+    }
+
     [Guid("644F9E1F-5E9D-4bbf-89A1-69AFA8C9F41B"),
     ProgId("eicFOD.GS3RCDForageFile"),
     ClassInterface(ClassInterfaceType.AutoDispatch)]

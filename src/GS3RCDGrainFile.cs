@@ -12,6 +12,10 @@ using IMPS = TorraNor.COM.FODM;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _GS3RCDGrainFile
+    {
+    }
+
     [Guid( "3F107579-C3F6-4552-A632-F6BA9E21B6FD" )]
     [ClassInterface( ClassInterfaceType.AutoDispatch ), ProgId( "eicFOD.GS3RCDGrainFile" )]
     public class GS3RCDGrainFile : RCDBaseFile, IMPS.IfoFile, _GS3RCDGrainFile

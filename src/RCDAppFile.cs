@@ -15,6 +15,10 @@ using Spatial = JohnDeere.EIC.SpatialTools.Interfaces;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _RCDAppFile
+    {
+    }
+
     [System.Runtime.InteropServices.ProgId("eicFOD.RCDAppFile")]
     [System.Runtime.InteropServices.Guid("0BAEAEFF-D515-46A8-9DEA-083AA4749EFA")]
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.AutoDispatch)]

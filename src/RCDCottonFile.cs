@@ -19,6 +19,10 @@ using TorraNor.COM.FODM;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _RCDCottonFile
+    {
+    }
+
     /// <summary>
     /// Extension to allow building FODs from the cotton harvest portion of RCD files.
     /// </summary>

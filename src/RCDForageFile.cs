@@ -16,6 +16,10 @@ using TorraNor.FODDs.GSiFFHelper;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _RCDForageFile
+    {
+    }
+
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     [ProgId("eicFOD.RCDForageFile")]
     [Guid("E12AA8F1-5AA2-42b6-AE7A-4E17D8B5BBE3")]

@@ -15,6 +15,10 @@ using TorraNor.COM.UOM;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _RCDGrainFile
+    {
+    }
+
     [System.Runtime.InteropServices.Guid("DB9B0F84-F622-432A-AC77-A102AB8AAC95")]
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.AutoDispatch)]
     [System.Runtime.InteropServices.ProgId("eicFOD.RCDGrainFile")]

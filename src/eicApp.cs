@@ -1,4 +1,8 @@
 namespace TorraNor.FODDs.eicFOD {
+	public interface _eicApp
+	{
+	}
+
 using System;
 using System.Runtime.InteropServices;
 using TorraNor.COM.FODM;

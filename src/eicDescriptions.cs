@@ -111,7 +111,7 @@ namespace TorraNor.FODDs.eicFOD
 			// Deere GS2 Setup Reader FODD
 			oDescription              = new eicDescription();
 			oDescription.Key          = "GS2SetupReader";
-			oDescription.ProgID       = "eicFOD2404.eicSetupReader";
+			oDescription.ProgID       = "eicFOD.eicMachineReader";
 			oDescription.Name         = "Deere GS2 Setup Reader";
 			oDescription.CanConfigure = false;
 			oDescription.DataFilter   = FODM_DataFilters.FODM_Boundaries;
@@ -361,12 +361,9 @@ namespace TorraNor.FODDs.eicFOD
 		}
 		private object CreateObject(string ProgID)
 		{
-			// An unregistered ProgID gives a null Type, which makes CreateInstance throw
-			// ArgumentNullException.
-			System.Type t = System.Type.GetTypeFromProgID(ProgID);
-			object oClass = Activator.CreateInstance(t);
-
-			return oClass;
+			// The same creation as Common.CreateObject: an unknown ProgID gives a null Type, which
+			// makes CreateInstance throw ArgumentNullException.
+			return Common.CreateObject(ProgID);
 		}
 	}
 }

@@ -1,4 +1,8 @@
 namespace TorraNor.FODDs.eicFOD {
+	public interface _eicGS3App
+	{
+	}
+
 using System;
 using System.Runtime.InteropServices;
 using TorraNor.COM.FODM;

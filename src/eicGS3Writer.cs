@@ -5,6 +5,10 @@ using Microsoft.Win32;
 
 namespace TorraNor.FODDs.eicFOD
 {
+  public interface _eicGS3Writer
+  {
+  }
+
   /// <summary>
   /// This FODD implements the FODM interface required to export in the GreenStar 3 format.
   /// </summary>

@@ -1,4 +1,8 @@
 namespace TorraNor.FODDs.eicFOD {
+	public interface _eicGS3Yield
+	{
+	}
+
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -24,6 +24,10 @@ using JohnDeere.UnitSystem;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _eicSetupReader
+    {
+    }
+
     /// <summary>
     /// COM clients find this class by the ProgId and Guid below. AutoDispatch lets late-bound hosts
     /// call members by name, so changing either identifier breaks lookups already registered.

@@ -8,6 +8,10 @@ using System.Diagnostics;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _eicRxReaders
+    {
+    }
+
     [Serializable, ProgId("eicFOD.eicRxReaders"),
     ClassInterface(ClassInterfaceType.AutoDispatch),
     Guid("2FEF09B0-604E-43B9-9FEC-A0D91378A242")]

@@ -17,6 +17,10 @@ using TorraNor.FODDs.RCDPublisherInterfaces;
 
 namespace TorraNor.FODDs.eicFOD
 {
+    public interface _eicWriter
+    {
+    }
+
     [Serializable, Guid("A72D9C26-FF91-4c24-8CFB-29BCF86090BC"),
     ClassInterface(ClassInterfaceType.AutoDispatch),
     ProgId("eicFOD.eicWriter")]

@@ -5,6 +5,9 @@ using System.Windows.Forms;
 using TorraNor.COM.FODM;
 
 namespace TorraNor.FODDs.eicFOD {
+	public interface _eicYield {
+	}
+
 	[Serializable]
 	[GuidAttribute("8E74B373-835A-45A0-B0F7-DD08B36B7931"),
 	ProgId("eicFOD.eicYield"),
