@@ -299,7 +299,7 @@ namespace TorraNor.FODDs.eicFOD
                     foField = loader.AddDomain(iField.ID.ToString(), iField.Name, MPS_DomainTypes.impsDomainTypeField, iField.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
-                        foField.BoundaryWKT = eicSetupReader.ReadBoundary(iField.ID, _fullPath,null);
+                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(iField.ID, _fullPath,null);
                     }
                 }
                 // The region is always attached to the first field in setup, looked up by key in

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using RCDPublisherInterfaces;
 using System.Windows.Forms;
 using System.Collections;
 using System.Collections.Specialized;

@@ -435,7 +435,7 @@ namespace TorraNor.FODDs.eicFOD
                                 {
                                     JohnDeere.RepresentationSystem.VariableRepresentationColumn lvmc = meter.MeasuredElement.VRSpatialColumn;
 
-                                    EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber lvm = (EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber)meter.MeasuredElement.VRSpatialColumn.Value;
+                                    JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber lvm = (JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber)meter.MeasuredElement.VRSpatialColumn.Value;
 
                                     if ( lvmc.RepresentationDomainId.Equals( "vrYieldWetMass" ) )
                                     {
@@ -485,7 +485,7 @@ namespace TorraNor.FODDs.eicFOD
                                 }
                                 else if ( meter.MeasuredElement != null && meter.MeasuredElement.DTColumn != null && meter.MeasuredElement.DTSpatialColumn.Value != null )
                                 {
-                                    EIC.SpatialTools.Interfaces.ISpatialValueDefinedType lvm = (EIC.SpatialTools.Interfaces.ISpatialValueDefinedType)meter.MeasuredElement.DTSpatialColumn.Value;
+                                    JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueDefinedType lvm = (JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueDefinedType)meter.MeasuredElement.DTSpatialColumn.Value;
 
                                     if ( null != lvm.Value )
                                     {
@@ -501,7 +501,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     epochTime = timeSpan.TotalSeconds;
 
-                    EIC.SpatialTools.Interfaces.IPointShape pointShape = (EIC.SpatialTools.Interfaces.IPointShape)taskRegion.SpatialLayer.CurrentShape;
+                    JohnDeere.EIC.SpatialTools.Interfaces.IPointShape pointShape = (JohnDeere.EIC.SpatialTools.Interfaces.IPointShape)taskRegion.SpatialLayer.CurrentShape;
 
                     dLat = pointShape.X.TargetValue;
                     dLon = pointShape.Y.TargetValue;

@@ -300,7 +300,7 @@ namespace TorraNor.FODDs.eicFOD
                     foField = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.fpdField, field.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
-                        foField.BoundaryWKT = eicSetupReader.ReadBoundary(field.ID, _fullPath, null);
+                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(field.ID, _fullPath, null);
                     }
                 }
                 if (setup.Fields.Count > 0)

@@ -12,7 +12,6 @@ using JohnDeere.EIC.Models.RCD.Setup;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using TorraNor.COM.UOM;
 
-using TorraNor.FODDs.GSiFFHelper;
 
 namespace TorraNor.FODDs.eicFOD
 {

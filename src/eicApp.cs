@@ -155,13 +155,13 @@ using System.IO;
 	// Redefines a section of the frame with the meter that is supposed to monitor that section
 	class SectionMeter
 	{
-		public RallaRia.EIC.Models.RCD.Log.ISection Section = null;
-		public RallaRia.EIC.Models.RCD.Log.IEquipmentElement Element = null;
+		public JohnDeere.EIC.Models.RCD.Log.ISection Section = null;
+		public JohnDeere.EIC.Models.RCD.Log.IEquipmentElement Element = null;
 
 		/// <summary>
 		/// Pairs a section with the equipment element that monitors it.
 		/// </summary>
-		public SectionMeter(RallaRia.EIC.Models.RCD.Log.ISection section, RallaRia.EIC.Models.RCD.Log.IEquipmentElement element)
+		public SectionMeter(JohnDeere.EIC.Models.RCD.Log.ISection section, JohnDeere.EIC.Models.RCD.Log.IEquipmentElement element)
 		{
 			Section = section;
 			Element = element;
