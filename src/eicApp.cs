@@ -1,12 +1,12 @@
 namespace TorraNor.FODDs.eicFOD {
-	public interface _eicApp
-	{
-	}
-
 using System;
 using System.Runtime.InteropServices;
 using TorraNor.COM.FODM;
 using System.IO;
+
+	public interface _eicApp
+	{
+	}
 	
 	/// <summary>
 	/// COM-creatable driver for GS2 application logs. The ProgId and Guid are how the host finds

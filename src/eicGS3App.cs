@@ -1,12 +1,12 @@
 namespace TorraNor.FODDs.eicFOD {
-	public interface _eicGS3App
-	{
-	}
-
 using System;
 using System.Runtime.InteropServices;
 using TorraNor.COM.FODM;
 using System.IO;
+
+	public interface _eicGS3App
+	{
+	}
 
 	/// <summary>
 	/// COM-creatable driver for GS3 application logs. It matches the GS2 driver except for the

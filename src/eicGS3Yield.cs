@@ -1,14 +1,14 @@
 namespace TorraNor.FODDs.eicFOD {
-	public interface _eicGS3Yield
-	{
-	}
-
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using TorraNor.COM.FODM;
 using System.Reflection;
+
+	public interface _eicGS3Yield
+	{
+	}
 
 	/// <summary>
 	/// COM-creatable driver for GS3 harvest logs. Context picks the grain, cotton or forage import
