@@ -117,7 +117,8 @@ namespace Host
 			if (reader == null)
 				return 1;
 			IfoSummaryLoader3 summaryLoader = (IfoSummaryLoader3)Common.CreateObject("FODM.foSummaryLoader");
-			if (!ReadInto(reader, card, summaryLoader, select, true))
+			// With the files deselected the summary is printed too: it shows what was read anyway.
+			if (!ReadInto(reader, card, summaryLoader, select, true) && select)
 				return 1;
 			Print.Summary(summaryLoader.Summary);
 			return 0;

@@ -494,10 +494,11 @@ namespace TorraNor.FODDs.eicFOD
                 if (file.Selected) fileCount++;
             }
 
-            // Progress advances 100 units per file.
+            // Progress advances 100 units per selected file; only the selected files are read.
             if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
             foreach (IfoFile file in files)
             {
+                if (!file.Selected) continue;
                 count++;
                 if (callback != null) callback.Progress((double)(count * 100));
 
