@@ -299,7 +299,7 @@ namespace TorraNor.FODDs.eicFOD
                     foField = loader.AddDomain(iField.ID.ToString(), iField.Name, MPS_DomainTypes.impsDomainTypeField, iField.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
-                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(iField.ID, _fullPath,null);
+                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(iField.ID, _fullPath,JohnDeere.EIC.ModelsImpl.Factories.GS2ModelFactory.Create(_folder, new Guid()));
                     }
                 }
                 // The region is always attached to the first field in setup, looked up by key in
@@ -322,11 +322,9 @@ namespace TorraNor.FODDs.eicFOD
                 }
             }
             String task = "Unknown Task";
-            // The Task property is checked for null only when choosing the region name; the device
-            // property update on the next line reads it without that check.
             if (Properties["Task"] != null)
                 task = Properties["Task"].Value;
-            loader.UpdateDeviceProperty("Task", Properties["Task"].Value);
+            loader.UpdateDeviceProperty("Task", task);
             IfoRegionLoader regionLoader = loader.GetRegion(taskRegion.ID.ToString(), (short)MPS_DataSources.impsDataSourceOriginal, foField, task);
             Debug.WriteLine(regionLoader.Region.Key + "    " + loader.Summary.Regions.Count);
             regionLoader.Region.Notes = taskRegion.Comment;
