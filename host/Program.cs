@@ -26,7 +26,7 @@ namespace Host
 			switch (a.Length > 0 ? a[0] : "")
 			{
 				case "list": return List(a.Length > 1 ? a[1] : null);
-				case "read" when a.Length == 3: return Read(a[1], a[2], !none);
+				case "read" when a.Length == 3: return Read(a[1], Path.GetFullPath(a[2]), !none);
 				case "settings" when a.Length == 2: return Settings(a[1]);
 				case "publish" when a.Length == 4 || a.Length == 5:
 					return Publish(a[1], a[2], a[3], a.Length == 5 ? a[4] : null, profile, firmware);
