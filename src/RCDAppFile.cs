@@ -300,7 +300,7 @@ namespace TorraNor.FODDs.eicFOD
                     foField = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.fpdField, field.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
-                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(field.ID, _fullPath, null);
+                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(field.ID, _fullPath, JohnDeere.EIC.ModelsImpl.Factories.GS2ModelFactory.Create(System.IO.Directory.GetParent(_fullPath).ToString(), new Guid()));
                     }
                 }
                 if (setup.Fields.Count > 0)
@@ -880,7 +880,7 @@ namespace TorraNor.FODDs.eicFOD
                                 }
                             }
                         }
-                        if (downForceMeters.Count > 0) ProcessDownForceMeters(downForceMeters, loader, seedingComponent);
+                        if (downForceMeters.Count > 0) ProcessDownForceMeters(downForceMeters, loader, comp);
                     }
                 }
                 return baseMachine;
