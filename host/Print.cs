@@ -22,6 +22,8 @@ namespace Host
 			Console.WriteLine("device properties:");
 			foreach (IfoProperty p in device.Properties)
 				Console.WriteLine("  " + p.Key + " = " + p.Value);
+			if (((foFiles)device.Files).Count == 0)
+				Console.WriteLine("no files listed");
 			foreach (IfoFile file in device.Files)
 			{
 				Console.WriteLine("file " + file.Name + (file.Selected ? " (selected)" : ""));
@@ -124,6 +126,18 @@ namespace Host
 				int n = i++;
 				Console.WriteLine("    component use " + u.Key + " engaged at " + r.Sites.Count(x => x.Engaged != null && n < x.Engaged.Length && x.Engaged[n]) + " sites");
 			}
+			foreach (foSite x in r.Sites)
+				Site(r, x);
+		}
+
+		/// <summary>One site: time, position, state, recording, heading, the four values added with it, and
+		/// each sensor use's value.</summary>
+		static void Site(foRegion r, foSite x)
+		{
+			Console.WriteLine("    site " + Time(new DateTime(1970, 1, 1).AddSeconds(x.Time)) + " at " + Num(x.X, 6) + " " + Num(x.Y, 6) + " state " + (int)x.State
+				+ (x.Recording ? " recording" : " not recording") + " heading " + x.Heading
+				+ " | " + string.Join(", ", x.Values.Select((v, i) => Num(v) + (x.Units == null ? "" : " " + Unit(x.Units[i]))))
+				+ " | " + string.Join(", ", r.SensorUses.Select((u, i) => u.Sensor.Code.TrimStart('/') + " " + (x.SensorValues == null || i >= x.SensorValues.Length ? "-" : Num(x.SensorValues[i])))));
 		}
 
 		static string Offset(IfoOffset offset)
@@ -163,9 +177,9 @@ namespace Host
 			return string.IsNullOrEmpty(text) ? "-" : text;
 		}
 
-		static string Num(double value)
+		static string Num(double value, int digits = 3)
 		{
-			return Math.Round(value, 3).ToString(CultureInfo.InvariantCulture);
+			return Math.Round(value, digits).ToString(CultureInfo.InvariantCulture);
 		}
 
 		static string Time(DateTime? time)

@@ -157,6 +157,8 @@ namespace TorraNor.COM.FODM
 		public bool Recording;
 		public short Heading;
 		public double[] Values;
+		/// <summary>The units of the four values.</summary>
+		public MPS_UOM_Units[] Units;
 		/// <summary>Each sensor use's value, in the order of the region's SensorUses.</summary>
 		public double[] SensorValues;
 		/// <summary>Whether each component use was engaged, in the order of the region's ComponentUses.</summary>
@@ -374,6 +376,7 @@ namespace TorraNor.COM.FODM
 			oSite.Recording = bRecording;
 			oSite.Heading = nHeading;
 			oSite.Values = new double[] { Number(oValue1), Number(oValue2), Number(oValue3), Number(oValue4) };
+			oSite.Units = new MPS_UOM_Units[] { Unit(oValue1), Unit(oValue2), Unit(oValue3), Unit(oValue4) };
 			Snapshot(oSite);
 			_region.Sites.Add(oSite);
 		}
@@ -400,6 +403,11 @@ namespace TorraNor.COM.FODM
 		private static double Number(ImpsUOMValue oValue)
 		{
 			return oValue == null ? double.NaN : oValue.Value;
+		}
+
+		private static MPS_UOM_Units Unit(ImpsUOMValue oValue)
+		{
+			return oValue == null ? MPS_UOM_Units.uomNone : oValue.Unit;
 		}
 	}
 }
