@@ -113,6 +113,8 @@ namespace Host
 
 		static int Read(string key, string card, bool select)
 		{
+			// The host hands a full path: the importers move the current directory to their own folder.
+			card = Path.GetFullPath(card);
 			IfoFODD reader = CreateReader(key);
 			if (reader == null)
 				return 1;
