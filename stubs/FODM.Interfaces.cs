@@ -85,28 +85,34 @@ namespace TorraNor.COM.FODM
 
 	public interface IfoDomain
 	{
-		string GUID { set; }
+		string Key { get; }
+		string Name { get; }
+		FODM_DomainTypes DomainType { get; }
+		string ParentKey { get; }
+		string GUID { get; set; }
 		ImpsUOMValue ReportedArea { get; }
-		string BoundaryWKT { set; }
+		string BoundaryWKT { get; set; }
 	}
 
 	public interface IfoCrop
 	{
 		string Key { get; }
+		string Name { get; }
 		IfoProperties Properties { get; }
 	}
 
 	public interface IfoTask
 	{
 		string Key { get; }
-		string GUID { set; }
+		string Name { get; }
+		string GUID { get; set; }
 	}
 
 	public interface IfoOperator
 	{
 		string Key { get; }
 		string Name { get; }
-		string GUID { set; }
+		string GUID { get; set; }
 		IfoProperties Properties { get; }
 	}
 
@@ -126,9 +132,11 @@ namespace TorraNor.COM.FODM
 	public interface IfoProduct
 	{
 		string Key { get; }
-		string GUID { set; }
-		string SubType { set; }
+		string Name { get; }
+		string GUID { get; set; }
+		string SubType { get; set; }
 		FODM_ProductTypes ProductType { get; }
+		FODM_ProductForms ProductForm { get; }
 		ImpsUOM AppUOM { get; }
 		IfoMixElements MixElements { get; }
 		void AssignUnits(ImpsUOM oAppUOM, ImpsUOMValue oAppValue, ImpsUOM oAltUOM, ImpsUOMValue oAltValue);
@@ -151,8 +159,10 @@ namespace TorraNor.COM.FODM
 	public interface IfoMachine : IfoComponentParent, IfoContainerParent
 	{
 		string Key { get; }
-		string GUID { set; }
-		string SubType { set; }
+		string Name { get; }
+		bool IsMachine { get; }
+		string GUID { get; set; }
+		string SubType { get; set; }
 		ImpsUOMValue MaxWidth { get; }
 		IfoOffset Offset { get; }
 	}
@@ -222,9 +232,20 @@ namespace TorraNor.COM.FODM
 	{
 	}
 
+	/// <summary>A logged point of a region: its position and each sensor use's value, in the
+	/// order of the region's SensorUses.</summary>
+	public interface IfoSite
+	{
+		double X { get; }
+		double Y { get; }
+		double[] SensorValues { get; }
+	}
+
 	public interface IfoRegion
 	{
 		string Key { get; }
+		IfoDomain Field { get; }
+		IEnumerable<IfoSite> Sites { get; }
 		string Notes { set; }
 		IfoExtent Extent { get; }
 		IfoProperties UserProperties { get; }
@@ -257,7 +278,9 @@ namespace TorraNor.COM.FODM
 	public interface IfoSummary3
 	{
 		IfoItems<IfoDomain> Domains { get; }
+		IfoItems<IfoCrop> Crops { get; }
 		IfoItems<IfoProduct> Products { get; }
+		IfoItems<IfoTask> Tasks { get; }
 		IfoItems<IfoOperator> Operators { get; }
 		IfoItems<IfoMachine> Machines { get; }
 		IfoItems<IfoComponent> Components { get; }

@@ -146,7 +146,7 @@ namespace TorraNor.COM.FODM
 	}
 
 	/// <summary>One logged point of a region.</summary>
-	public class foSite
+	public class foSite : IfoSite
 	{
 		/// <summary>X, Y, seconds since 1 Jan 1970, state, recording and heading as added;
 		/// Values are the four unit values' numbers (NaN for none).</summary>
@@ -161,6 +161,21 @@ namespace TorraNor.COM.FODM
 		public double[] SensorValues;
 		/// <summary>Whether each component use was engaged, in the order of the region's ComponentUses.</summary>
 		public bool[] Engaged;
+
+		double IfoSite.X
+		{
+			get { return X; }
+		}
+
+		double IfoSite.Y
+		{
+			get { return Y; }
+		}
+
+		double[] IfoSite.SensorValues
+		{
+			get { return SensorValues; }
+		}
 	}
 
 	public class foExtent : IfoExtent
@@ -243,6 +258,16 @@ namespace TorraNor.COM.FODM
 		IfoExtent IfoRegion.Extent
 		{
 			get { return Extent; }
+		}
+
+		IfoDomain IfoRegion.Field
+		{
+			get { return Field; }
+		}
+
+		IEnumerable<IfoSite> IfoRegion.Sites
+		{
+			get { return Sites; }
 		}
 
 		IfoItems<IfoMachineUse> IfoRegion.MachineUses

@@ -438,9 +438,19 @@ namespace TorraNor.COM.FODM
 			get { return Domains; }
 		}
 
+		IfoItems<IfoCrop> IfoSummary3.Crops
+		{
+			get { return Crops; }
+		}
+
 		IfoItems<IfoProduct> IfoSummary3.Products
 		{
 			get { return Products; }
+		}
+
+		IfoItems<IfoTask> IfoSummary3.Tasks
+		{
+			get { return Tasks; }
 		}
 
 		IfoItems<IfoOperator> IfoSummary3.Operators
