@@ -217,7 +217,7 @@ namespace TorraNor.FODDs.eicFOD
       oProp.Values.Add("False");
 
       COM.UOM.ImpsUOMFactory factory = (COM.UOM.ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
-      // With no saved key the grid size defaults to 30 mm.
+      // With no saved key the grid size defaults to 30 m.
       if (oKey == null)
       {
         m_oGridSize = factory.GetUOMValueEx(COM.UOM.MPS_UOM_Units.mpsUOM_mm, COM.UOM.MPS_UOM_Units.mpsUOM_NoUOM, 30.0);

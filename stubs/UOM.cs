@@ -171,7 +171,7 @@ namespace TorraNor.COM.UOM
 		mpsMeters = uomFoot,
 		impsWattHourPerAcre = uomFoot,
 
-		// role "metre": distance and elevation as loaded from the card; the GS2 publisher's grid
+		// role "metre": distance and elevation as loaded from the card; the GS2 and GS3 publishers' grid
 		length_medium = uomMeter,
 		impsUOMLength_ft = uomMeter,
 		mpsfoot = uomMeter,
@@ -179,6 +179,7 @@ namespace TorraNor.COM.UOM
 		MPS_UOM_DistanceMeter = uomMeter,
 		Mps_Uom_Unit_Meter = uomMeter,
 		MPS_UOM_UNITS_GRID_CELL_SIZE_METER = uomMeter,
+		mpsUOM_mm = uomMeter,
 
 		// role "centimetre": the summed section width, section widths (mm) divided by 10
 		length_short = uomCentimeter,
@@ -188,10 +189,9 @@ namespace TorraNor.COM.UOM
 		MPS_UOM_DistanceCentiMeter = uomCentimeter,
 		Mps_Uom_Base_Area = uomCentimeter,
 
-		// millimetre: forage length of cut; the GS3 publisher's grid ("30 mm")
+		// millimetre: forage length of cut
 		MPS_UOM_DistanceMilliMeter = uomMillimeter,
 		Mps_Uom_Unit_Millimeter = uomMillimeter,
-		mpsUOM_mm = uomMillimeter,
 
 		// forage inoculant: kilogram per litre
 		MPS_UOM_MassKg = uomKilogram,
