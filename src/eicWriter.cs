@@ -166,12 +166,10 @@ namespace TorraNor.FODDs.eicFOD
             {
                 // Check if folder already is "RCD" to avoid nested folders.
                 string sOutputPath = value;
-                // GetDirectoryName returns null for a root path, so a root always gets "RCD"
-                // appended.
-                string sTargetDir = Path.GetDirectoryName(sOutputPath);
-                // This checks the parent folder, not the last segment: "C:\Card\RCD" becomes
-                // "C:\Card\RCD\RCD", while "C:\RCD\Sub" is kept unchanged. A plain suffix test
-                // also matches names like "XRCD".
+                // The folder's own name, the last segment: "C:\Card\RCD" is kept unchanged,
+                // while "C:\Card" gets "RCD" appended.
+                string sTargetDir = Path.GetFileName(sOutputPath);
+                // A plain suffix test also matches names like "XRCD".
                 if (sTargetDir != null && sTargetDir.EndsWith("RCD"))
                     m_sOutputPath = value;
                 else
