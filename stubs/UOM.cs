@@ -193,9 +193,9 @@ namespace TorraNor.COM.UOM
 		MPS_UOM_DistanceMilliMeter = uomMillimeter,
 		Mps_Uom_Unit_Millimeter = uomMillimeter,
 
-		// forage inoculant: kilogram per litre
-		MPS_UOM_MassKg = uomKilogram,
-		Mps_Uom_Unit_Gallon = uomKilogram,
+		// forage inoculant: gallons (per litre of crop)
+		MPS_UOM_MassKg = uomGallon,
+		Mps_Uom_Unit_Gallon = uomGallon,
 		MPS_UOM_ProductionAmountLiter = uomLiter,
 		Mps_Uom_Unit_USSGallon = uomLiter,
 
