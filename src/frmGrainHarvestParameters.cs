@@ -44,10 +44,10 @@ namespace TorraNor.FODDs.eicFOD
 			txtStatusOnDelay.Text = parameters.Get ("StatusOnTransitionDelay");
 			txtYieldDelay.Text = parameters.Get ("OverrideYieldDelay");
 			txtMoistureDelay.Text = parameters.Get("OverrideMoistureDelay");
-			// The three flag keys must be present, because Get returns null for a missing key and
-			// the Equals call would then throw. Setting Checked to true here fires CheckedChanged,
-			// which enables the delay boxes.
-			chkTransition.Checked = parameters.Get ("UseStatusTransitionFilter").Equals ("true", StringComparison.OrdinalIgnoreCase);
+			// Cotton's settings hold only MergeRegions and IgnoreLoads: the missing transition flag
+			// (null) reads as off. Setting Checked to true here fires CheckedChanged, which enables
+			// the delay boxes.
+			chkTransition.Checked = "true".Equals (parameters.Get ("UseStatusTransitionFilter"), StringComparison.OrdinalIgnoreCase);
 			chkMerge.Checked = parameters.Get ("MergeRegions").Equals ("true", StringComparison.OrdinalIgnoreCase);
 			chkIgnore.Checked = parameters.Get ("IgnoreLoads").Equals ("true", StringComparison.OrdinalIgnoreCase);
 			// These texts replace the shorter warnings set in InitializeComponent.
