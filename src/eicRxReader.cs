@@ -26,8 +26,8 @@ namespace TorraNor.FODDs.eicFOD
         public eicRxReader(string eridFolder, XmlNode prescription)
         {
             _folder = eridFolder;
-            _key = AttributeValue(prescription, "id");
-            _filename = AttributeValue(prescription, "fileName");
+            _key = (string)Common.XML_ValueFromAttribute("id", prescription, "");
+            _filename = (string)Common.XML_ValueFromAttribute("fileName", prescription, "");
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         if (point.NodeType == XmlNodeType.Element && point.LocalName.Equals("Point"))
                         {
-                            ring.Add(new Coordinate(ToDouble(AttributeValue(point, "lon")), ToDouble(AttributeValue(point, "lat"))));
+                            ring.Add(new Coordinate(ToDouble((string)Common.XML_ValueFromAttribute("lon", point, "")), ToDouble((string)Common.XML_ValueFromAttribute("lat", point, ""))));
                         }
                     }
                     // The ring may leave out its closing point.
@@ -91,7 +91,7 @@ namespace TorraNor.FODDs.eicFOD
                         ring.Add(ring[0].Copy());
                     }
                     polygons.Add(new Polygon(new LinearRing(ring.ToArray())));
-                    rates.Add(ToDouble(AttributeValue(cell, "rate")));
+                    rates.Add(ToDouble((string)Common.XML_ValueFromAttribute("rate", cell, "")));
 
                     // Reading takes the first 90 units of this layer's slice.
                     n++;
@@ -122,12 +122,6 @@ namespace TorraNor.FODDs.eicFOD
                 System.Diagnostics.Debug.WriteLine(e.Message + "\n" + e.StackTrace);
                 return false;
             }
-        }
-
-        private static string AttributeValue(XmlNode node, string name)
-        {
-            XmlAttribute attr = node.Attributes[name];
-            return attr != null ? attr.Value : "";
         }
 
         private static double ToDouble(string value)
