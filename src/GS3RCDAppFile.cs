@@ -310,7 +310,7 @@ namespace TorraNor.FODDs.eicFOD
                     foField = loader.Summary.Domains[iField.ID.ToString()];
                 }
             }
-            loader.UpdateDeviceProperty("Business", Properties["Grower"].Value);
+            loader.UpdateDeviceProperty("Grower", Properties["Grower"].Value);
             loader.UpdateDeviceProperty("Farm", Properties["Farm"].Value);
             loader.UpdateDeviceProperty("Field", Properties["Field"].Value);
             // If several operations carry a crop, the last one wins as the Commodity.

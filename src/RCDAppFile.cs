@@ -315,7 +315,7 @@ namespace TorraNor.FODDs.eicFOD
 
             // These reads index Properties by name and use .Value directly, so each of Grower,
             // Farm and Field must be present.
-            loader.UpdateDeviceProperty("Business", this.Properties["Grower"].Value);
+            loader.UpdateDeviceProperty("Grower", this.Properties["Grower"].Value);
             loader.UpdateDeviceProperty("Farm", this.Properties["Farm"].Value);
             loader.UpdateDeviceProperty("Field", this.Properties["Field"].Value);
 

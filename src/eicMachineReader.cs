@@ -570,6 +570,7 @@ namespace TorraNor.FODDs.eicFOD
                     ReadOperators(loader, xmlDoc);
                     ReadMachines(loader, xmlDoc);
                     ReadFertilizers(loader, xmlDoc);
+                    ReadChemicals(loader, xmlDoc);
 
                     return true;
                 }
@@ -774,10 +775,10 @@ namespace TorraNor.FODDs.eicFOD
                     Debug.WriteLine("ShapeCount: " + theBoundary.ShapeLayer.ShapeCount);
                     if (theBoundary.ShapeLayer.ShapeCount > 0)
                     {
-                        // Each shape's points are written as "X Y" pairs separated by commas. The
-                        // comma left over from a shape's last point separates it from the next
-                        // shape. With one part per shape, a shape with points (1,2),(3,4) gives
-                        // POLYGON((1 2,3 4)). Two such shapes give POLYGON((1 2,3 4),(5 6,7 8)).
+                        // Each part's points are written as "X Y" pairs separated by commas, in
+                        // brackets of their own. The comma left over from a part's last point
+                        // separates it from the next part. A part with points (1,2),(3,4) gives
+                        // POLYGON((1 2,3 4)). Two parts give POLYGON((1 2,3 4),(5 6,7 8)).
                         System.Text.StringBuilder polygons = new System.Text.StringBuilder("POLYGON(");
                         theBoundary.ShapeLayer.ResetShapeCursor();
                         while (theBoundary.ShapeLayer.MoveToNextShape())
@@ -802,8 +803,8 @@ namespace TorraNor.FODDs.eicFOD
                                     polygons.Append(point.Y.SourceValue);
                                     comma = ",";
                                 }
+                                polygons.Append(")");            //End of part
                             }
-                            polygons.Append(")");            //End of multipolygon
                         }
                         polygons.Append(")");            //End of polygons
                         return polygons.ToString();

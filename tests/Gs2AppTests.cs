@@ -21,6 +21,8 @@ namespace eicFOD.Tests
 			foDeviceLoader device;
 			foSummary summary = (foSummary)TestHost.Read("GS2App", card, out device).Summary;
 			Assert.Equal(new[] { "Spring.fdd" }, device.Device.Files.Cast<IfoFile>().Select(f => f.Name));
+			Assert.Equal("Berg", summary.DeviceProperties["Grower"].Value);
+			Assert.Null(summary.DeviceProperties["Business"]);
 			return summary;
 		}
 

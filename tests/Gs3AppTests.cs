@@ -15,6 +15,8 @@ namespace eicFOD.Tests
 			// The grain log in Alpha is not listed.
 			Assert.Equal(new[] { "Plant01.fdd Alpha", "Spread01.fdd Beta" },
 				device.Device.Files.Cast<IfoFile>().Select(f => f.Name + " " + f.Properties["Profile"].Value));
+			Assert.Equal("Berg Agro", summary.DeviceProperties["Grower"].Value);
+			Assert.Null(summary.DeviceProperties["Business"]);
 			Assert.Equal("POLYGON((-95.101 45.199,-95.098 45.199,-95.098 45.201,-95.101 45.199))",
 				summary.Domains["3a1f0c55-0000-4000-8000-000000000021"].BoundaryWKT);
 

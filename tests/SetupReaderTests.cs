@@ -51,11 +51,11 @@ namespace eicFOD.Tests
 		}
 
 		[Fact]
-		public void BoundariesBecomeWktAndFertilizersTakeTheirFormsUnits()
+		public void BoundariesBecomeWktAndFertilizersAndChemicalsTakeTheirFormsUnits()
 		{
 			foSummary summary = (foSummary)new eicMachineReader().ReadSetupFile(Path.Combine(TestHost.Card("setupcard"), "RCD", "setup.fds"));
 
-			// Two rings give one POLYGON of two rings; a field without a catalog has no boundary.
+			// An outer ring and a hole give one POLYGON of two rings; a field without a catalog has no boundary.
 			Assert.Equal("POLYGON((-93.611 41.514,-93.5995 41.514,-93.5995 41.525,-93.611 41.514),"
 				+ "(-93.606 41.518,-93.604 41.518,-93.604 41.5195,-93.606 41.518))", summary.Domains[NorthField].BoundaryWKT);
 			Assert.Equal("POLYGON((-93.62 41.5,-93.61 41.5,-93.61 41.508,-93.62 41.5))", summary.Domains[SouthField].BoundaryWKT);
@@ -68,6 +68,10 @@ namespace eicFOD.Tests
 			Assert.Equal(FODM_ProductForms.FODM_ProductForm_Dry, dry.ProductForm);
 			Assert.Equal(new mpsUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomAcre).Unit, dry.AppUOM.Unit);
 			Assert.Equal("Potassium", dry.SubType);
+
+			foProduct[] chemicals = summary.Products.Where(p => p.ProductType == FODM_ProductTypes.FODM_ProductType_Chemical).ToArray();
+			Assert.Equal(new[] { "Roundup Herbicide uomGallonPerAcre", "Treflan 10G Herbicide uomPoundPerAcre" },
+				chemicals.Select(c => c.Name + " " + c.SubType + " " + c.AppUOM.Unit));
 		}
 	}
 }
