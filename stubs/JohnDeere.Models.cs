@@ -440,8 +440,9 @@ namespace JohnDeere.RepresentationSystem
 {
 	/// <summary>
 	/// A number as on the card. SourceValue is in SourceUnitOfMeasure (its DomainID is the card's
-	/// unit string); the stand-in converts nothing, so TargetValue is SourceValue and
-	/// TargetUnitLabel the same unit string.
+	/// unit string). TargetValue is in metres, with TargetUnitLabel "m", where that unit is a
+	/// length; any other unit is not converted: TargetValue is SourceValue and TargetUnitLabel
+	/// the same unit string.
 	/// </summary>
 	public class VariableNumber
 	{
@@ -455,14 +456,24 @@ namespace JohnDeere.RepresentationSystem
 
 		public UnitOfMeasure SourceUnitOfMeasure { get; private set; }
 
+		/// <summary>Metres per unit, for the card's length unit strings.</summary>
+		private static readonly Dictionary<string, double> MetresPerLength = new Dictionary<string, double>
+		{
+			{ "in", 0.0254 }, { "ft", 0.3048 }, { "m", 1 }, { "cm", 0.01 }, { "mm", 0.001 }, { "km", 1000 }, { "mi", 1609.344 }
+		};
+
 		public double TargetValue
 		{
-			get { return SourceValue; }
+			get
+			{
+				double metres;
+				return MetresPerLength.TryGetValue(SourceUnitOfMeasure.DomainID, out metres) ? SourceValue * metres : SourceValue;
+			}
 		}
 
 		public string TargetUnitLabel
 		{
-			get { return SourceUnitOfMeasure.DomainID; }
+			get { return MetresPerLength.ContainsKey(SourceUnitOfMeasure.DomainID) ? "m" : SourceUnitOfMeasure.DomainID; }
 		}
 
 		public override string ToString()

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using TorraNor.COM.FODM;
+using TorraNor.COM.UOM;
 using Xunit;
 
 namespace eicFOD.Tests
@@ -41,6 +42,10 @@ namespace eicFOD.Tests
 			Assert.Equal("Top Field", region.Field.Name);
 			Assert.Equal(-93.5, region.Sites[0].X, 6);
 			Assert.Equal(42.1, region.Sites[0].Y, 6);
+			// Distance and elevation are logged in feet (6.5 ft, 300 ft).
+			foSite site = region.Sites[0];
+			Assert.Equal(new[] { 78.0, 300 }, new[] { 1, 3 }.Select(i => System.Math.Round(site.Values[i], 6)));
+			Assert.Equal(new[] { MPS_UOM_Units.uomInch, MPS_UOM_Units.uomFoot }, new[] { site.Units[1], site.Units[3] });
 			// Each point takes the flow and moisture logged 14 s or more later (15 s here); the
 			// last three have none and are errors.
 			Assert.Equal(new double[] { 7, 8, 9, 0, 0, 0 }, region.Sites.Select(s => s.SensorValues[0]));
