@@ -23,17 +23,18 @@ namespace Host
 			string firmware = Option(rest, "--firmware");
 			bool none = rest.Remove("--none");
 			string[] a = rest.ToArray();
+			// Paths are made full before any reader is created: the importers move the current directory.
 			switch (a.Length > 0 ? a[0] : "")
 			{
 				case "list": return List(a.Length > 1 ? a[1] : null);
 				case "read" when a.Length == 3: return Read(a[1], Path.GetFullPath(a[2]), !none);
 				case "settings" when a.Length == 2: return Settings(a[1]);
 				case "publish" when a.Length == 4 || a.Length == 5:
-					return Publish(a[1], a[2], a[3], a.Length == 5 ? a[4] : null, profile, firmware);
-				case "guidance" when a.Length == 2: return Guidance(a[1]);
-				case "implements" when a.Length == 2 || a.Length == 3: return Implements(a[1], a.Length == 3 ? a[2] : null);
-				case "copy-guidance" when a.Length == 3: return CopyGuidance(a[1], a[2]);
-				case "rx" when a.Length == 2: return Rx(a[1]);
+					return Publish(a[1], Path.GetFullPath(a[2]), Path.GetFullPath(a[3]), a.Length == 5 ? a[4] : null, profile, firmware);
+				case "guidance" when a.Length == 2: return Guidance(Path.GetFullPath(a[1]));
+				case "implements" when a.Length == 2 || a.Length == 3: return Implements(Path.GetFullPath(a[1]), a.Length == 3 ? a[2] : null);
+				case "copy-guidance" when a.Length == 3: return CopyGuidance(Path.GetFullPath(a[1]), Path.GetFullPath(a[2]));
+				case "rx" when a.Length == 2: return Rx(Path.GetFullPath(a[1]));
 			}
 			Console.WriteLine(Usage);
 			return 2;

@@ -35,6 +35,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
         private static readonly string[] AreaUnits = { "ha", "ac", "m2", "ft2" };
 
         private string _outputPath = "";
+        // "<element> <erid>" of each setup element written: the first object with an erid wins.
+        private HashSet<string> _erids = new HashSet<string>();
         private bool _exportBoundaries = true;
         private bool _preserveGuidance = true;
 
@@ -194,6 +196,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
         /// </summary>
         private bool AddResources(IfoSummary3 oSummary, IfoCallBack oCallback, double dProgressEnd)
         {
+            _erids.Clear();
             XmlDocument setup = new XmlDocument();
             setup.AppendChild(setup.CreateXmlDeclaration("1.0", "utf-8", null));
             XmlElement root = setup.CreateElement("Setup", SetupNamespace);
@@ -223,9 +226,11 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
                     {
                         element = AddSetupElement(root, eType == FODM_DomainTypes.FODM_DomainType_Farm ? "Farm" : "Field", Erid(domain.GUID, domain.Key), domain.Name);
                         IfoDomain parent = String.IsNullOrEmpty(domain.ParentKey) ? null : oSummary.Domains[domain.ParentKey];
-                        if (parent != null)
+                        if (parent != null && element != null)
                             element.SetAttribute(eType == FODM_DomainTypes.FODM_DomainType_Farm ? "clientRef" : "farmRef", Erid(parent.GUID, parent.Key));
                     }
+                    if (element == null)
+                        continue;
                     if (eType == FODM_DomainTypes.FODM_DomainType_Field)
                     {
                         AddArea(element, domain.ReportedArea);
@@ -242,13 +247,13 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
 
             foreach (IfoTask task in oSummary.Tasks)
             {
-                AddSetupElement(root, "Task", Erid(task.GUID, task.Key), task.Name);
-                Count(counts, "Task");
+                if (AddSetupElement(root, "Task", Erid(task.GUID, task.Key), task.Name) != null)
+                    Count(counts, "Task");
             }
             foreach (IfoOperator oper in oSummary.Operators)
             {
-                AddSetupElement(root, "Operator", Erid(oper.GUID, oper.Key), oper.Name);
-                Count(counts, "Operator");
+                if (AddSetupElement(root, "Operator", Erid(oper.GUID, oper.Key), oper.Name) != null)
+                    Count(counts, "Operator");
             }
             nDone += oSummary.Tasks.Count + oSummary.Operators.Count;
             if (!Progress(oCallback, dProgressEnd * nDone / Math.Max(1, nTotal)))
@@ -296,8 +301,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
                 {
                     if (product.ProductType == FODM_ProductTypes.FODM_ProductType_Seed && product.SubType == crop.Key)
                     {
-                        AddSetupElement(element, "CropVariety", Erid(product.GUID, product.Key), product.Name);
-                        Count(counts, "CropVariety");
+                        if (AddSetupElement(element, "CropVariety", Erid(product.GUID, product.Key), product.Name) != null)
+                            Count(counts, "CropVariety");
                     }
                 }
             }
@@ -330,6 +335,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
             foreach (IfoMachine machine in oSummary.Machines)
             {
                 XmlElement element = AddSetupElement(root, machine.IsMachine ? "Machine" : "Implement", Erid(machine.GUID, machine.Key), machine.Name);
+                if (element == null)
+                    continue;
                 if (!String.IsNullOrEmpty(machine.SubType))
                     element.SetAttribute(machine.IsMachine ? "machineTypeRef" : "implementTypeRef", types[machine.SubType]);
                 Count(counts, element.LocalName);
@@ -364,6 +371,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
                 }
 
                 XmlElement element = AddSetupElement(root, "Fertilizer", Erid(product.GUID, product.Key), product.Name);
+                if (element == null)
+                    continue;
                 element.SetAttribute("materialClassification", sClassification);
                 if (!String.IsNullOrEmpty(product.SubType))
                     element.SetAttribute("fertillizerTypeRef", types[product.SubType]);
@@ -465,8 +474,11 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
             return rings;
         }
 
-        private static XmlElement AddSetupElement(XmlElement parent, string sName, string sErid, string sText)
+        /// <summary>The new element, or null when an element of that name already has the erid.</summary>
+        private XmlElement AddSetupElement(XmlElement parent, string sName, string sErid, string sText)
         {
+            if (!_erids.Add(sName + " " + sErid))
+                return null;
             XmlElement element = parent.OwnerDocument.CreateElement(sName, SetupNamespace);
             element.SetAttribute("erid", sErid);
             element.SetAttribute("name", sText ?? "");
@@ -489,8 +501,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
         /// One prescription layer per region with sites, in its field's ExportOnly catalog. The
         /// sites of a field's regions share one grid of square cells dCellSize metres wide, from
         /// the south-west corner of those sites, in degrees scaled at their middle latitude. A
-        /// cell's rate is the mean of its sites' first sensor-use value; sites without one are
-        /// left out. Progress runs from 50 to 100; false when the callback cancels.
+        /// cell's rate is the mean of its sites' first sensor-use value; sites without one, or
+        /// marked missing, are left out. Progress runs from 50 to 100; false when the callback cancels.
         /// </summary>
         private bool AddPrescriptions(IfoSummary3 oSummary, double dCellSize, IfoCallBack oCallback)
         {
@@ -595,7 +607,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
 
         private static bool HasRate(IfoSite site)
         {
-            return site.SensorValues != null && site.SensorValues.Length > 0 && !Double.IsNaN(site.SensorValues[0])
+            return site.State != FODM_MappableStates.fodmMappedMissing && site.SensorValues != null && site.SensorValues.Length > 0 && !Double.IsNaN(site.SensorValues[0])
                    && !Double.IsNaN(site.X) && !Double.IsNaN(site.Y);
         }
 

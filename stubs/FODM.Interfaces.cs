@@ -239,6 +239,7 @@ namespace TorraNor.COM.FODM
 		double X { get; }
 		double Y { get; }
 		double[] SensorValues { get; }
+		FODM_MappableStates State { get; }
 	}
 
 	public interface IfoRegion

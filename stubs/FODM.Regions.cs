@@ -178,6 +178,11 @@ namespace TorraNor.COM.FODM
 		{
 			get { return SensorValues; }
 		}
+
+		FODM_MappableStates IfoSite.State
+		{
+			get { return State; }
+		}
 	}
 
 	public class foExtent : IfoExtent

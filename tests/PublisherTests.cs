@@ -63,6 +63,9 @@ namespace eicFOD.Tests
 		{
 			string card = TestHost.Card("publish-setup");
 			foSummaryLoader source = TestHost.Read("GS2SetupReader", card, out _);
+			List<string> expected = Setup(source.Summary);
+			// A machine under the erid of one read from the card is left out: the first one wins.
+			source.AddMachine("JD S780", "JD S780", "", true).GUID = ((foSummary)source.Summary).Machines[1].Key;
 			string output = EmptyFolder();
 			// The card already has the field's catalog with an AB line and a curved track.
 			Directory.CreateDirectory(Path.Combine(output, "RCD", Field));
@@ -87,7 +90,7 @@ namespace eicFOD.Tests
 			}
 
 			foSummaryLoader back = TestHost.Read("GS2SetupReader", output, out _);
-			Assert.Equal(Setup(source.Summary), Setup(back.Summary));
+			Assert.Equal(expected, Setup(back.Summary));
 			Assert.Equal("16.19 ha", ((foSummary)back.Summary).Domains[Field].ReportedArea.ToString());
 			Assert.Equal(2, ((foSummary)back.Summary).Domains[Field].BoundaryWKT.Split(new[] { "),(" }, StringSplitOptions.None).Length);
 			List<eicGuidance> lines = new eicMachineReader().ReadGuidance(Path.Combine(output, "RCD"), null);
@@ -99,7 +102,8 @@ namespace eicFOD.Tests
 		{
 			string card = TestHost.Card("publish-setup");
 			foSummaryLoader source;
-			// The default 14 s yield delay gives the first five of the ten sites a value.
+			// The default 14 s yield delay gives the first five of the ten sites a value; the
+			// other five are marked missing, and lie in the same cells.
 			using (new Settings("GS2\\GrainImport"))
 				source = TestHost.Read("GS2GrainYield", card, out _);
 			string output = EmptyFolder();
@@ -119,7 +123,7 @@ namespace eicFOD.Tests
 
 			List<foSite> sites = ((foSummary)source.Summary).Regions[1].Sites;
 			Feature[] cells = Shapefile.ReadAllFeatures(Path.Combine(output, "RCD", Field, "Rx_1.shp"));
-			Assert.Equal(4, cells.Length);
+			Assert.Equal(2, cells.Length);
 			int covered = 0;
 			foreach (Feature cell in cells)
 			{
@@ -128,9 +132,11 @@ namespace eicFOD.Tests
 				Assert.Equal(10.0, e.Height * 111195.08, 1);
 				List<foSite> inside = sites.Where(x => x.X >= e.MinX && x.X < e.MaxX && x.Y >= e.MinY && x.Y < e.MaxY).ToList();
 				covered += inside.Count;
-				Assert.Equal(inside.Average(x => x.SensorValues[0]), Convert.ToDouble(cell.Attributes["RATE"]), 9);
+				Assert.Equal(inside.Where(x => x.State != FODM_MappableStates.fodmMappedMissing).Average(x => x.SensorValues[0]),
+					Convert.ToDouble(cell.Attributes["RATE"]), 9);
 			}
 			Assert.Equal(10, covered);
+			// Four sites with a value and four marked missing.
 			Assert.Contains(cells, c => Convert.ToDouble(c.Attributes["RATE"]) == 9.5);
 		}
 
