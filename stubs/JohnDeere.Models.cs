@@ -456,24 +456,25 @@ namespace JohnDeere.RepresentationSystem
 
 		public UnitOfMeasure SourceUnitOfMeasure { get; private set; }
 
-		/// <summary>Metres per unit, for the card's length unit strings.</summary>
-		private static readonly Dictionary<string, double> MetresPerLength = new Dictionary<string, double>
-		{
-			{ "in", 0.0254 }, { "ft", 0.3048 }, { "m", 1 }, { "cm", 0.01 }, { "mm", 0.001 }, { "km", 1000 }, { "mi", 1609.344 }
-		};
-
 		public double TargetValue
 		{
-			get
-			{
-				double metres;
-				return MetresPerLength.TryGetValue(SourceUnitOfMeasure.DomainID, out metres) ? SourceValue * metres : SourceValue;
-			}
+			get { return IsLength ? TorraNor.COM.UOM.mpsUnits.Convert(SourceValue, SourceUnit, TorraNor.COM.UOM.MPS_UOM_Units.uomMeter) : SourceValue; }
 		}
 
 		public string TargetUnitLabel
 		{
-			get { return MetresPerLength.ContainsKey(SourceUnitOfMeasure.DomainID) ? "m" : SourceUnitOfMeasure.DomainID; }
+			get { return IsLength ? "m" : SourceUnitOfMeasure.DomainID; }
+		}
+
+		/// <summary>The unit engine stand-in's unit for the card's unit string.</summary>
+		private TorraNor.COM.UOM.MPS_UOM_Units SourceUnit
+		{
+			get { return TorraNor.COM.UOM.mpsUnits.FromCardUnit(SourceUnitOfMeasure.DomainID); }
+		}
+
+		private bool IsLength
+		{
+			get { return TorraNor.COM.UOM.mpsUnits.DomainOf(SourceUnit) == TorraNor.COM.UOM.MPS_UOM_Domains.uomDomainLength; }
 		}
 
 		public override string ToString()
