@@ -23,7 +23,8 @@ namespace Host
 			string firmware = Option(rest, "--firmware");
 			bool none = rest.Remove("--none");
 			string[] a = rest.ToArray();
-			// Paths are made full before any reader is created: the importers move the current directory.
+			// Paths are made full before any reader is created, as the host hands them: the importers
+			// move the current directory to their own folder.
 			switch (a.Length > 0 ? a[0] : "")
 			{
 				case "list": return List(a.Length > 1 ? a[1] : null);
@@ -114,8 +115,6 @@ namespace Host
 
 		static int Read(string key, string card, bool select)
 		{
-			// The host hands a full path: the importers move the current directory to their own folder.
-			card = Path.GetFullPath(card);
 			IfoFODD reader = CreateReader(key);
 			if (reader == null)
 				return 1;
