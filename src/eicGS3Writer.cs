@@ -251,8 +251,8 @@ namespace TorraNor.FODDs.eicFOD
     /// <returns>True of publish, false otherwise</returns>
     public bool Publish(COM.FODM.IfoSummary3 oSummary)
     {
-      // Both short overloads go through PublishResources, which publishes with the full mask and
-      // no flags, so the eMask passed to the overload below is ignored.
+      // Goes through PublishResources, which publishes with the full mask and no flags; the
+      // overload below publishes with the caller's mask and no flags.
       return PublishResources(oSummary);
     }
 
@@ -265,7 +265,7 @@ namespace TorraNor.FODDs.eicFOD
     public bool Publish(COM.FODM.IfoSummary3 oSummary,
                         COM.FODM.FODM_PublishMasks eMask)
     {
-      return PublishResources(oSummary);
+      return Publish(oSummary, eMask, COM.FODM.FODM_PublishFlags.fodPublishNone);
     }
 
     /// <summary>

@@ -189,12 +189,12 @@ namespace TorraNor.FODDs.eicFOD
         }
 
         /// <summary>
-        /// The mask is ignored here. This overload and the one above always publish with
+        /// Publishes with the caller's mask and no flags; the overload above publishes with
         /// ResourcePublishMasks and no flags.
         /// </summary>
         public bool Publish(IfoSummary3 oSummary, FODM_PublishMasks eMask)
         {
-            return PublishResources(oSummary);
+            return Publish(oSummary, eMask, FODM_PublishFlags.FODM_NO_PUBLISH_FLAGS);
         }
 
         public bool Publish(IfoSummary3 oSummary, FODM_PublishMasks eMask, FODM_PublishFlags eFlags)

@@ -141,6 +141,31 @@ namespace eicFOD.Tests
 		}
 
 		[Fact]
+		public void TheMaskOverloadPublishesWhatTheMaskAsks()
+		{
+			foSummaryLoader source;
+			using (new Settings("GS2\\GrainImport"))
+				source = TestHost.Read("GS2GrainYield", TestHost.Card("publish-setup"), out _);
+			foreach (string key in new[] { "GS2", "GS3" })
+				using (new Settings(key + "\\RxExport"))
+				{
+					IfoPublisher publisher = new eicDescriptions().InstantiatePublisher(key + "Publisher");
+					string output = EmptyFolder(), resources = EmptyFolder();
+					publisher.OutputPath = output;
+					publisher.GridSize.Value = 10;
+					Assert.True(publisher.Publish(source.Summary, key == "GS2" ? FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE : FODM_PublishMasks.fodPublishMaskCustom1));
+					Assert.Contains("gridSize=\"10\"", publisher.ResultXML);
+					Assert.Contains("ExportOnly.SpatialCatalog", publisher.ResultXML);
+					using (RegistryKey saved = Registry.CurrentUser.OpenSubKey("Software\\VB And VBA Program Settings\\FODM\\TorraNor" + key + "\\RxExport"))
+						Assert.Equal("10", saved.GetValue("GridSize"));
+					// Resources only: no prescriptions.
+					publisher.OutputPath = resources;
+					Assert.True(publisher.Publish(source.Summary, FODM_PublishMasks.fodPublishMaskAll));
+					Assert.DoesNotContain("ExportOnly.SpatialCatalog", publisher.ResultXML);
+				}
+		}
+
+		[Fact]
 		public void GS3PublisherWritesTheSetupIntoTheProfile()
 		{
 			string card = TestHost.Card("publish-setup");
