@@ -166,11 +166,10 @@ namespace TorraNor.FODDs.eicFOD
             {
                 // Check if folder already is "RCD" to avoid nested folders.
                 string sOutputPath = value;
-                // The folder's own name, the last segment: "C:\Card\RCD" is kept unchanged,
-                // while "C:\Card" gets "RCD" appended.
-                string sTargetDir = Path.GetFileName(sOutputPath);
-                // A plain suffix test also matches names like "XRCD".
-                if (sTargetDir != null && sTargetDir.EndsWith("RCD"))
+                // The folder's own name, the last segment: "C:\Card\RCD" (also "C:\Card\RCD\" or
+                // "C:\Card\rcd") is kept unchanged, while "C:\Card" or "C:\XRCD" gets "RCD" appended.
+                string sTargetDir = Path.GetFileName(sOutputPath.TrimEnd('\\', '/'));
+                if (sTargetDir != null && sTargetDir.Equals("RCD", StringComparison.OrdinalIgnoreCase))
                     m_sOutputPath = value;
                 else
                     m_sOutputPath = Path.Combine(sOutputPath, "RCD");

@@ -78,6 +78,13 @@ namespace eicFOD.Tests
 				// A folder already named RCD is kept as it is.
 				publisher.OutputPath = Path.Combine(output, "RCD");
 				Assert.Equal(Path.Combine(output, "RCD"), publisher.OutputPath);
+				// So is one with a trailing separator or in another case; a name that only ends in RCD gets its own.
+				foreach (string name in new[] { "RCD" + Path.DirectorySeparatorChar, "rcd", "XRCD" })
+				{
+					publisher.OutputPath = Path.Combine(output, name);
+					Assert.Equal(name == "XRCD" ? Path.Combine(output, name, "RCD") : Path.Combine(output, name), publisher.OutputPath);
+				}
+				publisher.OutputPath = Path.Combine(output, "RCD");
 				Assert.True(publisher.Publish(source.Summary));
 				Assert.Contains("written=\"true\"", publisher.ResultXML);
 
