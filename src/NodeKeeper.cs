@@ -49,13 +49,15 @@ namespace TorraNor.FODDs.eicFOD
 
 			XmlNamespaceManager nsMgr = BuildNameSpaceManager( xmlDoc );
 
-			// ABLine matches with or without a namespace, but CurvedTrackLine only without one.
+			// ABLine and CurvedTrackLine match in the default namespace or without one.
 			// SpatialCatalog and SpatialItems must be in the default namespace.
 			string xpathString = "/ns:SpatialCatalog/ns:SpatialItems/ABLine" +
 				" | " +
 				"/ns:SpatialCatalog/ns:SpatialItems/ns:ABLine" +
 				" | " +
-				"/ns:SpatialCatalog/ns:SpatialItems/CurvedTrackLine";
+				"/ns:SpatialCatalog/ns:SpatialItems/CurvedTrackLine" +
+				" | " +
+				"/ns:SpatialCatalog/ns:SpatialItems/ns:CurvedTrackLine";
 
 			XmlNodeList nodes = xmlDoc.SelectNodes( xpathString, nsMgr );
 
