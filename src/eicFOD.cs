@@ -36,8 +36,8 @@ namespace TorraNor.FODDs.eicFOD
         public gsCrops()
         {
             // Arguments are legacy tag, display id, then name. Tags and display ids are not
-            // unique: "None" and "No Crop present" both have display id 0, and "Gladiolus" and
-            // "Crocus" both have 150. A reverse lookup by id would be ambiguous.
+            // unique: "None" and "No Crop present" both have display id 0. A reverse lookup by id
+            // would be ambiguous.
             AddCrop(0, 0, "None");
             AddCrop(1, 1, "Alfalfa");
             AddCrop(2, 2, "Barley");
@@ -133,7 +133,7 @@ namespace TorraNor.FODDs.eicFOD
             AddCrop(92, 89, "Hops");
             AddCrop(93, 90, "Hypericum");
             AddCrop(94, 91, "Iceberg salad");
-            AddCrop(95, 82, "Italian rye-grass");
+            AddCrop(95, 92, "Italian rye-grass");
             AddCrop(96, 93, "Jerusalem artichoke");
             AddCrop(97, 94, "Kale");
             AddCrop(98, 95, "Leek");
@@ -193,13 +193,13 @@ namespace TorraNor.FODDs.eicFOD
             AddCrop(152, 148, "Tulip");
             AddCrop(153, 149, "Narcissus");
             AddCrop(154, 150, "Gladiolus");
-            AddCrop(155, 150, "Crocus");
+            AddCrop(155, 151, "Crocus");
             AddCrop(156, 152, "Lily");
             AddCrop(157, 153, "Iris");
             AddCrop(158, 154, "Dahlia");
             AddCrop(159, 155, "Apples");
             AddCrop(160, 156, "Pears");
-            AddCrop(161, 159, "Peaches");
+            AddCrop(161, 157, "Peaches");
             AddCrop(162, 158, "Apricots");
             AddCrop(163, 159, "Melons tree");
             AddCrop(164, 160, "Oranges");
