@@ -916,7 +916,7 @@ namespace TorraNor.FODDs.eicFOD
             }
 
             typeNames.Clear();
-            machTypeList = xmlDoc.GetElementsByTagName("MachineType");
+            machTypeList = xmlDoc.GetElementsByTagName("ImplementType");
             foreach (XmlNode mt in machTypeList)
             {
                 typeNames.Add((Guid)Common.XML_ValueFromAttribute("erid", mt, new Guid()),
@@ -932,7 +932,7 @@ namespace TorraNor.FODDs.eicFOD
                     IfoMachine theMachine = loader.AddMachine(theID.ToString(), (String)Common.XML_ValueFromAttribute("name", impl, ""), "", false);
                     theMachine.GUID = theMachine.Key;
                     type = "";
-                    // Implements look up their implementTypeRef in the MachineType names.
+                    // Implements look up their implementTypeRef in the ImplementType names.
                     if (typeNames.TryGetValue((Guid)Common.XML_ValueFromAttribute("implementTypeRef", impl, new Guid()), out type))
                     {
                         theMachine.SubType = type;
@@ -984,7 +984,7 @@ namespace TorraNor.FODDs.eicFOD
                         subType = "";
                         // SubType is set only when the reference matches a FertilizerType erid
                         // read above.
-                        if (typeNames.TryGetValue((Guid)Common.XML_ValueFromAttribute("fertillizerTypeRef", node, new Guid()), out subType))
+                        if (typeNames.TryGetValue((Guid)Common.XML_ValueFromAttribute("fertilizerTypeRef", node, new Guid()), out subType))
                         {
                             theProduct.SubType = subType;
                         }
