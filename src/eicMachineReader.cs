@@ -798,9 +798,9 @@ namespace TorraNor.FODDs.eicFOD
                                 {
                                     JohnDeere.EIC.SpatialTools.Interfaces.IPoint point = part.CurrentPoint;
                                     polygons.Append(comma);
-                                    polygons.Append(point.X.SourceValue);
+                                    polygons.Append(point.X.SourceValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                     polygons.Append(" ");
-                                    polygons.Append(point.Y.SourceValue);
+                                    polygons.Append(point.Y.SourceValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                     comma = ",";
                                 }
                                 polygons.Append(")");            //End of part

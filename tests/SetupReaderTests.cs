@@ -73,5 +73,22 @@ namespace eicFOD.Tests
 			Assert.Equal(new[] { "Roundup Herbicide uomGallonPerAcre", "Treflan 10G Herbicide uomPoundPerAcre" },
 				chemicals.Select(c => c.Name + " " + c.SubType + " " + c.AppUOM.Unit));
 		}
+
+		[Fact]
+		public void BoundaryWktUsesADecimalPointUnderADecimalCommaCulture()
+		{
+			string setup = Path.Combine(TestHost.Card("setupcard"), "RCD", "setup.fds");
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			try
+			{
+				System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+				foSummary summary = (foSummary)new eicMachineReader().ReadSetupFile(setup);
+				Assert.Equal("POLYGON((-93.62 41.5,-93.61 41.5,-93.61 41.508,-93.62 41.5))", summary.Domains[SouthField].BoundaryWKT);
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+		}
 	}
 }
