@@ -496,17 +496,20 @@ namespace TorraNor.FODDs.eicFOD
 
             // Progress advances 100 units per selected file; only the selected files are read.
             if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
+            Boolean bReturn = fileCount > 0;
             foreach (IfoFile file in files)
             {
                 if (!file.Selected) continue;
                 count++;
                 if (callback != null) callback.Progress((double)(count * 100));
 
-                ReadSetupIntoLoader(summary, file.FullPath);
+                // Stops at the first file that could not be read.
+                bReturn = ReadSetupIntoLoader(summary, file.FullPath);
+                if (!bReturn) break;
             }
             if (callback != null) callback.EndProgress();
-            // True only when at least one file was selected.
-            return fileCount > 0;
+            // True only when at least one file was selected and every selected file was read.
+            return bReturn;
         }
 
         #endregion

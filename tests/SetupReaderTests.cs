@@ -51,6 +51,18 @@ namespace eicFOD.Tests
 		}
 
 		[Fact]
+		public void ASetupFileCutShortFailsTheRead()
+		{
+			string card = TestHost.Card("setupcard");
+			string setup = Path.Combine(card, "RCD", "setup.fds");
+			File.WriteAllText(setup, File.ReadAllText(setup).Substring(0, 600));
+			IfoFODD reader = new eicDescriptions().InstantiateFODD("GS2SetupReader");
+			foDeviceLoader device = new foDeviceLoader();
+			Assert.True(reader.ValidateFolder(device, card, null));
+			Assert.False(reader.ReadFiles(new foSummaryLoader(), device.Device.Files, null));
+		}
+
+		[Fact]
 		public void BoundariesBecomeWktAndFertilizersAndChemicalsTakeTheirFormsUnits()
 		{
 			foSummary summary = (foSummary)new eicMachineReader().ReadSetupFile(Path.Combine(TestHost.Card("setupcard"), "RCD", "setup.fds"));
