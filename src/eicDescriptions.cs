@@ -349,13 +349,14 @@ namespace TorraNor.FODDs.eicFOD
 				if (oDesc != null)
 				{
 					oFODD = (IfoFODD)this.CreateObject(oDesc.ProgID);
-					// If setting Context throws, the already created object is still returned.
+					// If setting Context throws, null is returned, not the object without its context.
 					oFODD.Context = oDesc.Context;
 				}
 			}
 			catch(Exception e)
 			{
 				System.Diagnostics.Debug.WriteLine(e.Message);
+				oFODD = null;
 			}
 			return oFODD;
 		}

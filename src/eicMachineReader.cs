@@ -557,6 +557,7 @@ namespace TorraNor.FODDs.eicFOD
                     // file refers to.
                     xmlDoc.XmlResolver = null;
                     xmlDoc.Load(file);
+                    file.Close();
 
                     // Runs before any Read step, so _nsm always belongs to the document being
                     // read.
@@ -837,6 +838,7 @@ namespace TorraNor.FODDs.eicFOD
                 XmlDocument catalog = new XmlDocument();
                 catalog.XmlResolver = null;
                 catalog.Load(file);
+                file.Close();
                 XmlNodeList theList = catalog.GetElementsByTagName("Boundary");
                 if (theList.Count > 0)
                 {
