@@ -496,17 +496,20 @@ namespace TorraNor.FODDs.eicFOD
 
             // Progress advances 100 units per selected file; only the selected files are read.
             if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
+            Boolean bReturn = fileCount > 0;
             foreach (IfoFile file in files)
             {
                 if (!file.Selected) continue;
                 count++;
                 if (callback != null) callback.Progress((double)(count * 100));
 
-                ReadSetupIntoLoader(summary, file.FullPath);
+                // Stops at the first file that could not be read.
+                bReturn = ReadSetupIntoLoader(summary, file.FullPath);
+                if (!bReturn) break;
             }
             if (callback != null) callback.EndProgress();
-            // True only when at least one file was selected.
-            return fileCount > 0;
+            // True only when at least one file was selected and every selected file was read.
+            return bReturn;
         }
 
         #endregion
@@ -554,6 +557,7 @@ namespace TorraNor.FODDs.eicFOD
                     // file refers to.
                     xmlDoc.XmlResolver = null;
                     xmlDoc.Load(file);
+                    file.Close();
 
                     // Runs before any Read step, so _nsm always belongs to the document being
                     // read.
@@ -798,9 +802,9 @@ namespace TorraNor.FODDs.eicFOD
                                 {
                                     JohnDeere.EIC.SpatialTools.Interfaces.IPoint point = part.CurrentPoint;
                                     polygons.Append(comma);
-                                    polygons.Append(point.X.SourceValue);
+                                    polygons.Append(point.X.SourceValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                     polygons.Append(" ");
-                                    polygons.Append(point.Y.SourceValue);
+                                    polygons.Append(point.Y.SourceValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                     comma = ",";
                                 }
                                 polygons.Append(")");            //End of part
@@ -834,6 +838,7 @@ namespace TorraNor.FODDs.eicFOD
                 XmlDocument catalog = new XmlDocument();
                 catalog.XmlResolver = null;
                 catalog.Load(file);
+                file.Close();
                 XmlNodeList theList = catalog.GetElementsByTagName("Boundary");
                 if (theList.Count > 0)
                 {
@@ -916,7 +921,7 @@ namespace TorraNor.FODDs.eicFOD
             }
 
             typeNames.Clear();
-            machTypeList = xmlDoc.GetElementsByTagName("MachineType");
+            machTypeList = xmlDoc.GetElementsByTagName("ImplementType");
             foreach (XmlNode mt in machTypeList)
             {
                 typeNames.Add((Guid)Common.XML_ValueFromAttribute("erid", mt, new Guid()),
@@ -932,7 +937,7 @@ namespace TorraNor.FODDs.eicFOD
                     IfoMachine theMachine = loader.AddMachine(theID.ToString(), (String)Common.XML_ValueFromAttribute("name", impl, ""), "", false);
                     theMachine.GUID = theMachine.Key;
                     type = "";
-                    // Implements look up their implementTypeRef in the MachineType names.
+                    // Implements look up their implementTypeRef in the ImplementType names.
                     if (typeNames.TryGetValue((Guid)Common.XML_ValueFromAttribute("implementTypeRef", impl, new Guid()), out type))
                     {
                         theMachine.SubType = type;
@@ -984,7 +989,7 @@ namespace TorraNor.FODDs.eicFOD
                         subType = "";
                         // SubType is set only when the reference matches a FertilizerType erid
                         // read above.
-                        if (typeNames.TryGetValue((Guid)Common.XML_ValueFromAttribute("fertillizerTypeRef", node, new Guid()), out subType))
+                        if (typeNames.TryGetValue((Guid)Common.XML_ValueFromAttribute("fertilizerTypeRef", node, new Guid()), out subType))
                         {
                             theProduct.SubType = subType;
                         }

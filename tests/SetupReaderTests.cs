@@ -51,6 +51,18 @@ namespace eicFOD.Tests
 		}
 
 		[Fact]
+		public void ASetupFileCutShortFailsTheRead()
+		{
+			string card = TestHost.Card("setupcard");
+			string setup = Path.Combine(card, "RCD", "setup.fds");
+			File.WriteAllText(setup, File.ReadAllText(setup).Substring(0, 600));
+			IfoFODD reader = new eicDescriptions().InstantiateFODD("GS2SetupReader");
+			foDeviceLoader device = new foDeviceLoader();
+			Assert.True(reader.ValidateFolder(device, card, null));
+			Assert.False(reader.ReadFiles(new foSummaryLoader(), device.Device.Files, null));
+		}
+
+		[Fact]
 		public void BoundariesBecomeWktAndFertilizersAndChemicalsTakeTheirFormsUnits()
 		{
 			foSummary summary = (foSummary)new eicMachineReader().ReadSetupFile(Path.Combine(TestHost.Card("setupcard"), "RCD", "setup.fds"));
@@ -72,6 +84,23 @@ namespace eicFOD.Tests
 			foProduct[] chemicals = summary.Products.Where(p => p.ProductType == FODM_ProductTypes.FODM_ProductType_Chemical).ToArray();
 			Assert.Equal(new[] { "Roundup Herbicide uomGallonPerAcre", "Treflan 10G Herbicide uomPoundPerAcre" },
 				chemicals.Select(c => c.Name + " " + c.SubType + " " + c.AppUOM.Unit));
+		}
+
+		[Fact]
+		public void BoundaryWktUsesADecimalPointUnderADecimalCommaCulture()
+		{
+			string setup = Path.Combine(TestHost.Card("setupcard"), "RCD", "setup.fds");
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			try
+			{
+				System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+				foSummary summary = (foSummary)new eicMachineReader().ReadSetupFile(setup);
+				Assert.Equal("POLYGON((-93.62 41.5,-93.61 41.5,-93.61 41.508,-93.62 41.5))", summary.Domains[SouthField].BoundaryWKT);
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
 		}
 	}
 }
