@@ -317,18 +317,19 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
         }
 
         /// <summary>
-        /// Machines and implements, and a MachineType for each SubType they name.
+        /// Machines and implements, and a MachineType or ImplementType for each SubType they name.
         /// </summary>
         private void AddMachines(IfoSummary3 oSummary, XmlElement root, Dictionary<string, int> counts)
         {
             Dictionary<string, string> types = new Dictionary<string, string>();
             foreach (IfoMachine machine in oSummary.Machines)
             {
-                if (!String.IsNullOrEmpty(machine.SubType) && !types.ContainsKey(machine.SubType))
+                string sType = machine.IsMachine ? "MachineType" : "ImplementType";
+                if (!String.IsNullOrEmpty(machine.SubType) && !types.ContainsKey(sType + ":" + machine.SubType))
                 {
-                    types.Add(machine.SubType, NameGuid("MachineType:" + machine.SubType));
-                    AddSetupElement(root, "MachineType", types[machine.SubType], machine.SubType);
-                    Count(counts, "MachineType");
+                    types.Add(sType + ":" + machine.SubType, NameGuid(sType + ":" + machine.SubType));
+                    AddSetupElement(root, sType, types[sType + ":" + machine.SubType], machine.SubType);
+                    Count(counts, sType);
                 }
             }
 
@@ -338,7 +339,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
                 if (element == null)
                     continue;
                 if (!String.IsNullOrEmpty(machine.SubType))
-                    element.SetAttribute(machine.IsMachine ? "machineTypeRef" : "implementTypeRef", types[machine.SubType]);
+                    element.SetAttribute(machine.IsMachine ? "machineTypeRef" : "implementTypeRef",
+                        types[(machine.IsMachine ? "MachineType:" : "ImplementType:") + machine.SubType]);
                 Count(counts, element.LocalName);
             }
         }
@@ -375,7 +377,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
                     continue;
                 element.SetAttribute("materialClassification", sClassification);
                 if (!String.IsNullOrEmpty(product.SubType))
-                    element.SetAttribute("fertillizerTypeRef", types[product.SubType]);
+                    element.SetAttribute("fertilizerTypeRef", types[product.SubType]);
                 Count(counts, "Fertilizer");
             }
         }

@@ -70,7 +70,7 @@ namespace JohnDeere.EIC.Models.RCD.Setup
 		Guid ID { get; }
 	}
 
-	/// <summary>An implement's type: from the card (a MachineType) or out of the box.</summary>
+	/// <summary>An implement's type: from the card (an ImplementType) or out of the box.</summary>
 	public interface IImplementType
 	{
 		string Name { get; }
@@ -297,7 +297,7 @@ namespace JohnDeere.EIC.ModelsImpl.ImportExport
 
 		public string Name { get; set; }
 
-		/// <summary>The MachineType's erid; Guid.Empty for an out-of-box type.</summary>
+		/// <summary>The ImplementType's erid; Guid.Empty for an out-of-box type.</summary>
 		public Guid ID { get; set; }
 
 		/// <summary>Set for an out-of-box type only.</summary>
@@ -335,7 +335,7 @@ namespace JohnDeere.EIC.ModelsImpl.ImportExport
 
 		public Guid ID { get; set; }
 
-		/// <summary>Null when the card's implementTypeRef names no MachineType.</summary>
+		/// <summary>Null when the card's implementTypeRef names no ImplementType.</summary>
 		public RcdImplementType Type { get; set; }
 	}
 
@@ -827,7 +827,7 @@ namespace JohnDeere.EIC.ModelsImpl.ImportExport
 
 	/// <summary>
 	/// setup.fds read by tag name as the plug-in reads it: Client, Farm, Field (farmRef), Machine,
-	/// Implement (serialNumber, implementTypeRef naming a MachineType), each with erid and name.
+	/// Implement (serialNumber, implementTypeRef naming an ImplementType), each with erid and name.
 	/// </summary>
 	public class SetupFile : ICardSetup
 	{
@@ -858,7 +858,7 @@ namespace JohnDeere.EIC.ModelsImpl.ImportExport
 				Machines.Add(new SetupEntity(node));
 			}
 			Dictionary<Guid, RcdImplementType> types = new Dictionary<Guid, RcdImplementType>();
-			foreach (XmlNode node in document.GetElementsByTagName("MachineType"))
+			foreach (XmlNode node in document.GetElementsByTagName("ImplementType"))
 			{
 				RcdImplementType type = new RcdImplementType();
 				type.ID = SetupXml.Id(node, "erid");
