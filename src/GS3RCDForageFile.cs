@@ -242,8 +242,8 @@ namespace TorraNor.FODDs.eicFOD
 
                             // Without a crop weight, the commodity is mass over mass with a
                             // payable moisture of 1 when none is given. With a weight, the
-                            // set-mass form uses a factor of 2000 and reads
-                            // StandardPayableMoisture without a null check.
+                            // set-mass form uses a factor of 2000 and the same payable
+                            // moisture of 1 when none is given.
                             if (crop.Weight == null)
                             {
                                 commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Mass,
@@ -254,7 +254,7 @@ namespace TorraNor.FODDs.eicFOD
                             {
                                 commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Set_Mass,
                                 _UOMFactory.Convert(2000.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb2000ton-1"), MPS_UOM_Units.Mps_Uom_Unit_None), _UOMFactory.GetUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Set_Mass)),
-                                crop.StandardPayableMoisture.SourceValue, true, false);
+                                crop.StandardPayableMoisture == null ? 1 : crop.StandardPayableMoisture.SourceValue, true, false);
                             }
 
                             harvestProduct = loader.AddProductEx("com" + crop.ID.ToString(), crop.Name, "",

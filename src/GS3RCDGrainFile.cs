@@ -257,8 +257,8 @@ namespace TorraNor.FODDs.eicFOD
                             else
                             {
                                 // A crop with a weight uses lb per bushel from the crop's own
-                                // unit. Here StandardPayableMoisture is read without a null check.
-                                uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_bu, _UOMFactory.Convert( eicCrop.Weight.SourceValue, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( eicCrop.Weight.SourceUnitOfMeasure.DomainID ), UOM.MPS_UOM_Units.impsUOMDimensionless ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_bu ) ), eicCrop.StandardPayableMoisture.SourceValue, true, false );
+                                // unit, with the same 1.0 when no payable moisture is given.
+                                uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_bu, _UOMFactory.Convert( eicCrop.Weight.SourceValue, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( eicCrop.Weight.SourceUnitOfMeasure.DomainID ), UOM.MPS_UOM_Units.impsUOMDimensionless ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_bu ) ), eicCrop.StandardPayableMoisture == null ? 1.0 : eicCrop.StandardPayableMoisture.SourceValue, true, false );
                             }
 
                             fodmProduct = loader.AddProductEx( "com" + eicCrop.ID, eicCrop.Name, "", (UOM.ImpsUOM)uom, IMPS.FODM_ProductTypes.fodmProductTypeProduct, IMPS.FODM_ProductForms.fodmProductFormWet, null );

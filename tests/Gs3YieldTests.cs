@@ -8,7 +8,8 @@ namespace eicFOD.Tests
 {
 	/// <summary>
 	/// The GS3 yield readers (eicGS3Yield, by Context) on the card gs3yield: profile Anna holds a
-	/// cotton and an application log, profile Bert a grain and a forage log; points 5 s apart.
+	/// cotton and an application log, profile Bert a grain and a forage log, whose crops have a
+	/// weight but no payable moisture; points 5 s apart.
 	/// </summary>
 	public class Gs3YieldTests
 	{
