@@ -48,8 +48,8 @@ namespace TorraNor.FODDs.eicFOD {
 
         /// <summary>
         /// The first pass counts points across every block, and the second imports only blocks
-        /// holding a "dtiHarvest" operation. An exception is only written to debug output, so the
-        /// result then reflects just whether the callback asked to stop.
+        /// holding a "dtiHarvest" operation. An exception is written to debug output and makes the
+        /// result false, as a cancel from the callback does.
         /// </summary>
         protected override bool ReadCore(
          IfoSummaryLoader3 loader,
@@ -106,8 +106,8 @@ namespace TorraNor.FODDs.eicFOD {
                         rtnValue = ReadHarvest(callback, fileIdx, recordCount, loader, logBlock, regionKeys);
                     }
 
-                    // ReadHarvest returns false only when the progress callback returns false,
-                    // which stops all remaining blocks.
+                    // ReadHarvest returns false when the progress callback returns false or the
+                    // block failed, which stops all remaining blocks.
                     if (!rtnValue) {
                         break;
                     }
@@ -115,6 +115,7 @@ namespace TorraNor.FODDs.eicFOD {
             }
             catch (Exception ex) {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                rtnValue = false;
             }
             finally {
                 // Runs on success, cancel and exception alike.
@@ -465,6 +466,7 @@ namespace TorraNor.FODDs.eicFOD {
                 }
             } catch (Exception ex) {
                 System.Diagnostics.Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
+                rtnValue = false;
             }
 
             return rtnValue;

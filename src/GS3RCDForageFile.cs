@@ -131,6 +131,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                retValue = false;
             }
             finally
             {
@@ -548,6 +549,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message + "\n" + e.StackTrace);
+                retValue = false;
             }
 
             return retValue;

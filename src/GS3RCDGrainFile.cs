@@ -137,6 +137,7 @@ namespace TorraNor.FODDs.eicFOD
             catch ( Exception ex )
             {
                 Debug.WriteLine( ex.Message );
+                rc = false;
             }
             finally
             {
@@ -527,6 +528,7 @@ namespace TorraNor.FODDs.eicFOD
             catch ( Exception ex )
             {
                 Debug.WriteLine( ex.Message + "\n" + ex.StackTrace );
+                rc = false;
             }
             return rc;
         }

@@ -1,7 +1,9 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TorraNor.COM.FODM;
 using TorraNor.COM.UOM;
+using TorraNor.FODDs.eicFOD;
 using Xunit;
 
 namespace eicFOD.Tests
@@ -26,6 +28,24 @@ namespace eicFOD.Tests
 			Assert.Equal(name, file.Name);
 			Assert.Equal(profile, file.Properties["Profile"].Value);
 			return file;
+		}
+
+		/// <summary>Reads a copy of gs3yield with KEY's reader, after replacing FROM (a pattern) with TO
+		/// in FILE (under Profiles/), and gives what ReadFiles gave.</summary>
+		static bool ReadChanged(string key, string file, string from, string to)
+		{
+			string card = TestHost.Card("gs3yield");
+			string path = Path.Combine(card, "Profiles", file);
+			File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), from, to));
+			IfoFODD reader = new eicDescriptions().InstantiateFODD(key);
+			foDeviceLoader device = new foDeviceLoader();
+			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
+			loader.DeviceLoader = device;
+			reader.LoadDeviceProperties(device);
+			Assert.True(reader.ValidateFolder(device, card, null));
+			foreach (IfoFile listed in device.Device.Files)
+				listed.Selected = true;
+			return reader.ReadFiles(loader, device.Device.Files, null);
 		}
 
 		[Fact]
@@ -92,6 +112,18 @@ namespace eicFOD.Tests
 			Assert.Equal(new double[] { 67, 66, 65, 0, 0, 0 }, region.Sites.Select(s => s.SensorValues[1]));
 			Assert.Equal(new[] { 19, 19, 19, 21, 21, 21 }.Select(mm => mm / 25.4), region.Sites.Select(s => s.SensorValues[2]), new Near());
 			Assert.Equal(new double[] { 0.5, 0.5, 0.5, 0.6, 0.6, 0.6 }, region.Sites.Select(s => s.SensorValues[3]));
+		}
+
+		[Theory]
+		[InlineData("GS3GrainYield", "Bert/RCD/Grain01")]
+		[InlineData("GS3CottonYield", "Anna/RCD/Cotton01")]
+		[InlineData("GS3ForageYield", "Bert/RCD/Forage01")]
+		public void ALogThatCannotBeReadFailsTheRead(string key, string log)
+		{
+			// A section width that is no number fails the log's import; logged values that are no
+			// numbers fail its block at the first point read.
+			Assert.False(ReadChanged(key, log + ".fdl", "<Section id=\"1\" width=\"\\d+\"", "<Section id=\"1\" width=\"wide\""));
+			Assert.False(ReadChanged(key, log + ".fdd", "value=\"[^\"]*\"", "value=\"x\""));
 		}
 
 		class Near : System.Collections.Generic.IEqualityComparer<double>
