@@ -108,9 +108,9 @@ namespace TorraNor.FODDs.eicFOD
             }
             catch (Exception ex)
             {
-                // Exceptions are swallowed, so the return value reflects only the last ret seen
-                // before the failure.
+                // An exception makes the read fail, as a cancel does.
                 Debug.WriteLine(ex.Message);
+                ret = false;
             }
             finally
             {
@@ -267,9 +267,10 @@ namespace TorraNor.FODDs.eicFOD
             }
             catch (Exception ex)
             {
-                // Any failure ends this block's points without changing ret, so ReadCore continues
-                // with the next block as though reading succeeded.
+                // Any failure ends this block's points and makes ret false, so ReadCore reads no
+                // further block and the read fails.
                 Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
+                ret = false;
             }
             finally
             {
@@ -905,7 +906,7 @@ namespace TorraNor.FODDs.eicFOD
             {
                 Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
                 // Any failure makes GetMachine return null, and later calls such as
-                // machine.MaxWidth will then throw in ReadAsApplied.
+                // machine.MaxWidth will then throw in ReadAsApplied, which fails the read.
                 return null;
             }
 

@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using TorraNor.COM.FODM;
+using TorraNor.FODDs.eicFOD;
 using Xunit;
 
 namespace eicFOD.Tests
@@ -37,6 +39,23 @@ namespace eicFOD.Tests
 			Assert.Equal("Potash", spread.ProductUses.Single().Product.Name);
 			Assert.Equal(new[] { 150.0, 0 }, spread.Sites.Select(s => s.SensorValues[0]));
 			Assert.Equal(new[] { true, false }, spread.Sites.Select(s => s.Engaged[0]));
+		}
+
+		[Fact]
+		public void ALogWhoseImportFailsFailsTheRead()
+		{
+			string card = TestHost.Card("gs3app");
+			string fdl = Path.Combine(card, "Profiles", "Beta", "RCD", "Spread01.fdl");
+			File.WriteAllText(fdl, File.ReadAllText(fdl).Replace("width=\"12000\"", "width=\"wide\""));
+			IfoFODD reader = new eicDescriptions().InstantiateFODD("GS3App");
+			foDeviceLoader device = new foDeviceLoader();
+			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
+			loader.DeviceLoader = device;
+			reader.LoadDeviceProperties(device);
+			Assert.True(reader.ValidateFolder(device, card, null));
+			foreach (IfoFile file in device.Device.Files)
+				file.Selected = true;
+			Assert.False(reader.ReadFiles(loader, device.Device.Files, null));
 		}
 	}
 }
