@@ -26,6 +26,9 @@ namespace TorraNor.FODDs.eicFOD
     [ClassInterfaceAttribute(ClassInterfaceType.AutoDispatch)]
     public class GS3RCDAppFile : RCDBaseFile,IfoFile, _GS3RCDAppFile
     {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private long _shapesRead = 0;
+
         #region _file Members
         internal GS3RCDAppFile(ILogStream stream, NameValueCollection parameters,string profile) : base(stream, parameters, profile)
         {
@@ -77,6 +80,7 @@ namespace TorraNor.FODDs.eicFOD
                     ILogTaskRegionSpatialShapeLayer shapeLayer = taskRegion.SpatialLayer;
                     recordCount += taskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
 
                 foreach (ILogBlock logBlock in _stream.LogBlocks)
@@ -132,7 +136,7 @@ namespace TorraNor.FODDs.eicFOD
             double longitude = 0;
             double latitude = 0;
             short heading = 0;
-            long n = 0;
+            long n = _shapesRead;
 
 
             ImpsUOMValue valRateC = _UOMFactory.GetUOMValue(MPS_UOM_Units.impsCounting, MPS_UOM_Units.impsUnitless);
@@ -168,9 +172,9 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     if (callback != null)
                     {
-                        // Progress is reported on the first shape and then every 100 shapes; n is
-                        // incremented only when a callback is present, so without one n stays
-                        // zero.
+                        // Progress is reported on the first shape and then every 100 shapes; n
+                        // goes on from the file's earlier blocks, and is incremented only when a
+                        // callback is present.
                         if ((n++ % 100) == 0)
                         {
                             // The division is integer arithmetic on longs before widening to
@@ -260,6 +264,7 @@ namespace TorraNor.FODDs.eicFOD
                     regionLoader.Update();
 
                 }
+                _shapesRead = n;
                 // Runs after all sites are added so the region's time extent is rebuilt from the
                 // loaded points rather than only the task timestamp added in GetLoadedRegion.
                 regionLoader.Region.Extent.ResetTime();
