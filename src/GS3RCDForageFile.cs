@@ -455,11 +455,11 @@ namespace TorraNor.FODDs.eicFOD
 
                                             if (null != impsColumn.Value)
                                             {
-                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Area, MPS_UOM_Units.Mps_Uom_Derivative_Time);
+                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
                                             }
                                             else
                                             {
-                                                massFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Area, MPS_UOM_Units.Mps_Uom_Derivative_Time);
+                                                massFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
 
                                                 state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
                                             }
@@ -535,7 +535,7 @@ namespace TorraNor.FODDs.eicFOD
                     area.LoadValue(1, MPS_UOM_Units.Mps_Uom_Derivative_Time, MPS_UOM_Units.Mps_Uom_Unit_None);
                     distance.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.Mps_Uom_Unit_Meter, MPS_UOM_Units.Mps_Uom_Unit_None);
                     elev.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.Mps_Uom_Unit_Meter, MPS_UOM_Units.Mps_Uom_Unit_None);
-                    instDist.LoadValue(workingWidth, MPS_UOM_Units.Mps_Uom_Base_Area, MPS_UOM_Units.Mps_Uom_Unit_None);
+                    instDist.LoadValue(workingWidth, MPS_UOM_Units.MPS_UOM_DistanceCentiMeter, MPS_UOM_Units.Mps_Uom_Unit_None);
 
                     // A site logged while no section was recording is still written, but marked
                     // out of range, and this overrides any DataNotCollected state set above.
