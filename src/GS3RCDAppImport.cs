@@ -63,8 +63,8 @@ namespace TorraNor.FODDs.eicFOD
 
 
         /// <summary>
-        /// Always returns true, even when the factory or a stream throws; failures only reach the
-        /// debug output.
+        /// Returns false when the factory or a stream throws; the failure reaches the debug
+        /// output.
         /// </summary>
         public bool ValidateFolder(IfoDeviceLoader loader, string folder, IfoCallBack callback)
         {
@@ -95,11 +95,12 @@ namespace TorraNor.FODDs.eicFOD
                             n++;
                             if (callback != null)
                             {
-                                // A false return from the callback cancels the rest of this
-                                // profile only; later profiles are still scanned.
+                                // A false return from the callback cancels the rest of the scan,
+                                // later profiles included.
                                 if (!callback.Progress(n))
                                 {
-                                    break;
+                                    callback.EndProgress();
+                                    return true;
                                 }
                             }
                             try
@@ -125,6 +126,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                return false;
             }
             return true;
         }

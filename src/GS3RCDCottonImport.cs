@@ -126,16 +126,18 @@ namespace TorraNor.FODDs.eicFOD
                     if (_streams != null && callback != null)
                         callback.StartProgress(FODM_ProgressTypes.PROGRESSTYPE_Simple, 0, _streams.Count);
                     double cnt = 0;
+                    if (_streams != null)
                     foreach(ILogStream stream in _streams)
                     {
                         cnt++;
                         if (callback != null)
                         {
-                            // A false return from Progress means the user cancelled; this stops
-                            // only the current profile, and later profiles are still scanned.
+                            // A false return from Progress means the user cancelled; this ends the
+                            // scan of every profile, keeping the files already listed.
                             if (callback.Progress(cnt)== false)
                             {
-                                break;
+                                callback.EndProgress();
+                                return true;
                             }
                         }
                         try
@@ -157,6 +159,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                return false;
             }
             return true;
         }

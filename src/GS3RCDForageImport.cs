@@ -180,8 +180,8 @@ namespace TorraNor.FODDs.eicFOD
 					if (_streams != null)
 					{
 						// Progress runs from 0 to the stream count, and index advances by one per
-						// stream. A false return from Progress stops scanning the current profile
-						// only.
+						// stream. A false return from Progress stops scanning every profile,
+						// keeping the files already listed.
 						if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodDeterminate, 0, _streams.Count );
 
 						double index = 0;
@@ -190,7 +190,10 @@ namespace TorraNor.FODDs.eicFOD
 							index++;
 
 							if (callback != null && !callback.Progress(index))
-								break;
+							{
+								callback.EndProgress();
+								return true;
+							}
 
 							// Only streams that form a valid forage file are added to the device's
 							// file list.
@@ -207,8 +210,9 @@ namespace TorraNor.FODDs.eicFOD
 			catch(Exception rcdex)
 			{							
 				// Any error ends the scan with whatever files were already added, and the method
-				// still returns true.
+				// returns false.
 				Debug.WriteLine(rcdex.Message);
+				return false;
 			}
 
 			return true;

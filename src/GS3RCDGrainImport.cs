@@ -177,8 +177,8 @@ namespace TorraNor.FODDs.eicFOD
 		}
 
 		/// <summary>
-		/// The folder goes to the factory as given, with no RCD subfolder appended. Always returns
-		/// true, and errors reach debug output only.
+		/// The folder goes to the factory as given, with no RCD subfolder appended. An error reaches
+		/// debug output and makes the result false.
 		/// </summary>
 		public bool ValidateFolder( IfoDeviceLoader loader, string folder, IfoCallBack callback )
 		{
@@ -207,10 +207,13 @@ namespace TorraNor.FODDs.eicFOD
 						{
 							nIter++;
 						
-							// Cancelling ends only this profile's loop; the next profile is still
-							// scanned.
+							// Cancelling ends the scan of every profile, keeping the files already
+							// listed.
 							if ( ( callback != null ) && !callback.Progress( nIter ) )
-								break;
+							{
+								callback.EndProgress();
+								return true;
+							}
 
 							// Per-stream catch, so one unreadable stream is skipped and the rest
 							// still load.
@@ -237,6 +240,7 @@ namespace TorraNor.FODDs.eicFOD
 			catch( Exception e )
 			{
 				Debug.WriteLine( e.Message );
+				return false;
 			}
 
 			return true;
