@@ -93,9 +93,9 @@ namespace TorraNor.FODDs.eicFOD
             // defaults instead of failing on a null key.
             RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\VB And VBA Program Settings\FODM\TorraNorGS3\CottonImport");
             _parameters.Set("MergeRegions", k.GetValue("MergeRegions", "true").ToString());
-            // When no stored value exists, IgnoreLoads reads as "true", though CreateParameters
-            // seeds it with "false"; the registry default is the one that takes effect.
-            _parameters.Set("IgnoreLoads", k.GetValue("IgnoreLoads", "true").ToString());
+            // When no stored value exists, IgnoreLoads reads as "false", the value CreateParameters
+            // seeds it with.
+            _parameters.Set("IgnoreLoads", k.GetValue("IgnoreLoads", "false").ToString());
             k.Close();
         }
         /// <summary>

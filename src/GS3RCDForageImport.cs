@@ -97,8 +97,8 @@ namespace TorraNor.FODDs.eicFOD
 
 		public void ReadParameters()
 		{
-			// CreateSubKey opens the key, or creates it if it is missing. The registry default for
-			// IgnoreLoads is "false", which differs from the "true" set in CreateParameters.
+			// CreateSubKey opens the key, or creates it if it is missing. Each registry default is
+			// the value set in CreateParameters.
 			RegistryKey writer = Registry.CurrentUser.CreateSubKey(@"Software\VB And VBA Program Settings\FODM\TorraNorGS3\ForageImport");
 			_parameters.Set("UseStatusTransitionFilter", writer.GetValue("UseStatusTransitionFilter", "false").ToString());
 			_parameters.Set("StatusOnTransitionDelay", writer.GetValue("StatusOnTransitionDelay", "4").ToString());
@@ -106,7 +106,7 @@ namespace TorraNor.FODDs.eicFOD
 			_parameters.Set("OverrideYieldDelay", writer.GetValue("OverrideYieldDelay", "14").ToString());
 			_parameters.Set("OverrideMoistureDelay", writer.GetValue("OverrideMoistureDelay", "14").ToString());
 			_parameters.Set("MergeRegions", writer.GetValue("MergeRegions", "true").ToString());
-            _parameters.Set("IgnoreLoads", writer.GetValue("IgnoreLoads", "false").ToString());
+            _parameters.Set("IgnoreLoads", writer.GetValue("IgnoreLoads", "true").ToString());
 			writer.Close();
 		}
 
