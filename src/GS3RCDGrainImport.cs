@@ -74,7 +74,7 @@ namespace TorraNor.FODDs.eicFOD
 		//create the Parameters collection
 		private void CreateParameters()
 		{
-			// Replaced right after by ReadParameters, whose fallbacks are the effective defaults.
+			// Replaced right after by ReadParameters, whose fallbacks are these same defaults.
 			_parameters = new NameValueCollection();
 
 			//set up the default (hard-coded) settings here
@@ -113,7 +113,7 @@ namespace TorraNor.FODDs.eicFOD
 			_parameters.Set( "MergeRegions",
 				regKey.GetValue( "MergeRegions", "true" ).ToString() );
 			_parameters.Set( "IgnoreLoads",
-				regKey.GetValue( "IgnoreLoads", "false" ).ToString() );
+				regKey.GetValue( "IgnoreLoads", "true" ).ToString() );
 
 			regKey.Close();
 		}
