@@ -131,6 +131,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                retValue = false;
             }
             finally
             {
@@ -242,8 +243,8 @@ namespace TorraNor.FODDs.eicFOD
 
                             // Without a crop weight, the commodity is mass over mass with a
                             // payable moisture of 1 when none is given. With a weight, the
-                            // set-mass form uses a factor of 2000 and reads
-                            // StandardPayableMoisture without a null check.
+                            // set-mass form uses a factor of 2000 and the same payable
+                            // moisture of 1 when none is given.
                             if (crop.Weight == null)
                             {
                                 commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Mass,
@@ -254,7 +255,7 @@ namespace TorraNor.FODDs.eicFOD
                             {
                                 commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Set_Mass,
                                 _UOMFactory.Convert(2000.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb2000ton-1"), MPS_UOM_Units.Mps_Uom_Unit_None), _UOMFactory.GetUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Set_Mass)),
-                                crop.StandardPayableMoisture.SourceValue, true, false);
+                                crop.StandardPayableMoisture == null ? 1 : crop.StandardPayableMoisture.SourceValue, true, false);
                             }
 
                             harvestProduct = loader.AddProductEx("com" + crop.ID.ToString(), crop.Name, "",
@@ -454,11 +455,11 @@ namespace TorraNor.FODDs.eicFOD
 
                                             if (null != impsColumn.Value)
                                             {
-                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Area, MPS_UOM_Units.Mps_Uom_Derivative_Time);
+                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
                                             }
                                             else
                                             {
-                                                massFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Area, MPS_UOM_Units.Mps_Uom_Derivative_Time);
+                                                massFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
 
                                                 state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
                                             }
@@ -534,7 +535,7 @@ namespace TorraNor.FODDs.eicFOD
                     area.LoadValue(1, MPS_UOM_Units.Mps_Uom_Derivative_Time, MPS_UOM_Units.Mps_Uom_Unit_None);
                     distance.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.Mps_Uom_Unit_Meter, MPS_UOM_Units.Mps_Uom_Unit_None);
                     elev.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.Mps_Uom_Unit_Meter, MPS_UOM_Units.Mps_Uom_Unit_None);
-                    instDist.LoadValue(workingWidth, MPS_UOM_Units.Mps_Uom_Base_Area, MPS_UOM_Units.Mps_Uom_Unit_None);
+                    instDist.LoadValue(workingWidth, MPS_UOM_Units.MPS_UOM_DistanceCentiMeter, MPS_UOM_Units.Mps_Uom_Unit_None);
 
                     // A site logged while no section was recording is still written, but marked
                     // out of range, and this overrides any DataNotCollected state set above.
@@ -548,6 +549,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message + "\n" + e.StackTrace);
+                retValue = false;
             }
 
             return retValue;

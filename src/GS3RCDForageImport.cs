@@ -97,8 +97,8 @@ namespace TorraNor.FODDs.eicFOD
 
 		public void ReadParameters()
 		{
-			// CreateSubKey opens the key, or creates it if it is missing. The registry default for
-			// IgnoreLoads is "false", which differs from the "true" set in CreateParameters.
+			// CreateSubKey opens the key, or creates it if it is missing. Each registry default is
+			// the value set in CreateParameters.
 			RegistryKey writer = Registry.CurrentUser.CreateSubKey(@"Software\VB And VBA Program Settings\FODM\TorraNorGS3\ForageImport");
 			_parameters.Set("UseStatusTransitionFilter", writer.GetValue("UseStatusTransitionFilter", "false").ToString());
 			_parameters.Set("StatusOnTransitionDelay", writer.GetValue("StatusOnTransitionDelay", "4").ToString());
@@ -106,7 +106,7 @@ namespace TorraNor.FODDs.eicFOD
 			_parameters.Set("OverrideYieldDelay", writer.GetValue("OverrideYieldDelay", "14").ToString());
 			_parameters.Set("OverrideMoistureDelay", writer.GetValue("OverrideMoistureDelay", "14").ToString());
 			_parameters.Set("MergeRegions", writer.GetValue("MergeRegions", "true").ToString());
-            _parameters.Set("IgnoreLoads", writer.GetValue("IgnoreLoads", "false").ToString());
+            _parameters.Set("IgnoreLoads", writer.GetValue("IgnoreLoads", "true").ToString());
 			writer.Close();
 		}
 
@@ -180,8 +180,8 @@ namespace TorraNor.FODDs.eicFOD
 					if (_streams != null)
 					{
 						// Progress runs from 0 to the stream count, and index advances by one per
-						// stream. A false return from Progress stops scanning the current profile
-						// only.
+						// stream. A false return from Progress stops scanning every profile,
+						// keeping the files already listed.
 						if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodDeterminate, 0, _streams.Count );
 
 						double index = 0;
@@ -190,7 +190,10 @@ namespace TorraNor.FODDs.eicFOD
 							index++;
 
 							if (callback != null && !callback.Progress(index))
-								break;
+							{
+								callback.EndProgress();
+								return true;
+							}
 
 							// Only streams that form a valid forage file are added to the device's
 							// file list.
@@ -207,8 +210,9 @@ namespace TorraNor.FODDs.eicFOD
 			catch(Exception rcdex)
 			{							
 				// Any error ends the scan with whatever files were already added, and the method
-				// still returns true.
+				// returns false.
 				Debug.WriteLine(rcdex.Message);
+				return false;
 			}
 
 			return true;
