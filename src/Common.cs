@@ -274,11 +274,11 @@ namespace TorraNor.FODDs.eicFOD
 							string	sourceNode		= (string)XML_ValueFromAttribute( "sourceNode", nBrand, "" );
 							if ( sourceNode.Length == 0 )
 							{
-								// A setup with no Field makes nField null, and that aborts the
-								// whole pass before any save.
+								// A setup with no Field has nothing to copy and is left as it is.
 								XmlNode	nField = nSetup.SelectSingleNode( "rcdsetup:Field", nsMgr );
 					
 								//---  Search all the attributes for the Field to see if the sourceNode attribute is there ---
+								if ( nField != null )
 								foreach ( XmlAttribute attr in nField.Attributes )
 								{
 									if ( attr.LocalName.Equals( "sourceNode" ) )

@@ -109,6 +109,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message);
+                ContinueReading = false;
             }
             finally
             {
@@ -270,6 +271,7 @@ namespace TorraNor.FODDs.eicFOD
             catch(Exception  e)
             {
                 Debug.WriteLine(e.Message + "\n" +e.StackTrace);
+                ContinueReading = false;
             }
             finally
             {
@@ -795,9 +797,9 @@ namespace TorraNor.FODDs.eicFOD
                         {
                             IMeter meter = m;
                             IEquipmentElement element = GetBestMeterElement(meter);
-                            // element is read before the null check below, so every meter is
-                            // assumed to resolve to an element.
-                            if (element.Representation.DomainID.StartsWith("vrDownForce", StringComparison.OrdinalIgnoreCase))
+                            // A meter without any element is no down-force meter; the null check
+                            // below then skips it.
+                            if (element != null && element.Representation.DomainID.StartsWith("vrDownForce", StringComparison.OrdinalIgnoreCase))
                             {
                                 downForceMeters.Add(meter);
                             }
@@ -1059,6 +1061,7 @@ namespace TorraNor.FODDs.eicFOD
                                                         // exist on a component without this particular sensor
                                                         // or might already have a more dynamic sensor, which we wouldn't want to
                                                         // override
+                                                        if (actualSensor != null)
                                                         actualSensor.XREF = new SectionMeter(sect, element);
                                                         break;
                                                     }

@@ -730,7 +730,7 @@ namespace TorraNor.FODDs.eicFOD
                         callback.StartProgress(FODM_ProgressTypes.FODM_PT_Determinate, 0, _streams.Count);
                     double count = 0;
                     // There is no per-file try here, so one failing RCDAppFile ends the whole scan
-                    // through the outer catch. Files added before it are kept.
+                    // through the outer catch, which fails it. Files added before it are kept.
                     foreach (ILogStream stream in _streams)
                     {
                         count += 1;
@@ -747,6 +747,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)             //Some other exceptions would be of a fundamental nature
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                return false;
             }
             return true;
         }

@@ -96,7 +96,8 @@ namespace eicFOD.Tests
 			XmlDocument doc = new XmlDocument();
 			doc.Load(mixed);
 			string[] Nodes(string tag) => doc.GetElementsByTagName(tag).Cast<XmlElement>().Select(e => e.GetAttribute("sourceNode")).ToArray();
-			Assert.Equal(new[] { "{3f2a1c00-0000-4000-8000-0000000000f1}", "{3f2a1c00-0000-4000-8000-0000000000f3}" }, Nodes("rcdsetup:Brand"));
+			// The third setup has a Brand without sourceNode and no Field: it stays as it is, and the others are mended.
+			Assert.Equal(new[] { "{3f2a1c00-0000-4000-8000-0000000000f1}", "{3f2a1c00-0000-4000-8000-0000000000f3}", "" }, Nodes("rcdsetup:Brand"));
 			Assert.Equal(new[] { "{3f2a1c00-0000-4000-8000-0000000000f1}", "{3f2a1c00-0000-4000-8000-0000000000f2}" }, Nodes("rcdsetup:Field"));
 			// Nothing to mend: the file is not saved again.
 			Assert.Equal(keptBefore, File.ReadAllBytes(kept));
