@@ -105,7 +105,7 @@ namespace TorraNor.FODDs.eicFOD
                 #if DEBUG
                         System.Diagnostics.Debug.WriteLine(ex.Message);
                 #endif
-
+                fSuccess = false;
             }
             finally
             {
@@ -226,7 +226,7 @@ namespace TorraNor.FODDs.eicFOD
                                                 _UOMFactory.Convert(cp.Weight.SourceValue,
                                                     _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cp.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.mpsZero),
                                                     _UOMFactory.GetUOM(MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsBushel_56)),
-                                                cp.StandardPayableMoisture.SourceValue,
+                                                (cp.StandardPayableMoisture == null ? 1.0 : cp.StandardPayableMoisture.SourceValue),
                                                 false,
                                                 false);
                                 cuom.CalcAsTurnout = true;
@@ -418,6 +418,8 @@ namespace TorraNor.FODDs.eicFOD
 
                                     if (vrColumn.RepresentationDomainId.Equals("vrYieldMass"))
                                     {
+                                        // The point counts when any section of the meter records.
+                                        isCounting = false;
                                         foreach (ISection mySection in meter.Sections)
                                         {
                                             ISection section = mySection;
@@ -426,8 +428,6 @@ namespace TorraNor.FODDs.eicFOD
                                                 isCounting = true;
                                                 turnout += section.Width.SourceValue / 10.0;
                                             }
-                                            else
-                                                isCounting = false;
                                         }
 
                                         if (null != svrNum.Value)
@@ -482,7 +482,7 @@ namespace TorraNor.FODDs.eicFOD
 #if DEBUG
                 System.Diagnostics.Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
 #endif
-
+                fSuccess = false;
             }
 
             return fSuccess;

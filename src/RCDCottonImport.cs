@@ -112,8 +112,8 @@ namespace TorraNor.FODDs.eicFOD
 
       // these are some example parameters used by cotton
       this._parameters.Add("MergeRegions", "true");
-      // ReadParameters replaces this default with "true" when nothing is saved, so "false" only
-      // holds if the registry read fails.
+      // ReadParameters falls back to this same default when nothing is saved, as it does for
+      // MergeRegions.
       this._parameters.Add("IgnoreLoads", "false");
     }
 
@@ -129,7 +129,7 @@ namespace TorraNor.FODDs.eicFOD
       // CreateSubKey makes the key on first use, so the key is never null; a missing value falls
       // back to the string default.
       this._parameters.Set("MergeRegions", key.GetValue("MergeRegions", "true").ToString());
-      this._parameters.Set("IgnoreLoads", key.GetValue("IgnoreLoads", "true").ToString());
+      this._parameters.Set("IgnoreLoads", key.GetValue("IgnoreLoads", "false").ToString());
 
       key.Close();
     }
@@ -211,10 +211,10 @@ namespace TorraNor.FODDs.eicFOD
       {
         System.Diagnostics.Debug.WriteLine(ex.Message);
         // this exception is too common on sloppy test data, so don't terminate the host
+        return false;
       }
 
-      // Always true, even when the card fails to load or no files were found, so the host never
-      // treats a folder as rejected here.
+      // True when the card was scanned, also when no files were found; a failed scan gives false.
       return true;
     }
 

@@ -63,7 +63,7 @@ namespace TorraNor.FODDs.eicFOD
 
                 bool useStatusFilter = false;
                 // Get returns null when the parameter is missing, and that would throw here. The
-                // exception is caught below and the file reports success without reading anything.
+                // exception is caught below and the file reports a failed read.
                 // The same applies to every other required parameter that is read with Get.
                 if (_parameters.Get("UseStatusTransitionFilter").Equals("true", StringComparison.OrdinalIgnoreCase))
                     useStatusFilter = true;
@@ -151,9 +151,9 @@ namespace TorraNor.FODDs.eicFOD
             }
             catch (Exception x)
             {
-                // Any exception ends reading, but retval keeps its last value, so a failure can
-                // still report true.
+                // Any exception ends reading and reports the file as failed.
                 Debug.WriteLine(x.Message);
+                retval = false;
             }
             finally
             {
@@ -617,6 +617,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (System.Exception x)
             {
                 Debug.WriteLine(x.Message + "\n" + x.StackTrace);
+                retval = false;
             }
             return retval;
         }

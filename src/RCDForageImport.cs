@@ -176,8 +176,8 @@ namespace TorraNor.FODDs.eicFOD
 		}
 		
 		/// <summary>
-		/// Always returns true. Errors are written to debug output only, and files added before an
-		/// error stay in the device list.
+		/// Returns false when the scan fails. Errors are written to debug output, and files added
+		/// before an error stay in the device list.
 		/// </summary>
 		public bool ValidateFolder( IfoDeviceLoader loader, string folder, IfoCallBack callback )
 		{
@@ -217,6 +217,7 @@ namespace TorraNor.FODDs.eicFOD
 			catch( Exception e )
 			{
 				Debug.WriteLine( e.Message );
+				return false;
 			}
 
 			return true;

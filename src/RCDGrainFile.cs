@@ -47,7 +47,7 @@ namespace TorraNor.FODDs.eicFOD
                     bool useTransitionFilter = false;
                     // Get returns null for an absent key, so each parameter read with Equals or
                     // ToString here must be present or the outer catch ends the read with bResult
-                    // still true.
+                    // false.
                     if (_parameters.Get("UseStatusTransitionFilter").Equals("true", StringComparison.OrdinalIgnoreCase))
                         useTransitionFilter = true;
                     EquipmentDynamicsInfo ed = new EquipmentDynamicsInfo(useTransitionFilter, false);
@@ -133,8 +133,8 @@ namespace TorraNor.FODDs.eicFOD
                         {
                             bResult = ReadHarvest(callback, fileIdx, recordCount, loader, logBlock, regionKeys);
                         }
-                        // A false result, which only comes from a cancelled progress callback,
-                        // stops the remaining blocks.
+                        // A false result, from a cancelled progress callback or a block that
+                        // failed, stops the remaining blocks.
                         if (!bResult)
                             break;
                     }
@@ -142,6 +142,7 @@ namespace TorraNor.FODDs.eicFOD
                 catch (Exception e)
                 {
                     System.Diagnostics.Debug.WriteLine(e.Message);
+                    bResult = false;
                 }
             }
             finally
@@ -261,9 +262,8 @@ namespace TorraNor.FODDs.eicFOD
                             {
                                 ImpsCommodityUOM uom = null;
                                 // Without a crop weight the unit falls back to a one-pound
-                                // conversion and, if standard payable moisture is also absent, a
-                                // moisture of 1.0; with a weight present the payable moisture is
-                                // read without a null check.
+                                // conversion; without standard payable moisture either branch
+                                // takes a moisture of 1.0.
                                 if (cropElement.Weight == null)
                                 {
 									uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.mass_flow,
@@ -276,7 +276,7 @@ namespace TorraNor.FODDs.eicFOD
 									uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.bu1bu48_minus1lb1lb48_minus1,
 										_UOMFactory.Convert(cropElement.Weight.SourceValue, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cropElement.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.Na),
                                             _UOMFactory.GetUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.bu1bu48_minus1lb1lb48_minus1)),
-                                                cropElement.StandardPayableMoisture.SourceValue, true, false);
+                                                cropElement.StandardPayableMoisture == null ? 1.0 : cropElement.StandardPayableMoisture.SourceValue, true, false);
                                 }
 
                                 cropProduct = loader.AddProductEx("com" + cropElement.ID.ToString(), cropElement.Name, "", (ImpsUOM)uom, FODM_ProductTypes.fodmProductTypePrimary, FODM_ProductForms.fodmProductFormVariety, null);
@@ -429,7 +429,7 @@ namespace TorraNor.FODDs.eicFOD
                             // The integer division truncates before the add, so progress steps in
                             // whole units; with recordCount 4000 and siteCount 101 it adds
                             // 10100/4000 = 2. A zero recordCount makes this divide by zero, which
-                            // the outer catch swallows and ends the block.
+                            // the outer catch turns into a failed block.
                             double progress = fileIdx + (siteCount * 100) / recordCount;
                             bSuccess = callback.Progress(progress);
                         }
@@ -553,6 +553,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
+                bSuccess = false;
             }
             return bSuccess;
         }

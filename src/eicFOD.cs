@@ -556,7 +556,7 @@ namespace TorraNor.FODDs.eicFOD
                     double count = 0;
                     DateTime t1 = DateTime.Now;
                     // The cast to ILogStream throws for a non-log stream. That exception is caught
-                    // by the outer handler, which ends the scan early.
+                    // by the outer handler, which ends the scan early and fails it.
                     foreach (ILogStream stream in _streams)
                     {
                         count += 1;
@@ -586,8 +586,9 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)             //Something Fundamental is going on.
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                return false;
             }
-            // Always true, even after a failure. An empty file list is the only sign of trouble.
+            // True when the card was scanned, also when no files were found.
             return true;
         }
 

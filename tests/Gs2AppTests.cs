@@ -9,7 +9,9 @@ namespace eicFOD.Tests
 {
 	/// <summary>GS2 application import (key GS2App): card tests/data/gs2app holds the application
 	/// log Spring (a seeding operation over sections 1 and 2 with a down-force meter, a sprayer
-	/// over section 3 with a tank mix), the grain log Harvest and the boundary of field Nedre.</summary>
+	/// over section 3 with a tank mix and a meter with no element), the harvest logs Harvest,
+	/// Picking, Chopping and their ...BadSection twins (grain, cotton, forage; none can be read,
+	/// see Gs2YieldTests) and the boundary of field Nedre.</summary>
 	public class Gs2AppTests
 	{
 		const string Field = "3f2a1c00-0000-4000-8000-000000000003";

@@ -4,23 +4,43 @@ using System.Linq;
 using Microsoft.Win32;
 using TorraNor.COM.FODM;
 using TorraNor.COM.UOM;
+using TorraNor.FODDs.eicFOD;
 using Xunit;
 
 namespace eicFOD.Tests
 {
 	/// <summary>
 	/// The GS2 yield imports on the card tests/data/gs2yield: Grain1 (two blocks of one field, crop, variety and load),
-	/// Grain2 (a combine type the scan does not know, its operation says grain), Cotton1, Forage1 (a forage block and a
+	/// Grain2 (a combine type the scan does not know, its operation says grain; its Corn has a weight but no payable
+	/// moisture), Cotton1 (its crop has a weight but no payable moisture), Forage1 (a forage block and a
 	/// harvest block of another type) and App1 (seeding). Points are 5 s apart: with the default 14 s delays each yield
 	/// and moisture value is the one logged three points later, and the last three points of a block have none.
 	/// </summary>
 	public class Gs2YieldTests
 	{
 		const string GrainSettings = @"Software\VB And VBA Program Settings\FODM\TorraNorGS2\GrainImport";
+		const string CottonSettings = @"Software\VB And VBA Program Settings\FODM\TorraNorGS2\CottonImport";
 
 		static foSummary Read(string key, out foDeviceLoader device)
 		{
 			return (foSummary)TestHost.Read(key, TestHost.Card("gs2yield"), out device).Summary;
+		}
+
+		/// <summary>Lists CARD with the reader KEY, selects only the file NAME and gives what reading it returns.</summary>
+		static bool ReadOne(string key, string card, string name, out foSummary summary)
+		{
+			IfoFODD reader = new eicDescriptions().InstantiateFODD(key);
+			foDeviceLoader device = new foDeviceLoader();
+			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
+			loader.DeviceLoader = device;
+			foCallBack callback = new foCallBack { Quiet = true };
+			reader.LoadDeviceProperties(device);
+			Assert.True(reader.ValidateFolder(device, card, callback));
+			Assert.Contains(name, Files(device).Split(' '));
+			foreach (IfoFile file in device.Device.Files)
+				file.Selected = file.Name == name;
+			summary = (foSummary)loader.Summary;
+			return reader.ReadFiles(loader, device.Device.Files, callback);
 		}
 
 		static string Files(foDeviceLoader device)
@@ -97,7 +117,9 @@ namespace eicFOD.Tests
 			Assert.Equal("Picker 3", picker.Name);
 			Assert.Equal("/Basket", picker.AllContainers[1].Code);
 			Assert.Equal(new[] { "/CottonFlow", "/Turnout" }, picker.AllSensors.Select(s => s.Code));
-			Assert.True(((mpsCommodityUOM)summary.Products["com88888888-0000-0000-0000-000000000003"].AppUOM).CalcAsTurnout);
+			mpsCommodityUOM cotton = (mpsCommodityUOM)summary.Products["com88888888-0000-0000-0000-000000000003"].AppUOM;
+			Assert.True(cotton.CalcAsTurnout);
+			Assert.Equal(32, cotton.MassPerBulkUnit, 6);
 			Assert.Equal("PCK0003|Cotton|C-303|103|38|MOD-17|Load 2|2|Gin 1",
 				Props(summary.DeviceProperties, "SerialNumber", "Commodity", "Variety", "Calibration", "TurnOut", "Module", "Load", "LoadNumber", "Destination"));
 
@@ -108,6 +130,33 @@ namespace eicFOD.Tests
 			Assert.Equal(new double[] { 38, 38, 38, 38, 38 }, Sensor(region, 1, MPS_UOM_Units.uomPercent));
 			Assert.Equal(FODM_MappableStates.mpsNotAvailable, region.Sites[3].State);
 			Assert.Equal(1016, In(region.Sites[1], 2, MPS_UOM_Units.uomMillimeter));
+			// Point 3 logs section 1 only: it still counts, whichever section is the last.
+			Assert.Equal(new[] { true, true, true, true, true }, region.Sites.Select(s => s.Recording));
+			Assert.Equal(FODM_MappableStates.mpsMappable, region.Sites[2].State);
+		}
+
+		[Fact]
+		public void AGrainCropWithAWeightButNoPayableMoistureGivesItsProduct()
+		{
+			// Read alone, Grain2 makes the Corn product itself.
+			Assert.True(ReadOne("GS2GrainYield", TestHost.Card("gs2yield"), "Grain2.fdd", out foSummary summary));
+			Assert.Equal(56, ((mpsCommodityUOM)summary.Products["com88888888-0000-0000-0000-000000000001"].AppUOM).MassPerBulkUnit, 6);
+			Assert.Equal(6, summary.Regions["aaaaaaaa-0000-0000-0000-000000000003"].Sites.Count);
+		}
+
+		[Fact]
+		public void AHarvestLogThatCannotBeReadFailsTheRead()
+		{
+			// The application card's harvest logs: Harvest, Picking and Chopping have no task and a field without a farm,
+			// so their block fails; each ...BadSection log has a meter over a section that no configuration declares.
+			string card = TestHost.Card("gs2app");
+			foreach (string[] log in new[]
+			{
+				new[] { "GS2GrainYield", "Harvest.fdd" }, new[] { "GS2GrainYield", "HarvestBadSection.fdd" },
+				new[] { "GS2CottonYield", "Picking.fdd" }, new[] { "GS2CottonYield", "PickingBadSection.fdd" },
+				new[] { "GS2ForageYield", "Chopping.fdd" }, new[] { "GS2ForageYield", "ChoppingBadSection.fdd" },
+			})
+				Assert.False(ReadOne(log[0], card, log[1], out foSummary summary), log[1]);
 		}
 
 		[Fact]
@@ -201,6 +250,29 @@ namespace eicFOD.Tests
 			finally
 			{
 				SetGrainSetting("MergeRegions", saved);
+			}
+		}
+
+		[Fact]
+		public void WithNoSavedSettingCottonDoesNotIgnoreLoads()
+		{
+			object saved;
+			using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(CottonSettings))
+			{
+				saved = settings.GetValue("IgnoreLoads");
+				settings.DeleteValue("IgnoreLoads", false);
+			}
+			try
+			{
+				IfoFODD reader = new eicDescriptions().InstantiateFODD("GS2CottonYield");
+				object import = reader.GetType().GetField("_import", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(reader);
+				Assert.Equal("false", ((System.Collections.Specialized.NameValueCollection)import.GetType().GetProperty("Parameters").GetValue(import, null))["IgnoreLoads"]);
+			}
+			finally
+			{
+				if (saved != null)
+					using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(CottonSettings))
+						settings.SetValue("IgnoreLoads", saved);
 			}
 		}
 	}
