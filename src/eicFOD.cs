@@ -556,7 +556,7 @@ namespace TorraNor.FODDs.eicFOD
                     double count = 0;
                     DateTime t1 = DateTime.Now;
                     // The cast to ILogStream throws for a non-log stream. That exception is caught
-                    // by the outer handler, which ends the scan early.
+                    // by the outer handler, which ends the scan early and fails it.
                     foreach (ILogStream stream in _streams)
                     {
                         count += 1;
@@ -586,8 +586,9 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)             //Something Fundamental is going on.
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                return false;
             }
-            // Always true, even after a failure. An empty file list is the only sign of trouble.
+            // True when the card was scanned, also when no files were found.
             return true;
         }
 
@@ -730,7 +731,7 @@ namespace TorraNor.FODDs.eicFOD
                         callback.StartProgress(FODM_ProgressTypes.FODM_PT_Determinate, 0, _streams.Count);
                     double count = 0;
                     // There is no per-file try here, so one failing RCDAppFile ends the whole scan
-                    // through the outer catch. Files added before it are kept.
+                    // through the outer catch, which fails it. Files added before it are kept.
                     foreach (ILogStream stream in _streams)
                     {
                         count += 1;
@@ -747,6 +748,7 @@ namespace TorraNor.FODDs.eicFOD
             catch (Exception e)             //Some other exceptions would be of a fundamental nature
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                return false;
             }
             return true;
         }
