@@ -119,7 +119,7 @@ namespace TorraNor.FODDs.eicFOD
 			_parameters.Set( "MergeRegions",
 				regKey.GetValue( "MergeRegions", "true" ).ToString() );
 			_parameters.Set( "IgnoreLoads",
-				regKey.GetValue( "IgnoreLoads", "false" ).ToString() );
+				regKey.GetValue( "IgnoreLoads", "true" ).ToString() );
 
 			regKey.Close();
 		}

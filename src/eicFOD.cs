@@ -459,8 +459,7 @@ namespace TorraNor.FODDs.eicFOD
             _parameters.Add("OverrideYieldDelay", "14");
             _parameters.Add("OverrideMoistureDelay", "14");
             _parameters.Add("MergeRegions", "true");
-            // This default differs from the fallback in ReadParameters ("false"). Once
-            // ReadParameters runs, IgnoreLoads ends up "false" unless the registry holds a value.
+            // ReadParameters falls back to this same default when the registry holds no value.
             _parameters.Add("IgnoreLoads", "true");
         }
 
@@ -480,8 +479,8 @@ namespace TorraNor.FODDs.eicFOD
             _parameters.Set("OverrideYieldDelay", parms.GetValue("OverrideYieldDelay", "14").ToString());
             _parameters.Set("OverrideMoistureDelay", parms.GetValue("OverrideMoistureDelay", "14").ToString());
             _parameters.Set("MergeRegions", parms.GetValue("MergeRegions", "true").ToString());
-            // The fallback is "false", not the "true" set in CreateParameters.
-            _parameters.Set("IgnoreLoads", parms.GetValue("IgnoreLoads", "false").ToString());
+            // The fallback is the "true" set in CreateParameters.
+            _parameters.Set("IgnoreLoads", parms.GetValue("IgnoreLoads", "true").ToString());
             parms.Close();
         }
 

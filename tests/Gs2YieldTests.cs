@@ -88,8 +88,8 @@ namespace eicFOD.Tests
 			Assert.Equal(56, corn.MassPerBulkUnit, 6);
 			Assert.Equal(15.5, corn.PayableMoisture);
 			Assert.Equal("22222222-0000-0000-0000-000000000001", summary.Domains["33333333-0000-0000-0000-000000000002"].ParentKey);
-			// The last file read leaves its values.
-			Assert.Equal("CMB0002|Corn|V-202|99|100|Load 7|7|Bin 7|Grain2.fdd",
+			// The last file read leaves its values; loads are ignored when no setting is saved, so no load number.
+			Assert.Equal("CMB0002|Corn|V-202|99|100|Load 7||Bin 7|Grain2.fdd",
 				Props(summary.DeviceProperties, "SerialNumber", "Commodity", "Variety", "GrainCalibration", "MoistureCalibration", "Load", "LoadNumber", "Destination", "Filename"));
 
 			foRegion south = summary.Regions["aaaaaaaa-0000-0000-0000-000000000003"];
@@ -169,7 +169,7 @@ namespace eicFOD.Tests
 			Assert.Equal("Chopper 4", chopper.Name);
 			Assert.Equal(new[] { "/MassFlow", "/Moisture", "/LengthOfCut", "/InoculantDosing" }, chopper.AllSensors.Select(s => s.Code));
 			Assert.Equal(2000, ((mpsCommodityUOM)summary.Products["com88888888-0000-0000-0000-000000000004"].AppUOM).MassPerBulkUnit, 6);
-			Assert.Equal("CHP0004|Silage|S-404|97|104|5", Props(summary.DeviceProperties, "SerialNumber", "Commodity", "Variety", "GrainCalibration", "MoistureCalibration", "LoadNumber"));
+			Assert.Equal("CHP0004|Silage|S-404|97|104|", Props(summary.DeviceProperties, "SerialNumber", "Commodity", "Variety", "GrainCalibration", "MoistureCalibration", "LoadNumber"));
 
 			// The second block's harvest operation is of grain type: no region, no site of it.
 			foRegion region = Regions(summary).Single();
