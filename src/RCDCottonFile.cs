@@ -433,12 +433,12 @@ namespace TorraNor.FODDs.eicFOD
                                         if (null != svrNum.Value)
                                         {
                                             measure.LoadValue(svrNum.Value.SourceValue,
-                                                                MPS_UOM_Units.mpsfeet,
+                                                                MPS_UOM_Units.mpslb_M,
                                                                 MPS_UOM_Units.mpsIPA);
                                         }
                                         else
                                         {
-                                            measure.LoadValue(0.0, MPS_UOM_Units.mpsfeet, MPS_UOM_Units.mpsIPA);
+                                            measure.LoadValue(0.0, MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsIPA);
 
                                             mappableState = FODM_MappableStates.mpsNotAvailable;
                                         }

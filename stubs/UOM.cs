@@ -125,10 +125,8 @@ namespace TorraNor.COM.UOM
 		Mps_Uom_Mass = uomPound,
 		mass = uomPound,
 		impsUOMMassPerLength_lbPerft = uomPound,
-		mpsfeet = uomPound,
 		mps_uom_Mg = uomPound,
 		MPS_UOM_MassPound = uomPound,
-		Mps_Uom_Area = uomPound,
 		ENG_Unit_Mass = uomPound,                       // eicMachineReader: crops (56 lb per bushel)
 		impsPound = uomPound,                           // GS3RCDAppFile: base of "Pound-Force"
 
@@ -187,7 +185,6 @@ namespace TorraNor.COM.UOM
 		mpsIn = uomCentimeter,
 		mps_uom_Cm = uomCentimeter,
 		MPS_UOM_DistanceCentiMeter = uomCentimeter,
-		Mps_Uom_Base_Area = uomCentimeter,
 
 		// millimetre: forage length of cut
 		MPS_UOM_DistanceMilliMeter = uomMillimeter,
