@@ -344,7 +344,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                 System.Diagnostics.Debug.WriteLine(key);
 
-                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, (int)IfoRegionFileTypes.ftFCD, field, Properties["Task"].Value);
+                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, (int)IfoRegionFileTypes.ftFCD, field, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 System.Diagnostics.Debug.WriteLine(loader.Summary.Regions.Count.ToString());
 

@@ -365,7 +365,7 @@ namespace TorraNor.FODDs.eicFOD
                     regionKey = taskRegion.ID.ToString();
                 }
 
-                IMPS.IfoRegionLoader regionLoader = loader.GetRegion( regionKey, (int)IMPS.FODM_RegionTypes.fodmRegionTypeHarvest, fieldDomain, Properties["Task"].Value );
+                IMPS.IfoRegionLoader regionLoader = loader.GetRegion( regionKey, (int)IMPS.FODM_RegionTypes.fodmRegionTypeHarvest, fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value) );
 
                 UOM.ImpsUOMValue grainFlowSu = null;
                 UOM.ImpsUOMValue grainMoistureSu = null;

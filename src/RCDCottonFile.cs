@@ -346,7 +346,7 @@ namespace TorraNor.FODDs.eicFOD
 
                 IfoRegionLoader region =
                     loader.GetRegion(regionId, 1,
-                    fieldDomain, Properties["Task"].Value);
+                    fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 System.Diagnostics.Debug.WriteLine(loader.Summary.Regions.Count.ToString());
 

@@ -415,7 +415,7 @@ namespace TorraNor.FODDs.eicFOD
 
                 // GetRegion returns the region for this key. Reusing the key continues that
                 // region.
-                IfoRegionLoader ifoR = loader.GetRegion(sRegionKeyID, (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, ifoFieldDomain, (string)Properties["Task"].Value);
+                IfoRegionLoader ifoR = loader.GetRegion(sRegionKeyID, (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, ifoFieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 if (ifoR.Region.MachineUses.Count == 0)
                 {

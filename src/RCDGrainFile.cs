@@ -389,7 +389,7 @@ namespace TorraNor.FODDs.eicFOD
                 }
 
                 // Depends on regionKey: without merging each TaskRegion gets its own region.
-                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, 1, fieldDomain, Properties["Task"].Value);
+                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, 1, fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 // Add machine use only once if needed.
                 if (regionLoader.Region.MachineUses.Count == 0)

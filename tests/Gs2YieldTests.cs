@@ -126,6 +126,8 @@ namespace eicFOD.Tests
 			foRegion region = Regions(summary).Single();
 			Assert.Equal("aaaaaaaa-0000-0000-0000-000000000004", region.Key);
 			Assert.Equal("North Field", region.Field.Name);
+			// The log names no task.
+			Assert.Equal("Unknown Task", region.Name);
 			Assert.Equal(new double[] { 2.5, 2.6, 2.7, 0, 2.9 }, Sensor(region, 0, MPS_UOM_Units.uomPoundPerSecond));
 			Assert.Equal(new double[] { 38, 38, 38, 38, 38 }, Sensor(region, 1, MPS_UOM_Units.uomPercent));
 			Assert.Equal(FODM_MappableStates.mpsNotAvailable, region.Sites[3].State);

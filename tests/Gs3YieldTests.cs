@@ -90,6 +90,8 @@ namespace eicFOD.Tests
 			Assert.Equal("38", summary.DeviceProperties["TurnOut"].Value);
 			foRegion region = OnlyRegion(loader);
 			Assert.Equal("Low Field", region.Field.Name);
+			// The log names no task.
+			Assert.Equal("Unknown Task", region.Name);
 			// Cotton flow is not delayed; the turnout is the meter's, at every point.
 			Assert.Equal(new double[] { 1.5, 2, 2.5, 3, 3.5, 4 }, region.Sites.Select(s => s.SensorValues[0]));
 			Assert.All(region.Sites, s => Assert.Equal(38, s.SensorValues[1]));
