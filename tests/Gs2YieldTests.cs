@@ -149,7 +149,7 @@ namespace eicFOD.Tests
 		[Fact]
 		public void AHarvestLogThatCannotBeReadFailsTheRead()
 		{
-			// The application card's harvest logs: Harvest, Picking and Chopping have no task and a field without a farm,
+			// The application card's harvest logs: Harvest, Picking and Chopping have a field without a farm,
 			// so their block fails; each ...BadSection log has a meter over a section that no configuration declares.
 			string card = TestHost.Card("gs2app");
 			foreach (string[] log in new[]
