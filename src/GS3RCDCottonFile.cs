@@ -25,6 +25,9 @@ namespace TorraNor.FODDs.eicFOD {
      ProgId("eicFOD.GS3RCDCottonFile"),
      System.Runtime.InteropServices.ClassInterface(ClassInterfaceType.AutoDispatch)]
     public class GS3RCDCottonFile : RCDBaseFile, IfoFile, _GS3RCDCottonFile {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private long _shapesRead = 0;
+
         #region Internal Constructors **************************************
 
         internal GS3RCDCottonFile(
@@ -85,6 +88,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                     recordCount += logBlock.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
                 foreach (ILogBlock logBlocktmp in _stream.LogBlocks) {
                     logBlock = (ILogBlock)logBlocktmp;
@@ -146,7 +150,7 @@ namespace TorraNor.FODDs.eicFOD {
             double lon = 0;
 
             short heading = 0;
-            long counter = 0;
+            long counter = _shapesRead;
 
             ImpsUOMValue speedValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Sec, MPS_UOM_Units.mps_uom_Unknown);
             ImpsUOMValue distanceValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_M, MPS_UOM_Units.mps_uom_Unknown);
@@ -377,9 +381,10 @@ namespace TorraNor.FODDs.eicFOD {
                     #region Progress
 
                     if (callback != null) {
-                        // The check uses the count before the increment. At the first report
-                        // counter is already 1, and with counter 101 and recordCount 1000 the
-                        // integer share is 10, added to fileIdx.
+                        // The check uses the count before the increment, and the count goes on
+                        // from the file's earlier blocks. At the file's first report counter is
+                        // already 1, and with counter 101 and recordCount 1000 the integer share
+                        // is 10, added to fileIdx.
                         if ((counter++ % 100) == 0) {
                             double Progress = fileIdx + (counter * 100) / recordCount;
 
@@ -464,6 +469,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                     regionLoader.Update();
                 }
+                _shapesRead = counter;
             } catch (Exception ex) {
                 System.Diagnostics.Debug.WriteLine(ex.Message + "\n" + ex.StackTrace);
                 rtnValue = false;

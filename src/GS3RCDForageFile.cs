@@ -28,6 +28,9 @@ namespace TorraNor.FODDs.eicFOD
     ClassInterface(ClassInterfaceType.AutoDispatch)]
     public class GS3RCDForageFile : RCDBaseFile, IfoFile, _GS3RCDForageFile
     {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private Int64 _shapesRead = 0;
+
         internal GS3RCDForageFile(ILogStream stream, NameValueCollection parameters, String profile)
             : base(stream, parameters, profile)
         {
@@ -100,6 +103,7 @@ namespace TorraNor.FODDs.eicFOD
                     // some blocks are skipped.
                     recordCount += block.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
                 Boolean doHarvest = false;
                 // Only blocks with an operation of class dtiHarvest and type Harvest are read.
@@ -153,7 +157,7 @@ namespace TorraNor.FODDs.eicFOD
             Double lastLongitude = 0;
             Int16 lastHeading = 0;
 
-            Int64 recordControl = 0;
+            Int64 recordControl = _shapesRead;
 
             ImpsUOMValue area = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Derivative_Time, MPS_UOM_Units.Mps_Uom_Unit_None);
             ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Base_Length, MPS_UOM_Units.Mps_Uom_Unit_None);
@@ -401,9 +405,10 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     if (callback != null)
                     {
-                        // The counter is post-incremented, so the callback fires on the 1st,
-                        // 101st, 201st shape and so on; a false return from Progress stops this
-                        // loop and, through ReadCore, every remaining block.
+                        // The counter is post-incremented and goes on from the earlier blocks, so
+                        // the callback fires on the 1st, 101st, 201st shape read from the file and
+                        // so on; a false return from Progress stops this loop and, through
+                        // ReadCore, every remaining block.
                         if (recordControl++ % 100 == 0)
                         {
                             // Progress is the file index plus a percentage computed in integer
@@ -545,6 +550,7 @@ namespace TorraNor.FODDs.eicFOD
                     regionLoader.AddFCDSite(lastLongitude, lastLatitude, lastTime, state, harvesting, lastHeading, area, distance, instDist, elev);
                     regionLoader.Update();
                 }
+                _shapesRead = recordControl;
             }
             catch (Exception e)
             {

@@ -20,6 +20,9 @@ namespace TorraNor.FODDs.eicFOD
     [ClassInterface( ClassInterfaceType.AutoDispatch ), ProgId( "eicFOD.GS3RCDGrainFile" )]
     public class GS3RCDGrainFile : RCDBaseFile, IMPS.IfoFile, _GS3RCDGrainFile
     {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private long _shapesRead = 0;
+
         #region construction
 
         internal GS3RCDGrainFile( EIC.RCD.Log.ILogStream stream, System.Collections.Specialized.NameValueCollection parameters, string profile ) : base( stream, parameters, profile )
@@ -107,6 +110,7 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     recordCount += logBlock.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
                 foreach ( EIC.RCD.Log.ILogBlock logBlock in _stream.LogBlocks )
                 {
@@ -160,7 +164,7 @@ namespace TorraNor.FODDs.eicFOD
             double dLon = 0;
             short sHeading = 0;
 
-            long recordCounter = 0;
+            long recordCounter = _shapesRead;
 
             UOM.ImpsUOMValue dimensionless = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMDimensionlessUnit, UOM.MPS_UOM_Units.impsUOMDimensionless );
             UOM.ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMLength_m, UOM.MPS_UOM_Units.impsUOMDimensionless );
@@ -403,9 +407,10 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     if ( callback != null )
                     {
-                        // Progress is reported on the 1st, 101st, 201st shape and so on, because
-                        // the counter is tested before it is incremented. A false return from the
-                        // callback stops the shape loop and all later log blocks.
+                        // Progress is reported on the 1st, 101st, 201st shape read from the file
+                        // and so on, because the counter goes on from the earlier blocks and is
+                        // tested before it is incremented. A false return from the callback stops
+                        // the shape loop and all later log blocks.
                         if ( recordCounter++ % 100 == 0 )
                         {
                             // This is long integer arithmetic, so the fraction is truncated before
@@ -524,6 +529,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     regionLoader.Update();
                 }
+                _shapesRead = recordCounter;
             }
             catch ( Exception ex )
             {

@@ -24,6 +24,9 @@ namespace TorraNor.FODDs.eicFOD
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.AutoDispatch)]
     public class RCDAppFile: RCDBaseFile, IfoFile, _RCDAppFile
     {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private Int64 _shapesRead = 0;
+
         #region Constructors 
 
         /// <summary>
@@ -81,6 +84,7 @@ namespace TorraNor.FODDs.eicFOD
                     ILogTaskRegionSpatialShapeLayer slayer = taskRegion.SpatialLayer;
                     recordCount += taskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
                 // A block stays out of the as-applied output if any of its operations is of class
                 // dtiHarvest. Every other block is read as applied, and a false return from the
@@ -128,7 +132,7 @@ namespace TorraNor.FODDs.eicFOD
             double vehicleLatitude = 0;
             double vehicleLongitude = 0;
             short vehicleHeading = 0;
-            Int64 shapeCount = 0;
+            Int64 shapeCount = _shapesRead;
 
             ImpsUOMValue uomFieldElapsedTime = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsSeconds, MPS_UOM_Units.mpsUnityUnits);
             ImpsUOMValue uomFieldSpeed = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsFeet, MPS_UOM_Units.mpsUnityUnits);
@@ -160,8 +164,8 @@ namespace TorraNor.FODDs.eicFOD
                 // still lets the current shape be loaded. The loop stops at the next pass.
                 while (taskRegion.SpatialLayer.MoveToNextShape() && ContinueReading)
                 {
-                    // shapeCount is bumped only when a callback is supplied. Without a callback it
-                    // stays at zero for the whole loop.
+                    // shapeCount goes on from the file's earlier blocks and is bumped only when a
+                    // callback is supplied. Without a callback it stays at zero for the whole loop.
                     if (null != callback && (shapeCount++ % 100) == 0)
                     {
                         // progress value is the ratio of the pair count to the total pairs to send
@@ -265,6 +269,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     regionLoader.Update();
                 }
+                _shapesRead = shapeCount;
                 // The extent time is reset once every shape has been loaded.
                 regionLoader.Region.Extent.ResetTime();
             }

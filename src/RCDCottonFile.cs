@@ -31,6 +31,9 @@ namespace TorraNor.FODDs.eicFOD
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     public class RCDCottonFile : RCDBaseFile, IfoFile, _RCDCottonFile
     {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private long _shapesRead = 0;
+
         internal RCDCottonFile(ILogStream stream, NameValueCollection parameters) : base(stream, parameters)
         {
         }
@@ -75,6 +78,7 @@ namespace TorraNor.FODDs.eicFOD
                     // add the shape count of every active log block
                     recordCount += logBlock.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
                 foreach (ILogBlock lb1 in _stream.LogBlocks)
                 {
@@ -127,7 +131,7 @@ namespace TorraNor.FODDs.eicFOD
             double latVal = 0;
             double lonVal = 0;
             Int16 heading = 0;
-            long recordNumber = 0;
+            long recordNumber = _shapesRead;
 
             ImpsUOMValue SOURCE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsIPA, MPS_UOM_Units.mpsZero);
             ImpsUOMValue RATE_EFFECTIVE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsft, MPS_UOM_Units.mpsZero);
@@ -476,6 +480,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     region.Update();
                 }
+                _shapesRead = recordNumber;
             }
             catch (Exception ex)
             {

@@ -30,6 +30,9 @@ namespace TorraNor.FODDs.eicFOD
         /// </summary>
         private const int ForageHarvestOperationType = 2097154;
 
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private long _shapesRead = 0;
+
         internal RCDForageFile(ILogStream stream, NameValueCollection parameters)
             : base(stream, parameters)
         {
@@ -119,9 +122,10 @@ namespace TorraNor.FODDs.eicFOD
                     ILogTaskRegion region = block.ConfigBlock.TaskRegion;
                     ILogTaskRegionSpatialShapeLayer spatialLayer = region.SpatialLayer;
                     // This is the total number of shapes across all blocks. It is the denominator
-                    // for progress in every block, so each block reports only its share.
+                    // for progress in every block, and each block counts on from the ones before.
                     recordCount += block.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                 }
+                _shapesRead = 0;
 
                 foreach (ILogBlock block in _stream.LogBlocks)
                 {
@@ -177,7 +181,7 @@ namespace TorraNor.FODDs.eicFOD
             double latitude = 0;
             double longitude = 0;
             short heading = 0;
-            long index = 0;
+            long index = _shapesRead;
 
             //These are UOMs.
             ImpsUOMValue speedVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_VelocityKmph, MPS_UOM_Units.MPS_UOM_Null);
@@ -613,6 +617,7 @@ namespace TorraNor.FODDs.eicFOD
                     // Update is called after every single site.
                     ifoR.Update();
                 }
+                _shapesRead = index;
             }
             catch (System.Exception x)
             {

@@ -24,6 +24,9 @@ namespace TorraNor.FODDs.eicFOD
     [System.Runtime.InteropServices.ProgId("eicFOD.RCDGrainFile")]
     public class RCDGrainFile : RCDBaseFile, IfoFile, _RCDGrainFile
     {
+        // Shapes counted for progress so far in this file, over all its blocks.
+        private long _shapesRead = 0;
+
         internal RCDGrainFile(ILogStream stream, NameValueCollection parameters)
             : base(stream, parameters)
         {
@@ -110,6 +113,7 @@ namespace TorraNor.FODDs.eicFOD
                         ILogTaskRegionSpatialShapeLayer spatialLayer = taskRegion.SpatialLayer;
                         recordCount += logBlock.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                     }
+                    _shapesRead = 0;
 
                     foreach (ILogBlock logBlock in _stream.LogBlocks)
                     {
@@ -166,7 +170,7 @@ namespace TorraNor.FODDs.eicFOD
             double x = 0;
             double y = 0;
             short angle = 0;
-            long siteCount = 0; // Running site count for the region, used to help call back indicate progress.
+            long siteCount = _shapesRead; // Running site count for the file's blocks, used to help call back indicate progress.
 
             ImpsUOMValue heading = _UOMFactory.GetUOMValue(MPS_UOM_Units.kg_per_s, MPS_UOM_Units.Na);
             ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.length, MPS_UOM_Units.Na);
@@ -420,7 +424,7 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     if (callback != null)
                     {
-                        // Reports progress on the first shape and then every 100th, since
+                        // Reports progress on the file's first shape and then every 100th, since
                         // siteCount is incremented after the modulo test; a false return from
                         // Progress stops the shape loop and is returned to ReadCore, which stops
                         // the remaining blocks.
@@ -549,6 +553,7 @@ namespace TorraNor.FODDs.eicFOD
 
 
                 }
+                _shapesRead = siteCount;
             }
             catch (Exception ex)
             {
