@@ -29,18 +29,11 @@ namespace eicFOD.Tests
 		/// <summary>Lists CARD with the reader KEY, selects only the file NAME and gives what reading it returns.</summary>
 		static bool ReadOne(string key, string card, string name, out foSummary summary)
 		{
-			IfoFODD reader = new eicDescriptions().InstantiateFODD(key);
-			foDeviceLoader device = new foDeviceLoader();
-			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
-			loader.DeviceLoader = device;
-			foCallBack callback = new foCallBack { Quiet = true };
-			reader.LoadDeviceProperties(device);
-			Assert.True(reader.ValidateFolder(device, card, callback));
+			bool? read = TestHost.ReadFiles(key, card, file => file.Name == name, out foSummaryLoader loader, out foDeviceLoader device);
+			Assert.NotNull(read);
 			Assert.Contains(name, Files(device).Split(' '));
-			foreach (IfoFile file in device.Device.Files)
-				file.Selected = file.Name == name;
 			summary = (foSummary)loader.Summary;
-			return reader.ReadFiles(loader, device.Device.Files, callback);
+			return read.Value;
 		}
 
 		static string Files(foDeviceLoader device)

@@ -47,15 +47,7 @@ namespace eicFOD.Tests
 			string card = TestHost.Card("gs3app");
 			string fdl = Path.Combine(card, "Profiles", "Beta", "RCD", "Spread01.fdl");
 			File.WriteAllText(fdl, File.ReadAllText(fdl).Replace("width=\"12000\"", "width=\"wide\""));
-			IfoFODD reader = new eicDescriptions().InstantiateFODD("GS3App");
-			foDeviceLoader device = new foDeviceLoader();
-			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
-			loader.DeviceLoader = device;
-			reader.LoadDeviceProperties(device);
-			Assert.True(reader.ValidateFolder(device, card, null));
-			foreach (IfoFile file in device.Device.Files)
-				file.Selected = true;
-			Assert.False(reader.ReadFiles(loader, device.Device.Files, null));
+			Assert.Equal(false, TestHost.ReadFiles("GS3App", card, file => true, out foSummaryLoader loader, out foDeviceLoader device));
 		}
 	}
 }

@@ -37,15 +37,9 @@ namespace eicFOD.Tests
 			string card = TestHost.Card("gs3yield");
 			string path = Path.Combine(card, "Profiles", file);
 			File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), from, to));
-			IfoFODD reader = new eicDescriptions().InstantiateFODD(key);
-			foDeviceLoader device = new foDeviceLoader();
-			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
-			loader.DeviceLoader = device;
-			reader.LoadDeviceProperties(device);
-			Assert.True(reader.ValidateFolder(device, card, null));
-			foreach (IfoFile listed in device.Device.Files)
-				listed.Selected = true;
-			return reader.ReadFiles(loader, device.Device.Files, null);
+			bool? read = TestHost.ReadFiles(key, card, listed => true, out foSummaryLoader loader, out foDeviceLoader device);
+			Assert.NotNull(read);
+			return read.Value;
 		}
 
 		[Fact]

@@ -30,18 +30,29 @@ namespace eicFOD.Tests
 		/// the listed files (all of them, or none) into a new summary loader.</summary>
 		public static foSummaryLoader Read(string key, string card, out foDeviceLoader device, bool select = true)
 		{
+			bool? read = ReadFiles(key, card, file => select, out foSummaryLoader loader, out device);
+			if (read == null)
+				return null;
+			Assert.True(read.Value);
+			return loader;
+		}
+
+		/// <summary>Creates the reader KEY through eicDescriptions, lists CARD with it and reads the
+		/// listed files that SELECT takes into a new summary loader. Gives what ReadFiles gave, or
+		/// null when the reader does not take the folder.</summary>
+		public static bool? ReadFiles(string key, string card, Func<IfoFile, bool> select, out foSummaryLoader loader, out foDeviceLoader device)
+		{
 			IfoFODD reader = new eicDescriptions().InstantiateFODD(key);
 			device = new foDeviceLoader();
-			foSummaryLoader loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
+			loader = (foSummaryLoader)Common.CreateObject("FODM.foSummaryLoader");
 			loader.DeviceLoader = device;
 			foCallBack callback = new foCallBack { Quiet = true };
 			reader.LoadDeviceProperties(device);
 			if (!reader.ValidateFolder(device, card, callback))
 				return null;
 			foreach (IfoFile file in device.Device.Files)
-				file.Selected = select;
-			Assert.True(reader.ReadFiles(loader, device.Device.Files, callback));
-			return loader;
+				file.Selected = select(file);
+			return reader.ReadFiles(loader, device.Device.Files, callback);
 		}
 	}
 }
