@@ -139,10 +139,10 @@ namespace TorraNor.FODDs.eicFOD
             long n = _shapesRead;
 
 
-            ImpsUOMValue valRateC = _UOMFactory.GetUOMValue(MPS_UOM_Units.impsCounting, MPS_UOM_Units.impsUnitless);
-            ImpsUOMValue valRateA = _UOMFactory.GetUOMValue(MPS_UOM_Units.impsIn, MPS_UOM_Units.impsUnitless);
-            ImpsUOMValue valRateF = _UOMFactory.GetUOMValue(MPS_UOM_Units.impsIn, MPS_UOM_Units.impsUnitless);
-            ImpsUOMValue valEff = _UOMFactory.GetUOMValue(MPS_UOM_Units.impsWattHourPerAcre, MPS_UOM_Units.impsUnitless);
+            ImpsUOMValue valRateC = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue valRateA = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue valRateF = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue valEff = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
             IfoDomain foFarm = null;
             IfoDomain foField = null;
 
@@ -235,10 +235,10 @@ namespace TorraNor.FODDs.eicFOD
                     // so onCount does not change the recorded width.
                     totalWidth = machine.MaxWidth.Value;
 
-                    valRateC.LoadValue(sample_time, MPS_UOM_Units.impsCounting, MPS_UOM_Units.impsUnitless);
-                    valRateA.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, dupUOM, MPS_UOM_Units.impsUnitless);
-                    valEff.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, elevUOM, MPS_UOM_Units.impsUnitless);
-                    valRateF.LoadValue(totalWidth, MPS_UOM_Units.impsIn, MPS_UOM_Units.impsUnitless);
+                    valRateC.LoadValue(sample_time, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    valRateA.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, dupUOM, MPS_UOM_Units.uomNone);
+                    valEff.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, elevUOM, MPS_UOM_Units.uomNone);
+                    valRateF.LoadValue(totalWidth, MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
                     // eapplied is always true here, so the Outside branch is never taken and every
                     // site starts as Inside.
@@ -411,7 +411,7 @@ namespace TorraNor.FODDs.eicFOD
             // keeps its first operator.
             if (regionLoader.Region.OperatorUses.Count == 0)
             {
-                ImpsUOMValue workChrg = _UOMFactory.GetUOMValue(MPS_UOM_Units.impsCounting, MPS_UOM_Units.impsUnitless);
+                ImpsUOMValue workChrg = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                 regionLoader.AddOperatorUse(regionOperator, workChrg);
             }
         }
@@ -475,14 +475,14 @@ namespace TorraNor.FODDs.eicFOD
                                 {
                                     // Mix containers take their capacity unit from the mix
                                     // quantity's numerator with a value of zero.
-                                    cntUse.Container.Capacity.LoadValue(0, product.MixElements.MixQuantity.Numerator, MPS_UOM_Units.impsUnitless);
+                                    cntUse.Container.Capacity.LoadValue(0, product.MixElements.MixQuantity.Numerator, MPS_UOM_Units.uomNone);
                                     foreach (IfoMixElement mixElement in product.MixElements)
                                     {
                                         // Each element's share is its quantity in the product's
                                         // application unit divided by the mix quantity, plus
                                         // 0.00001 so a zero share is never passed; for example 2
                                         // of 20 gives 0.10001.
-                                        double volume = (mixElement.Quantity.Convert(mixElement.Product.AppUOM.Numerator, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless) / product.MixElements.MixQuantity.Value) + 0.00001;
+                                        double volume = (mixElement.Quantity.Convert(mixElement.Product.AppUOM.Numerator, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone) / product.MixElements.MixQuantity.Value) + 0.00001;
                                         IfoProductUse productUse = regionLoader.Region.ProductUses[mixElement.Product.Key];
                                         if (productUse == null)
                                         {
@@ -536,8 +536,8 @@ namespace TorraNor.FODDs.eicFOD
                 // through the general unit mapping.
                 if (element.VRColumn.SourceUnitOfMeasure.DomainID == "N")
                 {
-                    ImpsUOMValue f = _UOMFactory.BuildCustom(1.0, MPS_UOM_Units.impsPound, "Pound-Force", "Pound-Force", "Pound-Force");
-                    return _UOMFactory.GetUOMValue(f.Unit, MPS_UOM_Units.impsUnitless);
+                    ImpsUOMValue f = _UOMFactory.BuildCustom(1.0, MPS_UOM_Units.uomPound, "Pound-Force", "Pound-Force", "Pound-Force");
+                    return _UOMFactory.GetUOMValue(f.Unit, MPS_UOM_Units.uomNone);
                 }
                 else
                     return _UOMFactory.DeereUOMToTorraNorUOMValue(element.VRColumn.SourceUnitOfMeasureDomainId, 0);
@@ -552,7 +552,7 @@ namespace TorraNor.FODDs.eicFOD
             {
                 // A meter counts as a rate when its unit has a denominator, so per-area units
                 // qualify and plain quantities do not.
-                return uom.Denominator != MPS_UOM_Units.impsUnitless;
+                return uom.Denominator != MPS_UOM_Units.uomNone;
             }
             return false;
         }
@@ -592,8 +592,8 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     foreach (ISection section in meter.Sections)
                     {
-                        double sectLatOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
-                        double width = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
+                        double sectLatOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                        double width = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                         // Each section spans its centre offset plus and minus half its width; for
                         // example a section at 30 with width 20 covers 20 to 40.
                         double lo = sectLatOff - (width / 2);
@@ -628,8 +628,8 @@ namespace TorraNor.FODDs.eicFOD
             {
                 foreach (ISection section in m.Sections)
                 {
-                    double sectLatOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
-                    double width = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
+                    double sectLatOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                    double width = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(inUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     double lo = sectLatOff - (width / 2);
                     if (lo < minLatOff)
                         minLatOff = lo;
@@ -752,7 +752,7 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     seedingComp = loader.AddComponent((IfoComponentParent)machine,
                         "Seeding", "Seeding", "", offUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.impsComponentDiscrete, FODM_SourceModes.impsComponentConfigured);
-                    seedingCont = loader.AddContainer((IfoContainerParent)machine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.impsUnitless));
+                    seedingCont = loader.AddContainer((IfoContainerParent)machine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 }
                 int OperationCounter = 0;
                 foreach (ILogOperation log in taskRegion.LogOperations)
@@ -796,7 +796,7 @@ namespace TorraNor.FODDs.eicFOD
                             parent2 = (IfoContainerParent)machine;
                         }
                         IfoContainer container = loader.AddContainer(parent2, "Container" + log.ID,
-                            "Container" + log.ID, "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.impsUnitless));
+                            "Container" + log.ID, "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                         int meterCount = 0;
                         foreach (IMeter meter in log.Meters)
                         {
@@ -1009,7 +1009,7 @@ namespace TorraNor.FODDs.eicFOD
                     offUOM, latOff, width, inlOff, 0,
                     FODM_SourceModes.impsComponentDiscrete, FODM_SourceModes.impsComponentConfigured);
                 subContainer = loader.AddContainer((IfoContainerParent)container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(),
-                    "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.impsUnitless));
+                    "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 subContainer.XREF = logOperation;
             }
             else
@@ -1122,8 +1122,8 @@ namespace TorraNor.FODDs.eicFOD
         {
             // Each call creates a new machine with a fresh GUID, so machines are never shared
             // across blocks.
-            IfoMachine machine = loader.AddMachine(Guid.NewGuid().ToString(), machineName, machineName, true, _UOMFactory.GetUOMValue(MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless), offUOM, 0, 0, inlineOff, 0);
-            machine.MaxWidth.LoadValue(maxLatOff - minLatOff, offUOM.Unit, MPS_UOM_Units.impsUnitless);
+            IfoMachine machine = loader.AddMachine(Guid.NewGuid().ToString(), machineName, machineName, true, _UOMFactory.GetUOMValue(MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone), offUOM, 0, 0, inlineOff, 0);
+            machine.MaxWidth.LoadValue(maxLatOff - minLatOff, offUOM.Unit, MPS_UOM_Units.uomNone);
             machine.Offset.Initialize(offUOM.Unit, 0, inlineOff, 0, maxLatOff - minLatOff);
             return machine;
         }
@@ -1137,15 +1137,15 @@ namespace TorraNor.FODDs.eicFOD
                 Debug.WriteLine("EquipmentConfiguration");
                 if (ec.ActiveNavigationReference != null)
                 {
-                    inlineOff = _UOMFactory.DeereUOMToTorraNorUOMValue(ec.ActiveNavigationReference.InlineOffset.SourceUnitOfMeasure.DomainID, ec.ActiveNavigationReference.InlineOffset.SourceValue).Convert(offUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
+                    inlineOff = _UOMFactory.DeereUOMToTorraNorUOMValue(ec.ActiveNavigationReference.InlineOffset.SourceUnitOfMeasure.DomainID, ec.ActiveNavigationReference.InlineOffset.SourceValue).Convert(offUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     // The navigation inline offset is negated and halved; for example 100 becomes
                     // -50. Only the last configuration with a reference is kept.
                     inlineOff = -inlineOff / 2;
                 }
                 foreach (ISection section in ec.Sections)
                 {
-                    double lo = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(offUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
-                    double width = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(offUOM.Unit, 1.0, MPS_UOM_Units.impsUnitless, MPS_UOM_Units.impsUnitless);
+                    double lo = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(offUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                    double width = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(offUOM.Unit, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     double limit = lo - (width / 2);
                     if (limit < minLatOff)
                         minLatOff = limit;
@@ -1263,15 +1263,15 @@ namespace TorraNor.FODDs.eicFOD
                 switch (materialClass)
                 {
                     case MaterialClassification.Dry:
-                        return MPS_UOM_Units.impsLbsPerAcre;
+                        return MPS_UOM_Units.uomPoundPerAcre;
                     case MaterialClassification.Liquid:
-                        return MPS_UOM_Units.impsPintsPerAcre;
+                        return MPS_UOM_Units.uomPintPerAcre;
                     case MaterialClassification.Gaseous:
-                        return MPS_UOM_Units.impsCubicFtPerAcre;
+                        return MPS_UOM_Units.uomCubicFootPerAcre;
                     case MaterialClassification.None:
-                        return MPS_UOM_Units.impsUnitless;
+                        return MPS_UOM_Units.uomNone;
                     default:
-                        return MPS_UOM_Units.impsUnitless;
+                        return MPS_UOM_Units.uomNone;
                 }
             }
             else
@@ -1305,7 +1305,7 @@ namespace TorraNor.FODDs.eicFOD
             if (product == null)
             {
                 product = loader.AddProductEx(key, key.Length == 0 ? "Product Mix" : key, "",
-                    _UOMFactory.GetUOM2(MPS_UOM_Units.impsPintsPerAcre),
+                    _UOMFactory.GetUOM2(MPS_UOM_Units.uomPintPerAcre),
                     FODM_ProductTypes.impsProdMix,
                     FODM_ProductForms.impsProdFormLiquid,
                     SolutionRateToQuantity(productMixUse.SolutionRate));
@@ -1348,16 +1348,16 @@ namespace TorraNor.FODDs.eicFOD
                 ICropVariety variety = cropInput;
                 FODM_ProductTypes type = FODM_ProductTypes.impsProdSeed;
                 FODM_ProductForms form = FODM_ProductForms.impsProdFormRoundGranule;
-                ImpsUOM appUOM = _UOMFactory.GetUOM2(MPS_UOM_Units.impsSeedsPerAcre);
+                ImpsUOM appUOM = _UOMFactory.GetUOM2(MPS_UOM_Units.uomSeedPerAcre);
                 if (sensorValue != null)
                 {
                     // Seed rates by mass per area are recorded as granular in pounds per acre;
                     // otherwise seeds per acre are used.
-                    if (sensorValue.Domain == MPS_UOM_Domains.impsMassPerArea)
+                    if (sensorValue.Domain == MPS_UOM_Domains.uomDomainMassPerArea)
                     {
                         type = FODM_ProductTypes.impsProdSeed;
                         form = FODM_ProductForms.impsProdFormGranular;
-                        appUOM = _UOMFactory.GetUOM2(MPS_UOM_Units.impsLbsPerAcre);
+                        appUOM = _UOMFactory.GetUOM2(MPS_UOM_Units.uomPoundPerAcre);
                     }
                 }
                 product = loader.AddProductEx(variety.ID.ToString(), variety.Name, "",

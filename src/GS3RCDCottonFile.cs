@@ -152,12 +152,12 @@ namespace TorraNor.FODDs.eicFOD {
             short heading = 0;
             long counter = _shapesRead;
 
-            ImpsUOMValue speedValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Sec, MPS_UOM_Units.mps_uom_Unknown);
-            ImpsUOMValue distanceValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_M, MPS_UOM_Units.mps_uom_Unknown);
-            ImpsUOMValue areaValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_M, MPS_UOM_Units.mps_uom_Unknown);
-            ImpsUOMValue elevationValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Ft, MPS_UOM_Units.mps_uom_Unknown);
-            ImpsUOMValue flowValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Sec);
-            ImpsUOMValue turnoutValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Percent, MPS_UOM_Units.mps_uom_Unknown);
+            ImpsUOMValue speedValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue distanceValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue areaValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue elevationValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue flowValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+            ImpsUOMValue turnoutValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
             string load = "";
             string custLoad = "";
@@ -238,12 +238,12 @@ namespace TorraNor.FODDs.eicFOD {
                             // otherwise the crop weight gives pounds per bushel. A missing payable
                             // moisture defaults to 1.0.
                             if (crop.Weight == null) {
-                                commodityUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Lb,
-                                    _UOMFactory.Convert(1.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.mps_uom_Unknown), _UOMFactory.GetUOM(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Lb)),
+                                commodityUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound,
+                                    _UOMFactory.Convert(1.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.uomNone), _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound)),
                                     crop.StandardPayableMoisture == null ? 1.0 : crop.StandardPayableMoisture.SourceValue, true, false);
                             } else {
-                                commodityUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Bu,
-                                    _UOMFactory.Convert(crop.Weight.SourceValue, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(crop.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.mps_uom_Unknown), _UOMFactory.GetUOM(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Bu)),
+                                commodityUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomBushel,
+                                    _UOMFactory.Convert(crop.Weight.SourceValue, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(crop.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.uomNone), _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomBushel)),
                                     crop.StandardPayableMoisture == null ? 1.0 : crop.StandardPayableMoisture.SourceValue, false, false);
                             }
 
@@ -427,9 +427,9 @@ namespace TorraNor.FODDs.eicFOD {
 
                                         if (val.Value != null)
                                         {
-                                            flowValue.LoadValue(val.Value.SourceValue, MPS_UOM_Units.mps_uom_Mg, MPS_UOM_Units.mps_uom_Sec);
+                                            flowValue.LoadValue(val.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                         } else {
-                                            flowValue.LoadValue(0, MPS_UOM_Units.mps_uom_Mg, MPS_UOM_Units.mps_uom_Sec);
+                                            flowValue.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             state = TorraNor.COM.FODM.FODM_MappableStates.mstNullValue;
                                         }
                                     }
@@ -455,12 +455,12 @@ namespace TorraNor.FODDs.eicFOD {
                     heading = (short)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Heading.Number.TargetValue;
 
                     // Every point carries the same 1.0 second.
-                    speedValue.LoadValue(1.0, MPS_UOM_Units.mps_uom_Sec, MPS_UOM_Units.mps_uom_Unknown);
+                    speedValue.LoadValue(1.0, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                     // Distance and elevation are loaded as millimetres into values created in
                     // metres and feet.
-                    distanceValue.LoadValue(logBlock.ConfigBlock.TaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.mps_uom_Mm, MPS_UOM_Units.mps_uom_Unknown);
-                    elevationValue.LoadValue(logBlock.ConfigBlock.TaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.mps_uom_Mm, MPS_UOM_Units.mps_uom_Unknown);
-                    areaValue.LoadValue(areaWorkedWidth, MPS_UOM_Units.mps_uom_Cm, MPS_UOM_Units.mps_uom_Unknown);
+                    distanceValue.LoadValue(logBlock.ConfigBlock.TaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    elevationValue.LoadValue(logBlock.ConfigBlock.TaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    areaValue.LoadValue(areaWorkedWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                     if (!workingState)
                         state = TorraNor.COM.FODM.FODM_MappableStates.mstError;
@@ -488,24 +488,24 @@ namespace TorraNor.FODDs.eicFOD {
             if (gsMachine != null && gsMachine.Name.Trim().Length > 0)
                 mdlName = gsMachine.Name;
 
-            IfoMachine rtnMachine = loader.AddMachine("GS2Picker", mdlName, mdlName, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.mps_uom_Ft, MPS_UOM_Units.mps_uom_Unknown), (double)0, (double)0, (double)-7, (double)-12);
+            IfoMachine rtnMachine = loader.AddMachine("GS2Picker", mdlName, mdlName, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), (double)0, (double)0, (double)-7, (double)-12);
 
             //Add the sensors on each picker .
             if (rtnMachine != null) {
                 //add containers
-                IfoContainer ic_0 = loader.AddContainer((IfoContainerParent)rtnMachine, "/Basket", "Basket", "Basket", _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Unknown));
+                IfoContainer ic_0 = loader.AddContainer((IfoContainerParent)rtnMachine, "/Basket", "Basket", "Basket", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 //add components
-                IfoComponent l_ic = loader.AddComponent((IfoComponentParent)rtnMachine, "/Picker", "Picker", "Picker", _UOMFactory.GetUOM(MPS_UOM_Units.mps_uom_Ft, MPS_UOM_Units.mps_uom_Unknown), 0, 0, -5, 0,
+                IfoComponent l_ic = loader.AddComponent((IfoComponentParent)rtnMachine, "/Picker", "Picker", "Picker", _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0,
                 FODM_SourceModes.smAABoth, FODM_SourceModes.smAABoth);
 
                 //add sensors
                 IfoSensor s_CF = loader.AddSensor(l_ic, "/CottonFlow", "CottonFlow", "Mass Flow Rate", "CottonFlow",
-                _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Lb, MPS_UOM_Units.mps_uom_Sec), false, true, null, ic_0);
+                _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, ic_0);
 
                 // Unlike CottonFlow, which feeds the basket, turnout is tied to no container.
                 IfoSensor s_TO = loader.AddSensor(l_ic, "/Turnout", "Turnout", "Turnout sensor", "Turnout",
-                _UOMFactory.GetUOMValue(MPS_UOM_Units.mps_uom_Percent, MPS_UOM_Units.mps_uom_Unknown), false, true, null, null);
+                _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone), false, true, null, null);
 
 
                 return rtnMachine;

@@ -159,15 +159,15 @@ namespace TorraNor.FODDs.eicFOD
 
             Int64 recordControl = _shapesRead;
 
-            ImpsUOMValue area = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Derivative_Time, MPS_UOM_Units.Mps_Uom_Unit_None);
-            ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Base_Length, MPS_UOM_Units.Mps_Uom_Unit_None);
-            ImpsUOMValue elev = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Length, MPS_UOM_Units.Mps_Uom_Unit_None);
-            ImpsUOMValue instDist = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Base_Length, MPS_UOM_Units.Mps_Uom_Unit_None);
+            ImpsUOMValue area = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue elev = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue instDist = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
-            ImpsUOMValue massFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
-            ImpsUOMValue moistureFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Unit_Percent, MPS_UOM_Units.Mps_Uom_Unit_None);
-            ImpsUOMValue lengthOfCutFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Base_Length, MPS_UOM_Units.Mps_Uom_Unit_None);
-            ImpsUOMValue inoculantDosingFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Unit_Gallon, MPS_UOM_Units.Mps_Uom_Unit_None);
+            ImpsUOMValue massFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+            ImpsUOMValue moistureFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
+            ImpsUOMValue lengthOfCutFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue inoculantDosingFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone);
 
             String product = "";
 
@@ -251,14 +251,14 @@ namespace TorraNor.FODDs.eicFOD
                             // moisture of 1 when none is given.
                             if (crop.Weight == null)
                             {
-                                commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Mass,
-                                        _UOMFactory.Convert(1, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.Mps_Uom_Unit_None), _UOMFactory.GetUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Mass)),
+                                commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound,
+                                        _UOMFactory.Convert(1, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.uomNone), _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound)),
                                         crop.StandardPayableMoisture == null ? 1 : crop.StandardPayableMoisture.SourceValue, true, false);
                             }
                             else
                             {
-                                commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Set_Mass,
-                                _UOMFactory.Convert(2000.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb2000ton-1"), MPS_UOM_Units.Mps_Uom_Unit_None), _UOMFactory.GetUOM(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Set_Mass)),
+                                commUOM = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomShortTon,
+                                _UOMFactory.Convert(2000.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb2000ton-1"), MPS_UOM_Units.uomNone), _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomShortTon)),
                                 crop.StandardPayableMoisture == null ? 1 : crop.StandardPayableMoisture.SourceValue, true, false);
                             }
 
@@ -460,11 +460,11 @@ namespace TorraNor.FODDs.eicFOD
 
                                             if (null != impsColumn.Value)
                                             {
-                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
+                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             }
                                             else
                                             {
-                                                massFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time);
+                                                massFlow.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
 
                                                 state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
                                             }
@@ -473,11 +473,11 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             if (null != impsColumn.Value)
                                             {
-                                                moistureFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Unit_Percent, MPS_UOM_Units.Mps_Uom_Unit_None);
+                                                moistureFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                             }
                                             else
                                             {
-                                                moistureFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Unit_Percent, MPS_UOM_Units.Mps_Uom_Unit_None);
+                                                moistureFlow.LoadValue(0, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
                                                 state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
                                             }
@@ -486,11 +486,11 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             if (null != impsColumn.Value)
                                             {
-                                                lengthOfCutFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.Mps_Uom_Unit_Millimeter, MPS_UOM_Units.Mps_Uom_Unit_None);
+                                                lengthOfCutFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
                                             }
                                             else
                                             {
-                                                lengthOfCutFlow.LoadValue(0, MPS_UOM_Units.Mps_Uom_Unit_Millimeter, MPS_UOM_Units.Mps_Uom_Unit_None);
+                                                lengthOfCutFlow.LoadValue(0, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
 
                                                 state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
                                             }
@@ -499,11 +499,11 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             if (null != impsColumn.Value)
                                             {
-                                                inoculantDosingFlow.LoadValue(impsColumn.Value.SourceValue, _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Unit_Gallon, MPS_UOM_Units.Mps_Uom_Unit_None).Unit, MPS_UOM_Units.Mps_Uom_Unit_USSGallon);
+                                                inoculantDosingFlow.LoadValue(impsColumn.Value.SourceValue, _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone).Unit, MPS_UOM_Units.uomLiter);
                                             }
                                             else
                                             {
-                                                inoculantDosingFlow.LoadValue(0, _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Unit_Gallon, MPS_UOM_Units.Mps_Uom_Unit_None).Unit, MPS_UOM_Units.Mps_Uom_Unit_USSGallon);
+                                                inoculantDosingFlow.LoadValue(0, _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone).Unit, MPS_UOM_Units.uomLiter);
 
                                                 state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
                                             }
@@ -537,10 +537,10 @@ namespace TorraNor.FODDs.eicFOD
                     lastHeading = (Int16)((ISpatialValueUomNumber)region.SpatialLayer.Heading).Number.TargetValue;
 
                     // Area is loaded with a constant of 1 per site.
-                    area.LoadValue(1, MPS_UOM_Units.Mps_Uom_Derivative_Time, MPS_UOM_Units.Mps_Uom_Unit_None);
-                    distance.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.Mps_Uom_Unit_Meter, MPS_UOM_Units.Mps_Uom_Unit_None);
-                    elev.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.Mps_Uom_Unit_Meter, MPS_UOM_Units.Mps_Uom_Unit_None);
-                    instDist.LoadValue(workingWidth, MPS_UOM_Units.MPS_UOM_DistanceCentiMeter, MPS_UOM_Units.Mps_Uom_Unit_None);
+                    area.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    distance.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    elev.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    instDist.LoadValue(workingWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                     // A site logged while no section was recording is still written, but marked
                     // out of range, and this overrides any DataNotCollected state set above.
@@ -574,32 +574,32 @@ namespace TorraNor.FODDs.eicFOD
                 name = gsMachine.Name;
             key = "GS3ForageHarvester";
 
-            machine = loader.AddMachine(key, name, name, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.Mps_Uom_Length, MPS_UOM_Units.Mps_Uom_Unit_None), 0, 0, -7, -12);
+            machine = loader.AddMachine(key, name, name, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -7, -12);
 
             if (machine != null)
             {
                 IfoContainer tank = loader.AddContainer((IfoContainerParent)machine, "/GrainTank", "GrainTank",
                         "GrainTank",
-                        _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Unit_None));
+                        _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 IfoComponent separator = loader.AddComponent((IfoComponentParent)machine, "/Separator", "Separator", "Combine separator",
-                _UOMFactory.GetUOM(MPS_UOM_Units.Mps_Uom_Length, MPS_UOM_Units.Mps_Uom_Unit_None),
+                _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone),
                 0, 0, -5, 0, FODM_SourceModes.FODM_LocationSource_Sensor, FODM_SourceModes.FODM_WEMSource_Sensor);
 
                 IfoSensor massFlow = loader.AddSensor(separator, "/MassFlow", "Mass Flow", "Mass Flow Rate", "GrainFlow",
-                        _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Mass, MPS_UOM_Units.Mps_Uom_Derivative_Time),
+                        _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond),
                         false, true, null, tank);
 
                 IfoSensor moistureFlow = loader.AddSensor(separator, "/Moisture", "Moisture", "Moisture sensor", "GrainMoisture",
-                        _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Unit_Percent, MPS_UOM_Units.Mps_Uom_Unit_None),
+                        _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone),
                         false, true, null, null);
 
                 IfoSensor lengthOfCutFlow = loader.AddSensor(separator, "/LengthOfCut", "Length Of Cut", "Length Of Cut Rate", "LengthOfCut",
-                        _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Base_Length, MPS_UOM_Units.Mps_Uom_Unit_None),
+                        _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone),
                         false, true, null, null);
 
                 IfoSensor inoculantDosingFlow = loader.AddSensor(separator, "/InoculantDosing", "Inoculant Dosing", "Inoculant Dosing", "InoculantDosing",
-                        _UOMFactory.GetUOMValue(MPS_UOM_Units.Mps_Uom_Unit_Gallon, MPS_UOM_Units.Mps_Uom_Unit_None),
+                        _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone),
                         false, true, null, null);
 
                 return machine;

@@ -166,12 +166,12 @@ namespace TorraNor.FODDs.eicFOD
 
             long recordCounter = _shapesRead;
 
-            UOM.ImpsUOMValue dimensionless = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMDimensionlessUnit, UOM.MPS_UOM_Units.impsUOMDimensionless );
-            UOM.ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMLength_m, UOM.MPS_UOM_Units.impsUOMDimensionless );
-            UOM.ImpsUOMValue accuracy = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMLength_m, UOM.MPS_UOM_Units.impsUOMDimensionless );
-            UOM.ImpsUOMValue elevation = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMLength_dm, UOM.MPS_UOM_Units.impsUOMDimensionless );
-            UOM.ImpsUOMValue flowRate = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMDimensionlessUnit );
-            UOM.ImpsUOMValue moisture = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMMassPointZeroOne_Percent, UOM.MPS_UOM_Units.impsUOMDimensionless );
+            UOM.ImpsUOMValue dimensionless = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomSecond, UOM.MPS_UOM_Units.uomNone );
+            UOM.ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomInch, UOM.MPS_UOM_Units.uomNone );
+            UOM.ImpsUOMValue accuracy = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomInch, UOM.MPS_UOM_Units.uomNone );
+            UOM.ImpsUOMValue elevation = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomFoot, UOM.MPS_UOM_Units.uomNone );
+            UOM.ImpsUOMValue flowRate = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
+            UOM.ImpsUOMValue moisture = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
 
             string variety = "";
             string commodity = "";
@@ -257,13 +257,13 @@ namespace TorraNor.FODDs.eicFOD
                             // given.
                             if ( eicCrop.Weight == null ) // this is a perishable
                             {
-                                uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_lb, _UOMFactory.Convert( 1.0, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( "lb1lb-1" ), UOM.MPS_UOM_Units.impsUOMDimensionless ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_lb ) ), eicCrop.StandardPayableMoisture == null ? 1.0 : eicCrop.StandardPayableMoisture.SourceValue, true, false );
+                                uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomPound, _UOMFactory.Convert( 1.0, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( "lb1lb-1" ), UOM.MPS_UOM_Units.uomNone ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomPound ) ), eicCrop.StandardPayableMoisture == null ? 1.0 : eicCrop.StandardPayableMoisture.SourceValue, true, false );
                             }
                             else
                             {
                                 // A crop with a weight uses lb per bushel from the crop's own
                                 // unit, with the same 1.0 when no payable moisture is given.
-                                uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_bu, _UOMFactory.Convert( eicCrop.Weight.SourceValue, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( eicCrop.Weight.SourceUnitOfMeasure.DomainID ), UOM.MPS_UOM_Units.impsUOMDimensionless ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMMass_bu ) ), eicCrop.StandardPayableMoisture == null ? 1.0 : eicCrop.StandardPayableMoisture.SourceValue, true, false );
+                                uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomBushel, _UOMFactory.Convert( eicCrop.Weight.SourceValue, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( eicCrop.Weight.SourceUnitOfMeasure.DomainID ), UOM.MPS_UOM_Units.uomNone ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomBushel ) ), eicCrop.StandardPayableMoisture == null ? 1.0 : eicCrop.StandardPayableMoisture.SourceValue, true, false );
                             }
 
                             fodmProduct = loader.AddProductEx( "com" + eicCrop.ID, eicCrop.Name, "", (UOM.ImpsUOM)uom, IMPS.FODM_ProductTypes.fodmProductTypeProduct, IMPS.FODM_ProductForms.fodmProductFormWet, null );
@@ -464,11 +464,11 @@ namespace TorraNor.FODDs.eicFOD
 
                                         if ( null != lvm.Value )
                                         {
-                                            grainFlowSu.LoadValue( lvm.Value.SourceValue, UOM.MPS_UOM_Units.impsUOMMassPerLength_lbPerft, UOM.MPS_UOM_Units.impsUOMDimensionlessUnit );
+                                            grainFlowSu.LoadValue( lvm.Value.SourceValue, UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
                                         }
                                         else
                                         {
-                                            grainFlowSu.LoadValue( 0, UOM.MPS_UOM_Units.impsUOMMassPerLength_lbPerft, UOM.MPS_UOM_Units.impsUOMDimensionlessUnit );
+                                            grainFlowSu.LoadValue( 0, UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
                                             // A missing yield value is loaded as 0 and flags the
                                             // point as an error, so the site is still added.
                                             mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateError;
@@ -478,13 +478,13 @@ namespace TorraNor.FODDs.eicFOD
                                     {
                                         if ( null != lvm.Value )
                                         {
-                                            grainMoistureSu.LoadValue( lvm.Value.SourceValue, UOM.MPS_UOM_Units.impsUOMMassPointZeroOne_Percent, UOM.MPS_UOM_Units.impsUOMDimensionless );
+                                            grainMoistureSu.LoadValue( lvm.Value.SourceValue, UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
                                         }
                                         else
                                         {
                                             // A missing moisture value is handled the same way: it
                                             // is loaded as 0 and the point is flagged as an error.
-                                            grainMoistureSu.LoadValue( 0, UOM.MPS_UOM_Units.impsUOMMassPointZeroOne_Percent, UOM.MPS_UOM_Units.impsUOMDimensionless );
+                                            grainMoistureSu.LoadValue( 0, UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
                                             mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateError;
                                         }
                                     }
@@ -513,12 +513,12 @@ namespace TorraNor.FODDs.eicFOD
                     dLon = pointShape.Y.TargetValue;
                     sHeading = (short)taskRegion.SpatialLayer.Heading.Number.TargetValue;
 
-                    dimensionless.LoadValue( 1, UOM.MPS_UOM_Units.impsUOMDimensionlessUnit, UOM.MPS_UOM_Units.impsUOMDimensionless );
-                    deltaDistance.LoadValue( taskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, UOM.MPS_UOM_Units.impsUOMLength_ft, UOM.MPS_UOM_Units.impsUOMDimensionless );
-                    elevation.LoadValue( taskRegion.SpatialLayer.Elevation.Number.TargetValue, UOM.MPS_UOM_Units.impsUOMLength_ft, UOM.MPS_UOM_Units.impsUOMDimensionless );
+                    dimensionless.LoadValue( 1, UOM.MPS_UOM_Units.uomSecond, UOM.MPS_UOM_Units.uomNone );
+                    deltaDistance.LoadValue( taskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, UOM.MPS_UOM_Units.uomMeter, UOM.MPS_UOM_Units.uomNone );
+                    elevation.LoadValue( taskRegion.SpatialLayer.Elevation.Number.TargetValue, UOM.MPS_UOM_Units.uomMeter, UOM.MPS_UOM_Units.uomNone );
                     // The summed section width in centimetres is loaded into the value named
                     // accuracy, and that value is passed as the swath argument of AddFCDSite.
-                    accuracy.LoadValue( dWidth, UOM.MPS_UOM_Units.impsUOMLength_cm, UOM.MPS_UOM_Units.impsUOMDimensionless );
+                    accuracy.LoadValue( dWidth, UOM.MPS_UOM_Units.uomCentimeter, UOM.MPS_UOM_Units.uomNone );
 
                     // Out of production takes precedence over an error flag set by a missing
                     // value.
@@ -552,17 +552,17 @@ namespace TorraNor.FODDs.eicFOD
             // machine already in the summary is returned, without adding the container and sensors
             // again.
             machID = "GS3Combine";
-            machine = loader.AddMachine( machID, machDesc, machDesc, true, null, _UOMFactory.GetUOM( UOM.MPS_UOM_Units.impsUOMLength_dm, UOM.MPS_UOM_Units.impsUOMDimensionless ), 0, 0, -7, -12 );
+            machine = loader.AddMachine( machID, machDesc, machDesc, true, null, _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomFoot, UOM.MPS_UOM_Units.uomNone ), 0, 0, -7, -12 );
 
             if ( machine != null )
             {
-                IMPS.IfoContainer container = loader.AddContainer( (IMPS.IfoContainerParent)machine, "/GrainTank", "GrainTank", "GrainTank", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMDimensionless ) );
+                IMPS.IfoContainer container = loader.AddContainer( (IMPS.IfoContainerParent)machine, "/GrainTank", "GrainTank", "GrainTank", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomNone ) );
 
-                IMPS.IfoComponent sep = loader.AddComponent( (IMPS.IfoComponentParent)machine, "/Separator", "Separator", "Combine separator", _UOMFactory.GetUOM( UOM.MPS_UOM_Units.impsUOMLength_dm, UOM.MPS_UOM_Units.impsUOMDimensionless ), 0, 0, -5, 0, IMPS.FODM_SourceModes.fodmSourceMixed, IMPS.FODM_SourceModes.fodmSourceMixed );
+                IMPS.IfoComponent sep = loader.AddComponent( (IMPS.IfoComponentParent)machine, "/Separator", "Separator", "Combine separator", _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomFoot, UOM.MPS_UOM_Units.uomNone ), 0, 0, -5, 0, IMPS.FODM_SourceModes.fodmSourceMixed, IMPS.FODM_SourceModes.fodmSourceMixed );
                 // The grain flow sensor is added before the moisture sensor. ReadHarvest depends
                 // on this order when it reads the sensor uses by index.
-                IMPS.IfoSensor grainFlowSensor = loader.AddSensor( sep, "/GrainFlow", "Grain Flow", "Mass Flow Rate", "GrainFlow", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMMass_lb, UOM.MPS_UOM_Units.impsUOMDimensionlessUnit ), false, true, null, container );
-                IMPS.IfoSensor moistureSensor = loader.AddSensor( sep, "/GrainMoisture", "Moisture", "Moisture sensor", "GrainMoisture", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.impsUOMMassPointZeroOne_Percent, UOM.MPS_UOM_Units.impsUOMDimensionless ), false, true, null, null );
+                IMPS.IfoSensor grainFlowSensor = loader.AddSensor( sep, "/GrainFlow", "Grain Flow", "Mass Flow Rate", "GrainFlow", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond ), false, true, null, container );
+                IMPS.IfoSensor moistureSensor = loader.AddSensor( sep, "/GrainMoisture", "Moisture", "Moisture sensor", "GrainMoisture", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone ), false, true, null, null );
 
                 return machine;
             }

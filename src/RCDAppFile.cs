@@ -134,10 +134,10 @@ namespace TorraNor.FODDs.eicFOD
             short vehicleHeading = 0;
             Int64 shapeCount = _shapesRead;
 
-            ImpsUOMValue uomFieldElapsedTime = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsSeconds, MPS_UOM_Units.mpsUnityUnits);
-            ImpsUOMValue uomFieldSpeed = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsFeet, MPS_UOM_Units.mpsUnityUnits);
-            ImpsUOMValue uomWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsFeet, MPS_UOM_Units.mpsUnityUnits);
-            ImpsUOMValue uomElevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsMeters, MPS_UOM_Units.mpsUnityUnits);
+            ImpsUOMValue uomFieldElapsedTime = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomFieldSpeed = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomElevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
 
             IfoDomain foFarm = null;
             IfoDomain foField = null;
@@ -233,10 +233,10 @@ namespace TorraNor.FODDs.eicFOD
                     // The elapsed time loaded for each point is the log interval in seconds, not
                     // the gap between points. It only drives the idle and out-of-bounds tests
                     // below.
-                    uomFieldElapsedTime.LoadValue(interval, MPS_UOM_Units.mpsSeconds, MPS_UOM_Units.mpsUnityUnits);
-                    uomFieldSpeed.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, unitX, MPS_UOM_Units.mpsUnityUnits);
-                    uomElevation.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, unitZ, MPS_UOM_Units.mpsUnityUnits);
-                    uomWidth.LoadValue(materialWidth, MPS_UOM_Units.mpsFeet, MPS_UOM_Units.mpsUnityUnits);
+                    uomFieldElapsedTime.LoadValue(interval, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    uomFieldSpeed.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, unitX, MPS_UOM_Units.uomNone);
+                    uomElevation.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, unitZ, MPS_UOM_Units.uomNone);
+                    uomWidth.LoadValue(materialWidth, MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
                     if (!IsSwathEngaged)
                     {
@@ -418,7 +418,7 @@ namespace TorraNor.FODDs.eicFOD
             // keep the one already there.
             if (regionLoader.Region.OperatorUses.Count == 0)
             {
-                ImpsUOMValue operatorAllocation = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsSeconds, MPS_UOM_Units.mpsUnityUnits);
+                ImpsUOMValue operatorAllocation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                 regionLoader.AddOperatorUse(regionOperator, operatorAllocation);
             }
         }
@@ -487,10 +487,10 @@ namespace TorraNor.FODDs.eicFOD
                                     // Each element is linked with its share of the mix quantity,
                                     // plus 0.00001 so a share is never exactly zero. Example: 2 of
                                     // a 20 quantity gives about 0.10001.
-                                    containerUse.Container.Capacity.LoadValue(0, product.MixElements.MixQuantity.Numerator, MPS_UOM_Units.mpsUnityUnits);
+                                    containerUse.Container.Capacity.LoadValue(0, product.MixElements.MixQuantity.Numerator, MPS_UOM_Units.uomNone);
                                     foreach (IfoMixElement element in product.MixElements)
                                     {
-                                        double percent = element.Quantity.Convert(element.Product.AppUOM.Numerator, 1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits) / product.MixElements.MixQuantity.Value + 0.00001;
+                                        double percent = element.Quantity.Convert(element.Product.AppUOM.Numerator, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone) / product.MixElements.MixQuantity.Value + 0.00001;
                                         IfoProductUse productUse = regionLoader.Region.ProductUses[(object)element.Product.Key];
                                         if (productUse == null)
                                         {
@@ -531,7 +531,7 @@ namespace TorraNor.FODDs.eicFOD
             if (element != null && element.VRColumn != null)
             {
                 if (element.VRColumn.SourceUnitOfMeasure.DomainID == "N")
-                    return _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsCount, MPS_UOM_Units.mpsUnityUnits);
+                    return _UOMFactory.GetUOMValue(MPS_UOM_Units.uomCount, MPS_UOM_Units.uomNone);
                 else
                     return _UOMFactory.DeereUOMToTorraNorUOMValue(element.VRColumn.SourceUnitOfMeasureDomainId, 0);
             }
@@ -543,7 +543,7 @@ namespace TorraNor.FODDs.eicFOD
             if (uom != null)
             {
                 // A meter is a rate when its unit has a denominator other than unity units.
-                return uom.Denominator != MPS_UOM_Units.mpsUnityUnits;
+                return uom.Denominator != MPS_UOM_Units.uomNone;
             }
             return false;
         }
@@ -588,8 +588,8 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     foreach (ISection section in meter.Sections)
                     {
-                        latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
-                        wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
+                        latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                        wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                         val = latOff - (wid / 2);
                         if (val < minLatOff) minLatOff = val;
                         val = latOff + (wid / 2);
@@ -616,8 +616,8 @@ namespace TorraNor.FODDs.eicFOD
                 double latOff, wid, val;
                 foreach (ISection section in m.Sections)
                 {
-                    latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
-                    wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
+                    latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                    wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     val = latOff - (wid / 2);
                     if (val < minLatOff) minLatOff = val;
                     val = latOff + (wid / 2);
@@ -733,7 +733,7 @@ namespace TorraNor.FODDs.eicFOD
                     // create seeding container
                     seedingComponent = loader.AddComponent(baseMachine, "Seeding", "Seeding", "",
                         ftUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
-                    seedingHopperContainer = loader.AddContainer(baseMachine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.mpsUnityUnits));
+                    seedingHopperContainer = loader.AddContainer(baseMachine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 }
                 int idx = 0;
                 foreach (var log in taskRegion.LogOperations)
@@ -779,7 +779,7 @@ namespace TorraNor.FODDs.eicFOD
                         }
 
                         IfoContainer container = loader.AddContainer(componentParent,
-                            "Container"+log.ID.ToString(), "Container"+log.ID.ToString(),"",_UOMFactory.GetUOMValue2(MPS_UOM_Units.mpsUnityUnits));
+                            "Container"+log.ID.ToString(), "Container"+log.ID.ToString(),"",_UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                         int meterCount = 0;
                         foreach (IMeter m in log.Meters)
                         {
@@ -977,7 +977,7 @@ namespace TorraNor.FODDs.eicFOD
 
                 subComponent = loader.AddComponent(component, ((ILogOperation)logOperation).OperationClass.ToString()+":"+ logOperation.ID.ToString()+":"+meter.ID.ToString(),
                     ((ILogOperation)logOperation).OperationClass.ToString().Substring(3), "", offUOM, latOff, w, inlOff, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
-                subContainer = loader.AddContainer(container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.mpsUnityUnits));
+                subContainer = loader.AddContainer(container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 subContainer.XREF = logOperation;
             }
             else
@@ -1099,11 +1099,11 @@ namespace TorraNor.FODDs.eicFOD
         {
             // create the new machine
             IfoMachine mach = loader.AddMachine(System.Guid.NewGuid().ToString(), machineName, machineName, true,
-                                _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits), offUOM,
+                                _UOMFactory.GetUOMValue(MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone), offUOM,
                                 0, 0, inlineOff, 0);
 
             // set the lateral offsets/widths
-            mach.MaxWidth.LoadValue(maxLatOff - minLatOff, offUOM.Unit, MPS_UOM_Units.mpsUnityUnits);
+            mach.MaxWidth.LoadValue(maxLatOff - minLatOff, offUOM.Unit, MPS_UOM_Units.uomNone);
             mach.Offset.Initialize(offUOM.Unit, 0, inlineOff, 0, maxLatOff - minLatOff);
             return mach;
         }
@@ -1116,7 +1116,7 @@ namespace TorraNor.FODDs.eicFOD
                 // control point must be the zero point
                 if (ec.ActiveNavigationReference != null)
                 {
-                    inlineOff = _UOMFactory.DeereUOMToTorraNorUOMValue(ec.ActiveNavigationReference.InlineOffset.SourceUnitOfMeasure.DomainID, ec.ActiveNavigationReference.InlineOffset.SourceValue).Convert(offUOM.Unit,1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
+                    inlineOff = _UOMFactory.DeereUOMToTorraNorUOMValue(ec.ActiveNavigationReference.InlineOffset.SourceUnitOfMeasure.DomainID, ec.ActiveNavigationReference.InlineOffset.SourceValue).Convert(offUOM.Unit,1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     // The inline offset is the negative half of the active navigation reference's
                     // inline offset. Example: 100 gives -50. Each configuration overwrites the
                     // last, so the last one wins.
@@ -1127,8 +1127,8 @@ namespace TorraNor.FODDs.eicFOD
                 // edges of width/2 either side of each offset.
                 foreach (ISection s in ec.Sections)
                 {
-                    x = _UOMFactory.DeereUOMToTorraNorUOMValue(s.LateralOffset.SourceUnitOfMeasure.DomainID, s.LateralOffset.SourceValue).Convert(offUOM.Unit,1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
-                    w = _UOMFactory.DeereUOMToTorraNorUOMValue(s.Width.SourceUnitOfMeasure.DomainID, s.Width.SourceValue).Convert(offUOM.Unit,1, MPS_UOM_Units.mpsUnityUnits, MPS_UOM_Units.mpsUnityUnits);
+                    x = _UOMFactory.DeereUOMToTorraNorUOMValue(s.LateralOffset.SourceUnitOfMeasure.DomainID, s.LateralOffset.SourceValue).Convert(offUOM.Unit,1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                    w = _UOMFactory.DeereUOMToTorraNorUOMValue(s.Width.SourceUnitOfMeasure.DomainID, s.Width.SourceValue).Convert(offUOM.Unit,1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     cur = x - (w / 2);
                     if (cur < minLatOff) minLatOff = cur;
                     cur = x + (w / 2);
@@ -1237,13 +1237,13 @@ namespace TorraNor.FODDs.eicFOD
                 switch (materialClass)
                 {
                     case MaterialClassification.LiqVolume:
-                        return MPS_UOM_Units.mpsVolumeDensity;
+                        return MPS_UOM_Units.uomPintPerAcre;
                     case MaterialClassification.Solids:
-                        return MPS_UOM_Units.mpsWeightedDensity;
+                        return MPS_UOM_Units.uomPoundPerAcre;
                     case MaterialClassification.LiqWeight:
-                        return MPS_UOM_Units.mpsDensity;
+                        return MPS_UOM_Units.uomPoundPerAcre;
                     default:
-                        return MPS_UOM_Units.mpsUnityUnits;
+                        return MPS_UOM_Units.uomNone;
                 }
             }
             return sensorValue.Numerator;
@@ -1276,7 +1276,7 @@ namespace TorraNor.FODDs.eicFOD
             {
                 foProd = loader.AddProductEx(name,
                     name.Length == 0 ? "Product Mix" : name,
-                    "", _UOMFactory.GetUOM2(MPS_UOM_Units.mpsPoundsPerAcre),
+                    "", _UOMFactory.GetUOM2(MPS_UOM_Units.uomPoundPerAcre),
                    FODM_ProductTypes.mpsProductType_Mix, FODM_ProductForms.mpsProductFormSolid, SolutionRateToQuantity(productMixUse.SolutionRate));
                 foProd.GUID = foProd.Key;
                 ImpsUOMValue val = SolutionRateToQuantity(productMixUse.SolutionRate);
@@ -1315,16 +1315,16 @@ namespace TorraNor.FODDs.eicFOD
                 ICropVariety crop = cropInput;
                 FODM_ProductTypes type = FODM_ProductTypes.mpsProductType_Seed;
                 FODM_ProductForms form = FODM_ProductForms.mpsProductFormSeed;
-                ImpsUOM uom = _UOMFactory.GetUOM2(MPS_UOM_Units.mpsKiloSeedsPerHectare);
+                ImpsUOM uom = _UOMFactory.GetUOM2(MPS_UOM_Units.uomKiloSeedPerHectare);
                 if (sensorValue != null)
                 {
                     // A seed given in mass units is recorded as a liquid in pounds per acre
                     // instead of kiloseeds per hectare.
-                    if (sensorValue.Domain == MPS_UOM_Domains.mpsUOM_Mass)
+                    if (sensorValue.Domain == MPS_UOM_Domains.uomDomainMassPerArea)
                     {
                         type = FODM_ProductTypes.mpsProductType_Seed;
                         form = FODM_ProductForms.mpsProductFormLiquid;
-                        uom = _UOMFactory.GetUOM2(MPS_UOM_Units.mpsLiquidPoundsPerAcre);
+                        uom = _UOMFactory.GetUOM2(MPS_UOM_Units.uomPoundPerAcre);
                     }
                 }
                 foProd = loader.AddProductEx(crop.ID.ToString(), crop.Name, "",

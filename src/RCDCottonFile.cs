@@ -133,12 +133,12 @@ namespace TorraNor.FODDs.eicFOD
             Int16 heading = 0;
             long recordNumber = _shapesRead;
 
-            ImpsUOMValue SOURCE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsIPA, MPS_UOM_Units.mpsZero);
-            ImpsUOMValue RATE_EFFECTIVE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsft, MPS_UOM_Units.mpsZero);
-            ImpsUOMValue ROLLING_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsft, MPS_UOM_Units.mpsZero);
-            ImpsUOMValue ELEVATION_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsmeter, MPS_UOM_Units.mpsZero);
-            ImpsUOMValue measure = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsIPA);
-            ImpsUOMValue turnOutMeasure = _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsPercent, MPS_UOM_Units.mpsZero);
+            ImpsUOMValue SOURCE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue RATE_EFFECTIVE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue ROLLING_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue ELEVATION_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue measure = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+            ImpsUOMValue turnOutMeasure = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
             string farmName = "";
             string cropName = "";
@@ -215,21 +215,21 @@ namespace TorraNor.FODDs.eicFOD
                             {
                                 ImpsCommodityUOM cuom = null;
                                 if (cp.Weight == null)
-                                    cuom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mpslb_M,
-                                                MPS_UOM_Units.mpslb_M,
+                                    cuom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound,
+                                                MPS_UOM_Units.uomPound,
                                                 _UOMFactory.Convert(1.0,
-                                                    _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.mpsZero),
-                                                    _UOMFactory.GetUOM(MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpslb_M)),
+                                                    _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.uomNone),
+                                                    _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound)),
 
                                                 (cp.StandardPayableMoisture == null ? 1.0 : cp.StandardPayableMoisture.SourceValue),
                                                 true,
                                                 false);
                                 else
-                                    cuom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mpslb_M,
-                                                MPS_UOM_Units.mpsBushel_56,
+                                    cuom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound,
+                                                MPS_UOM_Units.uomBushel,
                                                 _UOMFactory.Convert(cp.Weight.SourceValue,
-                                                    _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cp.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.mpsZero),
-                                                    _UOMFactory.GetUOM(MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsBushel_56)),
+                                                    _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cp.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.uomNone),
+                                                    _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomBushel)),
                                                 (cp.StandardPayableMoisture == null ? 1.0 : cp.StandardPayableMoisture.SourceValue),
                                                 false,
                                                 false);
@@ -437,12 +437,12 @@ namespace TorraNor.FODDs.eicFOD
                                         if (null != svrNum.Value)
                                         {
                                             measure.LoadValue(svrNum.Value.SourceValue,
-                                                                MPS_UOM_Units.mpslb_M,
-                                                                MPS_UOM_Units.mpsIPA);
+                                                                MPS_UOM_Units.uomPound,
+                                                                MPS_UOM_Units.uomSecond);
                                         }
                                         else
                                         {
-                                            measure.LoadValue(0.0, MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsIPA);
+                                            measure.LoadValue(0.0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
 
                                             mappableState = FODM_MappableStates.mpsNotAvailable;
                                         }
@@ -467,10 +467,10 @@ namespace TorraNor.FODDs.eicFOD
                     lonVal = lpt.Y.TargetValue;
 
                     heading = (Int16)logTaskRegion.SpatialLayer.Heading.Number.TargetValue;
-                    SOURCE_DISTANCE_UOM.LoadValue(1.0, MPS_UOM_Units.mpsIPA, MPS_UOM_Units.mpsZero);
-                    ROLLING_DISTANCE_UOM.LoadValue(logTaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.mpsfoot, MPS_UOM_Units.mpsZero);
-                    ELEVATION_UOM.LoadValue(logTaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.mpsfoot, MPS_UOM_Units.mpsZero);
-                    RATE_EFFECTIVE_DISTANCE_UOM.LoadValue(turnout, MPS_UOM_Units.mpsIn, MPS_UOM_Units.mpsZero);
+                    SOURCE_DISTANCE_UOM.LoadValue(1.0, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    ROLLING_DISTANCE_UOM.LoadValue(logTaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    ELEVATION_UOM.LoadValue(logTaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    RATE_EFFECTIVE_DISTANCE_UOM.LoadValue(turnout, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
             
                     if (isCounting == false)
                         mappableState = FODM_MappableStates.mpsNotMappable;
@@ -500,22 +500,22 @@ namespace TorraNor.FODDs.eicFOD
                 machineName = gsMachine.Name;
 
             IfoMachine machine = loader.AddMachine("GS2Picker", machineName, machineName, true, null,
-                _UOMFactory.GetUOM(MPS_UOM_Units.mpsmeter, MPS_UOM_Units.mpsZero), 0.0, 0.0, -7.0, -12.0);
+                _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0.0, 0.0, -7.0, -12.0);
 
             if (machine != null)
             {
                 IfoContainer basket = loader.AddContainer((IfoContainerParent)machine, "/Basket", "Basket", "Basket",
-                    _UOMFactory.GetUOMValue(MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsZero));
+                    _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 IfoComponent gsPicker = loader.AddComponent((IfoComponentParent)machine, "/Picker", "Picker", "Picker",
-                    _UOMFactory.GetUOM(MPS_UOM_Units.mpsmeter, MPS_UOM_Units.mpsZero),
+                    _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone),
                     0.0, 0.0, -5.0, 0.0, FODM_SourceModes.mpsProduct, FODM_SourceModes.mpsProduct);
 
                 IfoSensor measure = loader.AddSensor(gsPicker, "/CottonFlow", "CottonFlow", "Mass Flow Rate", "CottonFlow",
-                    _UOMFactory.GetUOMValue(MPS_UOM_Units.mpslb_M, MPS_UOM_Units.mpsIPA), false, true, null, basket);
+                    _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, basket);
 
                 IfoSensor sensor = loader.AddSensor(gsPicker, "/Turnout", "Turnout", "Turnout sensor", "Turnout",
-                    _UOMFactory.GetUOMValue(MPS_UOM_Units.mpsPercent, MPS_UOM_Units.mpsZero), false, true, null, null);
+                    _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone), false, true, null, null);
 
                 return machine;
             }

@@ -184,14 +184,14 @@ namespace TorraNor.FODDs.eicFOD
             long index = _shapesRead;
 
             //These are UOMs.
-            ImpsUOMValue speedVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_VelocityKmph, MPS_UOM_Units.MPS_UOM_Null);
-            ImpsUOMValue distVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_DistanceInch, MPS_UOM_Units.MPS_UOM_Null);
-            ImpsUOMValue sectionWidthVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_DistanceInch, MPS_UOM_Units.MPS_UOM_Null);
-            ImpsUOMValue elevVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_DistanceFoot, MPS_UOM_Units.MPS_UOM_Null);
-            ImpsUOMValue massFlowValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassMetricTon, MPS_UOM_Units.MPS_UOM_VelocityKmph);
-            ImpsUOMValue moistureValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MoisturePct, MPS_UOM_Units.MPS_UOM_Null);
-            ImpsUOMValue lengthOfCutValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_DistanceInch, MPS_UOM_Units.MPS_UOM_Null);
-            ImpsUOMValue inoculantDosingValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassKg, MPS_UOM_Units.MPS_UOM_Null);
+            ImpsUOMValue speedVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue distVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue sectionWidthVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue elevVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue massFlowValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+            ImpsUOMValue moistureValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
+            ImpsUOMValue lengthOfCutValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue inoculantDosingValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone);
 
             //Setup
             string productVar = "";
@@ -283,18 +283,18 @@ namespace TorraNor.FODDs.eicFOD
                                 if (crop.Weight == null)
                                 { //If there's no weight we use gst & ton as our default.
                                     uom = this._UOMFactory.GetCommodityUOM(
-                                        MPS_UOM_Units.MPS_UOM_MassMetricTon,
-                                        MPS_UOM_Units.MPS_UOM_MassMetricTon,
-                                        _UOMFactory.Convert(1.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.MPS_UOM_Null),
-                                        (_UOMFactory.GetUOM(MPS_UOM_Units.MPS_UOM_MassMetricTon, MPS_UOM_Units.MPS_UOM_MassMetricTon))),
+                                        MPS_UOM_Units.uomPound,
+                                        MPS_UOM_Units.uomPound,
+                                        _UOMFactory.Convert(1.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.uomNone),
+                                        (_UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound))),
                                         (crop.StandardPayableMoisture == null) ? 1.0 : crop.StandardPayableMoisture.SourceValue, true, false);
                                 }
                                 else
                                 {
                                     uom = this._UOMFactory.GetCommodityUOM(
-                                        MPS_UOM_Units.MPS_UOM_MassMetricTon,
-                                        MPS_UOM_Units.MPS_UOM_MassTon,
-                                        _UOMFactory.Convert(2000.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb2000ton-1"), MPS_UOM_Units.MPS_UOM_Null), (_UOMFactory.GetUOM(MPS_UOM_Units.MPS_UOM_MassMetricTon, MPS_UOM_Units.MPS_UOM_MassTon))),
+                                        MPS_UOM_Units.uomPound,
+                                        MPS_UOM_Units.uomShortTon,
+                                        _UOMFactory.Convert(2000.0, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb2000ton-1"), MPS_UOM_Units.uomNone), (_UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomShortTon))),
                                         (crop.StandardPayableMoisture == null) ? 1.0 : crop.StandardPayableMoisture.SourceValue, true, false);
                                 }
                                 forageProduct = loader.AddProductEx(
@@ -508,12 +508,12 @@ namespace TorraNor.FODDs.eicFOD
                                             // The source value is loaded as pounds per km/h of
                                             // travel, and the sensor value converts it to its own
                                             // unit.
-                                            massFlowValue.LoadValue(value.Value.SourceValue, MPS_UOM_Units.MPS_UOM_MassPound, MPS_UOM_Units.MPS_UOM_VelocityKmph);
+                                            massFlowValue.LoadValue(value.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                         }
                                         else
                                         {
                                             //Try Loading with 0
-                                            massFlowValue.LoadValue(0, MPS_UOM_Units.MPS_UOM_MassPound, MPS_UOM_Units.MPS_UOM_VelocityKmph);
+                                            massFlowValue.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
                                         }
 
@@ -525,12 +525,12 @@ namespace TorraNor.FODDs.eicFOD
                                         //Load Moisture sensor
                                         if (null != value.Value)
                                         {
-                                            moistureValue.LoadValue(value.Value.SourceValue, MPS_UOM_Units.MPS_UOM_MoisturePct, MPS_UOM_Units.MPS_UOM_Null);
+                                            moistureValue.LoadValue(value.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                         }
                                         else
                                         {
                                             //Try Loading with 0
-                                            moistureValue.LoadValue(0, MPS_UOM_Units.MPS_UOM_MoisturePct, MPS_UOM_Units.MPS_UOM_Null);
+                                            moistureValue.LoadValue(0, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                             state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
                                         }
                                     }
@@ -541,12 +541,12 @@ namespace TorraNor.FODDs.eicFOD
                                         //Load LengthOfCut sensor
                                         if (null != value.Value)
                                         {
-                                            lengthOfCutValue.LoadValue(value.Value.SourceValue, MPS_UOM_Units.MPS_UOM_DistanceMilliMeter, MPS_UOM_Units.MPS_UOM_Null);
+                                            lengthOfCutValue.LoadValue(value.Value.SourceValue, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
                                         }
                                         else
                                         {
                                             //Try Loading with 0
-                                            lengthOfCutValue.LoadValue(0, MPS_UOM_Units.MPS_UOM_DistanceMilliMeter, MPS_UOM_Units.MPS_UOM_Null);
+                                            lengthOfCutValue.LoadValue(0, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
                                             state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
                                         }
                                     }
@@ -560,12 +560,12 @@ namespace TorraNor.FODDs.eicFOD
                                             // The unit is taken from a freshly built kg value on
                                             // each reading, and the reading is loaded as kg per
                                             // liter.
-                                            inoculantDosingValue.LoadValue(value.Value.SourceValue, (_UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassKg, MPS_UOM_Units.MPS_UOM_Null)).Unit, MPS_UOM_Units.MPS_UOM_ProductionAmountLiter);
+                                            inoculantDosingValue.LoadValue(value.Value.SourceValue, (_UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone)).Unit, MPS_UOM_Units.uomLiter);
                                         }
                                         else
                                         {
                                             //Try Loading with 0
-                                            inoculantDosingValue.LoadValue(0, (_UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassKg, MPS_UOM_Units.MPS_UOM_Null)).Unit, MPS_UOM_Units.MPS_UOM_ProductionAmountLiter);
+                                            inoculantDosingValue.LoadValue(0, (_UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone)).Unit, MPS_UOM_Units.uomLiter);
                                             state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
                                         }
                                     }
@@ -601,10 +601,10 @@ namespace TorraNor.FODDs.eicFOD
                     heading = (short)((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Heading).Number.TargetValue;
 
                     //Load Spatial Readings.
-                    speedVal.LoadValue(1, MPS_UOM_Units.MPS_UOM_VelocityKmph, MPS_UOM_Units.MPS_UOM_Null);
-                    distVal.LoadValue(((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.MPS_UOM_DistanceMeter, MPS_UOM_Units.MPS_UOM_Null);
-                    elevVal.LoadValue(((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.MPS_UOM_DistanceMeter, MPS_UOM_Units.MPS_UOM_Null);
-                    sectionWidthVal.LoadValue(sectionWidth, MPS_UOM_Units.MPS_UOM_DistanceCentiMeter, MPS_UOM_Units.MPS_UOM_Null);
+                    speedVal.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    distVal.LoadValue(((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    elevVal.LoadValue(((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    sectionWidthVal.LoadValue(sectionWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
 
                     //Update recording state and mappable state.
@@ -645,21 +645,21 @@ namespace TorraNor.FODDs.eicFOD
 
             // The machine is always added under the same model key. If AddMachine returns null,
             // the existing record is looked up by that model key.
-            ifoMachine = loader.AddMachine(simpleMachineModel, simpleMachineName, simpleMachineName, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.MPS_UOM_DistanceFoot, MPS_UOM_Units.MPS_UOM_Null), 0, 0, -7, -12);
+            ifoMachine = loader.AddMachine(simpleMachineModel, simpleMachineName, simpleMachineName, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -7, -12);
 
             if (ifoMachine != null)
             {
                 //Setup A Container for the Grain Tank.
-                IfoContainer ifoContainer = loader.AddContainer((IfoContainerParent)ifoMachine, "/" + "GrainTank", "GrainTank", "GrainTank", this._UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassMetricTon, MPS_UOM_Units.MPS_UOM_Null));
+                IfoContainer ifoContainer = loader.AddContainer((IfoContainerParent)ifoMachine, "/" + "GrainTank", "GrainTank", "GrainTank", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 //Setup A Component for the Separator.
-                IfoComponent ifoComponent = loader.AddComponent((IfoComponentParent)ifoMachine, "/" + "Separator", "Separator", "Combine separator", this._UOMFactory.GetUOM(MPS_UOM_Units.MPS_UOM_DistanceFoot, MPS_UOM_Units.MPS_UOM_Null), 0, 0, -5, 0, FODM_SourceModes.FODM_SMODE_OPT, FODM_SourceModes.FODM_SMODE_OPT);
+                IfoComponent ifoComponent = loader.AddComponent((IfoComponentParent)ifoMachine, "/" + "Separator", "Separator", "Combine separator", this._UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0, FODM_SourceModes.FODM_SMODE_OPT, FODM_SourceModes.FODM_SMODE_OPT);
 
                 //Setup 4 Sensors for the Separator
-                IfoSensor ifoSensorMassFlow = loader.AddSensor(ifoComponent, "/" + "MassFlow", "Mass Flow", "Mass Flow Rate", "GrainFlow", this._UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassMetricTon, MPS_UOM_Units.MPS_UOM_VelocityKmph), false, true, null, ifoContainer);
-                IfoSensor ifoSensorMoisture = loader.AddSensor(ifoComponent, "/" + "Moisture", "Moisture", "Moisture sensor", "GrainMoisture", this._UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MoisturePct, MPS_UOM_Units.MPS_UOM_Null), false, true, null, null);
-                IfoSensor ifoSensorLengthOfCut = loader.AddSensor(ifoComponent, "/" + "LengthOfCut", "Length Of Cut", "Length Of Cut Rate", "LengthOfCut", this._UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_DistanceInch, MPS_UOM_Units.MPS_UOM_Null), false, true, null, null);
-                IfoSensor ifoSensorInoculantDosing = loader.AddSensor(ifoComponent, "/" + "InoculantDosing", "Inoculant Dosing", "Inoculant Dosing", "InoculantDosing", this._UOMFactory.GetUOMValue(MPS_UOM_Units.MPS_UOM_MassKg, MPS_UOM_Units.MPS_UOM_Null), false, true, null, null);
+                IfoSensor ifoSensorMassFlow = loader.AddSensor(ifoComponent, "/" + "MassFlow", "Mass Flow", "Mass Flow Rate", "GrainFlow", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, ifoContainer);
+                IfoSensor ifoSensorMoisture = loader.AddSensor(ifoComponent, "/" + "Moisture", "Moisture", "Moisture sensor", "GrainMoisture", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone), false, true, null, null);
+                IfoSensor ifoSensorLengthOfCut = loader.AddSensor(ifoComponent, "/" + "LengthOfCut", "Length Of Cut", "Length Of Cut Rate", "LengthOfCut", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone), false, true, null, null);
+                IfoSensor ifoSensorInoculantDosing = loader.AddSensor(ifoComponent, "/" + "InoculantDosing", "Inoculant Dosing", "Inoculant Dosing", "InoculantDosing", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone), false, true, null, null);
 
                 return ifoMachine;
             }

@@ -172,12 +172,12 @@ namespace TorraNor.FODDs.eicFOD
             short angle = 0;
             long siteCount = _shapesRead; // Running site count for the file's blocks, used to help call back indicate progress.
 
-            ImpsUOMValue heading = _UOMFactory.GetUOMValue(MPS_UOM_Units.kg_per_s, MPS_UOM_Units.Na);
-            ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.length, MPS_UOM_Units.Na);
-            ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue(MPS_UOM_Units.length, MPS_UOM_Units.Na);
-            ImpsUOMValue elevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.count, MPS_UOM_Units.Na);
-            ImpsUOMValue yield = _UOMFactory.GetUOMValue(MPS_UOM_Units.mass_flow, MPS_UOM_Units.kg_per_s);
-            ImpsUOMValue moisture = _UOMFactory.GetUOMValue(MPS_UOM_Units.relative_humidity, MPS_UOM_Units.Na);
+            ImpsUOMValue heading = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue elevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue yield = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+            ImpsUOMValue moisture = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
             // information that the site looses track of for use along the way.
             String loadNumber = "";
@@ -270,16 +270,16 @@ namespace TorraNor.FODDs.eicFOD
                                 // takes a moisture of 1.0.
                                 if (cropElement.Weight == null)
                                 {
-									uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.mass_flow,
-										_UOMFactory.Convert(1, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.Na),
-                                            _UOMFactory.GetUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.mass_flow)),
+									uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound,
+										_UOMFactory.Convert(1, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.uomNone),
+                                            _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound)),
                                                 cropElement.StandardPayableMoisture == null ? 1.0 : cropElement.StandardPayableMoisture.SourceValue, true, false);
                                 }
                                 else
                                 {
-									uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.bu1bu48_minus1lb1lb48_minus1,
-										_UOMFactory.Convert(cropElement.Weight.SourceValue, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cropElement.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.Na),
-                                            _UOMFactory.GetUOM(MPS_UOM_Units.mass_flow, MPS_UOM_Units.bu1bu48_minus1lb1lb48_minus1)),
+									uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomBushel,
+										_UOMFactory.Convert(cropElement.Weight.SourceValue, _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cropElement.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.uomNone),
+                                            _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomBushel)),
                                                 cropElement.StandardPayableMoisture == null ? 1.0 : cropElement.StandardPayableMoisture.SourceValue, true, false);
                                 }
 
@@ -481,11 +481,11 @@ namespace TorraNor.FODDs.eicFOD
                                         // Load the status and data into MS objects for the site.
                                         if (null != num.Value)
                                         {
-                                            yield.LoadValue(num.Value.SourceValue, MPS_UOM_Units.mass, MPS_UOM_Units.kg_per_s);
+                                            yield.LoadValue(num.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                         }
                                         else
                                         {
-                                            yield.LoadValue(0, MPS_UOM_Units.mass, MPS_UOM_Units.kg_per_s);
+                                            yield.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             // A missing yield value is stored as 0 and the site is
                                             // flagged as mapped-missing rather than dropped.
                                             iMapState = FODM_MappableStates.fodmMappedMissing;
@@ -495,11 +495,11 @@ namespace TorraNor.FODDs.eicFOD
                                     {
                                         if (null != num.Value)
                                         {
-                                            moisture.LoadValue(num.Value.SourceValue, MPS_UOM_Units.relative_humidity, MPS_UOM_Units.Na);
+                                            moisture.LoadValue(num.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                         }
                                         else
                                         {
-                                            moisture.LoadValue(0, MPS_UOM_Units.relative_humidity, MPS_UOM_Units.Na);
+                                            moisture.LoadValue(0, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                             iMapState = FODM_MappableStates.fodmMappedMissing;
                                         }
                                     }
@@ -536,10 +536,10 @@ namespace TorraNor.FODDs.eicFOD
                         y = spatialPt.Y.TargetValue;
                         angle = (short)(taskRegion.SpatialLayer.Heading.Number.TargetValue);
 
-                        heading.LoadValue(1, MPS_UOM_Units.kg_per_s, MPS_UOM_Units.Na);
-                        distance.LoadValue((taskRegion.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.length_medium, MPS_UOM_Units.Na);
-                        elevation.LoadValue((taskRegion.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.length_medium, MPS_UOM_Units.Na);
-                        deltaDistance.LoadValue(sectionWidth, MPS_UOM_Units.length_short, MPS_UOM_Units.Na);
+                        heading.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                        distance.LoadValue((taskRegion.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                        elevation.LoadValue((taskRegion.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                        deltaDistance.LoadValue(sectionWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                         // A shape logged while no yield section was recording is kept but marked
                         // as watch instead of editable.
@@ -575,21 +575,21 @@ namespace TorraNor.FODDs.eicFOD
 
             // Every log registers the machine under the fixed name GS2Combine; only the
             // description takes the logged machine's name.
-            mach = loader.AddMachine(machineName, machineDescription, machineDescription, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.count, MPS_UOM_Units.Na), 0, 0, -7.0, -12.0);
+            mach = loader.AddMachine(machineName, machineDescription, machineDescription, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -7.0, -12.0);
 
             // A null from AddMachine is taken to mean the machine already exists, so it is looked
             // up by name and its container, component and sensors are not added again.
             if (mach != null)
             {
-                IfoContainer container = loader.AddContainer((IfoContainerParent)mach, "/GrainTank", "GrainTank", "GrainTank", _UOMFactory.GetUOMValue(MPS_UOM_Units.mass_flow, MPS_UOM_Units.Na));
+                IfoContainer container = loader.AddContainer((IfoContainerParent)mach, "/GrainTank", "GrainTank", "GrainTank", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 IfoComponent component = loader.AddComponent((IfoComponentParent)mach, "/Separator", "Separator", "Combine separator",
-                  _UOMFactory.GetUOM(MPS_UOM_Units.count, MPS_UOM_Units.Na), 0, 0, -5, 0, FODM_SourceModes.fodmSourceReadOnly, FODM_SourceModes.fodmSourceReadOnly);
+                  _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0, FODM_SourceModes.fodmSourceReadOnly, FODM_SourceModes.fodmSourceReadOnly);
 
                 // Grain flow is created before moisture so the region's sensor uses come out as
                 // index 1 and 2 in that order.
-                IfoSensor grain = loader.AddSensor(component, "/GrainFlow", "Grain Flow", "Mass Flow Rate", "GrainFlow", _UOMFactory.GetUOMValue(MPS_UOM_Units.mass_flow, MPS_UOM_Units.kg_per_s), false, true, null, container);
-                IfoSensor moisture = loader.AddSensor(component, "/GrainMoisture", "Moisture", "Moisture sensor", "GrainMoisture", _UOMFactory.GetUOMValue(MPS_UOM_Units.relative_humidity, MPS_UOM_Units.Na), false, true, null, null);
+                IfoSensor grain = loader.AddSensor(component, "/GrainFlow", "Grain Flow", "Mass Flow Rate", "GrainFlow", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, container);
+                IfoSensor moisture = loader.AddSensor(component, "/GrainMoisture", "Moisture", "Moisture sensor", "GrainMoisture", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone), false, true, null, null);
 
                 return mach;
             }

@@ -91,8 +91,8 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
         {
             StartResponse();
             // The grid size in metres, whatever unit the host gave it in.
-            double dCellSize = oGridSize.Convert(MPS_UOM_Units.MPS_UOM_UNITS_GRID_CELL_SIZE_METER, 1.0,
-                                                 MPS_UOM_Units.MPS_UOM_UNITS_NONE, MPS_UOM_Units.MPS_UOM_UNITS_NONE);
+            double dCellSize = oGridSize.Convert(MPS_UOM_Units.uomMeter, 1.0,
+                                                 MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
             if (!(dCellSize > 0))
                 throw new ArgumentException("The grid size must be more than 0: " + oGridSize.Value.ToString(CultureInfo.InvariantCulture));
 
@@ -403,7 +403,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
             if (sUnit == null)
             {
                 sUnit = AreaUnits[0];
-                dValue = area.Convert(_UOMFactory.DeereUOMToTorraNor(sUnit), 1.0, MPS_UOM_Units.MPS_UOM_UNITS_NONE, MPS_UOM_Units.MPS_UOM_UNITS_NONE);
+                dValue = area.Convert(_UOMFactory.DeereUOMToTorraNor(sUnit), 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
             }
             XmlElement element = field.OwnerDocument.CreateElement("Area", SetupNamespace);
             element.SetAttribute("value", dValue.ToString("R", CultureInfo.InvariantCulture));

@@ -220,7 +220,7 @@ namespace TorraNor.FODDs.eicFOD
       // With no saved key the grid size defaults to 30 m.
       if (oKey == null)
       {
-        m_oGridSize = factory.GetUOMValueEx(COM.UOM.MPS_UOM_Units.mpsUOM_mm, COM.UOM.MPS_UOM_Units.mpsUOM_NoUOM, 30.0);
+        m_oGridSize = factory.GetUOMValueEx(COM.UOM.MPS_UOM_Units.uomMeter, COM.UOM.MPS_UOM_Units.uomNone, 30.0);
       }
       else
       {
@@ -228,8 +228,8 @@ namespace TorraNor.FODDs.eicFOD
         // invariant-culture text, so "30.5" reads back the same whatever the regional settings;
         // this mirrors how Publish writes them.
         m_oGridSize = factory.GetUOMValueEx(
-          (COM.UOM.MPS_UOM_Units) (Convert.ToInt32(oKey.GetValue("GridSizeUnit", COM.UOM.MPS_UOM_Units.mpsUOM_mm))),
-          COM.UOM.MPS_UOM_Units.mpsUOM_NoUOM,
+          (COM.UOM.MPS_UOM_Units) (Convert.ToInt32(oKey.GetValue("GridSizeUnit", COM.UOM.MPS_UOM_Units.uomMeter))),
+          COM.UOM.MPS_UOM_Units.uomNone,
           Convert.ToDouble(oKey.GetValue("GridSize", "30"), 
           System.Globalization.NumberFormatInfo.InvariantInfo));
         oKey.Close();

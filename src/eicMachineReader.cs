@@ -972,12 +972,12 @@ namespace TorraNor.FODDs.eicFOD
                     if (materialClassification.Equals("Liquid"))
                     {
                         form = FODM_ProductForms.FODM_ProductForm_Liquid;
-                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.ENG_Unit_Volume, MPS_UOM_Units.ENG_Unit_Area);
+                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomAcre);
                     }
                     else if (materialClassification.Equals("Dry"))
                     {
                         form = FODM_ProductForms.FODM_ProductForm_Dry;
-                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.ENG_Unit_Mass, MPS_UOM_Units.ENG_Unit_Area);
+                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomAcre);
                     }
 
                     if (sourceUOM != null)
@@ -1023,12 +1023,12 @@ namespace TorraNor.FODDs.eicFOD
                     if (materialClassification.Equals("Liquid"))
                     {
                         form = FODM_ProductForms.FODM_ProductForm_Liquid;
-                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.ENG_Unit_Volume, MPS_UOM_Units.ENG_Unit_Area);
+                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomAcre);
                     }
                     else if (materialClassification.Equals("Dry"))
                     {
                         form = FODM_ProductForms.FODM_ProductForm_Dry;
-                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.ENG_Unit_Mass, MPS_UOM_Units.ENG_Unit_Area);
+                        sourceUOM = _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomAcre);
                     }
 
                     if (sourceUOM != null)
@@ -1066,8 +1066,8 @@ namespace TorraNor.FODDs.eicFOD
                 // Crops without a positive id are skipped.
                 if (id > 0)
                 {
-                    ImpsUOM uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.ENG_Unit_Mass,
-                                                              MPS_UOM_Units.ENG_Unit_Weight,
+                    ImpsUOM uom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound,
+                                                              MPS_UOM_Units.uomBushel,
                                                               56.0,
                                                               15.5,
                                                               true, false) as ImpsUOM;
@@ -1100,11 +1100,11 @@ namespace TorraNor.FODDs.eicFOD
                             }
                             brdStr = brdStr + (String)Common.XML_ValueFromAttribute("name", variety, "");
                             IfoProduct theProduct = loader.AddProductEx(theID.ToString(), brdStr, "",
-                                _UOMFactory.GetUOM2(MPS_UOM_Units.FODM_Unit_Seed),
+                                _UOMFactory.GetUOM2(MPS_UOM_Units.uomSeed),
                                 FODM_ProductTypes.FODM_ProductType_Seed,
                                 FODM_ProductForms.FODM_ProductForm_Seed, null);
                             theProduct.GUID = theProduct.Key;
-                            theProduct.AssignUnits(_UOMFactory.GetUOM2(MPS_UOM_Units.PPD_Unit_Count), _UOMFactory.GetUOMValueEx(MPS_UOM_Units.FODM_Unit_Seed, MPS_UOM_Units.PPD_Unit_Count, 80000), _UOMFactory.GetUOM2(MPS_UOM_Units.PPD_Unit_Count), _UOMFactory.GetUOMValueEx(MPS_UOM_Units.FODM_Unit_Seed, MPS_UOM_Units.PPD_Unit_Count, 80000));
+                            theProduct.AssignUnits(_UOMFactory.GetUOM2(MPS_UOM_Units.uomCount), _UOMFactory.GetUOMValueEx(MPS_UOM_Units.uomSeed, MPS_UOM_Units.uomCount, 80000), _UOMFactory.GetUOM2(MPS_UOM_Units.uomCount), _UOMFactory.GetUOMValueEx(MPS_UOM_Units.uomSeed, MPS_UOM_Units.uomCount, 80000));
                             // Links the seed product back to its crop through the crop's "C:" key.
                             theProduct.SubType = crop.Key;
                         }

@@ -93,15 +93,15 @@ namespace TorraNor.FODDs.eicFOD
             ImpsUOMFactory oUOMFactory = (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
             if (oKey == null)
             {
-                m_oGridSize = oUOMFactory.GetUOMValueEx(MPS_UOM_Units.MPS_UOM_UNITS_GRID_CELL_SIZE_METER, MPS_UOM_Units.MPS_UOM_UNITS_NONE, 30);
+                m_oGridSize = oUOMFactory.GetUOMValueEx(MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone, 30);
             }
             else
             {
                 // The unit is stored as the enum's integer in string form and the size in
                 // invariant culture, matching what Publish writes, so "30.5" reads back the same
                 // under any locale.
-                m_oGridSize = oUOMFactory.GetUOMValueEx((MPS_UOM_Units)Convert.ToInt32(oKey.GetValue("GridSizeUnit", MPS_UOM_Units.MPS_UOM_UNITS_GRID_CELL_SIZE_METER)),
-                    MPS_UOM_Units.MPS_UOM_UNITS_NONE, Convert.ToDouble(oKey.GetValue("GridSize", "30"), NumberFormatInfo.InvariantInfo));
+                m_oGridSize = oUOMFactory.GetUOMValueEx((MPS_UOM_Units)Convert.ToInt32(oKey.GetValue("GridSizeUnit", MPS_UOM_Units.uomMeter)),
+                    MPS_UOM_Units.uomNone, Convert.ToDouble(oKey.GetValue("GridSize", "30"), NumberFormatInfo.InvariantInfo));
                 oKey.Close();
             }
 

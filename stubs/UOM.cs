@@ -15,12 +15,7 @@ using System.Runtime.InteropServices;
 
 namespace TorraNor.COM.UOM
 {
-	/// <summary>
-	/// Units. The uom* members are the units themselves; every other member is the spelling one file
-	/// of the plug-in uses for one of them. Spellings of one role share its unit (the roles follow
-	/// shared/notes: the GS2 and GS3 twins of each reader are lined up line by line; where the code
-	/// makes the unit plain, the code decides). Many spellings do not name their unit.
-	/// </summary>
+	/// <summary>Units: simple units by dimension, then compound units (numerator per denominator).</summary>
 	public enum MPS_UOM_Units
 	{
 		uomNone = 0,
@@ -93,127 +88,6 @@ namespace TorraNor.COM.UOM
 		uomMilePerHour = 140,
 		uomKilometerPerHour = 141,
 		uomMeterPerSecond = 142,
-
-		// role "no unit" (the denominator of plain values)
-		Na = uomNone,                                   // RCDGrainFile
-		impsUOMDimensionless = uomNone,                 // GS3RCDGrainFile
-		mpsZero = uomNone,                              // RCDCottonFile
-		mps_uom_Unknown = uomNone,                      // GS3RCDCottonFile
-		MPS_UOM_Null = uomNone,                         // RCDForageFile
-		Mps_Uom_Unit_None = uomNone,                    // GS3RCDForageFile
-		mpsUnityUnits = uomNone,                        // RCDAppFile
-		impsUnitless = uomNone,                         // GS3RCDAppFile
-		MPS_UOM_UNITS_NONE = uomNone,                   // eicWriter
-		mpsUOM_NoUOM = uomNone,                         // eicGS3Writer
-
-		// role "second": the constant 1 per site, the flow denominator, elapsed and sample time
-		kg_per_s = uomSecond,
-		impsUOMDimensionlessUnit = uomSecond,
-		mpsIPA = uomSecond,
-		mps_uom_Sec = uomSecond,
-		MPS_UOM_VelocityKmph = uomSecond,
-		Mps_Uom_Derivative_Time = uomSecond,
-		mpsSeconds = uomSecond,
-		impsCounting = uomSecond,
-
-		// role "pound": grain tank, commodity mass, flow numerator (as created and as loaded)
-		mass_flow = uomPound,
-		impsUOMMass_lb = uomPound,
-		mpslb_M = uomPound,
-		mps_uom_Lb = uomPound,
-		MPS_UOM_MassMetricTon = uomPound,
-		Mps_Uom_Mass = uomPound,
-		mass = uomPound,
-		impsUOMMassPerLength_lbPerft = uomPound,
-		mps_uom_Mg = uomPound,
-		MPS_UOM_MassPound = uomPound,
-		ENG_Unit_Mass = uomPound,                       // eicMachineReader: crops (56 lb per bushel)
-		impsPound = uomPound,                           // GS3RCDAppFile: base of "Pound-Force"
-
-		// role "bulk unit of the commodity": bushel (grain, cotton, setup); forage uses the short
-		// ton, as its conversion "lb2000ton-1" says
-		bu1bu48_minus1lb1lb48_minus1 = uomBushel,
-		impsUOMMass_bu = uomBushel,
-		mpsBushel_56 = uomBushel,
-		mps_uom_Bu = uomBushel,
-		ENG_Unit_Weight = uomBushel,
-		MPS_UOM_MassTon = uomShortTon,
-		Mps_Uom_Set_Mass = uomShortTon,
-
-		// role "percent": moisture, turnout
-		relative_humidity = uomPercent,
-		impsUOMMassPointZeroOne_Percent = uomPercent,
-		mpsPercent = uomPercent,
-		mps_uom_Percent = uomPercent,
-		MPS_UOM_MoisturePct = uomPercent,
-		Mps_Uom_Unit_Percent = uomPercent,
-
-		// role "inch": distance and width as created; the application readers load the machine's
-		// width, held in "in", with it
-		length = uomInch,
-		impsUOMLength_m = uomInch,
-		mpsft = uomInch,
-		mps_uom_M = uomInch,
-		MPS_UOM_DistanceInch = uomInch,
-		Mps_Uom_Base_Length = uomInch,
-		mpsFeet = uomInch,
-		impsIn = uomInch,
-
-		// role "foot": elevation as created, machine and component offsets (-7, -12, -5)
-		count = uomFoot,
-		impsUOMLength_dm = uomFoot,
-		mpsmeter = uomFoot,
-		mps_uom_Ft = uomFoot,
-		MPS_UOM_DistanceFoot = uomFoot,
-		Mps_Uom_Length = uomFoot,
-		mpsMeters = uomFoot,
-		impsWattHourPerAcre = uomFoot,
-
-		// role "metre": distance and elevation as loaded from the card; the GS2 and GS3 publishers' grid
-		length_medium = uomMeter,
-		impsUOMLength_ft = uomMeter,
-		mpsfoot = uomMeter,
-		mps_uom_Mm = uomMeter,
-		MPS_UOM_DistanceMeter = uomMeter,
-		Mps_Uom_Unit_Meter = uomMeter,
-		MPS_UOM_UNITS_GRID_CELL_SIZE_METER = uomMeter,
-		mpsUOM_mm = uomMeter,
-
-		// role "centimetre": the summed section width, section widths (mm) divided by 10
-		length_short = uomCentimeter,
-		impsUOMLength_cm = uomCentimeter,
-		mpsIn = uomCentimeter,
-		mps_uom_Cm = uomCentimeter,
-		MPS_UOM_DistanceCentiMeter = uomCentimeter,
-
-		// millimetre: forage length of cut
-		MPS_UOM_DistanceMilliMeter = uomMillimeter,
-		Mps_Uom_Unit_Millimeter = uomMillimeter,
-
-		// forage inoculant: gallons (per litre of crop)
-		MPS_UOM_MassKg = uomGallon,
-		Mps_Uom_Unit_Gallon = uomGallon,
-		MPS_UOM_ProductionAmountLiter = uomLiter,
-		Mps_Uom_Unit_USSGallon = uomLiter,
-
-		// setup reader: liquid products per area, seeds, seed units
-		ENG_Unit_Volume = uomGallon,
-		ENG_Unit_Area = uomAcre,
-		FODM_Unit_Seed = uomSeed,
-		PPD_Unit_Count = uomCount,
-
-		// application readers: product units
-		mpsCount = uomCount,                            // a column in "N" (GS2)
-		impsLbsPerAcre = uomPoundPerAcre,               // dry products, seed by mass
-		mpsWeightedDensity = uomPoundPerAcre,           // solids
-		mpsDensity = uomPoundPerAcre,                   // liquids by weight
-		mpsLiquidPoundsPerAcre = uomPoundPerAcre,       // seed by mass
-		mpsPoundsPerAcre = uomPoundPerAcre,             // GS2 mix
-		impsPintsPerAcre = uomPintPerAcre,              // liquids, GS3 mix
-		mpsVolumeDensity = uomPintPerAcre,              // liquids by volume
-		impsCubicFtPerAcre = uomCubicFootPerAcre,       // gases
-		impsSeedsPerAcre = uomSeedPerAcre,              // GS3 seed
-		mpsKiloSeedsPerHectare = uomKiloSeedPerHectare, // GS2 seed
 	}
 
 	/// <summary>What a unit measures. A compound unit's domain comes from its numerator and
@@ -238,10 +112,6 @@ namespace TorraNor.COM.UOM
 		uomDomainVolumePerTime = 15,
 		uomDomainMassPerVolume = 16,
 		uomDomainOther = 99,
-
-		// the application readers' test "is the seed rate given by mass" (per area)
-		impsMassPerArea = uomDomainMassPerArea,         // GS3RCDAppFile
-		mpsUOM_Mass = uomDomainMassPerArea,             // RCDAppFile
 	}
 
 	public interface ImpsUOMFactory
