@@ -182,7 +182,7 @@ namespace Host
 				{
 					publisher.GridSize.Value = double.Parse(gridSize, System.Globalization.CultureInfo.InvariantCulture);
 					result = publisher.Publish(summaryLoader.Summary,
-						gs3 ? FODM_PublishMasks.fodPublishMaskCustom1 : FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE,
+						gs3 ? FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE : FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE,
 						FODM_PublishFlags.FODM_NO_PUBLISH_FLAGS);
 				}
 			}

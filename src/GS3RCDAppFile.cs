@@ -130,7 +130,7 @@ namespace TorraNor.FODDs.eicFOD
         {
             bool ret = true;
 
-            FODM_MappableStates state = FODM_MappableStates.fodmMappableStateInside;
+            FODM_MappableStates state = FODM_MappableStates.mpsMappable;
             bool eapplied = true;
             double sec_diff = 0;
             double longitude = 0;
@@ -189,7 +189,7 @@ namespace TorraNor.FODDs.eicFOD
                             ret = callback.Progress(progress);
                         }
                     }
-                    state = FODM_MappableStates.fodmMappableStateInside;
+                    state = FODM_MappableStates.mpsMappable;
                     double totalWidth = 0;
                     int onCount = 0;
                     int total = 0;
@@ -244,19 +244,19 @@ namespace TorraNor.FODDs.eicFOD
                     // site starts as Inside.
                     if (!eapplied)
                     {
-                        state = FODM_MappableStates.fodmMappableStateOutside;
+                        state = FODM_MappableStates.mpsNotMappable;
                     }
                     else if (valRateC.Value == 0)
                     {
-                        state = FODM_MappableStates.fodmMappableStateSystemError;
+                        state = FODM_MappableStates.mpsIdle;
                     }
                     else if ((valRateA.Value < 12) || (valRateF.Value < 12))
                     {
-                        state = FODM_MappableStates.fodmMappableStateSystemError;
+                        state = FODM_MappableStates.mpsIdle;
                     }
                     else if ((valRateA.Value / valRateC.Value) > 600)
                     {
-                        state = FODM_MappableStates.fodmMappableStatePaused;
+                        state = FODM_MappableStates.mpsOutOfBounds;
                     }
                     regionLoader.AddFCDSite(longitude, latitude, sec_diff, state, eapplied,
                         heading,
@@ -297,12 +297,12 @@ namespace TorraNor.FODDs.eicFOD
                 {
 
                     // Each farm is added; foFarm ends up holding only the last farm added.
-                    foFarm = loader.AddDomain(farm.ID.ToString(), farm.Name, MPS_DomainTypes.impsDomainTypeFarm, "", "");
+                    foFarm = loader.AddDomain(farm.ID.ToString(), farm.Name, FODM_DomainTypes.FODM_DomainType_Farm, "", "");
                 }
                 foreach (IField field in setup.Fields)
                 {
                     IField iField = field;
-                    foField = loader.AddDomain(iField.ID.ToString(), iField.Name, MPS_DomainTypes.impsDomainTypeField, iField.Farm.ID.ToString(), "");
+                    foField = loader.AddDomain(iField.ID.ToString(), iField.Name, FODM_DomainTypes.FODM_DomainType_Field, iField.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
                         foField.BoundaryWKT = eicMachineReader.ReadBoundary(iField.ID, _fullPath,JohnDeere.EIC.ModelsImpl.Factories.GS2ModelFactory.Create(_folder, new Guid()));
@@ -459,7 +459,7 @@ namespace TorraNor.FODDs.eicFOD
                             }
                             if (product != null)
                             {
-                                if (product.ProductType != FODM_ProductTypes.impsProdMix)
+                                if (product.ProductType != FODM_ProductTypes.mpsProductType_Mix)
                                 {
                                     IfoProductUse productUse = regionLoader.Region.ProductUses[product.Key];
                                     if (productUse == null)
@@ -751,7 +751,7 @@ namespace TorraNor.FODDs.eicFOD
                 if (seedCount > 1)
                 {
                     seedingComp = loader.AddComponent((IfoComponentParent)machine,
-                        "Seeding", "Seeding", "", offUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.impsComponentDiscrete, FODM_SourceModes.impsComponentConfigured);
+                        "Seeding", "Seeding", "", offUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
                     seedingCont = loader.AddContainer((IfoContainerParent)machine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 }
                 int OperationCounter = 0;
@@ -772,18 +772,18 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         parent = (IfoComponentParent)machine;
                     }
-                    FODM_SourceModes source = FODM_SourceModes.impsComponentDiscrete;
+                    FODM_SourceModes source = FODM_SourceModes.mpsManualEntry;
                     // An infinite width means the operation had no rate sections, so it takes the
                     // machine width and is marked as machine-sourced.
                     if (double.IsInfinity(width))
                     {
                         width = machine.MaxWidth.Value;
-                        source = FODM_SourceModes.impsComponentMachine;
+                        source = FODM_SourceModes.mpsMachine;
                     }
                     IfoComponent comp = loader.AddComponent(parent,
                         log.OperationClass.ToString() + log.ID.ToString(), log.OperationClass.ToString().Substring(3), "",
                         offUOM, latOff, width, inlOff, 0,
-                         source , FODM_SourceModes.impsComponentConfigured);
+                         source , FODM_SourceModes.mpsNone);
                     if (comp != null)
                     {
                         IfoContainerParent parent2 = null;
@@ -957,7 +957,7 @@ namespace TorraNor.FODDs.eicFOD
                             IfoComponent lineComponent = loader.AddComponent((IfoComponentParent)subComponent,
                                 devKey + section.ID.ToString(), devKey + section.ID.ToString(), "",
                                 offUOM, lo, width, 0, 0,
-                                FODM_SourceModes.impsComponentDiscrete, FODM_SourceModes.impsComponentConfigured);
+                                FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
 
                             if (lineComponent != null)
                             {
@@ -978,7 +978,7 @@ namespace TorraNor.FODDs.eicFOD
                     IfoComponent lineComponent = loader.AddComponent((IfoComponentParent)subComponent,
                         devKey + section.ID.ToString(), devKey + section.ID.ToString(), "",
                         offUOM, lo, width, 0, 0,
-                        FODM_SourceModes.impsComponentDiscrete, FODM_SourceModes.impsComponentConfigured);
+                        FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
 
                     if (lineComponent != null)
                     {
@@ -1007,7 +1007,7 @@ namespace TorraNor.FODDs.eicFOD
                 subComponent = loader.AddComponent((IfoComponentParent)component,
                     logOperation.OperationClass.ToString() + ":" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), logOperation.OperationClass.ToString().Substring(3), "",
                     offUOM, latOff, width, inlOff, 0,
-                    FODM_SourceModes.impsComponentDiscrete, FODM_SourceModes.impsComponentConfigured);
+                    FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
                 subContainer = loader.AddContainer((IfoContainerParent)container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(),
                     "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 subContainer.XREF = logOperation;
@@ -1211,22 +1211,22 @@ namespace TorraNor.FODDs.eicFOD
         {
             // Unmatched chemical types default to herbicide; nitrogen stabilizers are mapped to
             // additive.
-            FODM_ProductTypes type = FODM_ProductTypes.impsProdHerbicide;
+            FODM_ProductTypes type = FODM_ProductTypes.mpsProductType_Spray;
             IChemical chemical = cropInput as IChemical;
             if (chemical.ChemicalType.Name.Equals("Additive", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdAdditive;
+                type = FODM_ProductTypes.mpsProductType_Additive;
             if (chemical.ChemicalType.Name.Equals("Carrier", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdCarrier;
+                type = FODM_ProductTypes.mpsProductType_Carrier;
             if (chemical.ChemicalType.Name.Equals("Fungicide", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdFungicide;
+                type = FODM_ProductTypes.mpsProductType_Fungicide;
             if (chemical.ChemicalType.Name.Equals("Growth Regulator", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdGrowthRegulator;
+                type = FODM_ProductTypes.mpsProductType_GrowthRegulator;
             if (chemical.ChemicalType.Name.Equals("Herbicide", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdHerbicide;
+                type = FODM_ProductTypes.mpsProductType_Spray;
             if (chemical.ChemicalType.Name.Equals("Insecticide", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdInsecticide;
+                type = FODM_ProductTypes.mpsProductType_Insecticide;
             if (chemical.ChemicalType.Name.Equals("Nitrogen Stabilizer", StringComparison.OrdinalIgnoreCase))
-                type = FODM_ProductTypes.impsProdAdditive;
+                type = FODM_ProductTypes.mpsProductType_Additive;
 
             // Products are reused by the source ID, so one product logged in several blocks is
             // added once.
@@ -1249,7 +1249,7 @@ namespace TorraNor.FODDs.eicFOD
             {
                 IFertilizer crop = (IFertilizer)cropInput;
                 product = loader.AddProductEx(crop.ID.ToString(), crop.Name, "",
-                    _UOMFactory.GetUOM2(GetUnits(crop.MaterialClassification, sensorValue)), FODM_ProductTypes.impsProdFertilizer, GetForm(crop.MaterialClassification), null);
+                    _UOMFactory.GetUOM2(GetUnits(crop.MaterialClassification, sensorValue)), FODM_ProductTypes.mpsProductType_Fertilizer, GetForm(crop.MaterialClassification), null);
                 product.GUID = product.Key;
             }
             return product;
@@ -1285,11 +1285,11 @@ namespace TorraNor.FODDs.eicFOD
             switch (materialClass)
             {
                 case MaterialClassification.Dry:
-                    return FODM_ProductForms.impsProdFormGranular;
+                    return FODM_ProductForms.FODM_ProductForm_Dry;
                 case MaterialClassification.Liquid:
-                    return FODM_ProductForms.impsProdFormLiquid;
+                    return FODM_ProductForms.FODM_ProductForm_Liquid;
                 default:
-                    return FODM_ProductForms.impsProdFormUnknown;
+                    return FODM_ProductForms.FODM_ProductForm_Unknown;
             }
         }
 
@@ -1306,8 +1306,8 @@ namespace TorraNor.FODDs.eicFOD
             {
                 product = loader.AddProductEx(key, key.Length == 0 ? "Product Mix" : key, "",
                     _UOMFactory.GetUOM2(MPS_UOM_Units.uomPintPerAcre),
-                    FODM_ProductTypes.impsProdMix,
-                    FODM_ProductForms.impsProdFormLiquid,
+                    FODM_ProductTypes.mpsProductType_Mix,
+                    FODM_ProductForms.FODM_ProductForm_Liquid,
                     SolutionRateToQuantity(productMixUse.SolutionRate));
                 product.GUID = product.Key;
 
@@ -1346,8 +1346,8 @@ namespace TorraNor.FODDs.eicFOD
             if (product == null)
             {
                 ICropVariety variety = cropInput;
-                FODM_ProductTypes type = FODM_ProductTypes.impsProdSeed;
-                FODM_ProductForms form = FODM_ProductForms.impsProdFormRoundGranule;
+                FODM_ProductTypes type = FODM_ProductTypes.mpsProductType_Seed;
+                FODM_ProductForms form = FODM_ProductForms.FODM_ProductForm_Seed;
                 ImpsUOM appUOM = _UOMFactory.GetUOM2(MPS_UOM_Units.uomSeedPerAcre);
                 if (sensorValue != null)
                 {
@@ -1355,8 +1355,8 @@ namespace TorraNor.FODDs.eicFOD
                     // otherwise seeds per acre are used.
                     if (sensorValue.Domain == MPS_UOM_Domains.uomDomainMassPerArea)
                     {
-                        type = FODM_ProductTypes.impsProdSeed;
-                        form = FODM_ProductForms.impsProdFormGranular;
+                        type = FODM_ProductTypes.mpsProductType_Seed;
+                        form = FODM_ProductForms.FODM_ProductForm_Dry;
                         appUOM = _UOMFactory.GetUOM2(MPS_UOM_Units.uomPoundPerAcre);
                     }
                 }

@@ -86,7 +86,7 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         // Progress restarts at zero for each profile, with the stream count of
                         // that profile as its maximum.
-                        if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_info_Counter, 0, _streams.Count);
+                        if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count);
 
                         int n = 0;
 

@@ -142,7 +142,7 @@ namespace TorraNor.FODDs.eicFOD {
                    IfoSummaryLoader3 loader, ILogBlock logBlock,
                    SortedList regionKeys) {
             bool rtnValue = true;
-            TorraNor.COM.FODM.FODM_MappableStates state = TorraNor.COM.FODM.FODM_MappableStates.mstLoaded;
+            TorraNor.COM.FODM.FODM_MappableStates state = TorraNor.COM.FODM.FODM_MappableStates.mpsMappable;
             bool workingState = true;
 
             double time = 0;
@@ -250,7 +250,7 @@ namespace TorraNor.FODDs.eicFOD {
                             commodityUOM.CalcAsTurnout = true;
 
                             prod = loader.AddProductEx("com" + crop.ID.ToString(), crop.Name, "", (ImpsUOM)commodityUOM,
-                                FODM_ProductTypes.ptCommodity, FODM_ProductForms.pfSolid, null);
+                                FODM_ProductTypes.mpsProductTypeCommodity, FODM_ProductForms.FODM_ProductForm_Dry, null);
                         }
                     }
 
@@ -283,12 +283,12 @@ namespace TorraNor.FODDs.eicFOD {
 
                 if (logBlock.ConfigBlock.Setup.Fields != null) {
                     foreach (IFarm farmItem in logBlock.ConfigBlock.Setup.Farms) {
-                        farm = loader.AddDomain(farmItem.ID.ToString(), farmItem.Name, FODM_DomainTypes.dtFarm, "", "");
+                        farm = loader.AddDomain(farmItem.ID.ToString(), farmItem.Name, FODM_DomainTypes.FODM_DomainType_Farm, "", "");
                     }
 
                     foreach (IField fieldItem in logBlock.ConfigBlock.Setup.Fields) {
                         IField fld = fieldItem;
-                        field = loader.AddDomain(fld.ID.ToString(), fld.Name, FODM_DomainTypes.dtField, fld.Farm.ID.ToString(), "");
+                        field = loader.AddDomain(fld.ID.ToString(), fld.Name, FODM_DomainTypes.FODM_DomainType_Field, fld.Farm.ID.ToString(), "");
                     }
 
                     // The region is tied to the first setup field, not the last one added above.
@@ -398,7 +398,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                     // Each point starts as loaded. It drops to null-value when flow is missing and
                     // to error when not working.
-                    state = TorraNor.COM.FODM.FODM_MappableStates.mstLoaded;
+                    state = TorraNor.COM.FODM.FODM_MappableStates.mpsMappable;
 
                     double areaWorkedWidth = 0.0;
 
@@ -430,7 +430,7 @@ namespace TorraNor.FODDs.eicFOD {
                                             flowValue.LoadValue(val.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                         } else {
                                             flowValue.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
-                                            state = TorraNor.COM.FODM.FODM_MappableStates.mstNullValue;
+                                            state = TorraNor.COM.FODM.FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                 } else if (logMeter.MeasuredElement.DTColumn != null && logMeter.MeasuredElement.DTSpatialColumn.Value != null) {
@@ -463,7 +463,7 @@ namespace TorraNor.FODDs.eicFOD {
                     areaValue.LoadValue(areaWorkedWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                     if (!workingState)
-                        state = TorraNor.COM.FODM.FODM_MappableStates.mstError;
+                        state = TorraNor.COM.FODM.FODM_MappableStates.mpsNotMappable;
 
                     regionLoader.AddFCDSite(lat, lon, time, state, workingState, heading, speedValue, distanceValue, areaValue, elevationValue);
 
@@ -497,7 +497,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                 //add components
                 IfoComponent l_ic = loader.AddComponent((IfoComponentParent)rtnMachine, "/Picker", "Picker", "Picker", _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0,
-                FODM_SourceModes.smAABoth, FODM_SourceModes.smAABoth);
+                FODM_SourceModes.mpsProduct, FODM_SourceModes.mpsProduct);
 
                 //add sensors
                 IfoSensor s_CF = loader.AddSensor(l_ic, "/CottonFlow", "CottonFlow", "Mass Flow Rate", "CottonFlow",

@@ -124,7 +124,7 @@ namespace TorraNor.FODDs.eicFOD
                     // last profile's cotton harvest logs.
                     _streams = cardModel.GetStreams(TargetStreamType.CottonHarvestLog);
                     if (_streams != null && callback != null)
-                        callback.StartProgress(FODM_ProgressTypes.PROGRESSTYPE_Simple, 0, _streams.Count);
+                        callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count);
                     double cnt = 0;
                     if (_streams != null)
                     foreach(ILogStream stream in _streams)
@@ -184,14 +184,14 @@ namespace TorraNor.FODDs.eicFOD
             loader.AddDeviceProperty("Profile", "Profile", "");
 
             // Files columns: name, caption, width in pixels, alignment, and a visible flag.
-            loader.AddFilesProperty("Grower", "Grower", 100, FODM_ColumnAlignments.COLALIGNMENT_Left, true);
-            loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.COLALIGNMENT_Left, true);
-            loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.COLALIGNMENT_Left, true);
-            loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.COLALIGNMENT_Left, true);
-            loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.COLALIGNMENT_Left, true);
-            loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.COLALIGNMENT_Left, true);
-            loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.COLALIGNMENT_Right, true);
-            loader.AddFilesProperty("Profile", "Profile", 70, FODM_ColumnAlignments.COLALIGNMENT_Right, true);
+            loader.AddFilesProperty("Grower", "Grower", 100, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
+            loader.AddFilesProperty("Profile", "Profile", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
             return true;
        }
         /// <summary>
@@ -209,7 +209,7 @@ namespace TorraNor.FODDs.eicFOD
                     numSelected++;
             }
             if (callback != null)
-                callback.StartProgress(FODM_ProgressTypes.PROGRESSTYPE_Calibrating, 0, numSelected * 100);
+                callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, numSelected * 100);
             bool bnoerror = true;
             TorraNor.COM.UOM.ImpsUOMFactory UOMFactory = (TorraNor.COM.UOM.ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
             foreach (GS3RCDCottonFile file in files)

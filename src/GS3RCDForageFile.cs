@@ -149,7 +149,7 @@ namespace TorraNor.FODDs.eicFOD
         {
             Boolean retValue = true;
 
-            FODM_MappableStates state = FODM_MappableStates.FODM_MappableState_Ok;
+            FODM_MappableStates state = FODM_MappableStates.mpsMappable;
             bool harvesting = true;
 
             Double lastTime = 0;
@@ -263,7 +263,7 @@ namespace TorraNor.FODDs.eicFOD
                             }
 
                             harvestProduct = loader.AddProductEx("com" + crop.ID.ToString(), crop.Name, "",
-                                (ImpsUOM)commUOM, FODM_ProductTypes.FODM_ProductType_Forage, FODM_ProductForms.FODM_ProductForm_Unknown,
+                                (ImpsUOM)commUOM, FODM_ProductTypes.mpsProductTypeCommodity, FODM_ProductForms.FODM_ProductForm_Unknown,
                                 null);
                         }
                     }
@@ -425,7 +425,7 @@ namespace TorraNor.FODDs.eicFOD
                     // State is reset for every shape, so a missing value only flags the site where
                     // it is missing. Harvesting, by contrast, is not reset and carries over from
                     // the previous shape when no mass-flow column is present.
-                    state = FODM_MappableStates.FODM_MappableState_Ok;
+                    state = FODM_MappableStates.mpsMappable;
 
                     Double workingWidth = 0;
 
@@ -466,7 +466,7 @@ namespace TorraNor.FODDs.eicFOD
                                             {
                                                 massFlow.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
 
-                                                state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
+                                                state = FODM_MappableStates.mpsNotAvailable;
                                             }
                                         }
                                         else if (vrColumn.RepresentationDomainId.Equals("vrHarvestMoisture"))
@@ -479,7 +479,7 @@ namespace TorraNor.FODDs.eicFOD
                                             {
                                                 moistureFlow.LoadValue(0, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
-                                                state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
+                                                state = FODM_MappableStates.mpsNotAvailable;
                                             }
                                         }
                                         else if (vrColumn.RepresentationDomainId.Equals("vrLengthOfCut"))
@@ -492,7 +492,7 @@ namespace TorraNor.FODDs.eicFOD
                                             {
                                                 lengthOfCutFlow.LoadValue(0, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
 
-                                                state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
+                                                state = FODM_MappableStates.mpsNotAvailable;
                                             }
                                         }
                                         else if (vrColumn.RepresentationDomainId.Equals("vrInoculantDosing"))
@@ -505,7 +505,7 @@ namespace TorraNor.FODDs.eicFOD
                                             {
                                                 inoculantDosingFlow.LoadValue(0, _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone).Unit, MPS_UOM_Units.uomLiter);
 
-                                                state = FODM_MappableStates.FODM_MappableState_DataNotCollected;
+                                                state = FODM_MappableStates.mpsNotAvailable;
                                             }
                                         }
                                     }
@@ -545,7 +545,7 @@ namespace TorraNor.FODDs.eicFOD
                     // A site logged while no section was recording is still written, but marked
                     // out of range, and this overrides any DataNotCollected state set above.
                     if (!harvesting)
-                        state = FODM_MappableStates.FODM_MappableState_DataOutOfRange;
+                        state = FODM_MappableStates.mpsNotMappable;
 
                     regionLoader.AddFCDSite(lastLongitude, lastLatitude, lastTime, state, harvesting, lastHeading, area, distance, instDist, elev);
                     regionLoader.Update();
@@ -584,7 +584,7 @@ namespace TorraNor.FODDs.eicFOD
 
                 IfoComponent separator = loader.AddComponent((IfoComponentParent)machine, "/Separator", "Separator", "Combine separator",
                 _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone),
-                0, 0, -5, 0, FODM_SourceModes.FODM_LocationSource_Sensor, FODM_SourceModes.FODM_WEMSource_Sensor);
+                0, 0, -5, 0, FODM_SourceModes.mpsProduct, FODM_SourceModes.mpsProduct);
 
                 IfoSensor massFlow = loader.AddSensor(separator, "/MassFlow", "Mass Flow", "Mass Flow Rate", "GrainFlow",
                         _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond),

@@ -145,14 +145,14 @@ namespace TorraNor.FODDs.eicFOD
 			loader.AddDeviceProperty("Destination", "Destination", "");
 			loader.AddDeviceProperty("Profile", "Profile", "");																
 
-			loader.AddFilesProperty("Grower", "Grower", 100, FODM_ColumnAlignments.fodAlignLeft, true);
-			loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.fodAlignLeft, true);
-			loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.fodAlignLeft, true);
-			loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.fodAlignLeft, true);
-			loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.fodAlignLeft, true);
-			loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.fodAlignRight, true);
-			loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.fodAlignRight, true);
-			loader.AddFilesProperty("Profile", "Profile", 70, FODM_ColumnAlignments.fodAlignRight, true);
+			loader.AddFilesProperty("Grower", "Grower", 100, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+			loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+			loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+			loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+			loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+			loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
+			loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
+			loader.AddFilesProperty("Profile", "Profile", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
 
 			return true;
 		}
@@ -182,7 +182,7 @@ namespace TorraNor.FODDs.eicFOD
 						// Progress runs from 0 to the stream count, and index advances by one per
 						// stream. A false return from Progress stops scanning every profile,
 						// keeping the files already listed.
-						if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodDeterminate, 0, _streams.Count );
+						if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count );
 
 						double index = 0;
 						foreach (ILogStream Stream in _streams)
@@ -232,7 +232,7 @@ namespace TorraNor.FODDs.eicFOD
 
 			// Each selected file gets 100 progress units. A file's offset is its position among
 			// the selected files times 100; the third selected file starts at 200.
-			if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodDeterminateWithCancel, 0, total*100 );
+			if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, total*100 );
 
 			// One unit-of-measure factory is shared by every file read.
 			ImpsUOMFactory uomFactory = (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");

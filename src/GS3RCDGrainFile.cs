@@ -156,7 +156,7 @@ namespace TorraNor.FODDs.eicFOD
         {
 
             bool rc = true;
-            IMPS.FODM_MappableStates mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateActive;
+            IMPS.FODM_MappableStates mappableState = IMPS.FODM_MappableStates.mpsMappable;
             bool recordingState = true;
 
             double epochTime = 0;
@@ -266,7 +266,7 @@ namespace TorraNor.FODDs.eicFOD
                                 uom = _UOMFactory.GetCommodityUOM( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomBushel, _UOMFactory.Convert( eicCrop.Weight.SourceValue, _UOMFactory.GetUOM( _UOMFactory.DeereUOMToTorraNor( eicCrop.Weight.SourceUnitOfMeasure.DomainID ), UOM.MPS_UOM_Units.uomNone ), _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomBushel ) ), eicCrop.StandardPayableMoisture == null ? 1.0 : eicCrop.StandardPayableMoisture.SourceValue, true, false );
                             }
 
-                            fodmProduct = loader.AddProductEx( "com" + eicCrop.ID, eicCrop.Name, "", (UOM.ImpsUOM)uom, IMPS.FODM_ProductTypes.fodmProductTypeProduct, IMPS.FODM_ProductForms.fodmProductFormWet, null );
+                            fodmProduct = loader.AddProductEx( "com" + eicCrop.ID, eicCrop.Name, "", (UOM.ImpsUOM)uom, IMPS.FODM_ProductTypes.mpsProductTypeCommodity, IMPS.FODM_ProductForms.fodmProductFormWet, null );
                         }
                     }
 
@@ -301,13 +301,13 @@ namespace TorraNor.FODDs.eicFOD
                     // add all the Farms to avoid duplicatioin err
                     foreach ( EIC.RCD.Setup.IFarm farm in logBlock.ConfigBlock.Setup.Farms )
                     {
-                        farmDomain = loader.AddDomain( farm.ID.ToString(), farm.Name, IMPS.FODM_DomainTypes.fodmDomainTypeCustom, "", "" );
+                        farmDomain = loader.AddDomain( farm.ID.ToString(), farm.Name, IMPS.FODM_DomainTypes.FODM_DomainType_Farm, "", "" );
                     }
 
 
                     foreach ( EIC.RCD.Setup.IField field in logBlock.ConfigBlock.Setup.Fields )
                     {
-                        fieldDomain = loader.AddDomain( field.ID.ToString(), field.Name, IMPS.FODM_DomainTypes.fodmDomainTypeField, field.Farm.ID.ToString(), "" );
+                        fieldDomain = loader.AddDomain( field.ID.ToString(), field.Name, IMPS.FODM_DomainTypes.FODM_DomainType_Field, field.Farm.ID.ToString(), "" );
                     }
 
                     // Every field is registered, but the region is attached only to the first
@@ -369,7 +369,7 @@ namespace TorraNor.FODDs.eicFOD
                     regionKey = taskRegion.ID.ToString();
                 }
 
-                IMPS.IfoRegionLoader regionLoader = loader.GetRegion( regionKey, (int)IMPS.FODM_RegionTypes.fodmRegionTypeHarvest, fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value) );
+                IMPS.IfoRegionLoader regionLoader = loader.GetRegion( regionKey, (int)IMPS.FODM_RegionTypes.FODM_RTYPE_LOGGING, fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value) );
 
                 UOM.ImpsUOMValue grainFlowSu = null;
                 UOM.ImpsUOMValue grainMoistureSu = null;
@@ -423,7 +423,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     // The state is reset for every shape so an error on one point does not carry
                     // over to the next.
-                    mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateActive;
+                    mappableState = IMPS.FODM_MappableStates.mpsMappable;
 
                     // The width restarts at zero for each point and is summed again from the
                     // sections that are recording.
@@ -471,7 +471,7 @@ namespace TorraNor.FODDs.eicFOD
                                             grainFlowSu.LoadValue( 0, UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
                                             // A missing yield value is loaded as 0 and flags the
                                             // point as an error, so the site is still added.
-                                            mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateError;
+                                            mappableState = IMPS.FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                     else if ( lvmc.RepresentationDomainId.Equals( "vrHarvestMoisture" ) )
@@ -485,7 +485,7 @@ namespace TorraNor.FODDs.eicFOD
                                             // A missing moisture value is handled the same way: it
                                             // is loaded as 0 and the point is flagged as an error.
                                             grainMoistureSu.LoadValue( 0, UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
-                                            mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateError;
+                                            mappableState = IMPS.FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                 }
@@ -523,7 +523,7 @@ namespace TorraNor.FODDs.eicFOD
                     // Out of production takes precedence over an error flag set by a missing
                     // value.
                     if ( !recordingState )
-                        mappableState = IMPS.FODM_MappableStates.fodmMapRecordStateOutOfProduction;
+                        mappableState = IMPS.FODM_MappableStates.mpsNotMappable;
 
                     regionLoader.AddFCDSite( dLat, dLon, epochTime, mappableState, recordingState, sHeading, dimensionless, deltaDistance, accuracy, elevation );
 
@@ -558,7 +558,7 @@ namespace TorraNor.FODDs.eicFOD
             {
                 IMPS.IfoContainer container = loader.AddContainer( (IMPS.IfoContainerParent)machine, "/GrainTank", "GrainTank", "GrainTank", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomNone ) );
 
-                IMPS.IfoComponent sep = loader.AddComponent( (IMPS.IfoComponentParent)machine, "/Separator", "Separator", "Combine separator", _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomFoot, UOM.MPS_UOM_Units.uomNone ), 0, 0, -5, 0, IMPS.FODM_SourceModes.fodmSourceMixed, IMPS.FODM_SourceModes.fodmSourceMixed );
+                IMPS.IfoComponent sep = loader.AddComponent( (IMPS.IfoComponentParent)machine, "/Separator", "Separator", "Combine separator", _UOMFactory.GetUOM( UOM.MPS_UOM_Units.uomFoot, UOM.MPS_UOM_Units.uomNone ), 0, 0, -5, 0, IMPS.FODM_SourceModes.mpsProduct, IMPS.FODM_SourceModes.mpsProduct );
                 // The grain flow sensor is added before the moisture sensor. ReadHarvest depends
                 // on this order when it reads the sensor uses by index.
                 IMPS.IfoSensor grainFlowSensor = loader.AddSensor( sep, "/GrainFlow", "Grain Flow", "Mass Flow Rate", "GrainFlow", _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond ), false, true, null, container );

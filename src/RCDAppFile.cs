@@ -126,7 +126,7 @@ namespace TorraNor.FODDs.eicFOD
            private bool ReadAsApplied(IfoCallBack callback, int fileIdx, long recordCount, IfoSummaryLoader3 loader, ILogBlock logBlock)
         {
             bool ContinueReading = true;
-            FODM_MappableStates mappableState = FODM_MappableStates.mpsNone;
+            FODM_MappableStates mappableState = FODM_MappableStates.mpsMappable;
             bool IsSwathEngaged = true;
             double fieldElapsedSeconds = 0;
             double vehicleLatitude = 0;
@@ -177,7 +177,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     // The mappable state is reset for each point. It stays mpsNone when no idle or
                     // out-of-bounds rule matches.
-                    mappableState = FODM_MappableStates.mpsNone;
+                    mappableState = FODM_MappableStates.mpsMappable;
 
                     double materialWidth = 0;
                     int dataCellsEngaged = 0;
@@ -240,7 +240,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     if (!IsSwathEngaged)
                     {
-                        mappableState = FODM_MappableStates.mpsNotCutting;
+                        mappableState = FODM_MappableStates.mpsNotMappable;
                     }
                     else if(uomFieldElapsedTime.Value == 0)
                     {
@@ -300,11 +300,11 @@ namespace TorraNor.FODDs.eicFOD
             {
                 foreach (IFarm farm in setup.Farms)
                 {
-                    foFarm = loader.AddDomain(farm.ID.ToString(), farm.Name, FODM_DomainTypes.fpdFarm, "", "");
+                    foFarm = loader.AddDomain(farm.ID.ToString(), farm.Name, FODM_DomainTypes.FODM_DomainType_Farm, "", "");
                 }
                 foreach (IField field in setup.Fields)
                 {
-                    foField = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.fpdField, field.Farm.ID.ToString(), "");
+                    foField = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.FODM_DomainType_Field, field.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
                         foField.BoundaryWKT = eicMachineReader.ReadBoundary(field.ID, _fullPath, JohnDeere.EIC.ModelsImpl.Factories.GS2ModelFactory.Create(System.IO.Directory.GetParent(_fullPath).ToString(), new Guid()));
@@ -1254,11 +1254,11 @@ namespace TorraNor.FODDs.eicFOD
             switch (materialClass)
             {
                 case MaterialClassification.LiqVolume:
-                    return FODM_ProductForms.mpsProductFormLiquid;
+                    return FODM_ProductForms.FODM_ProductForm_Liquid;
                 case MaterialClassification.Solids:
-                    return FODM_ProductForms.mpsProductFormSolid;
+                    return FODM_ProductForms.FODM_ProductForm_Dry;
                 default:
-                    return FODM_ProductForms.mpsProductFormAny;
+                    return FODM_ProductForms.FODM_ProductForm_Unknown;
             }
         }
 
@@ -1277,7 +1277,7 @@ namespace TorraNor.FODDs.eicFOD
                 foProd = loader.AddProductEx(name,
                     name.Length == 0 ? "Product Mix" : name,
                     "", _UOMFactory.GetUOM2(MPS_UOM_Units.uomPoundPerAcre),
-                   FODM_ProductTypes.mpsProductType_Mix, FODM_ProductForms.mpsProductFormSolid, SolutionRateToQuantity(productMixUse.SolutionRate));
+                   FODM_ProductTypes.mpsProductType_Mix, FODM_ProductForms.FODM_ProductForm_Dry, SolutionRateToQuantity(productMixUse.SolutionRate));
                 foProd.GUID = foProd.Key;
                 ImpsUOMValue val = SolutionRateToQuantity(productMixUse.SolutionRate);
                 IfoProduct foMix1 = AddProduct(loader, productMixUse.MixCarrier.Product, val);
@@ -1314,7 +1314,7 @@ namespace TorraNor.FODDs.eicFOD
             {
                 ICropVariety crop = cropInput;
                 FODM_ProductTypes type = FODM_ProductTypes.mpsProductType_Seed;
-                FODM_ProductForms form = FODM_ProductForms.mpsProductFormSeed;
+                FODM_ProductForms form = FODM_ProductForms.FODM_ProductForm_Seed;
                 ImpsUOM uom = _UOMFactory.GetUOM2(MPS_UOM_Units.uomKiloSeedPerHectare);
                 if (sensorValue != null)
                 {
@@ -1323,7 +1323,7 @@ namespace TorraNor.FODDs.eicFOD
                     if (sensorValue.Domain == MPS_UOM_Domains.uomDomainMassPerArea)
                     {
                         type = FODM_ProductTypes.mpsProductType_Seed;
-                        form = FODM_ProductForms.mpsProductFormLiquid;
+                        form = FODM_ProductForms.FODM_ProductForm_Liquid;
                         uom = _UOMFactory.GetUOM2(MPS_UOM_Units.uomPoundPerAcre);
                     }
                 }

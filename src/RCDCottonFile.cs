@@ -239,7 +239,7 @@ namespace TorraNor.FODDs.eicFOD
                                                 "",
                                                 (ImpsUOM)cuom,
                                                 FODM_ProductTypes.mpsProductTypeCommodity,
-                                                FODM_ProductForms.mpsProductFormDry,
+                                                FODM_ProductForms.FODM_ProductForm_Dry,
                                                 null);
 
                             }
@@ -276,13 +276,13 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     foreach (IFarm f in logBlock.ConfigBlock.Setup.Farms)
                     {
-                        farmDomain = loader.AddDomain(f.ID.ToString(), f.Name, FODM_DomainTypes.mpsDomainTypeFarm, "", "");
+                        farmDomain = loader.AddDomain(f.ID.ToString(), f.Name, FODM_DomainTypes.FODM_DomainType_Farm, "", "");
                     }
 
 
                     foreach (IField f in logBlock.ConfigBlock.Setup.Fields)
                     {
-                        fieldDomain = loader.AddDomain(f.ID.ToString(), f.Name, FODM_DomainTypes.mpsDomainTypeField, f.Farm.ID.ToString(), "");
+                        fieldDomain = loader.AddDomain(f.ID.ToString(), f.Name, FODM_DomainTypes.FODM_DomainType_Field, f.Farm.ID.ToString(), "");
                     }
                     if (logBlock.ConfigBlock.Setup.Fields.Count > 0)
                     {

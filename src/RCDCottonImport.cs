@@ -175,7 +175,7 @@ namespace TorraNor.FODDs.eicFOD
         if (this._streams != null)
         {
           // The progress range is the stream count, and each stream advances the counter by one.
-          if (callback != null) callback.StartProgress(COM.FODM.FODM_ProgressTypes.fodProgressLoad, 0, this._streams.Count);
+          if (callback != null) callback.StartProgress(COM.FODM.FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, this._streams.Count);
           double value = 0;
           // CP-11433 Add in some additional exception handling, if anything fails to parse, that
           // Succeeds in creating a file, log it for further investigation.
@@ -256,25 +256,25 @@ namespace TorraNor.FODDs.eicFOD
       // the information contained in IfoFile derived class.
       loader.AddFilesProperty("Grower",
         "Grower",
-        120, COM.FODM.FODM_ColumnAlignments.fodAlignLeft, true);
+        120, COM.FODM.FODM_ColumnAlignments.fodmALIGN_LEFT, true);
       loader.AddFilesProperty("Farm",
         "Farm",
-        100, COM.FODM.FODM_ColumnAlignments.fodAlignLeft, true);
+        100, COM.FODM.FODM_ColumnAlignments.fodmALIGN_LEFT, true);
       loader.AddFilesProperty("Field",
         "Field",
-        120, COM.FODM.FODM_ColumnAlignments.fodAlignLeft, true);
+        120, COM.FODM.FODM_ColumnAlignments.fodmALIGN_LEFT, true);
       loader.AddFilesProperty("Task",
         "Task",
-        70, COM.FODM.FODM_ColumnAlignments.fodAlignLeft, true);
+        70, COM.FODM.FODM_ColumnAlignments.fodmALIGN_LEFT, true);
       loader.AddFilesProperty("Date",
         "Date",
-        80, COM.FODM.FODM_ColumnAlignments.fodAlignLeft, true);
+        80, COM.FODM.FODM_ColumnAlignments.fodmALIGN_LEFT, true);
       loader.AddFilesProperty("Size",
         "Size",
-        70, COM.FODM.FODM_ColumnAlignments.fodAlignLeft, true);
+        70, COM.FODM.FODM_ColumnAlignments.fodmALIGN_LEFT, true);
       loader.AddFilesProperty("Season",
         "Season",
-        70, COM.FODM.FODM_ColumnAlignments.fodAlignRight, true);
+        70, COM.FODM.FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
       return true;
     }
 
@@ -303,7 +303,7 @@ namespace TorraNor.FODDs.eicFOD
           ++selectedcount;
       }
       // For example, three selected files give a range of 0 to 300.
-      if (callback != null) callback.StartProgress(COM.FODM.FODM_ProgressTypes.fodProgressWork, 0, selectedcount * 100);
+      if (callback != null) callback.StartProgress(COM.FODM.FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, selectedcount * 100);
       bool cont = true;
       COM.UOM.ImpsUOMFactory factory = (COM.UOM.ImpsUOMFactory)
         Common.CreateObject("mpsUOMEngine.mpsUOMFactory");

@@ -175,7 +175,7 @@ namespace TorraNor.FODDs.eicFOD
         {
             bool retval = true;
 
-            FODM_MappableStates state = FODM_MappableStates.FODM_MSTATE_YIELD;
+            FODM_MappableStates state = FODM_MappableStates.mpsMappable;
             bool recording = true;
             double timestamp = 0;
             double latitude = 0;
@@ -300,8 +300,8 @@ namespace TorraNor.FODDs.eicFOD
                                 forageProduct = loader.AddProductEx(
                                     "com" + crop.ID.ToString(),
                                     crop.Name, "", (ImpsUOM)uom,
-                                    FODM_ProductTypes.FODM_PRODTYPE_FORAGE,
-                                    FODM_ProductForms.FODM_PRODFORM_LIQUID, null);
+                                    FODM_ProductTypes.mpsProductTypeCommodity,
+                                    FODM_ProductForms.FODM_ProductForm_Liquid, null);
                             }
                         }
                     }
@@ -341,13 +341,13 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         // Farms are added before fields so each field can name its farm ID as
                         // parent. The last-added domain is replaced below by the first field.
-                        ifoFarmDomain = loader.AddDomain(farm.ID.ToString(), farm.Name, FODM_DomainTypes.FODM_DTYPE_HASFIELD, "", "");
+                        ifoFarmDomain = loader.AddDomain(farm.ID.ToString(), farm.Name, FODM_DomainTypes.FODM_DomainType_Farm, "", "");
                     }
 
                     //Then Fields with parentID's.
                     foreach (IField field in logBlock.ConfigBlock.Setup.Fields)
                     {
-                        ifoFieldDomain = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.FODM_DTYPE_FIELD, field.Farm.ID.ToString(), "");
+                        ifoFieldDomain = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.FODM_DomainType_Field, field.Farm.ID.ToString(), "");
                     }
 
                     if (logBlock.ConfigBlock.Setup.Fields.Count > 0)
@@ -471,7 +471,7 @@ namespace TorraNor.FODDs.eicFOD
                     // The state is reset for every point. Any null reading in this pass marks the
                     // point as capture-invalid. A point with no recording section is then set to
                     // harvesting, overriding both states.
-                    state = FODM_MappableStates.FODM_MSTATE_YIELD;
+                    state = FODM_MappableStates.mpsMappable;
 
                     double sectionWidth = 0;
 
@@ -514,7 +514,7 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             //Try Loading with 0
                                             massFlowValue.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
-                                            state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
+                                            state = FODM_MappableStates.mpsNotAvailable;
                                         }
 
                                     }
@@ -531,7 +531,7 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             //Try Loading with 0
                                             moistureValue.LoadValue(0, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
-                                            state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
+                                            state = FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
 
@@ -547,7 +547,7 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             //Try Loading with 0
                                             lengthOfCutValue.LoadValue(0, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
-                                            state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
+                                            state = FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
 
@@ -566,7 +566,7 @@ namespace TorraNor.FODDs.eicFOD
                                         {
                                             //Try Loading with 0
                                             inoculantDosingValue.LoadValue(0, (_UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone)).Unit, MPS_UOM_Units.uomLiter);
-                                            state = FODM_MappableStates.FODM_MSTATE_CAPTURE_INVALID;
+                                            state = FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                 }
@@ -609,7 +609,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     //Update recording state and mappable state.
                     if (!recording)
-                        state = FODM_MappableStates.FODM_MSTATE_HARVESTING;
+                        state = FODM_MappableStates.mpsNotMappable;
 
 
                     //Finally Add the site.
@@ -653,7 +653,7 @@ namespace TorraNor.FODDs.eicFOD
                 IfoContainer ifoContainer = loader.AddContainer((IfoContainerParent)ifoMachine, "/" + "GrainTank", "GrainTank", "GrainTank", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 //Setup A Component for the Separator.
-                IfoComponent ifoComponent = loader.AddComponent((IfoComponentParent)ifoMachine, "/" + "Separator", "Separator", "Combine separator", this._UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0, FODM_SourceModes.FODM_SMODE_OPT, FODM_SourceModes.FODM_SMODE_OPT);
+                IfoComponent ifoComponent = loader.AddComponent((IfoComponentParent)ifoMachine, "/" + "Separator", "Separator", "Combine separator", this._UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0, FODM_SourceModes.mpsProduct, FODM_SourceModes.mpsProduct);
 
                 //Setup 4 Sensors for the Separator
                 IfoSensor ifoSensorMassFlow = loader.AddSensor(ifoComponent, "/" + "MassFlow", "Mass Flow", "Mass Flow Rate", "GrainFlow", this._UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, ifoContainer);

@@ -163,7 +163,7 @@ namespace TorraNor.FODDs.eicFOD
             bool bSuccess = true;
 
             // information used in the Site records along the way. Some defaulted values for use on errors.
-            FODM_MappableStates iMapState = FODM_MappableStates.fodmEditable;  // Default state.
+            FODM_MappableStates iMapState = FODM_MappableStates.mpsMappable;  // Default state.
 
             bool recordingOn = true;
             double seconds = 0;
@@ -283,7 +283,7 @@ namespace TorraNor.FODDs.eicFOD
                                                 cropElement.StandardPayableMoisture == null ? 1.0 : cropElement.StandardPayableMoisture.SourceValue, true, false);
                                 }
 
-                                cropProduct = loader.AddProductEx("com" + cropElement.ID.ToString(), cropElement.Name, "", (ImpsUOM)uom, FODM_ProductTypes.fodmProductTypePrimary, FODM_ProductForms.fodmProductFormVariety, null);
+                                cropProduct = loader.AddProductEx("com" + cropElement.ID.ToString(), cropElement.Name, "", (ImpsUOM)uom, FODM_ProductTypes.mpsProductTypeCommodity, FODM_ProductForms.fodmProductFormWet, null);
                             }
                         }
                     }
@@ -318,11 +318,11 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     // Create vineyard domain for Farm.
                     foreach (IFarm farm in logBlock.ConfigBlock.Setup.Farms)
-                        farmDomain = loader.AddDomain((farm).ID.ToString(), farm.Name, FODM_DomainTypes.fodmDmnTypeVineyard, "", "");
+                        farmDomain = loader.AddDomain((farm).ID.ToString(), farm.Name, FODM_DomainTypes.FODM_DomainType_Farm, "", "");
 
                     // Create the Block/Field domain.
                     foreach (IField field in logBlock.ConfigBlock.Setup.Fields)
-                        fieldDomain = loader.AddDomain((field).ID.ToString(), field.Name, FODM_DomainTypes.fodmDmnTypeBlock, field.Farm.ID.ToString(), "");
+                        fieldDomain = loader.AddDomain((field).ID.ToString(), field.Name, FODM_DomainTypes.FODM_DomainType_Field, field.Farm.ID.ToString(), "");
 
                     // Grab the first item, used to get the domain back to run the region on.
                     if (logBlock.ConfigBlock.Setup.Fields.Count > 0)
@@ -441,7 +441,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     // The map state is reset for each shape so a missing value on one site does
                     // not carry into the next.
-                    iMapState = FODM_MappableStates.fodmEditable;
+                    iMapState = FODM_MappableStates.mpsMappable;
 
 
                     // Grab datapoints for the current shape.
@@ -488,7 +488,7 @@ namespace TorraNor.FODDs.eicFOD
                                             yield.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             // A missing yield value is stored as 0 and the site is
                                             // flagged as mapped-missing rather than dropped.
-                                            iMapState = FODM_MappableStates.fodmMappedMissing;
+                                            iMapState = FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                     else if (column.RepresentationDomainId.Equals("vrHarvestMoisture"))
@@ -500,7 +500,7 @@ namespace TorraNor.FODDs.eicFOD
                                         else
                                         {
                                             moisture.LoadValue(0, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
-                                            iMapState = FODM_MappableStates.fodmMappedMissing;
+                                            iMapState = FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                 }
@@ -544,7 +544,7 @@ namespace TorraNor.FODDs.eicFOD
                         // A shape logged while no yield section was recording is kept but marked
                         // as watch instead of editable.
                         if (recordingOn == false)
-                            iMapState = FODM_MappableStates.fodmMappedWatch;
+                            iMapState = FODM_MappableStates.mpsNotMappable;
 
                         regionLoader.AddFCDSite(x, y, seconds, iMapState, recordingOn, angle, heading, distance, deltaDistance, elevation);
                         // Not really required but it doesnt hurt.
@@ -584,7 +584,7 @@ namespace TorraNor.FODDs.eicFOD
                 IfoContainer container = loader.AddContainer((IfoContainerParent)mach, "/GrainTank", "GrainTank", "GrainTank", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 IfoComponent component = loader.AddComponent((IfoComponentParent)mach, "/Separator", "Separator", "Combine separator",
-                  _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0, FODM_SourceModes.fodmSourceReadOnly, FODM_SourceModes.fodmSourceReadOnly);
+                  _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0, FODM_SourceModes.mpsProduct, FODM_SourceModes.mpsProduct);
 
                 // Grain flow is created before moisture so the region's sensor uses come out as
                 // index 1 and 2 in that order.

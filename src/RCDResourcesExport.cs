@@ -81,7 +81,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
         public bool PublishRCDResources(IfoSummary3 oSummary, FODM_PublishFlags eFlags, IfoSyncFactory oSyncFactory, IfoCallBack oCallback)
         {
             StartResponse();
-            if (oCallback != null) oCallback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, 100);
+            if (oCallback != null) oCallback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, 100);
             bool bSuccess = AddResources(oSummary, oCallback, 100);
             if (oCallback != null) oCallback.EndProgress();
             return bSuccess;
@@ -97,7 +97,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
                 throw new ArgumentException("The grid size must be more than 0: " + oGridSize.Value.ToString(CultureInfo.InvariantCulture));
 
             _responseRoot.SetAttribute("gridSize", dCellSize.ToString("R", CultureInfo.InvariantCulture));
-            if (oCallback != null) oCallback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, 100);
+            if (oCallback != null) oCallback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, 100);
             // Resources take the first half, prescriptions the second.
             bool bSuccess = AddResources(oSummary, oCallback, 50) && AddPrescriptions(oSummary, dCellSize, oCallback);
             if (oCallback != null) oCallback.EndProgress();
@@ -299,7 +299,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
 
                 foreach (IfoProduct product in oSummary.Products)
                 {
-                    if (product.ProductType == FODM_ProductTypes.FODM_ProductType_Seed && product.SubType == crop.Key)
+                    if (product.ProductType == FODM_ProductTypes.mpsProductType_Seed && product.SubType == crop.Key)
                     {
                         if (AddSetupElement(element, "CropVariety", Erid(product.GUID, product.Key), product.Name) != null)
                             Count(counts, "CropVariety");
@@ -354,7 +354,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
             Dictionary<string, string> types = new Dictionary<string, string>();
             foreach (IfoProduct product in oSummary.Products)
             {
-                if (product.ProductType != FODM_ProductTypes.FODM_ProductType_Fertilizer)
+                if (product.ProductType != FODM_ProductTypes.mpsProductType_Fertilizer)
                     continue;
 
                 string sClassification;
@@ -609,7 +609,7 @@ namespace TorraNor.FODDs.RCDPublisherInterfaces
 
         private static bool HasRate(IfoSite site)
         {
-            return site.State != FODM_MappableStates.fodmMappedMissing && site.SensorValues != null && site.SensorValues.Length > 0 && !Double.IsNaN(site.SensorValues[0])
+            return site.State != FODM_MappableStates.mpsNotAvailable && site.SensorValues != null && site.SensorValues.Length > 0 && !Double.IsNaN(site.SensorValues[0])
                    && !Double.IsNaN(site.X) && !Double.IsNaN(site.Y);
         }
 

@@ -523,13 +523,13 @@ namespace TorraNor.FODDs.eicFOD
             loader.AddDeviceProperty("Filename", "Filename", "");
             loader.AddDeviceProperty("Destination", "Destination", "");
 
-            loader.AddFilesProperty("Grower", "Grower", 120, FODM_ColumnAlignments.FODM_CA_LeftJustify, true);
-            loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.FODM_CA_LeftJustify, true);
-            loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.FODM_CA_LeftJustify, true);
-            loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.FODM_CA_LeftJustify, true);
-            loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.FODM_CA_LeftJustify, true);
-            loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.FODM_CA_RightJustify, true);
-            loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.FODM_CA_RightJustify, true);
+            loader.AddFilesProperty("Grower", "Grower", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
+            loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);
             return true;
         }
 
@@ -551,7 +551,7 @@ namespace TorraNor.FODDs.eicFOD
                 if (_streams != null)
                 {
                     if (callback != null)
-                        callback.StartProgress(FODM_ProgressTypes.FODM_PT_Determinate, 0, _streams.Count);
+                        callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count);
                     double count = 0;
                     DateTime t1 = DateTime.Now;
                     // The cast to ILogStream throws for a non-log stream. That exception is caught
@@ -606,7 +606,7 @@ namespace TorraNor.FODDs.eicFOD
                 if (fFile.Selected) count++; //add to the amount of progress we want to get to.
             }
 
-            if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_PT_Indeterminate, 0, count*100);
+            if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, count*100);
 
             bool bOk = true;
             ImpsUOMFactory UOMf = (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
@@ -727,7 +727,7 @@ namespace TorraNor.FODDs.eicFOD
                 if (_streams != null)
                 {
                     if (callback != null)
-                        callback.StartProgress(FODM_ProgressTypes.FODM_PT_Determinate, 0, _streams.Count);
+                        callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count);
                     double count = 0;
                     // There is no per-file try here, so one failing RCDAppFile ends the whole scan
                     // through the outer catch, which fails it. Files added before it are kept.

@@ -82,15 +82,15 @@ using System.IO;
             loader.AddDeviceProperty("Task", "Task", "");
             loader.AddDeviceProperty("SerialNumber", "SerialNumber", "");
 
-            loader.AddFilesProperty("Grower", "Grower", 120, FODM_ColumnAlignments.cmLeftAlign, true);
-            loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.cmLeftAlign, true);
-            loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.cmLeftAlign, true);
+            loader.AddFilesProperty("Grower", "Grower", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Farm", "Farm", 100, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Field", "Field", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
             // Profile is the one file column that the GS2 driver does not list.
-            loader.AddFilesProperty("Profile", "Profile", 120, FODM_ColumnAlignments.cmLeftAlign, true);
-            loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.cmLeftAlign, true);
-            loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.cmLeftAlign, true);
-            loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.cmLeftAlign, true);
-            loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.cmRightAlign, true);	
+            loader.AddFilesProperty("Profile", "Profile", 120, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Task", "Task", 70, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Date", "Date", 80, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Size", "Size", 70, FODM_ColumnAlignments.fodmALIGN_LEFT, true);
+            loader.AddFilesProperty("Season", "Season", 70, FODM_ColumnAlignments.fodmALIGN_RIGHT, true);	
 			return true;
 		}
 
@@ -111,7 +111,7 @@ using System.IO;
 					  c ++;
 			}
 			if (callback != null)
-				callback.StartProgress (FODM_ProgressTypes.ptData, 0, c * 100);
+				callback.StartProgress (FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, c * 100);
 			
 			Boolean bReturn = true;
 			TorraNor.COM.UOM.ImpsUOMFactory uom = (TorraNor.COM.UOM.ImpsUOMFactory) Common.CreateObject ("mpsUOMEngine.mpsUOMFactory");

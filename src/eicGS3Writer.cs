@@ -265,7 +265,7 @@ namespace TorraNor.FODDs.eicFOD
     public bool Publish(COM.FODM.IfoSummary3 oSummary,
                         COM.FODM.FODM_PublishMasks eMask)
     {
-      return Publish(oSummary, eMask, COM.FODM.FODM_PublishFlags.fodPublishNone);
+      return Publish(oSummary, eMask, COM.FODM.FODM_PublishFlags.FODM_NO_PUBLISH_FLAGS);
     }
 
     /// <summary>
@@ -309,10 +309,10 @@ namespace TorraNor.FODDs.eicFOD
                         m_oProperties["Profile"].Value, RegistryValueKind.String);
         oKey.SetValue("ExportBoundaries",
                         m_oProperties["ExportBoundaries"].Value, RegistryValueKind.String);
-        // Grid size is only persisted for the Custom1 mask, the same case that passes it to the
+        // Grid size is only persisted for the RX grid-size mask, the same case that passes it to the
         // exporter, so a full publish never overwrites the saved resolution.
-        if ((eMask & COM.FODM.FODM_PublishMasks.fodPublishMaskCustom1) ==
-          COM.FODM.FODM_PublishMasks.fodPublishMaskCustom1)
+        if ((eMask & COM.FODM.FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE) ==
+          COM.FODM.FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE)
         {
           oKey.SetValue("GridSizeUnit",
                         ((int)m_oGridSize.Unit).ToString(), RegistryValueKind.String);
@@ -340,8 +340,8 @@ namespace TorraNor.FODDs.eicFOD
         oRCDPublisher.ExportBoundaries = Convert.ToBoolean(m_oProperties["ExportBoundaries"].Value);
 
         // Publish RCDs
-        if ((eMask & COM.FODM.FODM_PublishMasks.fodPublishMaskCustom1) ==
-          COM.FODM.FODM_PublishMasks.fodPublishMaskCustom1)
+        if ((eMask & COM.FODM.FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE) ==
+          COM.FODM.FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE)
         {
           // Rx Resolution passed in from UI
           bSuccess = oRCDPublisher.PublishRCDRxs(oSummary, eFlags,
@@ -374,11 +374,11 @@ namespace TorraNor.FODDs.eicFOD
 
     public bool PublishResources(COM.FODM.IfoSummary3 oResources)
     {
-      return PublishResources(oResources, COM.FODM.FODM_PublishFlags.fodPublishNone);
+      return PublishResources(oResources, COM.FODM.FODM_PublishFlags.FODM_NO_PUBLISH_FLAGS);
     }
     public bool PublishResources(COM.FODM.IfoSummary3 oResources, COM.FODM.FODM_PublishFlags eFlags)
     {
-      // Full mask, so this path never takes the Custom1 grid-size branch.
+      // Full mask, so this path never takes the RX grid-size branch.
       return Publish(oResources, COM.FODM.FODM_PublishMasks.fodPublishMaskAll, eFlags);
     }
 

@@ -198,7 +198,7 @@ namespace TorraNor.FODDs.eicFOD
             List<eicMachine> retval = new List<eicMachine>();
             try
             {
-                if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
+                if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, (double)(fileCount * 100));
                 count++;
                 if (callback != null) callback.Progress((double)(count * 100));
                 GetRCDCardModel(filename);
@@ -253,7 +253,7 @@ namespace TorraNor.FODDs.eicFOD
             StringWriter sWriter = new StringWriter(new System.Text.StringBuilder());
             try
             {
-                if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
+                if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, (double)(fileCount * 100));
                 count++;
                 if (callback != null) callback.Progress((double)(count * 100));
                 GetRCDCardModel(filename);
@@ -407,7 +407,7 @@ namespace TorraNor.FODDs.eicFOD
             StringWriter sWriter = new StringWriter(new System.Text.StringBuilder());
             try
             {
-                if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
+                if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, (double)(fileCount * 100));
                 count++;
                 if (callback != null) callback.Progress((double)(count * 100));
 
@@ -495,7 +495,7 @@ namespace TorraNor.FODDs.eicFOD
             }
 
             // Progress advances 100 units per selected file; only the selected files are read.
-            if (callback != null) callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Percentage, 0, (double)(fileCount * 100));
+            if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, (double)(fileCount * 100));
             Boolean bReturn = fileCount > 0;
             foreach (IfoFile file in files)
             {
@@ -983,7 +983,7 @@ namespace TorraNor.FODDs.eicFOD
                     if (sourceUOM != null)
                     {
                         IfoProduct theProduct = loader.AddProductEx(theID.ToString(), (String)Common.XML_ValueFromAttribute("name", node, ""), "", sourceUOM,
-                                                                    FODM_ProductTypes.FODM_ProductType_Fertilizer,
+                                                                    FODM_ProductTypes.mpsProductType_Fertilizer,
                                                                     form, null);
                         theProduct.GUID = theProduct.Key;
                         subType = "";
@@ -1034,7 +1034,7 @@ namespace TorraNor.FODDs.eicFOD
                     if (sourceUOM != null)
                     {
                         IfoProduct theProduct = loader.AddProductEx(theID.ToString(), (String)Common.XML_ValueFromAttribute("name", node, ""), "", sourceUOM,
-                                                                    FODM_ProductTypes.FODM_ProductType_Chemical,
+                                                                    FODM_ProductTypes.mpsProductType_Spray,
                                                                     form, null);
                         theProduct.GUID = theProduct.Key;
                         subType = "";
@@ -1075,7 +1075,7 @@ namespace TorraNor.FODDs.eicFOD
                     // The "P:" and "C:" prefixes keep the commodity product key and the crop key
                     // distinct for the same id. For example, id 7 gives P:7 and C:7.
                     IfoProduct product = loader.AddProductEx("P:" + id.ToString(), (String)Common.XML_ValueFromAttribute("name", node, ""), "",
-                                                             uom, FODM_ProductTypes.FODM_ProductType_Commodity, FODM_ProductForms.FODM_ProductForm_Dry, null);
+                                                             uom, FODM_ProductTypes.mpsProductTypeCommodity, FODM_ProductForms.FODM_ProductForm_Dry, null);
 
                     IfoCrop crop = loader.AddCrop("C:" + id.ToString(), (String)Common.XML_ValueFromAttribute("name", node, ""), "");
                     crop.Properties.Create("DeereLegacyID", "Deere Legacy ID", (String)Common.XML_ValueFromAttribute("legacyId", node, "0"));
@@ -1101,7 +1101,7 @@ namespace TorraNor.FODDs.eicFOD
                             brdStr = brdStr + (String)Common.XML_ValueFromAttribute("name", variety, "");
                             IfoProduct theProduct = loader.AddProductEx(theID.ToString(), brdStr, "",
                                 _UOMFactory.GetUOM2(MPS_UOM_Units.uomSeed),
-                                FODM_ProductTypes.FODM_ProductType_Seed,
+                                FODM_ProductTypes.mpsProductType_Seed,
                                 FODM_ProductForms.FODM_ProductForm_Seed, null);
                             theProduct.GUID = theProduct.Key;
                             theProduct.AssignUnits(_UOMFactory.GetUOM2(MPS_UOM_Units.uomCount), _UOMFactory.GetUOMValueEx(MPS_UOM_Units.uomSeed, MPS_UOM_Units.uomCount, 80000), _UOMFactory.GetUOM2(MPS_UOM_Units.uomCount), _UOMFactory.GetUOMValueEx(MPS_UOM_Units.uomSeed, MPS_UOM_Units.uomCount, 80000));

@@ -113,7 +113,7 @@ namespace TorraNor.FODDs.eicFOD
             int i = 0;
             // Each reader is given 100 progress units. With 3 readers the range is 0 to 300, and
             // the running index i tells each reader its slice.
-            if (_callback != null) _callback.StartProgress(FODM_ProgressTypes.FODM_Progress_Labeled, 0, Count * 100);
+            if (_callback != null) _callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, Count * 100);
             foreach (eicRxReader reader in _items)
             {
                 reader.ConvertToShapefileWithProgress(reader.Folder, reader.Filename, _callback, i++);

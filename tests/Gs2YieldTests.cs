@@ -173,7 +173,7 @@ namespace eicFOD.Tests
 			Assert.Equal(new double[] { 67, 68, 69, 0, 0, 0 }, Sensor(region, 1, MPS_UOM_Units.uomPercent));
 			Assert.Equal(new double[] { 19, 19, 20, 20, 21, 21 }, Sensor(region, 2, MPS_UOM_Units.uomMillimeter));
 			Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0, 1.0 }, region.Sites.Select(s => s.SensorValues[3]));
-			Assert.Equal(new[] { FODM_MappableStates.FODM_MSTATE_YIELD, FODM_MappableStates.FODM_MSTATE_YIELD, FODM_MappableStates.FODM_MSTATE_HARVESTING },
+			Assert.Equal(new[] { FODM_MappableStates.mpsMappable, FODM_MappableStates.mpsMappable, FODM_MappableStates.mpsNotMappable },
 				region.Sites.Take(3).Select(s => s.State).ToArray());
 		}
 

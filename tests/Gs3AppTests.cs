@@ -26,7 +26,7 @@ namespace eicFOD.Tests
 			foRegion plant = summary.Regions["3a1f0c55-0000-4000-8000-0000000000a1"];
 			Assert.Equal("Planting 2021", plant.Name);
 			Assert.Equal("Kari Berg MN-778", plant.OperatorUses.Single().Operator.Name + " " + plant.OperatorUses.Single().Operator.Properties["LicenseID"].Value);
-			foProduct mix = summary.Products.Single(p => p.ProductType == FODM_ProductTypes.impsProdMix);
+			foProduct mix = summary.Products.Single(p => p.ProductType == FODM_ProductTypes.mpsProductType_Mix);
 			Assert.Equal(new[] { "Water 10", "Water 9.5", "Weedex 4L 0.5" }, mix.MixElements.Select(e => ((foProduct)e.Product).Name + " " + e.Quantity.Value));
 			int df = plant.SensorUses.ToList().FindIndex(u => u.Sensor.Code == "DF_Margin2");
 			Assert.Equal(new[] { 400 * 0.2248, 300 * 0.2248, 0 }, plant.Sites.Select(s => s.SensorValues[df]));

@@ -65,7 +65,7 @@ namespace eicFOD.Tests
 			// last three have none and are errors.
 			Assert.Equal(new double[] { 7, 8, 9, 0, 0, 0 }, region.Sites.Select(s => s.SensorValues[0]));
 			Assert.Equal(new double[] { 17, 16, 15, 0, 0, 0 }, region.Sites.Select(s => s.SensorValues[1]));
-			Assert.Equal(3, region.Sites.Count(s => s.State == FODM_MappableStates.fodmMapRecordStateError));
+			Assert.Equal(3, region.Sites.Count(s => s.State == FODM_MappableStates.mpsNotAvailable));
 
 			// A folder without Profiles/ lists nothing, even with logs in its RCD/.
 			TestHost.Read("GS3GrainYield", Path.Combine(card, "Profiles", "Bert"), out foDeviceLoader plain);

@@ -139,7 +139,7 @@ namespace eicFOD.Tests
 				Assert.Equal(10.0, e.Height * 111195.08, 1);
 				List<foSite> inside = sites.Where(x => x.X >= e.MinX && x.X < e.MaxX && x.Y >= e.MinY && x.Y < e.MaxY).ToList();
 				covered += inside.Count;
-				Assert.Equal(inside.Where(x => x.State != FODM_MappableStates.fodmMappedMissing).Average(x => x.SensorValues[0]),
+				Assert.Equal(inside.Where(x => x.State != FODM_MappableStates.mpsNotAvailable).Average(x => x.SensorValues[0]),
 					Convert.ToDouble(cell.Attributes["RATE"]), 9);
 			}
 			Assert.Equal(10, covered);
@@ -160,7 +160,7 @@ namespace eicFOD.Tests
 					string output = EmptyFolder(), resources = EmptyFolder();
 					publisher.OutputPath = output;
 					publisher.GridSize.Value = 10;
-					Assert.True(publisher.Publish(source.Summary, key == "GS2" ? FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE : FODM_PublishMasks.fodPublishMaskCustom1));
+					Assert.True(publisher.Publish(source.Summary, key == "GS2" ? FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE : FODM_PublishMasks.FODM_PUBLISH_RX_GRIDSIZE));
 					Assert.Contains("gridSize=\"10\"", publisher.ResultXML);
 					Assert.Contains("ExportOnly.SpatialCatalog", publisher.ResultXML);
 					using (RegistryKey saved = Registry.CurrentUser.OpenSubKey("Software\\VB And VBA Program Settings\\FODM\\TorraNor" + key + "\\RxExport"))

@@ -81,7 +81,7 @@ namespace eicFOD.Tests
 			Assert.Equal(new mpsUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomAcre).Unit, dry.AppUOM.Unit);
 			Assert.Equal("Potassium", dry.SubType);
 
-			foProduct[] chemicals = summary.Products.Where(p => p.ProductType == FODM_ProductTypes.FODM_ProductType_Chemical).ToArray();
+			foProduct[] chemicals = summary.Products.Where(p => p.ProductType == FODM_ProductTypes.mpsProductType_Spray).ToArray();
 			Assert.Equal(new[] { "Roundup Herbicide uomGallonPerAcre", "Treflan 10G Herbicide uomPoundPerAcre" },
 				chemicals.Select(c => c.Name + " " + c.SubType + " " + c.AppUOM.Unit));
 		}
