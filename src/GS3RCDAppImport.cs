@@ -81,7 +81,7 @@ namespace TorraNor.FODDs.eicFOD
                     RcdCardModel cardModel = modelFactory.CreateCardModel();
                     // Replaced for each profile, so after the loop only the last profile's streams
                     // remain here.
-                    _streams = cardModel.GetStreams(TargetStreamType.LogStream);
+                    _streams = cardModel.GetStreams(TargetStreamType.Log);
                     if (_streams != null)
                     {
                         // Progress restarts at zero for each profile, with the stream count of

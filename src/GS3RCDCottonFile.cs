@@ -415,7 +415,7 @@ namespace TorraNor.FODDs.eicFOD {
                                             // workingState ends as the state of the last section
                                             // visited and keeps the previous point's value when
                                             // there are no sections.
-                                            if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.rsOn) {
+                                            if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.On) {
                                                 workingState = true;
                                                 // Each recording section adds a tenth of its width,
                                                 // and the sum is loaded as centimetres; two sections

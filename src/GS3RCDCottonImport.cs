@@ -122,7 +122,7 @@ namespace TorraNor.FODDs.eicFOD
                     RcdCardModel cardModel = _factory.CreateCardModel();
                     // _streams is replaced for each profile, so after the loop it holds only the
                     // last profile's cotton harvest logs.
-                    _streams = cardModel.GetStreams(TargetStreamType.CottonHarvestLog);
+                    _streams = cardModel.GetStreams(TargetStreamType.Log);
                     if (_streams != null && callback != null)
                         callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count);
                     double cnt = 0;

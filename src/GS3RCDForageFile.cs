@@ -106,7 +106,7 @@ namespace TorraNor.FODDs.eicFOD
                 _shapesRead = 0;
 
                 Boolean doHarvest = false;
-                // Only blocks with an operation of class dtiHarvest and type Harvest are read.
+                // Only blocks with an operation of class dtiHarvest and type Forage_Harvest_OpType are read.
                 // doHarvest is reset for each block so a previous match does not carry over.
                 foreach (ILogBlock block in _stream.LogBlocks)
                 {
@@ -116,7 +116,7 @@ namespace TorraNor.FODDs.eicFOD
                     foreach (ILogOperation operation in taskRegion.LogOperations)
                     {
                         if (operation.OperationClass.ToString().Equals("dtiHarvest"))
-                            if (operation.Type == ProductCodes.Harvest)
+                            if (operation.Type == OperationType.Forage_Harvest_OpType)
                             {
                                 doHarvest = true;
                                 break;
@@ -451,7 +451,7 @@ namespace TorraNor.FODDs.eicFOD
                                             harvesting = false;
                                             foreach (ISection section in meter.Sections)
                                             {
-                                                if (section.RecordingState == RecordingState.Recording)
+                                                if (section.RecordingState == RecordingState.On)
                                                 {
                                                     harvesting = true;
                                                     workingWidth = workingWidth + (section.Width.SourceValue / 10.0);

@@ -175,7 +175,7 @@ namespace TorraNor.FODDs.eicFOD
 					factory.SelectProfile(profileName);
 					RcdCardModel card = factory.CreateCardModel();
 
-					_streams = card.GetStreams(JohnDeere.EIC.Models.RCD.Enums.TargetStreamType.Harvest);
+					_streams = card.GetStreams(JohnDeere.EIC.Models.RCD.Enums.TargetStreamType.Log);
 
 					if (_streams != null)
 					{

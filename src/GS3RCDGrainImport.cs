@@ -193,7 +193,7 @@ namespace TorraNor.FODDs.eicFOD
 					rcdModelFactory.SelectProfile( profile );
 
 					RcdCardModel model = rcdModelFactory.CreateCardModel();
-					_streams = model.GetStreams( TargetStreamType.Harvest );
+					_streams = model.GetStreams( TargetStreamType.Log );
 
 					if ( _streams != null )
 					{
@@ -219,7 +219,7 @@ namespace TorraNor.FODDs.eicFOD
 							// still load.
 							try
 							{
-								if ( iRcdStream.Type == TargetStreamType.Harvest )
+								if ( iRcdStream.Type == TargetStreamType.Log )
 								{
 									GS3RCDGrainFile	eicFODFile	= new GS3RCDGrainFile( iRcdStream, _parameters, profile );
 

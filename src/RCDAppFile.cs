@@ -204,7 +204,7 @@ namespace TorraNor.FODDs.eicFOD
                         // state of its component use.
                         if (section != null)
                         {
-                            if (section.RecordingState == RecordingState.Enabled)
+                            if (section.RecordingState == RecordingState.On)
                             {
                                 bool isEngaged = true;
                                 regionLoader.SetComponentUseEngaged(sensorUse.ComponentUse.Key, isEngaged);
@@ -1236,9 +1236,9 @@ namespace TorraNor.FODDs.eicFOD
             {
                 switch (materialClass)
                 {
-                    case MaterialClassification.LiqVolume:
+                    case MaterialClassification.Liquid:
                         return MPS_UOM_Units.uomPintPerAcre;
-                    case MaterialClassification.Solids:
+                    case MaterialClassification.Dry:
                         return MPS_UOM_Units.uomPoundPerAcre;
                     case MaterialClassification.LiqWeight:
                         return MPS_UOM_Units.uomPoundPerAcre;
@@ -1253,9 +1253,9 @@ namespace TorraNor.FODDs.eicFOD
         {
             switch (materialClass)
             {
-                case MaterialClassification.LiqVolume:
+                case MaterialClassification.Liquid:
                     return FODM_ProductForms.FODM_ProductForm_Liquid;
-                case MaterialClassification.Solids:
+                case MaterialClassification.Dry:
                     return FODM_ProductForms.FODM_ProductForm_Dry;
                 default:
                     return FODM_ProductForms.FODM_ProductForm_Unknown;

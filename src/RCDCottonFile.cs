@@ -427,7 +427,7 @@ namespace TorraNor.FODDs.eicFOD
                                         foreach (ISection mySection in meter.Sections)
                                         {
                                             ISection section = mySection;
-                                            if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.RecordingEnabled)
+                                            if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.On)
                                             {
                                                 isCounting = true;
                                                 turnout += section.Width.SourceValue / 10.0;

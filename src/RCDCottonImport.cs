@@ -171,7 +171,7 @@ namespace TorraNor.FODDs.eicFOD
         var card = root.CreateCardModel();
         // Only harvest log streams are kept; other stream types on the card are never turned into
         // files.
-        this._streams = card.GetStreams(TargetStreamType.HarvestLog);
+        this._streams = card.GetStreams(TargetStreamType.Log);
         if (this._streams != null)
         {
           // The progress range is the stream count, and each stream advances the counter by one.

@@ -496,7 +496,7 @@ namespace TorraNor.FODDs.eicFOD
                                         recording = false;
                                         foreach (ISection section in meter.Sections)
                                         {
-                                            if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.Recording)
+                                            if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.On)
                                             {
                                                 recording = true;
                                                 //Get the sectionWidth for this site (Sum of all sections with Recording

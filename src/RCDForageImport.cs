@@ -187,7 +187,7 @@ namespace TorraNor.FODDs.eicFOD
 				RcdModelFactory rcdModelFactory = GS2ModelFactory.Create( folder + @"\RCD", _hostID );
 				
 				RcdCardModel model = rcdModelFactory.CreateCardModel();
-				_streams = model.GetStreams( TargetStreamType.Harvest );
+				_streams = model.GetStreams( TargetStreamType.Log );
 
 				if ( _streams != null )
 				{

@@ -468,7 +468,7 @@ namespace TorraNor.FODDs.eicFOD
                                         recordingOn = false;
                                         foreach (ISection sec in mtr.Sections)
                                         {
-                                            if (sec.RecordingState == RecordingState.RecordingOn)
+                                            if (sec.RecordingState == RecordingState.On)
                                             {
                                                 recordingOn = true;
                                                 // Section widths are divided by 10 before summing,

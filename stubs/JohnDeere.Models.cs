@@ -43,59 +43,35 @@ namespace JohnDeere.EIC.Models.RCD
 namespace JohnDeere.EIC.Models.RCD.Enums
 {
 	/// <summary>
-	/// Kind of a card stream. Every spelling src/ uses for a log stream (Log, LogStream, Harvest,
-	/// HarvestLog, CottonHarvestLog) is one value: each reader classifies the log itself, and
-	/// the GS3 grain scan tests Type == Harvest on the streams it asked for.
+	/// Kind of a card stream. Every log stream is a Log, whatever it logged: each reader classifies
+	/// the log itself.
 	/// </summary>
 	public enum TargetStreamType
 	{
 		Log = 1,
-		LogStream = Log,
-		Harvest = Log,
-		HarvestLog = Log,
-		CottonHarvestLog = Log,
 		Setup = 2,
 		Spatial = 3,
 	}
 
 	/// <summary>
-	/// A section's recording state at the current point. Every spelling src/ uses means
-	/// "section recording" and shares one value.
+	/// A section's recording state at the current point.
 	/// </summary>
 	public enum RecordingState
 	{
 		Off = 0,
 		On = 1,
-		RecordingOn = On,
-		RecordingEnabled = On,
-		Recording = On,
-		Enabled = On,
-		rsOn = On,
 	}
 
 	/// <summary>
-	/// A product's material. Solids (src/RCDAppFile.cs) and Dry (src/GS3RCDAppFile.cs) are one
-	/// role, LiqVolume and Liquid another; LiqWeight (liquid by weight) and Gaseous each appear in
-	/// one file only.
+	/// A product's material: Liquid is liquid by volume, LiqWeight liquid by weight.
 	/// </summary>
 	public enum MaterialClassification
 	{
 		None = 0,
 		Dry = 1,
-		Solids = Dry,
 		Liquid = 2,
-		LiqVolume = Liquid,
 		LiqWeight = 3,
 		Gaseous = 4,
-	}
-
-	/// <summary>
-	/// src/GS3RCDForageFile.cs compares an operation's type with ProductCodes.Harvest where its
-	/// GS2 twin compares with 2097154, the forage harvest operation type.
-	/// </summary>
-	public static class ProductCodes
-	{
-		public const OperationType Harvest = OperationType.Forage_Harvest_OpType;
 	}
 }
 
