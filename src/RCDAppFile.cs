@@ -175,7 +175,7 @@ namespace TorraNor.FODDs.eicFOD
                         ContinueReading = callback.Progress(progress);
                     }
 
-                    // The mappable state is reset for each point. It stays mpsNone when no idle or
+                    // The mappable state is reset for each point. It stays mpsMappable when no idle or
                     // out-of-bounds rule matches.
                     mappableState = FODM_MappableStates.mpsMappable;
 
