@@ -57,15 +57,12 @@ namespace TorraNor.FODDs.eicFOD
                 EquipmentDynamicsInfo dynamicsInfo = new EquipmentDynamicsInfo(false, false);
                 _stream.ProcessSpatialLayers(dynamicsInfo);
 
-                SortedList aeDomains = new SortedList();
                 foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    ILogBlock block = logBlock;
-                    ILogTaskRegion taskRegion = block.ConfigBlock.TaskRegion;
+                    ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
                     foreach (ILogOperation operation in taskRegion.LogOperations)
                     {
-                        ILogOperation op = operation;
-                        Debug.WriteLine(op.OperationClass);
+                        Debug.WriteLine(operation.OperationClass);
                     }
                 }
 
@@ -75,9 +72,7 @@ namespace TorraNor.FODDs.eicFOD
                 long recordCount = 0;
                 foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    ILogBlock block = logBlock;
-                    ILogTaskRegion taskRegion = block.ConfigBlock.TaskRegion;
-                    ILogTaskRegionSpatialShapeLayer shapeLayer = taskRegion.SpatialLayer;
+                    ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
                     recordCount += taskRegion.SpatialLayer.ShapeCount;
                 }
                 _shapesRead = 0;
@@ -85,15 +80,13 @@ namespace TorraNor.FODDs.eicFOD
 
                 foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    ILogBlock block = logBlock;
                     bool hasHarvestLog = false;
-                    ILogTaskRegion taskRegion = block.ConfigBlock.TaskRegion;
+                    ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
                     foreach (ILogOperation operation in taskRegion.LogOperations)
                     {
-                        ILogOperation op = operation;
                         // Blocks containing any harvest operation are skipped entirely; only the
                         // other blocks are loaded as applied data.
-                        if (op.OperationClass.ToString().Equals("dtiHarvest"))
+                        if (operation.OperationClass.ToString().Equals("dtiHarvest"))
                         {
                             hasHarvestLog = true;
                             break;
@@ -101,7 +94,7 @@ namespace TorraNor.FODDs.eicFOD
                     }
                     if (!hasHarvestLog)
                     {
-                        ret = ReadAsApplied(callback, fileIdx, recordCount, loader, block);
+                        ret = ReadAsApplied(callback, fileIdx, recordCount, loader, logBlock);
                     }
                     if (!ret)
                     {
@@ -131,27 +124,27 @@ namespace TorraNor.FODDs.eicFOD
             bool ret = true;
 
             FODM_MappableStates state = FODM_MappableStates.mpsMappable;
-            bool eapplied = true;
-            double sec_diff = 0;
+            bool isSwathEngaged = true;
+            double elapsedSeconds = 0;
             double longitude = 0;
             double latitude = 0;
             short heading = 0;
-            long n = _shapesRead;
+            long shapeCount = _shapesRead;
 
 
-            ImpsUOMValue valRateC = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
-            ImpsUOMValue valRateA = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
-            ImpsUOMValue valRateF = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
-            ImpsUOMValue valEff = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomElapsedTime = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomDistance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomElevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
             IfoDomain foFarm = null;
             IfoDomain foField = null;
 
-            DateTime date = new DateTime(1970, 1, 1);
+            DateTime epoch = new DateTime(1970, 1, 1);
             try
             {
                 ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
-                IfoMachine machine = GetMachine((IfoSummaryLoader)loader, logBlock);
-                IfoOperator regionOperator = GetOperator((IfoSummaryLoader)loader, logBlock);
+                IfoMachine machine = GetMachine(loader, logBlock);
+                IfoOperator regionOperator = GetOperator(loader, logBlock);
 
                 IfoRegionLoader regionLoader = GetLoadedRegion(loader, logBlock, ref foFarm, ref foField, taskRegion);
                 AddUserPropertiesToRegion(taskRegion, regionLoader);
@@ -161,28 +154,28 @@ namespace TorraNor.FODDs.eicFOD
                 // The log interval is stored in milliseconds; for example 1000 becomes a 1.0
                 // second sample time.
                 double sample_time = taskRegion.LogInterval.SourceValue / 1000.0;
-                MPS_UOM_Units dupUOM = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.DeltaDistance.SourceUnitOfMeasure.DomainID);
+                MPS_UOM_Units distanceUOM = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.DeltaDistance.SourceUnitOfMeasure.DomainID);
                 MPS_UOM_Units elevUOM = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.Elevation.SourceUnitOfMeasure.DomainID);
                 // The shape cursor is shared state on the layer, so it must be reset before
                 // iterating or a previous pass would leave it at the end.
                 taskRegion.SpatialLayer.ResetShapeCursor();
                 // The ret check is evaluated after MoveToNextShape, so a cancellation still
                 // advances the cursor once before the loop exits.
-                while (((IShapeIterator)taskRegion.SpatialLayer).MoveToNextShape() && ret)
+                while (taskRegion.SpatialLayer.MoveToNextShape() && ret)
                 {
                     if (callback != null)
                     {
-                        // Progress is reported on the first shape and then every 100 shapes; n
+                        // Progress is reported on the first shape and then every 100 shapes; shapeCount
                         // goes on from the file's earlier blocks, and is incremented only when a
                         // callback is present.
-                        if ((n++ % 100) == 0)
+                        if ((shapeCount++ % 100) == 0)
                         {
                             // The division is integer arithmetic on longs before widening to
-                            // double, so for example n = 250 of recordCount = 1000 gives 25, not
+                            // double, so for example shapeCount = 250 of recordCount = 1000 gives 25, not
                             // 25.0 increments; a recordCount of zero would throw
                             // DivideByZeroException, but the loop only runs when at least one
                             // shape exists.
-                            double progress = fileIdx + (n * 100 / recordCount);
+                            double progress = fileIdx + (shapeCount * 100 / recordCount);
                             Debug.WriteLine("Progress: " + progress);
                             // A false return from the callback stops both this shape loop and,
                             // through ReadCore, all remaining log blocks.
@@ -196,8 +189,8 @@ namespace TorraNor.FODDs.eicFOD
                     foreach (IfoSensorUse3 sensorUse in regionLoader.Region.SensorUses)
                     {
                         total++;
-                        IEquipmentElement sensorSummary = ((SectionMeter)sensorUse.Sensor.XREF).Element;
-                        ISpatialValueRepresentationNumber outValue = (ISpatialValueRepresentationNumber)sensorSummary.VRSpatialColumn.Value;
+                        IEquipmentElement element = ((SectionMeter)sensorUse.Sensor.XREF).Element;
+                        ISpatialValueRepresentationNumber outValue = (ISpatialValueRepresentationNumber)element.VRSpatialColumn.Value;
 
                         if (sensorUse.Sensor.Name.StartsWith("DF_Margin"))
                             sensorUse.Value.Value = (double)outValue.Value.SourceValue * 0.2248;
@@ -211,10 +204,8 @@ namespace TorraNor.FODDs.eicFOD
                             // keeps its previous engagement.
                             if (sect.RecordingState == RecordingState.On)
                             {
-                                bool value = true;
-                                regionLoader.SetComponentUseEngaged(sensorUse.ComponentUse.Key, value);
-                                if (value)
-                                    onCount++;
+                                regionLoader.SetComponentUseEngaged(sensorUse.ComponentUse.Key, true);
+                                onCount++;
                             }
                             else
                             {
@@ -224,47 +215,46 @@ namespace TorraNor.FODDs.eicFOD
                     }
                     // Time is stored as seconds since 1970-01-01; for example a shape time of
                     // 1970-01-02 00:00:10 gives 86410.
-                    TimeSpan ts = taskRegion.SpatialLayer.Time.Subtract(date);
-                    sec_diff = ts.TotalSeconds;
-                    IPointShape s = (IPointShape)((IShapeIterator)taskRegion.SpatialLayer).CurrentShape;
-                    longitude = s.X.TargetValue;
-                    latitude = s.Y.TargetValue;
+                    elapsedSeconds = taskRegion.SpatialLayer.Time.Subtract(epoch).TotalSeconds;
+                    IPointShape shape = (IPointShape)taskRegion.SpatialLayer.CurrentShape;
+                    longitude = shape.X.TargetValue;
+                    latitude = shape.Y.TargetValue;
                     heading = (short)((ISpatialValueUomNumber)taskRegion.SpatialLayer.Heading).Number.TargetValue;
 
                     // Every site uses the machine's full width, not the sum of engaged sections,
                     // so onCount does not change the recorded width.
                     totalWidth = machine.MaxWidth.Value;
 
-                    valRateC.LoadValue(sample_time, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
-                    valRateA.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, dupUOM, MPS_UOM_Units.uomNone);
-                    valEff.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, elevUOM, MPS_UOM_Units.uomNone);
-                    valRateF.LoadValue(totalWidth, MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+                    uomElapsedTime.LoadValue(sample_time, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    uomDistance.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, distanceUOM, MPS_UOM_Units.uomNone);
+                    uomElevation.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, elevUOM, MPS_UOM_Units.uomNone);
+                    uomWidth.LoadValue(totalWidth, MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
-                    // eapplied is always true here, so the Outside branch is never taken and every
-                    // site starts as Inside.
-                    if (!eapplied)
+                    // isSwathEngaged is always true here, so the not-mappable branch is never taken and
+                    // every site starts as mappable.
+                    if (!isSwathEngaged)
                     {
                         state = FODM_MappableStates.mpsNotMappable;
                     }
-                    else if (valRateC.Value == 0)
+                    else if (uomElapsedTime.Value == 0)
                     {
                         state = FODM_MappableStates.mpsIdle;
                     }
-                    else if ((valRateA.Value < 12) || (valRateF.Value < 12))
+                    else if ((uomDistance.Value < 12) || (uomWidth.Value < 12))
                     {
                         state = FODM_MappableStates.mpsIdle;
                     }
-                    else if ((valRateA.Value / valRateC.Value) > 600)
+                    else if ((uomDistance.Value / uomElapsedTime.Value) > 600)
                     {
                         state = FODM_MappableStates.mpsOutOfBounds;
                     }
-                    regionLoader.AddFCDSite(longitude, latitude, sec_diff, state, eapplied,
+                    regionLoader.AddFCDSite(longitude, latitude, elapsedSeconds, state, isSwathEngaged,
                         heading,
-                        valRateC, valRateA, valRateF, valEff);
+                        uomElapsedTime, uomDistance, uomWidth, uomElevation);
                     regionLoader.Update();
 
                 }
-                _shapesRead = n;
+                _shapesRead = shapeCount;
                 // Runs after all sites are added so the region's time extent is rebuilt from the
                 // loaded points rather than only the task timestamp added in GetLoadedRegion.
                 regionLoader.Region.Extent.ResetTime();
@@ -301,11 +291,10 @@ namespace TorraNor.FODDs.eicFOD
                 }
                 foreach (IField field in setup.Fields)
                 {
-                    IField iField = field;
-                    foField = loader.AddDomain(iField.ID.ToString(), iField.Name, FODM_DomainTypes.FODM_DomainType_Field, iField.Farm.ID.ToString(), "");
+                    foField = loader.AddDomain(field.ID.ToString(), field.Name, FODM_DomainTypes.FODM_DomainType_Field, field.Farm.ID.ToString(), "");
                     if (foField != null)
                     {
-                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(iField.ID, _fullPath,JohnDeere.EIC.ModelsImpl.Factories.GS2ModelFactory.Create(_folder, new Guid()));
+                        foField.BoundaryWKT = eicMachineReader.ReadBoundary(field.ID, _fullPath,JohnDeere.EIC.ModelsImpl.Factories.GS2ModelFactory.Create(_folder, new Guid()));
                     }
                 }
                 // The region is always attached to the first field in setup, looked up by key in
@@ -344,37 +333,37 @@ namespace TorraNor.FODDs.eicFOD
             foreach (ITaskMeasurement taskMeasurement in taskRegion.TaskMeasurements)
             {
                 IMeter meter = taskMeasurement.Meter;
-                IEquipmentElement et = meter.MeasuredElement;
-                if (et == null)
-                    et = meter.MeteredElement;
-                if (et == null)
-                    et = meter.TargetElement;
+                IEquipmentElement element = meter.MeasuredElement;
+                if (element == null)
+                    element = meter.MeteredElement;
+                if (element == null)
+                    element = meter.TargetElement;
 
 
-                if (et != null)
+                if (element != null)
                 {
                     // The first two characters of the representation id are dropped to form the
                     // property key.
-                    string key = et.Representation.DomainID.Substring(2);
-                    string label = et.Representation.Name;
+                    string key = element.Representation.DomainID.Substring(2);
+                    string label = element.Representation.Name;
                     string value = "n/a";
                     try
                     {
-                        if (et.VRColumn != null)
+                        if (element.VRColumn != null)
                         {
-                            if (et.VRSpatialColumn.Value is ISpatialValueRepresentationNumber)
+                            if (element.VRSpatialColumn.Value is ISpatialValueRepresentationNumber)
                             {
-                                ISpatialValueRepresentationNumber vrn = (ISpatialValueRepresentationNumber)et.VRSpatialColumn.Value;
+                                ISpatialValueRepresentationNumber vrn = (ISpatialValueRepresentationNumber)element.VRSpatialColumn.Value;
                                 value = vrn.Value.ToString();
                             }
-                            else if (et.VRSpatialColumn.Value is ISpatialValueUomNumber)
+                            else if (element.VRSpatialColumn.Value is ISpatialValueUomNumber)
                             {
-                                ISpatialValueUomNumber vrn = (ISpatialValueUomNumber)et.VRSpatialColumn.Value;
+                                ISpatialValueUomNumber vrn = (ISpatialValueUomNumber)element.VRSpatialColumn.Value;
                                 value = vrn.ToString();
                             }
-                            else if (et.VRSpatialColumn.Value is ISpatialValueDefinedType)
+                            else if (element.VRSpatialColumn.Value is ISpatialValueDefinedType)
                             {
-                                ISpatialValueDefinedType vrn = (ISpatialValueDefinedType)et.VRSpatialColumn.Value;
+                                ISpatialValueDefinedType vrn = (ISpatialValueDefinedType)element.VRSpatialColumn.Value;
                                 value = vrn.Value.ToString();
                             }
                         }
@@ -383,9 +372,9 @@ namespace TorraNor.FODDs.eicFOD
                             // With no VR column the spatial value is cast to a defined type; its
                             // text loses its first three characters and any WindDirection prefix,
                             // so only the trailing name is stored.
-                            if (et.VRSpatialColumn != null)
+                            if (element.VRSpatialColumn != null)
                             {
-                                ISpatialValueDefinedType vrn = (ISpatialValueDefinedType)et.VRSpatialColumn.Value;
+                                ISpatialValueDefinedType vrn = (ISpatialValueDefinedType)element.VRSpatialColumn.Value;
                                 value = vrn.Value.ToString().Substring(3);
                                 if(value.StartsWith("WindDirection"))
                                     value = value.Substring("WindDirection".Length);
@@ -482,7 +471,7 @@ namespace TorraNor.FODDs.eicFOD
                                         // application unit divided by the mix quantity, plus
                                         // 0.00001 so a zero share is never passed; for example 2
                                         // of 20 gives 0.10001.
-                                        double volume = (mixElement.Quantity.Convert(mixElement.Product.AppUOM.Numerator, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone) / product.MixElements.MixQuantity.Value) + 0.00001;
+                                        double share = (mixElement.Quantity.Convert(mixElement.Product.AppUOM.Numerator, 1.0, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone) / product.MixElements.MixQuantity.Value) + 0.00001;
                                         IfoProductUse productUse = regionLoader.Region.ProductUses[mixElement.Product.Key];
                                         if (productUse == null)
                                         {
@@ -490,7 +479,7 @@ namespace TorraNor.FODDs.eicFOD
                                         }
                                         if (productUse != null)
                                         {
-                                            IfoContainerProductUse containerProductUse = regionLoader.LinkProductToContainer(productUse, cntUse, volume);
+                                            IfoContainerProductUse containerProductUse = regionLoader.LinkProductToContainer(productUse, cntUse, share);
                                         }
 
                                     }
@@ -653,9 +642,8 @@ namespace TorraNor.FODDs.eicFOD
                 ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
                 IfoOperator loadedOperator = null;
                 IfoProperty loadedProperty = null;
-                foreach (IfoOperator op3 in loader.Summary.Operators)
+                foreach (IfoOperator op in loader.Summary.Operators)
                 {
-                    IfoOperator op = op3;
                     if (taskRegion.Operator != null)
                     {
                         // Operators are matched by name, not ID, so two operators with one name
@@ -673,9 +661,8 @@ namespace TorraNor.FODDs.eicFOD
                     if (loadedOperator == null)
                     {
                         loadedOperator = loader.AddOperator(taskRegion.Operator.ID.ToString(), taskRegion.Operator.Name.ToString(), taskRegion.Operator.Name.ToString());
-                        foreach (IfoProperty p2 in loader.Summary.Properties)
+                        foreach (IfoProperty p in loader.Summary.Properties)
                         {
-                            IfoProperty p = p2;
                             if (p.Key == "LicenseID")
                             {
                                 loadedProperty = p;
@@ -688,9 +675,8 @@ namespace TorraNor.FODDs.eicFOD
                             loadedProperty = loader.Summary.Properties.Create("LicenseID", "LicenseID", "LicenseID");
                         loadedOperator.Properties.Add(loadedProperty);
                     }
-                    foreach (IfoProperty p2 in loadedOperator.Properties)
+                    foreach (IfoProperty p in loadedOperator.Properties)
                     {
-                        IfoProperty p = p2;
                         if (p.Name == "LicenseID")
                         {
                             loadedProperty = p;
@@ -750,27 +736,27 @@ namespace TorraNor.FODDs.eicFOD
                 // at least two seeding operations, to hold them under one parent.
                 if (seedCount > 1)
                 {
-                    seedingComp = loader.AddComponent((IfoComponentParent)machine,
+                    seedingComp = loader.AddComponent(machine,
                         "Seeding", "Seeding", "", offUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
-                    seedingCont = loader.AddContainer((IfoContainerParent)machine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
+                    seedingCont = loader.AddContainer(machine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 }
-                int OperationCounter = 0;
+                int operationIndex = 0;
                 foreach (ILogOperation log in taskRegion.LogOperations)
                 {
-                    OperationCounter++;
+                    operationIndex++;
                     Debug.WriteLine(log.OperationClass);
                     double inlOff;
                     double latOff;
                     double width;
                     GetComponentPosition(log, out width, out latOff, out inlOff);
-                    IfoComponentParent parent = null;
+                    IfoComponentParent componentParent = null;
                     if (log.OperationClass.ToString() == "dtiSeeding")
                     {
-                        parent = seedingComp != null ? (IfoComponentParent)seedingComp : (IfoComponentParent)machine;
+                        componentParent = seedingComp != null ? (IfoComponentParent)seedingComp : (IfoComponentParent)machine;
                     }
                     else
                     {
-                        parent = (IfoComponentParent)machine;
+                        componentParent = machine;
                     }
                     FODM_SourceModes source = FODM_SourceModes.mpsManualEntry;
                     // An infinite width means the operation had no rate sections, so it takes the
@@ -780,28 +766,27 @@ namespace TorraNor.FODDs.eicFOD
                         width = machine.MaxWidth.Value;
                         source = FODM_SourceModes.mpsMachine;
                     }
-                    IfoComponent comp = loader.AddComponent(parent,
+                    IfoComponent comp = loader.AddComponent(componentParent,
                         log.OperationClass.ToString() + log.ID.ToString(), log.OperationClass.ToString().Substring(3), "",
                         offUOM, latOff, width, inlOff, 0,
                          source , FODM_SourceModes.mpsNone);
                     if (comp != null)
                     {
-                        IfoContainerParent parent2 = null;
+                        IfoContainerParent containerParent = null;
                         if (log.OperationClass.ToString() == "dtiSeeding")
                         {
-                            parent2 = seedingCont != null ? (IfoContainerParent)seedingCont : (IfoContainerParent)machine;
+                            containerParent = seedingCont != null ? (IfoContainerParent)seedingCont : (IfoContainerParent)machine;
                         }
                         else
                         {
-                            parent2 = (IfoContainerParent)machine;
+                            containerParent = machine;
                         }
-                        IfoContainer container = loader.AddContainer(parent2, "Container" + log.ID,
+                        IfoContainer container = loader.AddContainer(containerParent, "Container" + log.ID,
                             "Container" + log.ID, "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                         int meterCount = 0;
                         foreach (IMeter meter in log.Meters)
                         {
-                            IMeter meter2 = meter;
-                            if (IsMeterRate(meter2))
+                            if (IsMeterRate(meter))
                                 meterCount++;
                         }
                         // With zero or one rate meter the operation's own container is linked to
@@ -816,35 +801,34 @@ namespace TorraNor.FODDs.eicFOD
                         List<IMeter> dfList = new List<IMeter>();
                         foreach (IMeter meter in log.Meters)
                         {
-                            IMeter meter2 = meter;
-                            IEquipmentElement sensor = GetBestMeterElement(meter2);
+                            IEquipmentElement element = GetBestMeterElement(meter);
                             // Down-force meters are collected and handled after the rate meters so
                             // their section sensors can attach to section components already
                             // created.
-                            if (sensor != null && sensor.Representation.DomainID.StartsWith("vrDownForce", StringComparison.OrdinalIgnoreCase))
+                            if (element != null && element.Representation.DomainID.StartsWith("vrDownForce", StringComparison.OrdinalIgnoreCase))
                             {
-                                dfList.Add(meter2);
+                                dfList.Add(meter);
                                 continue;
                             }
-                            else if (IsMeterRate(meter2) && IsMeterEnabled(log, meter2))
+                            else if (IsMeterRate(meter) && IsMeterEnabled(log, meter))
                             {
 
-                                if (sensor != null)
+                                if (element != null)
                                 {
-                                    if (sensor.VRColumn!= null)
+                                    if (element.VRColumn!= null)
                                     {
-                                        Debug.WriteLine(sensor.Representation.DomainID);
+                                        Debug.WriteLine(element.Representation.DomainID);
                                         bool isRate = true;
                                         string key = "";
                                         string devKey = "Sensor";
-                                        if (sensor.Representation.DomainID.StartsWith("vrSeedRate", StringComparison.OrdinalIgnoreCase))
+                                        if (element.Representation.DomainID.StartsWith("vrSeedRate", StringComparison.OrdinalIgnoreCase))
                                         {
                                             key = "SeedRate";
                                             devKey = "Sensor";
                                         }
                                         else
                                         {
-                                            key = sensor.Representation.DomainID;
+                                            key = element.Representation.DomainID;
                                             devKey = "Sensor";
                                         }
 
@@ -852,51 +836,51 @@ namespace TorraNor.FODDs.eicFOD
                                         IfoContainer subContainer = null;
                                         if (isRate)
                                         {
-                                            GetSubParts(loader, offUOM, log, comp, container, meterCount, meter2, ref subComponent, ref subContainer);
+                                            GetSubParts(loader, offUOM, log, comp, container, meterCount, meter, ref subComponent, ref subContainer);
 
-                                            ImpsUOMValue colUOM = GetElementUOM(sensor);
+                                            ImpsUOMValue colUOM = GetElementUOM(element);
                                             Debug.WriteLine(colUOM.Name);
-                                            IfoSensor s2 = loader.AddSensor(subComponent,
-                                                devKey + meter2.ID, devKey + meter2.ID, "",
+                                            IfoSensor sensor = loader.AddSensor(subComponent,
+                                                devKey + meter.ID, devKey + meter.ID, "",
                                                 key, colUOM, false, true, null, subContainer);
                                             // When the sensor already exists, AddSensor returns
                                             // null and the existing one is found by name.
-                                            if (s2 == null)
+                                            if (sensor == null)
                                             {
                                                 foreach (IfoSensor sensor2 in loader.Summary.Sensors)
                                                 {
-                                                    if (sensor2.Name == devKey + meter2.ID)
+                                                    if (sensor2.Name == devKey + meter.ID)
                                                     {
-                                                        s2 = sensor2;
+                                                        sensor = sensor2;
                                                         break;
                                                     }
                                                 }
                                             }
-                                            if (s2 != null)
+                                            if (sensor != null)
                                             {
 
                                                 // A single-section meter is tied directly to its
                                                 // section; with several sections a per-section slave
                                                 // sensor is built for each.
-                                                if (meter2.Sections.Count == 1)
+                                                if (meter.Sections.Count == 1)
                                                 {
-                                                    s2.XREF = new SectionMeter(meter2.Sections[0], sensor);
+                                                    sensor.XREF = new SectionMeter(meter.Sections[0], element);
                                                 }
                                                 else
                                                 {
-                                                    s2.XREF = new SectionMeter(null, sensor);
-                                                    AddSectionComponents(loader, offUOM, meter2, sensor, subComponent, subContainer, s2, log);
+                                                    sensor.XREF = new SectionMeter(null, element);
+                                                    AddSectionComponents(loader, offUOM, meter, element, subComponent, subContainer, sensor, log);
                                                 }
                                             }
                                             else
-                                                Debug.WriteLine(OperationCounter + meter2.ID);
+                                                Debug.WriteLine(operationIndex + meter.ID);
                                         }
                                     }
                                 }
                             }
                             else
                             {
-                                Debug.WriteLine(OperationCounter + meter2.ID);
+                                Debug.WriteLine(operationIndex + meter.ID);
                             }
                         }
                         if (dfList.Count > 0)
@@ -954,7 +938,7 @@ namespace TorraNor.FODDs.eicFOD
                             // Section offsets are stored relative to the parent component's
                             // centre; for example 40 under a parent centred at 20 becomes 20.
                             lo = lo - subComponent.Offset.CenterLateralOffset.Value;
-                            IfoComponent lineComponent = loader.AddComponent((IfoComponentParent)subComponent,
+                            IfoComponent lineComponent = loader.AddComponent(subComponent,
                                 devKey + section.ID.ToString(), devKey + section.ID.ToString(), "",
                                 offUOM, lo, width, 0, 0,
                                 FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
@@ -975,7 +959,7 @@ namespace TorraNor.FODDs.eicFOD
                     double lo = _UOMFactory.Convert(section.LateralOffset.SourceValue, _UOMFactory.DeereUOMToTorraNorUOM(section.LateralOffset.SourceUnitOfMeasure.DomainID), offUOM);
                     double width = _UOMFactory.Convert(section.Width.SourceValue, _UOMFactory.DeereUOMToTorraNorUOM(section.Width.SourceUnitOfMeasure.DomainID), offUOM);
                     lo = lo - subComponent.Offset.CenterLateralOffset.Value;
-                    IfoComponent lineComponent = loader.AddComponent((IfoComponentParent)subComponent,
+                    IfoComponent lineComponent = loader.AddComponent(subComponent,
                         devKey + section.ID.ToString(), devKey + section.ID.ToString(), "",
                         offUOM, lo, width, 0, 0,
                         FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
@@ -1004,11 +988,11 @@ namespace TorraNor.FODDs.eicFOD
                 // The meter's centre is made relative to the operation component; for example a
                 // meter centred at 50 under a component at 20 gets 30.
                 latOff = latOff - component.Offset.CenterLateralOffset.Value;
-                subComponent = loader.AddComponent((IfoComponentParent)component,
+                subComponent = loader.AddComponent(component,
                     logOperation.OperationClass.ToString() + ":" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), logOperation.OperationClass.ToString().Substring(3), "",
                     offUOM, latOff, width, inlOff, 0,
                     FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
-                subContainer = loader.AddContainer((IfoContainerParent)container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(),
+                subContainer = loader.AddContainer(container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(),
                     "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 subContainer.XREF = logOperation;
             }
@@ -1153,8 +1137,7 @@ namespace TorraNor.FODDs.eicFOD
                     if (limit > maxLatOff)
                         maxLatOff = limit;
 
-                    string test = "{0:F2} {1:F2} -- {2:F2} {3:F2}";
-                    Debug.WriteLine(String.Format(test, lo, width, minLatOff, maxLatOff));
+                    Debug.WriteLine(String.Format("{0:F2} {1:F2} -- {2:F2} {3:F2}", lo, width, minLatOff, maxLatOff));
 
                 }
             }
@@ -1233,9 +1216,8 @@ namespace TorraNor.FODDs.eicFOD
             IfoProduct product = loader.Summary.Products[cropInput.ID.ToString()];
             if (product == null)
             {
-                IChemical crop = (IChemical)cropInput;
-                product = loader.AddProductEx(crop.ID.ToString(), crop.Name, "",
-                    _UOMFactory.GetUOM2(GetUnits(crop.MaterialClassification, sensorValue)), type, GetForm(crop.MaterialClassification),null);
+                product = loader.AddProductEx(chemical.ID.ToString(), chemical.Name, "",
+                    _UOMFactory.GetUOM2(GetUnits(chemical.MaterialClassification, sensorValue)), type, GetForm(chemical.MaterialClassification),null);
                 product.GUID = product.Key;
             }
             return product;
@@ -1247,9 +1229,9 @@ namespace TorraNor.FODDs.eicFOD
 
             if (product == null)
             {
-                IFertilizer crop = (IFertilizer)cropInput;
-                product = loader.AddProductEx(crop.ID.ToString(), crop.Name, "",
-                    _UOMFactory.GetUOM2(GetUnits(crop.MaterialClassification, sensorValue)), FODM_ProductTypes.mpsProductType_Fertilizer, GetForm(crop.MaterialClassification), null);
+                IFertilizer fertilizer = (IFertilizer)cropInput;
+                product = loader.AddProductEx(fertilizer.ID.ToString(), fertilizer.Name, "",
+                    _UOMFactory.GetUOM2(GetUnits(fertilizer.MaterialClassification, sensorValue)), FODM_ProductTypes.mpsProductType_Fertilizer, GetForm(fertilizer.MaterialClassification), null);
                 product.GUID = product.Key;
             }
             return product;
@@ -1336,8 +1318,7 @@ namespace TorraNor.FODDs.eicFOD
             // Only the numerator of the source rate unit is kept, so a per-area rate becomes a
             // plain quantity with the same number.
             MPS_UOM_Units unit = _UOMFactory.DeereUOMToTorraNorUOM(rate.SourceUnitOfMeasure.DomainID).Numerator;
-            ImpsUOMValue t1 = _UOMFactory.GetUOMValue3(unit, rate.SourceValue);
-            return t1;
+            return _UOMFactory.GetUOMValue3(unit, rate.SourceValue);
         }
 
         private IfoProduct AddVariety(IfoSummaryLoader3 loader, ICropVariety cropInput, ImpsUOMValue sensorValue)
