@@ -66,7 +66,6 @@ namespace TorraNor.FODDs.eicFOD
                 _stream.Import();
                 var equipInfo = new EquipmentDynamicsInfo(false, false);
                 _stream.ProcessSpatialLayers(equipInfo);
-                var seedingRegions = new System.Collections.SortedList();
                 foreach (var logBlock in _stream.LogBlocks)
                 {
                     foreach (var log in logBlock.ConfigBlock.TaskRegion.LogOperations)
@@ -81,7 +80,6 @@ namespace TorraNor.FODDs.eicFOD
                 foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
                     ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
-                    ILogTaskRegionSpatialShapeLayer slayer = taskRegion.SpatialLayer;
                     recordCount += taskRegion.SpatialLayer.ShapeCount;
                 }
                 _shapesRead = 0;
@@ -91,18 +89,18 @@ namespace TorraNor.FODDs.eicFOD
                 // callback stops the rest.
                 foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    var isSeedingBlock = false;
+                    var isHarvestBlock = false;
                     ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
                     foreach (var log in taskRegion.LogOperations)
                     {
                         if (log.OperationClass.ToString().Equals("dtiHarvest"))
                         {
-                            isSeedingBlock = true;
+                            isHarvestBlock = true;
                             break;
                         }
                     }
 
-                    if (!isSeedingBlock)
+                    if (!isHarvestBlock)
                     {
                         ContinueReading = ReadAsApplied(callback, fileIdx, recordCount, loader, logBlock);
                     }
@@ -135,13 +133,13 @@ namespace TorraNor.FODDs.eicFOD
             Int64 shapeCount = _shapesRead;
 
             ImpsUOMValue uomFieldElapsedTime = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
-            ImpsUOMValue uomFieldSpeed = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue uomFieldDistance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue uomWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue uomElevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
 
             IfoDomain foFarm = null;
             IfoDomain foField = null;
-            System.DateTime firstDate = new System.DateTime(1970, 1, 1);
+            System.DateTime epoch = new System.DateTime(1970, 1, 1);
             try
             {
                 ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
@@ -156,8 +154,8 @@ namespace TorraNor.FODDs.eicFOD
 
                 // LogInterval is divided by 1000 to turn it into seconds. Example: 5000 gives 5.
                 double interval = taskRegion.LogInterval.SourceValue / 1000;
-                MPS_UOM_Units unitX = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.DeltaDistance.SourceUnitOfMeasure.DomainID);
-                MPS_UOM_Units unitZ = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.Elevation.SourceUnitOfMeasure.DomainID);
+                MPS_UOM_Units distanceUnit = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.DeltaDistance.SourceUnitOfMeasure.DomainID);
+                MPS_UOM_Units elevationUnit = _UOMFactory.DeereUOMToTorraNor(taskRegion.SpatialLayer.Elevation.SourceUnitOfMeasure.DomainID);
 
                 taskRegion.SpatialLayer.ResetShapeCursor();
                 // ContinueReading is checked after MoveToNextShape, so a cancel from the callback
@@ -191,13 +189,13 @@ namespace TorraNor.FODDs.eicFOD
 
                         IEquipmentElement element = ((SectionMeter)sensorUse.Sensor.XREF).Element;
                         
-                        Spatial.ISpatialValueRepresentationNumber var = (Spatial.ISpatialValueRepresentationNumber)element.VRSpatialColumn.Value;
+                        Spatial.ISpatialValueRepresentationNumber spatialValue = (Spatial.ISpatialValueRepresentationNumber)element.VRSpatialColumn.Value;
                         // DF_Margin sensor values are multiplied by 0.2248 before loading. Every
                         // other sensor takes the source value unchanged.
                         if (sensorUse.Sensor.Name.StartsWith("DF_Margin"))
-                            sensorUse.Value.Value = (double)var.Value.SourceValue * 0.2248;
+                            sensorUse.Value.Value = (double)spatialValue.Value.SourceValue * 0.2248;
                         else
-                            sensorUse.Value.Value = (double)var.Value.SourceValue;
+                            sensorUse.Value.Value = (double)spatialValue.Value.SourceValue;
 
                         ISection section = ((SectionMeter)sensorUse.Sensor.XREF).Section;
                         // A sensor whose SectionMeter has no section does not change the engaged
@@ -206,9 +204,8 @@ namespace TorraNor.FODDs.eicFOD
                         {
                             if (section.RecordingState == RecordingState.On)
                             {
-                                bool isEngaged = true;
-                                regionLoader.SetComponentUseEngaged(sensorUse.ComponentUse.Key, isEngaged);
-                                if (isEngaged) dataCellsEngaged++;
+                                regionLoader.SetComponentUseEngaged(sensorUse.ComponentUse.Key, true);
+                                dataCellsEngaged++;
                             }
                             else
                             {
@@ -219,8 +216,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     // Elapsed seconds are counted from 1970-01-01, which serves as a fixed epoch
                     // for each point's time.
-                    TimeSpan timeSpan = taskRegion.SpatialLayer.Time.Subtract(firstDate);
-                    fieldElapsedSeconds = timeSpan.TotalSeconds;
+                    fieldElapsedSeconds = taskRegion.SpatialLayer.Time.Subtract(epoch).TotalSeconds;
 
                     IPointShape shape = (IPointShape)taskRegion.SpatialLayer.CurrentShape;
                     vehicleLongitude = shape.X.TargetValue;
@@ -234,8 +230,8 @@ namespace TorraNor.FODDs.eicFOD
                     // the gap between points. It only drives the idle and out-of-bounds tests
                     // below.
                     uomFieldElapsedTime.LoadValue(interval, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
-                    uomFieldSpeed.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, unitX, MPS_UOM_Units.uomNone);
-                    uomElevation.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, unitZ, MPS_UOM_Units.uomNone);
+                    uomFieldDistance.LoadValue(taskRegion.SpatialLayer.DeltaDistance.Value.SourceValue, distanceUnit, MPS_UOM_Units.uomNone);
+                    uomElevation.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, elevationUnit, MPS_UOM_Units.uomNone);
                     uomWidth.LoadValue(materialWidth, MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
                     if (!IsSwathEngaged)
@@ -246,11 +242,11 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         mappableState = FODM_MappableStates.mpsIdle;
                     }
-                    else if(uomFieldSpeed.Value < 12 || uomWidth.Value<12)
+                    else if(uomFieldDistance.Value < 12 || uomWidth.Value<12)
                     {
                         mappableState = FODM_MappableStates.mpsIdle;
                     }
-                    else if(uomFieldSpeed.Value/uomFieldElapsedTime.Value>600)
+                    else if(uomFieldDistance.Value/uomFieldElapsedTime.Value>600)
                     {
                         mappableState = FODM_MappableStates.mpsOutOfBounds;
                     }
@@ -263,7 +259,7 @@ namespace TorraNor.FODDs.eicFOD
                         IsSwathEngaged,
                         vehicleHeading,
                         uomFieldElapsedTime,
-                        uomFieldSpeed,
+                        uomFieldDistance,
                         uomWidth,
                         uomElevation);
 
@@ -440,7 +436,7 @@ namespace TorraNor.FODDs.eicFOD
                         ImpsUOMValue value = null;
                         // Only the first sensor use of the container is passed on, and it is the
                         // source of the product's units.
-                        value = containerUse.SensorUses[(object)1].Value;
+                        value = containerUse.SensorUses[1].Value;
 
                         ILogOperation log = null;
 
@@ -448,7 +444,7 @@ namespace TorraNor.FODDs.eicFOD
                         // is taken from the first child container.
                         if (containerUse.Container.XREF == null)
                             // maybe I need to deal with the case where there isnt an xref at this level
-                            log = (ILogOperation)containerUse.Container.Containers[(object)1].XREF;
+                            log = (ILogOperation)containerUse.Container.Containers[1].XREF;
                         else
                             log = (ILogOperation)containerUse.Container.XREF;
 
@@ -462,15 +458,15 @@ namespace TorraNor.FODDs.eicFOD
                             if (log.CropVariety != null)
                             {
                                 product = AddVariety(loader, log.CropVariety, value);
-                                ICrop seed = log.Crop;
-                                if (seed!= null) loader.AddCrop("crp" + seed.ID,seed.Name,seed.Name);
+                                ICrop crop = log.Crop;
+                                if (crop!= null) loader.AddCrop("crp" + crop.ID,crop.Name,crop.Name);
                             }
 
                             if (product != null)
                             {
                                 if (product.ProductType != FODM_ProductTypes.mpsProductType_Mix)
                                 {
-                                    IfoProductUse productUse = regionLoader.Region.ProductUses[(object)product.Key];
+                                    IfoProductUse productUse = regionLoader.Region.ProductUses[product.Key];
                                     if (productUse == null)
                                     {
                                         productUse = regionLoader.AddProductUse(product);
@@ -490,8 +486,8 @@ namespace TorraNor.FODDs.eicFOD
                                     containerUse.Container.Capacity.LoadValue(0, product.MixElements.MixQuantity.Numerator, MPS_UOM_Units.uomNone);
                                     foreach (IfoMixElement element in product.MixElements)
                                     {
-                                        double percent = element.Quantity.Convert(element.Product.AppUOM.Numerator, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone) / product.MixElements.MixQuantity.Value + 0.00001;
-                                        IfoProductUse productUse = regionLoader.Region.ProductUses[(object)element.Product.Key];
+                                        double share = element.Quantity.Convert(element.Product.AppUOM.Numerator, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone) / product.MixElements.MixQuantity.Value + 0.00001;
+                                        IfoProductUse productUse = regionLoader.Region.ProductUses[element.Product.Key];
                                         if (productUse == null)
                                         {
                                             productUse = regionLoader.AddProductUse(element.Product);
@@ -499,7 +495,7 @@ namespace TorraNor.FODDs.eicFOD
 
                                         if (productUse != null)
                                         {
-                                            IfoContainerProductUse x = regionLoader.LinkProductToContainer(productUse, containerUse, percent);
+                                            IfoContainerProductUse x = regionLoader.LinkProductToContainer(productUse, containerUse, share);
                                         }
                                     }
                                 }
@@ -580,7 +576,7 @@ namespace TorraNor.FODDs.eicFOD
         {
             double minLatOff = System.Double.MaxValue;
             double maxLatOff = System.Double.MinValue;
-            var ft = _UOMFactory.DeereUOMToTorraNorUOM("in"); // this might need to change to be the device schema's unit
+            var inUOM = _UOMFactory.DeereUOMToTorraNorUOM("in"); // this might need to change to be the device schema's unit
             double latOff, wid, val;
             foreach (var meter in log.Meters)
             {
@@ -588,8 +584,8 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     foreach (ISection section in meter.Sections)
                     {
-                        latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
-                        wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                        latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(inUOM.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                        wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(inUOM.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                         val = latOff - (wid / 2);
                         if (val < minLatOff) minLatOff = val;
                         val = latOff + (wid / 2);
@@ -609,15 +605,15 @@ namespace TorraNor.FODDs.eicFOD
         {
             double minLatOff = System.Double.MaxValue;
             double maxLatOff = System.Double.MinValue;
-            var ft = _UOMFactory.DeereUOMToTorraNorUOM("in"); // this might need to change to be the device schema's unit
+            var inUOM = _UOMFactory.DeereUOMToTorraNorUOM("in"); // this might need to change to be the device schema's unit
 
             if (IsMeterRate(m))
             {
                 double latOff, wid, val;
                 foreach (ISection section in m.Sections)
                 {
-                    latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
-                    wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(ft.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                    latOff = _UOMFactory.DeereUOMToTorraNorUOMValue(section.LateralOffset.SourceUnitOfMeasure.DomainID, section.LateralOffset.SourceValue).Convert(inUOM.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
+                    wid = _UOMFactory.DeereUOMToTorraNorUOMValue(section.Width.SourceUnitOfMeasure.DomainID, section.Width.SourceValue).Convert(inUOM.Unit, 1, MPS_UOM_Units.uomNone, MPS_UOM_Units.uomNone);
                     val = latOff - (wid / 2);
                     if (val < minLatOff) minLatOff = val;
                     val = latOff + (wid / 2);
@@ -699,28 +695,28 @@ namespace TorraNor.FODDs.eicFOD
             try
             {
                 ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
-                ImpsUOM ftUOM = _UOMFactory.DeereUOMToTorraNorUOM("in"); // this might need to change to be the device schema's unit
+                ImpsUOM inUOM = _UOMFactory.DeereUOMToTorraNorUOM("in"); // this might need to change to be the device schema's unit
                 // The limits start at zero, so the machine span always takes in the zero point
                 // even when every section is on one side.
                 double minLatOff = 0;
                 double maxLatOff = 0;
                 double inlineOff = 0;
-                GetMachineLimits(logBlock, ftUOM, ref minLatOff, ref maxLatOff, ref inlineOff);
+                GetMachineLimits(logBlock, inUOM, ref minLatOff, ref maxLatOff, ref inlineOff);
 
                 // get setup
                 // use the first machine -- this should really be the complete stack
                 ISetup setup = logBlock.ConfigBlock.Setup;
-                string modelKey = "N/A";
-                string modelName = "Unknown Machine";
+                string serialNumber = "N/A";
+                string machineName = "Unknown Machine";
                 if (setup.Machines.Count > 0) {
                     // The machine key is the serial number, or the machine name when the serial
                     // number is blank.
-                    modelKey = (setup.Machines[0].SerialNumber.Trim().Length > 0 ? setup.Machines[0].SerialNumber : setup.Machines[0].Name);
-                    if(setup.Machines[0].Name.Length > 0) modelName = setup.Machines[0].Name;
+                    serialNumber = (setup.Machines[0].SerialNumber.Trim().Length > 0 ? setup.Machines[0].SerialNumber : setup.Machines[0].Name);
+                    if(setup.Machines[0].Name.Length > 0) machineName = setup.Machines[0].Name;
                     }
-                loader.UpdateDeviceProperty("SerialNumber", modelKey);
+                loader.UpdateDeviceProperty("SerialNumber", serialNumber);
                 // create top level machine
-                IfoMachine baseMachine = GetBaseMachine(loader, ftUOM, minLatOff, maxLatOff, inlineOff,modelName);
+                IfoMachine baseMachine = GetBaseMachine(loader, inUOM, minLatOff, maxLatOff, inlineOff,machineName);
                 int seedingOperations = GetSeedingOperationCount(taskRegion);
 
                 IfoComponent seedingComponent = null;
@@ -732,7 +728,7 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     // create seeding container
                     seedingComponent = loader.AddComponent(baseMachine, "Seeding", "Seeding", "",
-                        ftUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
+                        inUOM, 0, maxLatOff - minLatOff, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
                     seedingHopperContainer = loader.AddContainer(baseMachine, "Hoppers", "Seed Hoppers", "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 }
                 int idx = 0;
@@ -746,15 +742,15 @@ namespace TorraNor.FODDs.eicFOD
 
                     GetComponentPosition(log, out width, out latOff, out inlOff);
 
-                    IfoComponentParent component = null;
+                    IfoComponentParent componentParent = null;
 
                     if (log.OperationClass.ToString() == "dtiSeeding")
                     {
-                        component = seedingComponent == null ? (IfoComponentParent)baseMachine : (IfoComponentParent)seedingComponent;
+                        componentParent = seedingComponent == null ? (IfoComponentParent)baseMachine : (IfoComponentParent)seedingComponent;
                     }
                     else
                     {
-                        component = (IfoComponentParent)baseMachine;
+                        componentParent = baseMachine;
                     }
                     FODM_SourceModes fodmWidthSource = FODM_SourceModes.mpsManualEntry;
                     // Infinite width means the operation has no rate sections, so the machine's
@@ -764,26 +760,25 @@ namespace TorraNor.FODDs.eicFOD
                         width = baseMachine.MaxWidth.Value;
                         fodmWidthSource = FODM_SourceModes.mpsMachine;
                     }
-                    IfoComponent comp = loader.AddComponent(component, log.OperationClass.ToString()+log.ID.ToString(),
-                        log.OperationClass.ToString().Substring(3), "", ftUOM, latOff, width, inlOff, 0, fodmWidthSource, FODM_SourceModes.mpsNone);
+                    IfoComponent comp = loader.AddComponent(componentParent, log.OperationClass.ToString()+log.ID.ToString(),
+                        log.OperationClass.ToString().Substring(3), "", inUOM, latOff, width, inlOff, 0, fodmWidthSource, FODM_SourceModes.mpsNone);
                     if (comp != null)
                     {
-                        IfoContainerParent componentParent = null;
+                        IfoContainerParent containerParent = null;
                         if (log.OperationClass.ToString() == "dtiSeeding")
                         {
-                            componentParent = seedingHopperContainer == null ? (IfoContainerParent)baseMachine : (IfoContainerParent)seedingHopperContainer;
+                            containerParent = seedingHopperContainer == null ? (IfoContainerParent)baseMachine : (IfoContainerParent)seedingHopperContainer;
                         }
                         else
                         {
-                            componentParent = (IfoContainerParent)baseMachine;
+                            containerParent = baseMachine;
                         }
 
-                        IfoContainer container = loader.AddContainer(componentParent,
+                        IfoContainer container = loader.AddContainer(containerParent,
                             "Container"+log.ID.ToString(), "Container"+log.ID.ToString(),"",_UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                         int meterCount = 0;
-                        foreach (IMeter m in log.Meters)
+                        foreach (IMeter meter in log.Meters)
                         {
-                            IMeter meter = m;
                             if (IsMeterRate(meter)) meterCount++;
                         }
 
@@ -798,9 +793,8 @@ namespace TorraNor.FODDs.eicFOD
                         }
                         List<IMeter> downForceMeters = new List<IMeter>();
 
-                        foreach (var m in log.Meters)
+                        foreach (IMeter meter in log.Meters)
                         {
-                            IMeter meter = m;
                             IEquipmentElement element = GetBestMeterElement(meter);
                             // A meter without any element is no down-force meter; the null check
                             // below then skips it.
@@ -836,7 +830,7 @@ namespace TorraNor.FODDs.eicFOD
 
                                             if (ok)
                                             {
-                                                GetSubParts(loader, ftUOM, log, comp, container, meterCount, meter, ref compParent, ref componentContainerParent);
+                                                GetSubParts(loader, inUOM, log, comp, container, meterCount, meter, ref compParent, ref componentContainerParent);
 
                                                 ImpsUOMValue uom = GetElementUOM(element);
                                                 Debug.WriteLine(uom.Name);
@@ -873,7 +867,7 @@ namespace TorraNor.FODDs.eicFOD
                                                         sensor.XREF = new SectionMeter(null, element);
                                                         // need to add a component for this sensor
 
-                                                        AddSectionComponents(loader, ftUOM, meter, element, compParent, componentContainerParent, sensor, log);
+                                                        AddSectionComponents(loader, inUOM, meter, element, compParent, componentContainerParent, sensor, log);
                                                     }
                                                 }
                                                 else Debug.WriteLine(idx + meter.ID);
@@ -939,9 +933,9 @@ namespace TorraNor.FODDs.eicFOD
                                 sensorCode + s.ID.ToString(), "", offUOM, latOff, width, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
                             if (comp != null)
                             {
-                                IfoSensor comp1 = loader.AddSlaveSensor(comp, sensorCode + meter.ID+":"+ s.ID.ToString(),
+                                IfoSensor sectionSensor = loader.AddSlaveSensor(comp, sensorCode + meter.ID+":"+ s.ID.ToString(),
                                 sensorCode + meter.ID + ":" + s.ID.ToString(), "", sensor, subContainer);
-                                comp1.XREF = new SectionMeter(s, element);
+                                sectionSensor.XREF = new SectionMeter(s, element);
                             }
                         }
                     }
@@ -955,9 +949,9 @@ namespace TorraNor.FODDs.eicFOD
                         sensorCode + s.ID.ToString(), "", offUOM, latOff, width, 0, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
                     if (comp != null)
                     {
-                        IfoSensor comp1 = loader.AddSlaveSensor(comp, sensorCode + meter.ID + ":" + s.ID.ToString(),
+                        IfoSensor sectionSensor = loader.AddSlaveSensor(comp, sensorCode + meter.ID + ":" + s.ID.ToString(),
                             sensorCode + meter.ID + ":" + s.ID.ToString(), "", sensor, subContainer);
-                        comp1.XREF = new SectionMeter(s, element);
+                        sectionSensor.XREF = new SectionMeter(s, element);
                     }
                 }
             }
@@ -975,8 +969,8 @@ namespace TorraNor.FODDs.eicFOD
                 GetMeterPosition(meter, out w, out latOff, out inlOff);
                 latOff = latOff - component.Offset.CenterLateralOffset.Value;
 
-                subComponent = loader.AddComponent(component, ((ILogOperation)logOperation).OperationClass.ToString()+":"+ logOperation.ID.ToString()+":"+meter.ID.ToString(),
-                    ((ILogOperation)logOperation).OperationClass.ToString().Substring(3), "", offUOM, latOff, w, inlOff, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
+                subComponent = loader.AddComponent(component, logOperation.OperationClass.ToString()+":"+ logOperation.ID.ToString()+":"+meter.ID.ToString(),
+                    logOperation.OperationClass.ToString().Substring(3), "", offUOM, latOff, w, inlOff, 0, FODM_SourceModes.mpsManualEntry, FODM_SourceModes.mpsNone);
                 subContainer = loader.AddContainer(container, "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "Container:" + logOperation.ID.ToString() + ":" + meter.ID.ToString(), "", _UOMFactory.GetUOMValue2(MPS_UOM_Units.uomNone));
                 subContainer.XREF = logOperation;
             }
@@ -1280,11 +1274,11 @@ namespace TorraNor.FODDs.eicFOD
                    FODM_ProductTypes.mpsProductType_Mix, FODM_ProductForms.FODM_ProductForm_Dry, SolutionRateToQuantity(productMixUse.SolutionRate));
                 foProd.GUID = foProd.Key;
                 ImpsUOMValue val = SolutionRateToQuantity(productMixUse.SolutionRate);
-                IfoProduct foMix1 = AddProduct(loader, productMixUse.MixCarrier.Product, val);
-                IfoMixElement foMixElem2 = foProd.MixElements.Create(foMix1, val);
+                IfoProduct foCarrier = AddProduct(loader, productMixUse.MixCarrier.Product, val);
+                IfoMixElement foCarrierElem = foProd.MixElements.Create(foCarrier, val);
                 // The carrier element is set first. It is replaced by a component element when
                 // that component's product is also the carrier.
-                foProd.MixElements.Carrier = foMixElem2;
+                foProd.MixElements.Carrier = foCarrierElem;
                 foreach (IProductMixComponent component in productMixUse.Components)
                 {
                     Debug.WriteLine("MixElement: " + component.Product.Name + " in "
@@ -1301,8 +1295,7 @@ namespace TorraNor.FODDs.eicFOD
         private ImpsUOMValue SolutionRateToQuantity(VariableNumber rate)
         {
             MPS_UOM_Units unit = _UOMFactory.DeereUOMToTorraNorUOM(rate.SourceUnitOfMeasure.DomainID).Numerator;
-            ImpsUOMValue val = _UOMFactory.GetUOMValue3(unit, rate.SourceValue);
-            return val;
+            return _UOMFactory.GetUOMValue3(unit, rate.SourceValue);
         }
 
 
