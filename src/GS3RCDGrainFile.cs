@@ -47,7 +47,7 @@ namespace TorraNor.FODDs.eicFOD
 
             try
             {
-                (_stream as EIC.IImport).Import();
+                _stream.Import();
 
                 bool transitionFilter = false;
 
@@ -160,15 +160,15 @@ namespace TorraNor.FODDs.eicFOD
             bool recordingState = true;
 
             double epochTime = 0;
-            double dLat = 0;
-            double dLon = 0;
+            double dX = 0;
+            double dY = 0;
             short sHeading = 0;
 
             long recordCounter = _shapesRead;
 
-            UOM.ImpsUOMValue dimensionless = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomSecond, UOM.MPS_UOM_Units.uomNone );
+            UOM.ImpsUOMValue duration = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomSecond, UOM.MPS_UOM_Units.uomNone );
             UOM.ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomInch, UOM.MPS_UOM_Units.uomNone );
-            UOM.ImpsUOMValue accuracy = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomInch, UOM.MPS_UOM_Units.uomNone );
+            UOM.ImpsUOMValue swathWidth = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomInch, UOM.MPS_UOM_Units.uomNone );
             UOM.ImpsUOMValue elevation = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomFoot, UOM.MPS_UOM_Units.uomNone );
             UOM.ImpsUOMValue flowRate = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
             UOM.ImpsUOMValue moisture = _UOMFactory.GetUOMValue( UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
@@ -177,7 +177,7 @@ namespace TorraNor.FODDs.eicFOD
             string commodity = "";
             string load = "";
             string loadNumber = "";
-            string unload = "";
+            string destination = "";
 
             IMPS.IfoDomain farmDomain = null;
             IMPS.IfoDomain fieldDomain = null;
@@ -185,7 +185,7 @@ namespace TorraNor.FODDs.eicFOD
             EIC.RCD.Setup.ICropVariety eicVariety = null;
             IMPS.IfoProduct fodmProduct = null;
 
-            DateTime utcTime = new DateTime( 1970, 1, 1 );
+            DateTime epoch = new DateTime( 1970, 1, 1 );
 
             try
             {
@@ -219,7 +219,7 @@ namespace TorraNor.FODDs.eicFOD
                         loadNumber = logOperation.Load.Number.ToString();
                         load = logOperation.Load.Name.ToString();
                         if ( logOperation.Load.LoadDestination != null )
-                            unload = logOperation.Load.LoadDestination.Name.ToString();
+                            destination = logOperation.Load.LoadDestination.Name.ToString();
                     }
                     else
                         Debug.WriteLine( "Load = NULL" );
@@ -246,7 +246,7 @@ namespace TorraNor.FODDs.eicFOD
 
                         // Products are keyed as "com" plus the crop ID, so one product is added
                         // per crop in the summary and reused afterwards.
-                        fodmProduct = (IMPS.IfoProduct)loader.Summary.Products["com" + eicCrop.ID.ToString()];
+                        fodmProduct = loader.Summary.Products["com" + eicCrop.ID.ToString()];
 
                         if ( fodmProduct == null )
                         {
@@ -343,25 +343,25 @@ namespace TorraNor.FODDs.eicFOD
                 // set.
                 loader.UpdateDeviceProperty( "LoadVar", variety.Length > 0 ? variety : loadNumber );
                 loader.UpdateDeviceProperty( "Filename", Name );
-                loader.UpdateDeviceProperty( "Destination", unload );
+                loader.UpdateDeviceProperty( "Destination", destination );
 
                 loader.UpdateDeviceProperty( "Season", taskRegion.CropSeason.ToString() );
 
                 // The merge key is file name, farm, field, commodity, variety and load number. Log
                 // blocks that agree on all six share the region of the first such block's task
                 // region ID.
-                string hgkey = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + commodity + "|" + variety + "|" + loadNumber;
+                string mergeKey = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + commodity + "|" + variety + "|" + loadNumber;
                 string regionKey = "";
 
                 if ( _parameters.Get( "MergeRegions" ).Equals( "true", StringComparison.OrdinalIgnoreCase ) )
                 {
                     // SortedList returns null for a key it does not hold, which marks the first
                     // block with this key.
-                    regionKey = (string)regionKeys[hgkey];
+                    regionKey = (string)regionKeys[mergeKey];
                     if ( regionKey == null )
                     {
                         regionKey = taskRegion.ID.ToString();
-                        regionKeys.Add( hgkey, regionKey );
+                        regionKeys.Add( mergeKey, regionKey );
                     }
                 }
                 else
@@ -439,15 +439,15 @@ namespace TorraNor.FODDs.eicFOD
                             {
                                 if ( meter.MeasuredElement != null && meter.MeasuredElement.VRColumn != null && meter.MeasuredElement.VRSpatialColumn.Value != null )
                                 {
-                                    JohnDeere.RepresentationSystem.VariableRepresentationColumn lvmc = meter.MeasuredElement.VRSpatialColumn;
+                                    JohnDeere.RepresentationSystem.VariableRepresentationColumn column = meter.MeasuredElement.VRSpatialColumn;
 
-                                    JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber lvm = (JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber)meter.MeasuredElement.VRSpatialColumn.Value;
+                                    JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber spatialValue = (JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueRepresentationNumber)meter.MeasuredElement.VRSpatialColumn.Value;
 
-                                    if ( lvmc.RepresentationDomainId.Equals( "vrYieldWetMass" ) )
+                                    if ( column.RepresentationDomainId.Equals( "vrYieldWetMass" ) )
                                     {
                                         // The point counts as recording only if at least one
                                         // section of the yield meter is on. Otherwise it is marked
-                                        // out of production further down.
+                                        // not mappable further down.
                                         recordingState = false;
 
                                         foreach ( RCD.Log.ISection section in meter.Sections )
@@ -462,9 +462,9 @@ namespace TorraNor.FODDs.eicFOD
                                             }
                                         }
 
-                                        if ( null != lvm.Value )
+                                        if ( null != spatialValue.Value )
                                         {
-                                            grainFlowSu.LoadValue( lvm.Value.SourceValue, UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
+                                            grainFlowSu.LoadValue( spatialValue.Value.SourceValue, UOM.MPS_UOM_Units.uomPound, UOM.MPS_UOM_Units.uomSecond );
                                         }
                                         else
                                         {
@@ -474,11 +474,11 @@ namespace TorraNor.FODDs.eicFOD
                                             mappableState = IMPS.FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
-                                    else if ( lvmc.RepresentationDomainId.Equals( "vrHarvestMoisture" ) )
+                                    else if ( column.RepresentationDomainId.Equals( "vrHarvestMoisture" ) )
                                     {
-                                        if ( null != lvm.Value )
+                                        if ( null != spatialValue.Value )
                                         {
-                                            grainMoistureSu.LoadValue( lvm.Value.SourceValue, UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
+                                            grainMoistureSu.LoadValue( spatialValue.Value.SourceValue, UOM.MPS_UOM_Units.uomPercent, UOM.MPS_UOM_Units.uomNone );
                                         }
                                         else
                                         {
@@ -491,9 +491,9 @@ namespace TorraNor.FODDs.eicFOD
                                 }
                                 else if ( meter.MeasuredElement != null && meter.MeasuredElement.DTColumn != null && meter.MeasuredElement.DTSpatialColumn.Value != null )
                                 {
-                                    JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueDefinedType lvm = (JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueDefinedType)meter.MeasuredElement.DTSpatialColumn.Value;
+                                    JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueDefinedType definedValue = (JohnDeere.EIC.SpatialTools.Interfaces.ISpatialValueDefinedType)meter.MeasuredElement.DTSpatialColumn.Value;
 
-                                    if ( null != lvm.Value )
+                                    if ( null != definedValue.Value )
                                     {
                                     }
                                 }
@@ -503,29 +503,29 @@ namespace TorraNor.FODDs.eicFOD
 
                     // This gives the time as seconds since 1970-01-01, which is what AddFCDSite
                     // receives as epochTime.
-                    TimeSpan timeSpan = taskRegion.SpatialLayer.Time.Subtract( utcTime );
+                    TimeSpan timeSpan = taskRegion.SpatialLayer.Time.Subtract( epoch );
 
                     epochTime = timeSpan.TotalSeconds;
 
                     JohnDeere.EIC.SpatialTools.Interfaces.IPointShape pointShape = (JohnDeere.EIC.SpatialTools.Interfaces.IPointShape)taskRegion.SpatialLayer.CurrentShape;
 
-                    dLat = pointShape.X.TargetValue;
-                    dLon = pointShape.Y.TargetValue;
+                    dX = pointShape.X.TargetValue;
+                    dY = pointShape.Y.TargetValue;
                     sHeading = (short)taskRegion.SpatialLayer.Heading.Number.TargetValue;
 
-                    dimensionless.LoadValue( 1, UOM.MPS_UOM_Units.uomSecond, UOM.MPS_UOM_Units.uomNone );
+                    duration.LoadValue( 1, UOM.MPS_UOM_Units.uomSecond, UOM.MPS_UOM_Units.uomNone );
                     deltaDistance.LoadValue( taskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, UOM.MPS_UOM_Units.uomMeter, UOM.MPS_UOM_Units.uomNone );
                     elevation.LoadValue( taskRegion.SpatialLayer.Elevation.Number.TargetValue, UOM.MPS_UOM_Units.uomMeter, UOM.MPS_UOM_Units.uomNone );
-                    // The summed section width in centimetres is loaded into the value named
-                    // accuracy, and that value is passed as the swath argument of AddFCDSite.
-                    accuracy.LoadValue( dWidth, UOM.MPS_UOM_Units.uomCentimeter, UOM.MPS_UOM_Units.uomNone );
+                    // The summed section width in centimetres is passed as the swath argument of
+                    // AddFCDSite.
+                    swathWidth.LoadValue( dWidth, UOM.MPS_UOM_Units.uomCentimeter, UOM.MPS_UOM_Units.uomNone );
 
-                    // Out of production takes precedence over an error flag set by a missing
+                    // Not mappable takes precedence over the not-available state set by a missing
                     // value.
                     if ( !recordingState )
                         mappableState = IMPS.FODM_MappableStates.mpsNotMappable;
 
-                    regionLoader.AddFCDSite( dLat, dLon, epochTime, mappableState, recordingState, sHeading, dimensionless, deltaDistance, accuracy, elevation );
+                    regionLoader.AddFCDSite( dX, dY, epochTime, mappableState, recordingState, sHeading, duration, deltaDistance, swathWidth, elevation );
 
                     regionLoader.Update();
                 }

@@ -90,8 +90,8 @@ namespace TorraNor.FODDs.eicFOD
 
                 // Adding 512 before dividing rounds to the nearest kilobyte. For example, 1536
                 // bytes gives 2048 / 1024 = 2, so "2kb", while 1535 bytes gives "1kb".
-                long bytes = (long)((Convert.ToDouble(_fileInfo.Length, NumberFormatInfo.InvariantInfo) + 512.0) / 1024.0);
-                _properties.Create("Size", "Size", Convert.ToString(bytes) + "kb");
+                long kilobytes = (long)((Convert.ToDouble(_fileInfo.Length, NumberFormatInfo.InvariantInfo) + 512.0) / 1024.0);
+                _properties.Create("Size", "Size", Convert.ToString(kilobytes) + "kb");
                 _properties.Create("Profile", "Profile", profile);
 
                 // If RCDLogBlock or ConfigBlock is missing, the early returns leave the

@@ -56,23 +56,23 @@ namespace TorraNor.FODDs.eicFOD
                     EquipmentDynamicsInfo ed = new EquipmentDynamicsInfo(useTransitionFilter, false);
                     if (useTransitionFilter)
                     {
-                        int num;
-                        num = 0;
-                        int.TryParse(_parameters.Get("StatusOnTransitionDelay").ToString(), out num);
+                        int delaySeconds;
+                        delaySeconds = 0;
+                        int.TryParse(_parameters.Get("StatusOnTransitionDelay").ToString(), out delaySeconds);
                         // The transition delays are given in seconds and scaled by 1000, so 2
-                        // becomes 2000; an unparsable value leaves num at 0.
-                        ed.StatusOnTransitionDelay = num * 1000;
-                        num = 0;
-                        int.TryParse(_parameters.Get("StatusOffTransitionDelay").ToString(), out num);
-                        ed.StatusOffTransitionDelay = num * 1000;
+                        // becomes 2000; an unparsable value leaves delaySeconds at 0.
+                        ed.StatusOnTransitionDelay = delaySeconds * 1000;
+                        delaySeconds = 0;
+                        int.TryParse(_parameters.Get("StatusOffTransitionDelay").ToString(), out delaySeconds);
+                        ed.StatusOffTransitionDelay = delaySeconds * 1000;
                     }
-                    int i;
-                    i = 0;
-                    int.TryParse(_parameters.Get("OverrideYieldDelay").ToString(), out i);
-                    ed.OverrideYieldDelay = i;
-                    i = 0;
-                    int.TryParse(_parameters.Get("OverrideMoistureDelay").ToString(), out i);
-                    ed.OverrideMoistureDelay = i;
+                    int delay;
+                    delay = 0;
+                    int.TryParse(_parameters.Get("OverrideYieldDelay").ToString(), out delay);
+                    ed.OverrideYieldDelay = delay;
+                    delay = 0;
+                    int.TryParse(_parameters.Get("OverrideMoistureDelay").ToString(), out delay);
+                    ed.OverrideMoistureDelay = delay;
                     try
                     {
                         // Falls back to processing without equipment dynamics if the overload with
@@ -172,9 +172,9 @@ namespace TorraNor.FODDs.eicFOD
             short angle = 0;
             long siteCount = _shapesRead; // Running site count for the file's blocks, used to help call back indicate progress.
 
-            ImpsUOMValue heading = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue duration = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
             ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
-            ImpsUOMValue deltaDistance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue swathWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue elevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
             ImpsUOMValue yield = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
             ImpsUOMValue moisture = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
@@ -186,10 +186,10 @@ namespace TorraNor.FODDs.eicFOD
             String loadName = "";
             String destination = "";
 
-            IfoDomain farmDomain = (IfoDomain)null, fieldDomain = null;
-            ICrop cropElement = (ICrop)null;
-            ICropVariety cropVarietyElement = (ICropVariety)null;
-            IfoProduct cropProduct = (IfoProduct)null;
+            IfoDomain farmDomain = null, fieldDomain = null;
+            ICrop cropElement = null;
+            ICropVariety cropVarietyElement = null;
+            IfoProduct cropProduct = null;
 
 
             // Define the start time. All times are specified in (secisec) since 1 Jan 1970...
@@ -393,7 +393,7 @@ namespace TorraNor.FODDs.eicFOD
                 }
 
                 // Depends on regionKey: without merging each TaskRegion gets its own region.
-                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, 1, fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
+                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 // Add machine use only once if needed.
                 if (regionLoader.Region.MachineUses.Count == 0)
@@ -457,7 +457,7 @@ namespace TorraNor.FODDs.eicFOD
                                     && mtr.MeasuredElement.VRSpatialColumn.Value != null)
                                 {
                                     VariableRepresentationColumn column = mtr.MeasuredElement.VRSpatialColumn;
-                                    ISpatialValueRepresentationNumber num = (ISpatialValueRepresentationNumber)mtr.MeasuredElement.VRSpatialColumn.Value;
+                                    ISpatialValueRepresentationNumber spatialValue = (ISpatialValueRepresentationNumber)mtr.MeasuredElement.VRSpatialColumn.Value;
                                     
                                     // Calculate the width of the recording sections.
                                     if (column.RepresentationDomainId.Equals("vrYieldWetMass"))
@@ -473,29 +473,29 @@ namespace TorraNor.FODDs.eicFOD
                                                 recordingOn = true;
                                                 // Section widths are divided by 10 before summing,
                                                 // and only sections currently recording count toward
-                                                // the working width passed as deltaDistance.
+                                                // the working width passed as swathWidth.
                                                 sectionWidth += sec.Width.SourceValue / 10.0;
                                             }
                                         }
 
                                         // Load the status and data into MS objects for the site.
-                                        if (null != num.Value)
+                                        if (null != spatialValue.Value)
                                         {
-                                            yield.LoadValue(num.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+                                            yield.LoadValue(spatialValue.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                         }
                                         else
                                         {
                                             yield.LoadValue(0, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             // A missing yield value is stored as 0 and the site is
-                                            // flagged as mapped-missing rather than dropped.
+                                            // flagged as not available rather than dropped.
                                             iMapState = FODM_MappableStates.mpsNotAvailable;
                                         }
                                     }
                                     else if (column.RepresentationDomainId.Equals("vrHarvestMoisture"))
                                     {
-                                        if (null != num.Value)
+                                        if (null != spatialValue.Value)
                                         {
-                                            moisture.LoadValue(num.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
+                                            moisture.LoadValue(spatialValue.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                         }
                                         else
                                         {
@@ -536,17 +536,17 @@ namespace TorraNor.FODDs.eicFOD
                         y = spatialPt.Y.TargetValue;
                         angle = (short)(taskRegion.SpatialLayer.Heading.Number.TargetValue);
 
-                        heading.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                        duration.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                         distance.LoadValue((taskRegion.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
                         elevation.LoadValue((taskRegion.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
-                        deltaDistance.LoadValue(sectionWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
+                        swathWidth.LoadValue(sectionWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                         // A shape logged while no yield section was recording is kept but marked
-                        // as watch instead of editable.
+                        // as not mappable instead of mappable.
                         if (recordingOn == false)
                             iMapState = FODM_MappableStates.mpsNotMappable;
 
-                        regionLoader.AddFCDSite(x, y, seconds, iMapState, recordingOn, angle, heading, distance, deltaDistance, elevation);
+                        regionLoader.AddFCDSite(x, y, seconds, iMapState, recordingOn, angle, duration, distance, swathWidth, elevation);
                         // Not really required but it doesnt hurt.
                         regionLoader.Update();
                     }
