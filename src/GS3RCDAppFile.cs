@@ -320,7 +320,7 @@ namespace TorraNor.FODDs.eicFOD
             if (Properties["Task"] != null)
                 task = Properties["Task"].Value;
             loader.UpdateDeviceProperty("Task", task);
-            IfoRegionLoader regionLoader = loader.GetRegion(taskRegion.ID.ToString(), (short)MPS_DataSources.impsDataSourceOriginal, foField, task);
+            IfoRegionLoader regionLoader = loader.GetRegion(taskRegion.ID.ToString(), (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, foField, task);
             Debug.WriteLine(regionLoader.Region.Key + "    " + loader.Summary.Regions.Count);
             regionLoader.Region.Notes = taskRegion.Comment;
             regionLoader.Region.Extent.AddTime(taskRegion.UtcTimeStamp);

@@ -348,7 +348,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                 System.Diagnostics.Debug.WriteLine(key);
 
-                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, (int)IfoRegionFileTypes.ftFCD, field, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
+                IfoRegionLoader regionLoader = loader.GetRegion(regionKey, (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, field, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 System.Diagnostics.Debug.WriteLine(loader.Summary.Regions.Count.ToString());
 

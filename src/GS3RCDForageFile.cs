@@ -366,7 +366,7 @@ namespace TorraNor.FODDs.eicFOD
                     regionID = region.ID.ToString();
                 }
 
-                IfoRegionLoader regionLoader = loader.GetRegion(regionID, 1, field, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
+                IfoRegionLoader regionLoader = loader.GetRegion(regionID, (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, field, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 // A region reached again through MergeRegions already has its machine, product and
                 // container link; adding them a second time is skipped, and only the sensor value

@@ -337,7 +337,7 @@ namespace TorraNor.FODDs.eicFOD
             loader.UpdateDeviceProperty("Task", taskName);
             // The region key is the task region ID. Reading the same task again reuses that key.
             IfoRegionLoader regionLoader = loader.GetRegion(taskRegion.ID.ToString(),
-                1, foField, taskName);
+                (int)FODM_RegionTypes.FODM_RTYPE_LOGGING, foField, taskName);
             Debug.WriteLine(regionLoader.Region.Key+ "    " +loader.Summary.Regions.Count.ToString());
             regionLoader.Region.Notes = taskRegion.Comment;
             regionLoader.Region.Extent.AddTime(taskRegion.UtcTimeStamp);

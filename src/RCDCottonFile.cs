@@ -349,7 +349,7 @@ namespace TorraNor.FODDs.eicFOD
                 System.Diagnostics.Debug.WriteLine(regionKey);
 
                 IfoRegionLoader region =
-                    loader.GetRegion(regionId, 1,
+                    loader.GetRegion(regionId, (int)FODM_RegionTypes.FODM_RTYPE_LOGGING,
                     fieldDomain, (Properties["Task"] == null ? "Unknown Task" : Properties["Task"].Value));
 
                 System.Diagnostics.Debug.WriteLine(loader.Summary.Regions.Count.ToString());

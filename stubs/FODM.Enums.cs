@@ -49,18 +49,6 @@ namespace TorraNor.COM.FODM
 		FODM_RTYPE_LOGGING = 1,
 	}
 
-	public enum IfoRegionFileTypes
-	{
-		// logged data
-		ftFCD = 1,
-	}
-
-	public enum MPS_DataSources
-	{
-		// logged data
-		impsDataSourceOriginal = 1,
-	}
-
 	public enum FODM_SourceModes
 	{
 		// application, second argument: none
