@@ -78,11 +78,11 @@ namespace TorraNor.FODDs.eicFOD {
                 // Every block's ShapeCount is summed, including blocks skipped later, so this
                 // total is the progress denominator for the whole file.
                 foreach (ILogBlock logBlocktmp in _stream.LogBlocks) {
-                    logBlock = (ILogBlock)logBlocktmp;
+                    logBlock = logBlocktmp;
                     taskRegion = logBlock.ConfigBlock.TaskRegion;
 
                     foreach (ILogOperation logOperationtmp in taskRegion.LogOperations) {
-                        logOperation = (ILogOperation)logOperationtmp;
+                        logOperation = logOperationtmp;
                         System.Diagnostics.Debug.WriteLine(logOperation.OperationClass);
                     }
 
@@ -91,14 +91,14 @@ namespace TorraNor.FODDs.eicFOD {
                 _shapesRead = 0;
 
                 foreach (ILogBlock logBlocktmp in _stream.LogBlocks) {
-                    logBlock = (ILogBlock)logBlocktmp;
+                    logBlock = logBlocktmp;
 
                     bool keepIt = false;
 
                     taskRegion = logBlock.ConfigBlock.TaskRegion;
 
                     foreach (ILogOperation logOperationtmp in taskRegion.LogOperations) {
-                        logOperation = (ILogOperation)logOperationtmp;
+                        logOperation = logOperationtmp;
                         // Matched on the operation class name as text.
                         if (logOperation.OperationClass.ToString().Equals("dtiHarvest")) {
                             keepIt = true;
@@ -146,22 +146,22 @@ namespace TorraNor.FODDs.eicFOD {
             bool workingState = true;
 
             double time = 0;
-            double lat = 0;
-            double lon = 0;
+            double x = 0;
+            double y = 0;
 
             short heading = 0;
             long counter = _shapesRead;
 
-            ImpsUOMValue speedValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue durationValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
             ImpsUOMValue distanceValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
-            ImpsUOMValue areaValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue widthValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue elevationValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
             ImpsUOMValue flowValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
             ImpsUOMValue turnoutValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
-            string load = "";
-            string custLoad = "";
-            string operatorName = "";
+            string loadNumber = "";
+            string loadName = "";
+            string moduleId = "";
             string destination = "";
             string cropName = "";
             string varietyName = "";
@@ -205,11 +205,11 @@ namespace TorraNor.FODDs.eicFOD {
                     if (!rtnValue)
                         break;
 
-                    operatorName = logOperation.ModuleID;
+                    moduleId = logOperation.ModuleID;
 
                     if (logOperation.Load != null) {
-                        load = logOperation.Load.Number.ToString();
-                        custLoad = logOperation.Load.Name.ToString();
+                        loadNumber = logOperation.Load.Number.ToString();
+                        loadName = logOperation.Load.Name.ToString();
 
                         if (logOperation.Load.LoadDestination != null)
                             destination = logOperation.Load.LoadDestination.Name.ToString();
@@ -256,7 +256,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                     foreach (IMeter logMeter in logOperation.Meters) {
                         if (logMeter.MeasuredElement != null) {
-                            IMeasuredElement measuredElement = (IMeasuredElement)logMeter.MeasuredElement;
+                            IMeasuredElement measuredElement = logMeter.MeasuredElement;
 
                             // Only the vrYieldMass meter supplies calibration and turnout; a later
                             // such meter overwrites them.
@@ -287,8 +287,7 @@ namespace TorraNor.FODDs.eicFOD {
                     }
 
                     foreach (IField fieldItem in logBlock.ConfigBlock.Setup.Fields) {
-                        IField fld = fieldItem;
-                        field = loader.AddDomain(fld.ID.ToString(), fld.Name, FODM_DomainTypes.FODM_DomainType_Field, fld.Farm.ID.ToString(), "");
+                        field = loader.AddDomain(fieldItem.ID.ToString(), fieldItem.Name, FODM_DomainTypes.FODM_DomainType_Field, fieldItem.Farm.ID.ToString(), "");
                     }
 
                     // The region is tied to the first setup field, not the last one added above.
@@ -300,8 +299,8 @@ namespace TorraNor.FODDs.eicFOD {
 
                 // Without a load number the variety name stands in for it. This is repeated below
                 // because IgnoreLoads may blank it.
-                if (load.Length == 0)
-                    load = varietyName;
+                if (loadNumber.Length == 0)
+                    loadNumber = varietyName;
 
                 loader.UpdateDeviceProperty("SerialNumber", deviceSN);
                 // Farm and Field here come from this file's properties, not from the setup names.
@@ -313,22 +312,22 @@ namespace TorraNor.FODDs.eicFOD {
                 // under en-US.
                 loader.UpdateDeviceProperty("Calibration", calibration.ToString("N0"));
                 loader.UpdateDeviceProperty("TurnOut", turnout.ToString("N0"));
-                loader.UpdateDeviceProperty("Module", operatorName);
-                loader.UpdateDeviceProperty("Load", custLoad);
-                loader.UpdateDeviceProperty("LoadNumber", load);
-                loader.UpdateDeviceProperty("LoadVar", varietyName.Length > 0 ? varietyName : load);
+                loader.UpdateDeviceProperty("Module", moduleId);
+                loader.UpdateDeviceProperty("Load", loadName);
+                loader.UpdateDeviceProperty("LoadNumber", loadNumber);
+                loader.UpdateDeviceProperty("LoadVar", varietyName.Length > 0 ? varietyName : loadNumber);
                 loader.UpdateDeviceProperty("Destination", destination);
 
                 if (_parameters.Get("IgnoreLoads").Equals("true", StringComparison.OrdinalIgnoreCase)) {
-                    load = "";
+                    loadNumber = "";
                 }
 
-                if (load.Length == 0)
-                    load = varietyName;
+                if (loadNumber.Length == 0)
+                    loadNumber = varietyName;
 
                 // Points sharing this key can merge into one region, e.g.
                 // "log|F1|North|Cotton|DP|12".
-                string key = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + cropName + "|" + varietyName + "|" + load;
+                string key = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + cropName + "|" + varietyName + "|" + loadNumber;
 
                 string regionKey = "";
 
@@ -442,30 +441,30 @@ namespace TorraNor.FODDs.eicFOD {
 
                     // The time's Kind is not considered; only the difference from the epoch date
                     // is used.
-                    TimeSpan canSharpTime = logBlock.ConfigBlock.TaskRegion.SpatialLayer.Time.Subtract(Jan1st1970);
+                    TimeSpan sinceEpoch = logBlock.ConfigBlock.TaskRegion.SpatialLayer.Time.Subtract(Jan1st1970);
 
-                    time = canSharpTime.TotalSeconds;
+                    time = sinceEpoch.TotalSeconds;
 
                     IPointShape shape = (IPointShape)logBlock.ConfigBlock.TaskRegion.SpatialLayer.CurrentShape;
 
-                    lat = shape.X.TargetValue;
-                    lon = shape.Y.TargetValue;
+                    x = shape.X.TargetValue;
+                    y = shape.Y.TargetValue;
 
                     // The heading is cast to short, dropping any fraction.
                     heading = (short)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Heading.Number.TargetValue;
 
                     // Every point carries the same 1.0 second.
-                    speedValue.LoadValue(1.0, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    durationValue.LoadValue(1.0, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                     // Distance and elevation are loaded as millimetres into values created in
                     // metres and feet.
                     distanceValue.LoadValue(logBlock.ConfigBlock.TaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
                     elevationValue.LoadValue(logBlock.ConfigBlock.TaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
-                    areaValue.LoadValue(areaWorkedWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
+                    widthValue.LoadValue(areaWorkedWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                     if (!workingState)
                         state = TorraNor.COM.FODM.FODM_MappableStates.mpsNotMappable;
 
-                    regionLoader.AddFCDSite(lat, lon, time, state, workingState, heading, speedValue, distanceValue, areaValue, elevationValue);
+                    regionLoader.AddFCDSite(x, y, time, state, workingState, heading, durationValue, distanceValue, widthValue, elevationValue);
 
                     regionLoader.Update();
                 }
@@ -488,23 +487,23 @@ namespace TorraNor.FODDs.eicFOD {
             if (gsMachine != null && gsMachine.Name.Trim().Length > 0)
                 mdlName = gsMachine.Name;
 
-            IfoMachine rtnMachine = loader.AddMachine("GS2Picker", mdlName, mdlName, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), (double)0, (double)0, (double)-7, (double)-12);
+            IfoMachine rtnMachine = loader.AddMachine("GS2Picker", mdlName, mdlName, true, null, _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -7, -12);
 
             //Add the sensors on each picker .
             if (rtnMachine != null) {
                 //add containers
-                IfoContainer ic_0 = loader.AddContainer((IfoContainerParent)rtnMachine, "/Basket", "Basket", "Basket", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
+                IfoContainer basket = loader.AddContainer((IfoContainerParent)rtnMachine, "/Basket", "Basket", "Basket", _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomNone));
 
                 //add components
-                IfoComponent l_ic = loader.AddComponent((IfoComponentParent)rtnMachine, "/Picker", "Picker", "Picker", _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0,
+                IfoComponent picker = loader.AddComponent((IfoComponentParent)rtnMachine, "/Picker", "Picker", "Picker", _UOMFactory.GetUOM(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone), 0, 0, -5, 0,
                 FODM_SourceModes.mpsProduct, FODM_SourceModes.mpsProduct);
 
                 //add sensors
-                IfoSensor s_CF = loader.AddSensor(l_ic, "/CottonFlow", "CottonFlow", "Mass Flow Rate", "CottonFlow",
-                _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, ic_0);
+                IfoSensor flowSensor = loader.AddSensor(picker, "/CottonFlow", "CottonFlow", "Mass Flow Rate", "CottonFlow",
+                _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond), false, true, null, basket);
 
                 // Unlike CottonFlow, which feeds the basket, turnout is tied to no container.
-                IfoSensor s_TO = loader.AddSensor(l_ic, "/Turnout", "Turnout", "Turnout sensor", "Turnout",
+                IfoSensor turnoutSensor = loader.AddSensor(picker, "/Turnout", "Turnout", "Turnout sensor", "Turnout",
                 _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone), false, true, null, null);
 
 

@@ -56,13 +56,11 @@ namespace TorraNor.FODDs.eicFOD
 
                 SortedList regionKeys = new SortedList();
 
-                foreach ( ILogBlock lb1 in _stream.LogBlocks)
+                foreach ( ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    ILogBlock fileIndx1 = lb1;
-                    ILogTaskRegion tskReg1 = fileIndx1.ConfigBlock.TaskRegion;
-                    foreach (ILogOperation myLogOperation in tskReg1.LogOperations)
+                    ILogTaskRegion tskReg1 = logBlock.ConfigBlock.TaskRegion;
+                    foreach (ILogOperation logOp in tskReg1.LogOperations)
                     {
-                        ILogOperation logOp = myLogOperation;
                         # if DEBUG
                         System.Diagnostics.Debug.WriteLine(logOp.OperationClass.ToString());
                         # endif
@@ -70,24 +68,19 @@ namespace TorraNor.FODDs.eicFOD
                 }
 
                 long recordCount = 0;
-                foreach (ILogBlock lb1 in _stream.LogBlocks)
+                foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    ILogBlock logBlock = lb1;
-                    ILogTaskRegion logTaskRegion = logBlock.ConfigBlock.TaskRegion;
-                    ILogTaskRegionSpatialShapeLayer spLayer = logTaskRegion.SpatialLayer;
                     // add the shape count of every active log block
                     recordCount += logBlock.ConfigBlock.TaskRegion.SpatialLayer.ShapeCount;
                 }
                 _shapesRead = 0;
 
-                foreach (ILogBlock lb1 in _stream.LogBlocks)
+                foreach (ILogBlock logBlock in _stream.LogBlocks)
                 {
-                    ILogBlock logBlock = lb1;
                     Boolean harvestFlag = false;
                     ILogTaskRegion logTaskRegion = logBlock.ConfigBlock.TaskRegion;
-                    foreach (ILogOperation myLogOperation in logTaskRegion.LogOperations)
+                    foreach (ILogOperation logOp in logTaskRegion.LogOperations)
                     {
-                        ILogOperation logOp = myLogOperation;
                         if (logOp.OperationClass.ToString().Equals("dtiHarvest"))
                         {
                             harvestFlag = true;
@@ -128,15 +121,15 @@ namespace TorraNor.FODDs.eicFOD
             FODM_MappableStates mappableState = FODM_MappableStates.mpsMappable;
             Boolean isCounting = true;
             double gpsTime = 0;
-            double latVal = 0;
-            double lonVal = 0;
+            double xVal = 0;
+            double yVal = 0;
             Int16 heading = 0;
             long recordNumber = _shapesRead;
 
-            ImpsUOMValue SOURCE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
-            ImpsUOMValue RATE_EFFECTIVE_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
-            ImpsUOMValue ROLLING_DISTANCE_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
-            ImpsUOMValue ELEVATION_UOM = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
+            ImpsUOMValue duration = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue swathWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue elevation = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
             ImpsUOMValue measure = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
             ImpsUOMValue turnOutMeasure = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
 
@@ -150,8 +143,8 @@ namespace TorraNor.FODDs.eicFOD
 
             IfoDomain farmDomain = null;
             IfoDomain fieldDomain = null;
-            ICrop cp = null;
-            ICropVariety cv = null;
+            ICrop crop = null;
+            ICropVariety variety = null;
             IfoProduct product = null;
 
             DateTime origin = new DateTime(1970, 1, 1);
@@ -161,7 +154,7 @@ namespace TorraNor.FODDs.eicFOD
                 // Get the setup information
                 @ISetup logSetup = logBlock.ConfigBlock.Setup;
                 // Internal MachineID, NOT serial number.
-                IfoMachine gsMachine = GetMachine((IfoSummaryLoader)loader, logSetup.Machines.Count > 0 ? logSetup.Machines[0] : null);
+                IfoMachine gsMachine = GetMachine(loader, logSetup.Machines.Count > 0 ? logSetup.Machines[0] : null);
                 ILogTaskRegion logTaskRegion = logBlock.ConfigBlock.TaskRegion;
 
                 System.Diagnostics.Debug.WriteLine("FieldCount: " + logSetup.Fields.Count);
@@ -169,15 +162,14 @@ namespace TorraNor.FODDs.eicFOD
                 // Use the serial number of the machine when there is one,
                 // otherwise its display name.
                 double calibration = 0.0, turnOut = 0.0;
-                string servicePartName = "N/A";
+                string serialNumber = "N/A";
 
                 if (logSetup.Machines.Count > 0)
-                    servicePartName = ((logSetup.Machines[0]).SerialNumber.Trim().Length > 0 ? 
+                    serialNumber = ((logSetup.Machines[0]).SerialNumber.Trim().Length > 0 ? 
                                         (logSetup.Machines[0]).SerialNumber : (logSetup.Machines[0]).Name );
 
-                foreach (ILogOperation myLogOperation in logTaskRegion.LogOperations)
+                foreach (ILogOperation logOperation in logTaskRegion.LogOperations)
                 {
-                    ILogOperation logOperation = myLogOperation;
                     if (!fSuccess) break;
                     module = logOperation.ModuleID;
                     if (logOperation.Load != null)
@@ -200,42 +192,42 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         if (logOperation.CropVariety != null)
                         {
-                            cv = logOperation.CropVariety;
-                            if (cv != null)
-                                varietyName = cv.Name;
-                            cp = logOperation.Crop;
-                            cropName = cp.Name;
+                            variety = logOperation.CropVariety;
+                            if (variety != null)
+                                varietyName = variety.Name;
+                            crop = logOperation.Crop;
+                            cropName = crop.Name;
 
                             //
                             // Get or create the product
                             //                        
 
-                            product = (IfoProduct)loader.Summary.Products["com" + cp.ID.ToString()];
+                            product = loader.Summary.Products["com" + crop.ID.ToString()];
                             if (product == null)
                             {
                                 ImpsCommodityUOM cuom = null;
-                                if (cp.Weight == null)
+                                if (crop.Weight == null)
                                     cuom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound,
                                                 MPS_UOM_Units.uomPound,
                                                 _UOMFactory.Convert(1.0,
                                                     _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor("lb1lb-1"), MPS_UOM_Units.uomNone),
                                                     _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomPound)),
 
-                                                (cp.StandardPayableMoisture == null ? 1.0 : cp.StandardPayableMoisture.SourceValue),
+                                                (crop.StandardPayableMoisture == null ? 1.0 : crop.StandardPayableMoisture.SourceValue),
                                                 true,
                                                 false);
                                 else
                                     cuom = _UOMFactory.GetCommodityUOM(MPS_UOM_Units.uomPound,
                                                 MPS_UOM_Units.uomBushel,
-                                                _UOMFactory.Convert(cp.Weight.SourceValue,
-                                                    _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(cp.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.uomNone),
+                                                _UOMFactory.Convert(crop.Weight.SourceValue,
+                                                    _UOMFactory.GetUOM(_UOMFactory.DeereUOMToTorraNor(crop.Weight.SourceUnitOfMeasure.DomainID), MPS_UOM_Units.uomNone),
                                                     _UOMFactory.GetUOM(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomBushel)),
-                                                (cp.StandardPayableMoisture == null ? 1.0 : cp.StandardPayableMoisture.SourceValue),
+                                                (crop.StandardPayableMoisture == null ? 1.0 : crop.StandardPayableMoisture.SourceValue),
                                                 false,
                                                 false);
                                 cuom.CalcAsTurnout = true;
-                                product = (IfoProduct)loader.AddProductEx("com" + cp.ID.ToString(),
-                                                cp.Name,
+                                product = loader.AddProductEx("com" + crop.ID.ToString(),
+                                                crop.Name,
                                                 "",
                                                 (ImpsUOM)cuom,
                                                 FODM_ProductTypes.mpsProductTypeCommodity,
@@ -245,9 +237,8 @@ namespace TorraNor.FODDs.eicFOD
                             }
                         }
                     }
-                    foreach (IMeter myMeter in logOperation.Meters) // get the calibration value from the measured element
+                    foreach (IMeter meter in logOperation.Meters) // get the calibration value from the measured element
                     {
-                        IMeter meter = myMeter;
                         if (meter.MeasuredElement != null)
                         {
                             IMeasuredElement me = meter.MeasuredElement;
@@ -297,7 +288,7 @@ namespace TorraNor.FODDs.eicFOD
                 //
                 // Update the device properties
                 //
-                loader.UpdateDeviceProperty("SerialNumber", servicePartName );
+                loader.UpdateDeviceProperty("SerialNumber", serialNumber );
                 loader.UpdateDeviceProperty("Farm", Properties["Farm"].Value);
                 loader.UpdateDeviceProperty("Field", Properties["Field"].Value);
                 loader.UpdateDeviceProperty("Commodity", cropName);
@@ -398,19 +389,16 @@ namespace TorraNor.FODDs.eicFOD
                     // Get sensor readings for individual points
                     //
 
-                    double turnout = 0.0;
+                    double sectionWidth = 0.0;
 
                     //
                     // Tasks, sensors and calibrations
                     // There could be more than one task defined.
                     //
-                    foreach (ILogOperation myLogOperation in logTaskRegion.LogOperations)
+                    foreach (ILogOperation lo in logTaskRegion.LogOperations)
                     {
-                        ILogOperation lo = (ILogOperation)myLogOperation;
-
-                        foreach (IMeter myMeter in lo.Meters)
+                        foreach (IMeter meter in lo.Meters)
                         {
-                            IMeter meter = myMeter;
                             if (meter.HasRates)
                             {
                                 if (meter.MeasuredElement.VRColumn != null &&
@@ -424,13 +412,12 @@ namespace TorraNor.FODDs.eicFOD
                                     {
                                         // The point counts when any section of the meter records.
                                         isCounting = false;
-                                        foreach (ISection mySection in meter.Sections)
+                                        foreach (ISection section in meter.Sections)
                                         {
-                                            ISection section = mySection;
                                             if (section.RecordingState == JohnDeere.EIC.Models.RCD.Enums.RecordingState.On)
                                             {
                                                 isCounting = true;
-                                                turnout += section.Width.SourceValue / 10.0;
+                                                sectionWidth += section.Width.SourceValue / 10.0;
                                             }
                                         }
 
@@ -463,20 +450,20 @@ namespace TorraNor.FODDs.eicFOD
 
                     IPointShape lpt = (IPointShape)logTaskRegion.SpatialLayer.CurrentShape;
 
-                    latVal = lpt.X.TargetValue;
-                    lonVal = lpt.Y.TargetValue;
+                    xVal = lpt.X.TargetValue;
+                    yVal = lpt.Y.TargetValue;
 
                     heading = (Int16)logTaskRegion.SpatialLayer.Heading.Number.TargetValue;
-                    SOURCE_DISTANCE_UOM.LoadValue(1.0, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
-                    ROLLING_DISTANCE_UOM.LoadValue(logTaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
-                    ELEVATION_UOM.LoadValue(logTaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
-                    RATE_EFFECTIVE_DISTANCE_UOM.LoadValue(turnout, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
+                    duration.LoadValue(1.0, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    distance.LoadValue(logTaskRegion.SpatialLayer.DeltaDistance.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    elevation.LoadValue(logTaskRegion.SpatialLayer.Elevation.Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
+                    swathWidth.LoadValue(sectionWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
             
                     if (isCounting == false)
                         mappableState = FODM_MappableStates.mpsNotMappable;
 
-                    region.AddFCDSite(latVal, lonVal, gpsTime, mappableState, isCounting, heading,
-                        SOURCE_DISTANCE_UOM, ROLLING_DISTANCE_UOM, RATE_EFFECTIVE_DISTANCE_UOM, ELEVATION_UOM);
+                    region.AddFCDSite(xVal, yVal, gpsTime, mappableState, isCounting, heading,
+                        duration, distance, swathWidth, elevation);
 
                     region.Update();
                 }
