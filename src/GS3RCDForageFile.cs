@@ -71,11 +71,11 @@ namespace TorraNor.FODDs.eicFOD
 
                 Int32 yieldDelay = 0;
                 Int32.TryParse(_parameters.Get("OverrideYieldDelay").ToString(), out yieldDelay);
-                filter.OverrideYieldDelay = (Double)yieldDelay;
+                filter.OverrideYieldDelay = yieldDelay;
 
                 Int32 moistureDelay = 0;
                 Int32.TryParse(_parameters.Get("OverrideMoistureDelay").ToString(), out moistureDelay);
-                filter.OverrideMoistureDelay = (Double)moistureDelay;
+                filter.OverrideMoistureDelay = moistureDelay;
 
                 // If the filtered pass throws, the layers are processed again with no filter, so
                 // status and delay settings are ignored rather than failing the file.
@@ -159,19 +159,19 @@ namespace TorraNor.FODDs.eicFOD
 
             Int64 recordControl = _shapesRead;
 
-            ImpsUOMValue area = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue duration = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
             ImpsUOMValue distance = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue elev = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
-            ImpsUOMValue instDist = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
+            ImpsUOMValue swathWidth = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
             ImpsUOMValue massFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
             ImpsUOMValue moistureFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
             ImpsUOMValue lengthOfCutFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue inoculantDosingFlow = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone);
 
-            String product = "";
+            String varietyName = "";
 
-            String va = "";
+            String loadNumber = "";
             String loadName = "";
             String loadDestination = "";
 
@@ -188,12 +188,12 @@ namespace TorraNor.FODDs.eicFOD
             try
             {
                 ISetup setup = logBlock.ConfigBlock.Setup;
-                IfoMachine machine = GetMachine((IfoSummaryLoader)loader, setup.Machines.Count > 0 ? setup.Machines[0] : null);
+                IfoMachine machine = GetMachine(loader, setup.Machines.Count > 0 ? setup.Machines[0] : null);
 
                 ILogTaskRegion region = logBlock.ConfigBlock.TaskRegion;
 
-                Double avgCalibration = 0;
-                Double avgMoistureCalibration = 0;
+                Double grainCalibration = 0;
+                Double moistureCalibration = 0;
 
                 String serialNumber = "N/A";
                 if (setup.Machines.Count > 0)
@@ -212,14 +212,14 @@ namespace TorraNor.FODDs.eicFOD
 
                     if (operation.Load != null)
                     {
-                        va = operation.Load.Number.ToString();
+                        loadNumber = operation.Load.Number.ToString();
                         loadName = operation.Load.Name.ToString();
                         if (operation.Load.LoadDestination != null)
                             loadDestination = operation.Load.LoadDestination.Name.ToString();
                     }
                     else
                         System.Diagnostics.Debug.WriteLine("Load = NULL");
-                    System.Diagnostics.Debug.WriteLine("LoadNumber: " + va);
+                    System.Diagnostics.Debug.WriteLine("LoadNumber: " + loadNumber);
 
 
                     if (operation.Product is IChemical)
@@ -232,7 +232,7 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         variety = operation.CropVariety;
                         if (variety != null)
-                            product = variety.Name;
+                            varietyName = variety.Name;
 
                         crop = operation.Crop;
 
@@ -277,19 +277,19 @@ namespace TorraNor.FODDs.eicFOD
                             {
                                 System.Diagnostics.Debug.WriteLine(measuredElement.VRColumn.RepresentationDomainId);
                                 if (measuredElement.VRColumn.RepresentationDomainId == "vrYieldWetMassForage")
-                                    avgCalibration = measuredElement.Calibration;
+                                    grainCalibration = measuredElement.Calibration;
                                 else if (measuredElement.VRColumn.RepresentationDomainId == "vrHarvestMoisture")
-                                    avgMoistureCalibration = measuredElement.Calibration;
+                                    moistureCalibration = measuredElement.Calibration;
                             }
                         }
                     }
 
                     // Negative calibrations are clamped to 0 before they are written as device
                     // properties.
-                    if (avgCalibration < 0)
-                        avgCalibration = 0;
-                    if (avgMoistureCalibration < 0)
-                        avgMoistureCalibration = 0;
+                    if (grainCalibration < 0)
+                        grainCalibration = 0;
+                    if (moistureCalibration < 0)
+                        moistureCalibration = 0;
                 }
 
                 IfoDomain farm = null;
@@ -321,10 +321,10 @@ namespace TorraNor.FODDs.eicFOD
                 // the variety name, which then also feeds the region key.
                 if (_parameters.Get("IgnoreLoads").Equals("true", StringComparison.OrdinalIgnoreCase))
                 {
-                    va = "";
+                    loadNumber = "";
                 }
-                else if (va.Length == 0)
-                    va = product;
+                else if (loadNumber.Length == 0)
+                    loadNumber = varietyName;
 
                 loader.UpdateDeviceProperty("SerialNumber", serialNumber);
                 loader.UpdateDeviceProperty("Grower", grower);
@@ -333,14 +333,14 @@ namespace TorraNor.FODDs.eicFOD
                 loader.UpdateDeviceProperty("Field", Properties["Field"].Value);
 
                 loader.UpdateDeviceProperty("Commodity", cropName);
-                loader.UpdateDeviceProperty("Variety", product);
+                loader.UpdateDeviceProperty("Variety", varietyName);
 
-                loader.UpdateDeviceProperty("GrainCalibration", avgCalibration.ToString("N0"));
-                loader.UpdateDeviceProperty("MoistureCalibration", avgMoistureCalibration.ToString("N0"));
+                loader.UpdateDeviceProperty("GrainCalibration", grainCalibration.ToString("N0"));
+                loader.UpdateDeviceProperty("MoistureCalibration", moistureCalibration.ToString("N0"));
 
                 loader.UpdateDeviceProperty("Load", loadName);
-                loader.UpdateDeviceProperty("LoadNumber", va);
-                loader.UpdateDeviceProperty("LoadVar", product.Length > 0 ? product : va);
+                loader.UpdateDeviceProperty("LoadNumber", loadNumber);
+                loader.UpdateDeviceProperty("LoadVar", varietyName.Length > 0 ? varietyName : loadNumber);
 
                 loader.UpdateDeviceProperty("Filename", Name);
                 loader.UpdateDeviceProperty("Destination", loadDestination);
@@ -348,7 +348,7 @@ namespace TorraNor.FODDs.eicFOD
                 // The key joins stream name, farm, field, crop, variety and load number, so with
                 // MergeRegions on, blocks that agree on all six share the region ID of the first
                 // such block. regionKeys is shared by every block of this file through ReadCore.
-                String regionKey = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + cropName + "|" + product + "|" + va;
+                String regionKey = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + cropName + "|" + varietyName + "|" + loadNumber;
                 String regionID = "";
                 if (_parameters.Get("MergeRegions").Equals("true", StringComparison.OrdinalIgnoreCase))
                 {
@@ -388,7 +388,7 @@ namespace TorraNor.FODDs.eicFOD
 
                     // The product is tied to container use 1, which is the tank created first on
                     // the machine in GetMachine.
-                    IfoContainerUse containerUse = regionLoader.Region.ContainerUses[(Object)1];
+                    IfoContainerUse containerUse = regionLoader.Region.ContainerUses[1];
 
                     regionLoader.LinkProductToContainer(productUse, containerUse, 1);
                 }
@@ -440,7 +440,7 @@ namespace TorraNor.FODDs.eicFOD
                                     {
                                         VariableRepresentationColumn vrColumn = meter.MeasuredElement.VRSpatialColumn;
 
-                                        ISpatialValueRepresentationNumber impsColumn = (ISpatialValueRepresentationNumber)meter.MeasuredElement.VRSpatialColumn.Value;
+                                        ISpatialValueRepresentationNumber spatialValue = (ISpatialValueRepresentationNumber)meter.MeasuredElement.VRSpatialColumn.Value;
 
                                         if (vrColumn.RepresentationDomainId.Equals("vrYieldWetMassForage"))
                                         {
@@ -458,9 +458,9 @@ namespace TorraNor.FODDs.eicFOD
                                                 }
                                             }
 
-                                            if (null != impsColumn.Value)
+                                            if (null != spatialValue.Value)
                                             {
-                                                massFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
+                                                massFlow.LoadValue(spatialValue.Value.SourceValue, MPS_UOM_Units.uomPound, MPS_UOM_Units.uomSecond);
                                             }
                                             else
                                             {
@@ -471,9 +471,9 @@ namespace TorraNor.FODDs.eicFOD
                                         }
                                         else if (vrColumn.RepresentationDomainId.Equals("vrHarvestMoisture"))
                                         {
-                                            if (null != impsColumn.Value)
+                                            if (null != spatialValue.Value)
                                             {
-                                                moistureFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
+                                                moistureFlow.LoadValue(spatialValue.Value.SourceValue, MPS_UOM_Units.uomPercent, MPS_UOM_Units.uomNone);
                                             }
                                             else
                                             {
@@ -484,9 +484,9 @@ namespace TorraNor.FODDs.eicFOD
                                         }
                                         else if (vrColumn.RepresentationDomainId.Equals("vrLengthOfCut"))
                                         {
-                                            if (null != impsColumn.Value)
+                                            if (null != spatialValue.Value)
                                             {
-                                                lengthOfCutFlow.LoadValue(impsColumn.Value.SourceValue, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
+                                                lengthOfCutFlow.LoadValue(spatialValue.Value.SourceValue, MPS_UOM_Units.uomMillimeter, MPS_UOM_Units.uomNone);
                                             }
                                             else
                                             {
@@ -497,9 +497,9 @@ namespace TorraNor.FODDs.eicFOD
                                         }
                                         else if (vrColumn.RepresentationDomainId.Equals("vrInoculantDosing"))
                                         {
-                                            if (null != impsColumn.Value)
+                                            if (null != spatialValue.Value)
                                             {
-                                                inoculantDosingFlow.LoadValue(impsColumn.Value.SourceValue, _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone).Unit, MPS_UOM_Units.uomLiter);
+                                                inoculantDosingFlow.LoadValue(spatialValue.Value.SourceValue, _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone).Unit, MPS_UOM_Units.uomLiter);
                                             }
                                             else
                                             {
@@ -536,18 +536,18 @@ namespace TorraNor.FODDs.eicFOD
                     // dropped, not rounded.
                     lastHeading = (Int16)((ISpatialValueUomNumber)region.SpatialLayer.Heading).Number.TargetValue;
 
-                    // Area is loaded with a constant of 1 per site.
-                    area.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    // Duration is loaded with a constant of 1 second per site.
+                    duration.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                     distance.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
                     elev.LoadValue(((ISpatialValueUomNumber)region.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
-                    instDist.LoadValue(workingWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
+                    swathWidth.LoadValue(workingWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
 
                     // A site logged while no section was recording is still written, but marked
                     // out of range, and this overrides any DataNotCollected state set above.
                     if (!harvesting)
                         state = FODM_MappableStates.mpsNotMappable;
 
-                    regionLoader.AddFCDSite(lastLongitude, lastLatitude, lastTime, state, harvesting, lastHeading, area, distance, instDist, elev);
+                    regionLoader.AddFCDSite(lastLongitude, lastLatitude, lastTime, state, harvesting, lastHeading, duration, distance, swathWidth, elev);
                     regionLoader.Update();
                 }
                 _shapesRead = recordControl;

@@ -178,13 +178,13 @@ namespace TorraNor.FODDs.eicFOD
             FODM_MappableStates state = FODM_MappableStates.mpsMappable;
             bool recording = true;
             double timestamp = 0;
-            double latitude = 0;
-            double longitude = 0;
+            double siteX = 0;
+            double siteY = 0;
             short heading = 0;
             long index = _shapesRead;
 
             //These are UOMs.
-            ImpsUOMValue speedVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+            ImpsUOMValue durationVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
             ImpsUOMValue distVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue sectionWidthVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
             ImpsUOMValue elevVal = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomFoot, MPS_UOM_Units.uomNone);
@@ -194,12 +194,12 @@ namespace TorraNor.FODDs.eicFOD
             ImpsUOMValue inoculantDosingValue = _UOMFactory.GetUOMValue(MPS_UOM_Units.uomGallon, MPS_UOM_Units.uomNone);
 
             //Setup
-            string productVar = "";
-            string productCmd = "";
-            string region_name_Quadruplet = "";
+            string varietyName = "";
+            string commodityName = "";
+            string mergeKey = "";
             string destination = "";
+            string loadNumber = "";
             string loadName = "";
-            string loadTitle = "";
             IfoDomain ifoFarmDomain = null;
             IfoDomain ifoFieldDomain = null;
             ICrop crop = null;
@@ -218,12 +218,12 @@ namespace TorraNor.FODDs.eicFOD
 
                 // Only the first setup machine is used to name the machine. When the setup has no
                 // machines, the default name is used.
-                IfoMachine machine = GetMachine((IfoSummaryLoader)loader, (setup.Machines.Count > 0) ? setup.Machines[0] : null);
+                IfoMachine machine = GetMachine(loader, (setup.Machines.Count > 0) ? setup.Machines[0] : null);
 
                 ILogTaskRegion region = logBlock.ConfigBlock.TaskRegion;
 
                 //Gather Machine Data
-                Double dMaxYieldGrainRate = 0;
+                Double dGrainCalibration = 0;
                 Double dMoistureCalibration = 0;
 
                 string serialNumber = "N/A";
@@ -244,15 +244,15 @@ namespace TorraNor.FODDs.eicFOD
                     {
                         // Load, variety and crop are overwritten for each operation. When several
                         // operations are present, the last one that carries them wins.
-                        loadName = op.Load.Number.ToString();
-                        loadTitle = op.Load.Name.ToString();
+                        loadNumber = op.Load.Number.ToString();
+                        loadName = op.Load.Name.ToString();
                         if (op.Load.LoadDestination != null)
                             destination = op.Load.LoadDestination.Name.ToString();
                     }
                     else
                         Debug.WriteLine("Load = NULL");
 
-                    Debug.WriteLine("LoadNumber: " + loadName);
+                    Debug.WriteLine("LoadNumber: " + loadNumber);
                     if (op.Product is IChemical)
                     {
                     }
@@ -265,9 +265,9 @@ namespace TorraNor.FODDs.eicFOD
                         {
                             variety = op.CropVariety;
                             if (variety != null)
-                                productVar = variety.Name;
+                                varietyName = variety.Name;
                             crop = op.Crop;
-                            productCmd = crop.Name;
+                            commodityName = crop.Name;
 
                             // Products are keyed as "com" followed by the crop ID, so one product
                             // is created per crop and reused across blocks and files that share
@@ -316,7 +316,7 @@ namespace TorraNor.FODDs.eicFOD
                                 Debug.WriteLine(((IEquipmentElement)meter.MeasuredElement).VRColumn.RepresentationDomainId);
                                 //Grain Yield
                                 if (((IEquipmentElement)meter.MeasuredElement).VRColumn.RepresentationDomainId == "vrYieldWetMassForage")
-                                    dMaxYieldGrainRate = meter.MeasuredElement.Calibration;
+                                    dGrainCalibration = meter.MeasuredElement.Calibration;
 
                                     //Grain Moisture
                                 else if (((IEquipmentElement)meter.MeasuredElement).VRColumn.RepresentationDomainId == "vrHarvestMoisture")
@@ -326,8 +326,8 @@ namespace TorraNor.FODDs.eicFOD
                     }
                     // Negative calibrations are clamped to 0 before they are published as device
                     // properties.
-                    if (dMaxYieldGrainRate < 0)
-                        dMaxYieldGrainRate = 0;
+                    if (dGrainCalibration < 0)
+                        dGrainCalibration = 0;
                     if (dMoistureCalibration < 0)
                         dMoistureCalibration = 0;
                 }
@@ -365,12 +365,12 @@ namespace TorraNor.FODDs.eicFOD
                     // With IgnoreLoads set, the load is left out of the region key, so loads of
                     // the same crop and variety can merge. Otherwise a missing load number falls
                     // back to the variety name.
-                    loadName = "";
+                    loadNumber = "";
                 }
                 else
                 {
-                    if (loadName.Length == 0)
-                        loadName = productVar;
+                    if (loadNumber.Length == 0)
+                        loadNumber = varietyName;
                 }
 
 
@@ -379,19 +379,19 @@ namespace TorraNor.FODDs.eicFOD
                 loader.UpdateDeviceProperty("Grower", growerName);
                 loader.UpdateDeviceProperty("Farm", Properties["Farm"].Value);
                 loader.UpdateDeviceProperty("Field", Properties["Field"].Value);
-                loader.UpdateDeviceProperty("Commodity", productCmd);
-                loader.UpdateDeviceProperty("Variety", productVar);
+                loader.UpdateDeviceProperty("Commodity", commodityName);
+                loader.UpdateDeviceProperty("Variety", varietyName);
                 // N0 rounds to a whole number and adds culture-specific group separators.
-                loader.UpdateDeviceProperty("GrainCalibration", dMaxYieldGrainRate.ToString("N0")); //dMaxYieldGrainRate.ToString("N0") converts a double to a string with zero decimal points
+                loader.UpdateDeviceProperty("GrainCalibration", dGrainCalibration.ToString("N0")); //dGrainCalibration.ToString("N0") converts a double to a string with zero decimal points
                 loader.UpdateDeviceProperty("MoistureCalibration", dMoistureCalibration.ToString("N0")); //dMoistureCalibration.ToString("N0") converts a double to a string with zero decimal points
-                loader.UpdateDeviceProperty("Load", loadTitle);
-                loader.UpdateDeviceProperty("LoadNumber", loadName);
-                loader.UpdateDeviceProperty("LoadVar", productVar.Length > 0 ? productVar : loadName);
+                loader.UpdateDeviceProperty("Load", loadName);
+                loader.UpdateDeviceProperty("LoadNumber", loadNumber);
+                loader.UpdateDeviceProperty("LoadVar", varietyName.Length > 0 ? varietyName : loadNumber);
                 loader.UpdateDeviceProperty("Filename", Name);
                 loader.UpdateDeviceProperty("Destination", destination);
 
                 //Build a key to see if this region already exists.
-                region_name_Quadruplet = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + productCmd + "|" + productVar + "|" + loadName;
+                mergeKey = _stream.Name + "|" + Properties["Farm"].Value + "|" + Properties["Field"].Value + "|" + commodityName + "|" + varietyName + "|" + loadNumber;
 
                 String sRegionKeyID = "";
 
@@ -402,14 +402,14 @@ namespace TorraNor.FODDs.eicFOD
                     // Blocks that match on all six share the region ID of the first such block.
                     // regionKeys is created once per ReadCore call, so merging only happens across
                     // blocks of the same file.
-                    sRegionKeyID = (string)regionKeys[region_name_Quadruplet];
+                    sRegionKeyID = (string)regionKeys[mergeKey];
                     if (sRegionKeyID == null)
                     {
                         sRegionKeyID = region.ID.ToString();
                         // The key is recorded only after its first lookup misses, so later blocks
                         // with the same key reuse this region ID and Add never sees a duplicate
                         // key.
-                        regionKeys.Add(region_name_Quadruplet, sRegionKeyID);
+                        regionKeys.Add(mergeKey, sRegionKeyID);
                     }
                 }
                 else
@@ -593,15 +593,15 @@ namespace TorraNor.FODDs.eicFOD
 
                     IPointShape site = (IPointShape)logBlock.ConfigBlock.TaskRegion.SpatialLayer.CurrentShape;
 
-                    //Latitude & Longitude.
-                    latitude = site.X.TargetValue;
-                    longitude = site.Y.TargetValue;
+                    //X & Y.
+                    siteX = site.X.TargetValue;
+                    siteY = site.Y.TargetValue;
 
                     //Heading
                     heading = (short)((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Heading).Number.TargetValue;
 
                     //Load Spatial Readings.
-                    speedVal.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
+                    durationVal.LoadValue(1, MPS_UOM_Units.uomSecond, MPS_UOM_Units.uomNone);
                     distVal.LoadValue(((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.DeltaDistance).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
                     elevVal.LoadValue(((ISpatialValueUomNumber)logBlock.ConfigBlock.TaskRegion.SpatialLayer.Elevation).Number.TargetValue, MPS_UOM_Units.uomMeter, MPS_UOM_Units.uomNone);
                     sectionWidthVal.LoadValue(sectionWidth, MPS_UOM_Units.uomCentimeter, MPS_UOM_Units.uomNone);
@@ -613,7 +613,7 @@ namespace TorraNor.FODDs.eicFOD
 
 
                     //Finally Add the site.
-                    ifoR.AddFCDSite(latitude, longitude, timestamp, state, recording, heading, speedVal, distVal, sectionWidthVal, elevVal);
+                    ifoR.AddFCDSite(siteX, siteY, timestamp, state, recording, heading, durationVal, distVal, sectionWidthVal, elevVal);
                     // Update is called after every single site.
                     ifoR.Update();
                 }
