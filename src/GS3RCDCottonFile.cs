@@ -182,7 +182,7 @@ namespace TorraNor.FODDs.eicFOD {
 
                 // Only the first setup machine is used; with none, GetMachine falls back to its
                 // default model name.
-                IfoMachine mach = GetMachine((IfoSummaryLoader)loader, setup.Machines.Count > 0? setup.Machines[0] : null);
+                IfoMachine mach = GetMachine(loader, setup.Machines.Count > 0? setup.Machines[0] : null);
 
                 ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
 

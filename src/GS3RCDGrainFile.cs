@@ -193,7 +193,7 @@ namespace TorraNor.FODDs.eicFOD
                 EIC.RCD.Setup.ISetup eicSetup = logBlock.ConfigBlock.Setup;
                 // Only the first machine in the setup is used. A null machine gets the default
                 // description.
-                IMPS.IfoMachine machine = GetMachine( (IMPS.IfoSummaryLoader)loader, eicSetup.Machines.Count > 0 ? eicSetup.Machines[0] : null );
+                IMPS.IfoMachine machine = GetMachine( loader, eicSetup.Machines.Count > 0 ? eicSetup.Machines[0] : null );
 
                 EIC.RCD.Log.ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
                 double grainCalibration = 0;

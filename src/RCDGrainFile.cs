@@ -201,7 +201,7 @@ namespace TorraNor.FODDs.eicFOD
                 ISetup logSetup = logBlock.ConfigBlock.Setup;
 
                 // Get the machine for this log/region.
-                IfoMachine machine = GetMachine((IfoSummaryLoader)loader, logSetup.Machines.Count > 0 ? logSetup.Machines[0] : null);  // Only one machine.
+                IfoMachine machine = GetMachine(loader, logSetup.Machines.Count > 0 ? logSetup.Machines[0] : null);  // Only one machine.
 
                 // now create the region and set the machine to use the machine.
                 ILogTaskRegion taskRegion = logBlock.ConfigBlock.TaskRegion;
