@@ -74,9 +74,9 @@ namespace TorraNor.FODDs.eicFOD
                 // The fixed host id is passed to every factory, so all profiles are read under the
                 // same host identity.
                 GS3ModelFactory modelFactory = GS3ModelFactory.Create(folder, _hostID, true, false);
-                foreach (string profile in ((RcdProfileModelFactory)modelFactory).AvailableProfiles)
+                foreach (string profile in modelFactory.AvailableProfiles)
                 {
-                    ((RcdProfileModelFactory)modelFactory).SelectProfile(profile);
+                    modelFactory.SelectProfile(profile);
 
                     RcdCardModel cardModel = modelFactory.CreateCardModel();
                     // Replaced for each profile, so after the loop only the last profile's streams
@@ -90,7 +90,7 @@ namespace TorraNor.FODDs.eicFOD
 
                         int n = 0;
 
-                        foreach (ILogStream logs in _streams)
+                        foreach (ILogStream stream in _streams)
                         {
                             n++;
                             if (callback != null)
@@ -108,7 +108,7 @@ namespace TorraNor.FODDs.eicFOD
                                 // Parameters are never filled by this class, so each file receives
                                 // a null collection.
                                 GS3RCDAppFile item = new GS3RCDAppFile(
-                                    logs, _parameters, profile);
+                                    stream, _parameters, profile);
 
                                 // Streams that fail their own validity check are silently left out
                                 // of the device's file list.

@@ -115,11 +115,11 @@ namespace TorraNor.FODDs.eicFOD
         {
             try
             {
-                GS3ModelFactory _factory = GS3ModelFactory.Create(folder, _hostID, true, false);
-                foreach (string profileKey in _factory.AvailableProfiles)
+                GS3ModelFactory factory = GS3ModelFactory.Create(folder, _hostID, true, false);
+                foreach (string profileKey in factory.AvailableProfiles)
                 {
-                    _factory.SelectProfile(profileKey);
-                    RcdCardModel cardModel = _factory.CreateCardModel();
+                    factory.SelectProfile(profileKey);
+                    RcdCardModel cardModel = factory.CreateCardModel();
                     // _streams is replaced for each profile, so after the loop it holds only the
                     // last profile's cotton harvest logs.
                     _streams = cardModel.GetStreams(TargetStreamType.Log);
@@ -199,7 +199,7 @@ namespace TorraNor.FODDs.eicFOD
         /// </summary>
         public bool ReadFiles(TorraNor.COM.FODM.IfoSummaryLoader loader, TorraNor.COM.FODM.IfoFiles files, TorraNor.COM.FODM.IfoCallBack callback)
         {
-            int num = 0;
+            int index = 0;
             int numSelected = 0;
             // Every item in files is cast to GS3RCDCottonFile; a file of another type would throw
             // here.
@@ -216,12 +216,12 @@ namespace TorraNor.FODDs.eicFOD
             {
                 if (file.Selected)
                 {
-                    // num * 100 is the progress offset of this file's band, so the second selected
+                    // index * 100 is the progress offset of this file's band, so the second selected
                     // file reports from 100 upward.
-                    bnoerror = file.Read(UOMFactory, (TorraNor.COM.FODM.IfoSummaryLoader3)loader, callback, num * 100);
-                    // num counts only selected files, keeping bands contiguous when unselected
+                    bnoerror = file.Read(UOMFactory, (TorraNor.COM.FODM.IfoSummaryLoader3)loader, callback, index * 100);
+                    // index counts only selected files, keeping bands contiguous when unselected
                     // files sit between them.
-                    num++;
+                    index++;
                 }
                 // bnoerror keeps the last read result, so skipping unselected files never clears
                 // an earlier failure; the first failed read stops the import.

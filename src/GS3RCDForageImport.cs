@@ -99,15 +99,15 @@ namespace TorraNor.FODDs.eicFOD
 		{
 			// CreateSubKey opens the key, or creates it if it is missing. Each registry default is
 			// the value set in CreateParameters.
-			RegistryKey writer = Registry.CurrentUser.CreateSubKey(@"Software\VB And VBA Program Settings\FODM\TorraNorGS3\ForageImport");
-			_parameters.Set("UseStatusTransitionFilter", writer.GetValue("UseStatusTransitionFilter", "false").ToString());
-			_parameters.Set("StatusOnTransitionDelay", writer.GetValue("StatusOnTransitionDelay", "4").ToString());
-			_parameters.Set("StatusOffTransitionDelay", writer.GetValue("StatusOffTransitionDelay", "4").ToString());
-			_parameters.Set("OverrideYieldDelay", writer.GetValue("OverrideYieldDelay", "14").ToString());
-			_parameters.Set("OverrideMoistureDelay", writer.GetValue("OverrideMoistureDelay", "14").ToString());
-			_parameters.Set("MergeRegions", writer.GetValue("MergeRegions", "true").ToString());
-            _parameters.Set("IgnoreLoads", writer.GetValue("IgnoreLoads", "true").ToString());
-			writer.Close();
+			RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\VB And VBA Program Settings\FODM\TorraNorGS3\ForageImport");
+			_parameters.Set("UseStatusTransitionFilter", key.GetValue("UseStatusTransitionFilter", "false").ToString());
+			_parameters.Set("StatusOnTransitionDelay", key.GetValue("StatusOnTransitionDelay", "4").ToString());
+			_parameters.Set("StatusOffTransitionDelay", key.GetValue("StatusOffTransitionDelay", "4").ToString());
+			_parameters.Set("OverrideYieldDelay", key.GetValue("OverrideYieldDelay", "14").ToString());
+			_parameters.Set("OverrideMoistureDelay", key.GetValue("OverrideMoistureDelay", "14").ToString());
+			_parameters.Set("MergeRegions", key.GetValue("MergeRegions", "true").ToString());
+            _parameters.Set("IgnoreLoads", key.GetValue("IgnoreLoads", "true").ToString());
+			key.Close();
 		}
 
 		public void SaveParameters()
@@ -185,7 +185,7 @@ namespace TorraNor.FODDs.eicFOD
 						if (callback != null) callback.StartProgress(FODM_ProgressTypes.fodmPROGRESS_NORMAL, 0, _streams.Count );
 
 						double index = 0;
-						foreach (ILogStream Stream in _streams)
+						foreach (ILogStream stream in _streams)
 						{
 							index++;
 
@@ -197,7 +197,7 @@ namespace TorraNor.FODDs.eicFOD
 
 							// Only streams that form a valid forage file are added to the device's
 							// file list.
-							GS3RCDForageFile file = new GS3RCDForageFile(Stream, _parameters, profileName);
+							GS3RCDForageFile file = new GS3RCDForageFile(stream, _parameters, profileName);
 
 							if (file.IsValid)
 								loader.Device.Files.Add(file);

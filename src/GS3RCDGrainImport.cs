@@ -266,14 +266,14 @@ namespace TorraNor.FODDs.eicFOD
 			bool				isOK		= true;
 
 			// One COM factory is shared by all files, and its ProgID must be registered.
-			ImpsUOMFactory		imginUOMFactory	= (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
+			ImpsUOMFactory		uomFactory	= (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
 			
 
 			foreach ( GS3RCDGrainFile eicFODFile in files )
 			{
 				if ( eicFODFile.Selected )
 				{
-					isOK = eicFODFile.Read( imginUOMFactory, (IfoSummaryLoader3)loader, callback, nFile * 100 );
+					isOK = eicFODFile.Read( uomFactory, (IfoSummaryLoader3)loader, callback, nFile * 100 );
 					nFile++;
 				}
 

@@ -245,14 +245,14 @@ namespace TorraNor.FODDs.eicFOD
 
 			// One COM factory is shared by all files. The ProgID must be registered, or
 			// CreateObject throws.
-			ImpsUOMFactory		imginUOMFactory	= (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
+			ImpsUOMFactory		uomFactory	= (ImpsUOMFactory)Common.CreateObject("mpsUOMEngine.mpsUOMFactory");
 			
 
 			foreach ( RCDForageFile eicFODFile in files )
 			{
 				if ( eicFODFile.Selected )
 				{
-					isOK = eicFODFile.Read( imginUOMFactory, (IfoSummaryLoader3)loader, callback, nFile * 100 );
+					isOK = eicFODFile.Read( uomFactory, (IfoSummaryLoader3)loader, callback, nFile * 100 );
 					nFile++;
 				}
 

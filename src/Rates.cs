@@ -101,7 +101,7 @@ namespace TorraNor.FODDs.eicFOD
 				{
 					// With the table full, the closest stored rate is returned instead. For 150
 					// with 140 and 165 stored, the diffs are 10 and 15, so 140's index wins.
-					byte fav = 1;
+					byte closestIndex = 1;
 					double min = 999999999999999d;
 
 					for (index = 1;index<_rates.Count;index++)
@@ -112,11 +112,11 @@ namespace TorraNor.FODDs.eicFOD
 						if (diff < min)
 						{
 							min = diff;
-							fav = index;
+							closestIndex = index;
 						}
 					}
 
-					return fav;
+					return closestIndex;
 				}
 			}
 		}

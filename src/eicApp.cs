@@ -51,7 +51,7 @@ using System.IO;
 		}
 		public string Language { 
 			get { return _language; }
-			set { _language = (string) value; }
+			set { _language = value; }
 		}
 		public bool MultiSelect { 
 			get { return _multiSelect; }
@@ -108,15 +108,15 @@ using System.IO;
 			// example, 3 selected files give a range of 0 to 300, and the third file starts at
 			// 200.
 			int i = 0;
-			int c = 0;
+			int selectedCount = 0;
 			// Every item is cast to RCDAppFile, so an item of any other type throws
 			// InvalidCastException.
 			foreach (RCDAppFile file in files) {
 				if (file.Selected)
-					  c ++;
+					  selectedCount ++;
 			}
 			if (callback != null)
-				callback.StartProgress (FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, c * 100);
+				callback.StartProgress (FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, selectedCount * 100);
 			
 			Boolean bReturn = true;
 			TorraNor.COM.UOM.ImpsUOMFactory uom = (TorraNor.COM.UOM.ImpsUOMFactory) Common.CreateObject ("mpsUOMEngine.mpsUOMFactory");

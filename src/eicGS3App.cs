@@ -48,7 +48,7 @@ using System.IO;
 		}
 		public string Language { 
 			get { return _language; }
-			set { _language = (string) value; }
+			set { _language = value; }
 		}
 		public bool MultiSelect { 
 			get { return _multiSelect; }
@@ -104,14 +104,14 @@ using System.IO;
 			// For example, 4 selected files give a range of 0 to 400, and the last file starts at
 			// 300.
 			int i = 0;
-			int c = 0;
+			int selectedCount = 0;
 			// Every item is cast to GS3RCDAppFile, so other item types throw InvalidCastException.
 			foreach (GS3RCDAppFile file in files) {
 				if (file.Selected)
-					  c ++;
+					  selectedCount ++;
 			}
 			if (callback != null)
-				callback.StartProgress (FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, c * 100);
+				callback.StartProgress (FODM_ProgressTypes.fodmPROGRESS_PERCENT, 0, selectedCount * 100);
 			
 			Boolean bReturn = true;
 			TorraNor.COM.UOM.ImpsUOMFactory uom = (TorraNor.COM.UOM.ImpsUOMFactory) Common.CreateObject ("mpsUOMEngine.mpsUOMFactory");

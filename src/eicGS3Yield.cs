@@ -53,7 +53,7 @@ using System.Reflection;
 		}
 		public string Language { 
 			get { return _language; }
-			set { _language = (string) value; }
+			set { _language = value; }
 		}
 		public bool MultiSelect { 
 			get { return _multiSelect; }

@@ -82,14 +82,14 @@ namespace TorraNor.FODDs.eicFOD {
 				// Empty or "Grain" selects grain, and "Cotton" and "Forage" match ignoring case.
 				// Any other value keeps the previous importer while Context still changes.
 				if (_context.Equals("Grain", StringComparison.OrdinalIgnoreCase) || _context.Length == 0)
-					_import = (IRCDHarvestImport) new RCDGrainImport();
+					_import = new RCDGrainImport();
 				else if (_context.Equals("Cotton", StringComparison.OrdinalIgnoreCase)) {
 					System.Console.Write("Cotton Harvest File");
-					_import = (IRCDHarvestImport) new RCDCottonImport();
+					_import = new RCDCottonImport();
                 }
 				else if (_context.Equals("Forage", StringComparison.OrdinalIgnoreCase)) {
 					System.Console.Write("Forage Harvest File");
-					_import = (IRCDHarvestImport) new RCDForageImport();
+					_import = new RCDForageImport();
 				}
 			}
 		}
