@@ -237,7 +237,7 @@ namespace TorraNor.FODDs.eicFOD
 
       // A stored value of exactly 100, in whatever unit, is replaced by 30 while the unit is kept,
       // so a saved 100 mm comes back as 30 mm.
-      if (m_oGridSize.Value == 100) m_oGridSize.Value = (double)30.0;
+      if (m_oGridSize.Value == 100) m_oGridSize.Value = 30.0;
 
     }
     #endregion
@@ -287,8 +287,8 @@ namespace TorraNor.FODDs.eicFOD
       {
         Callback oEICCallback = new Callback(m_oCallback);
 
-        COM.FODM.IfoProperty oProfile = m_oProperties["Firmware"];
-        COM.FODM.IfoProperty oConfiguration = m_oProperties["Profile"];
+        COM.FODM.IfoProperty oFirmware = m_oProperties["Firmware"];
+        COM.FODM.IfoProperty oProfile = m_oProperties["Profile"];
 
         COM.FODM.IfoRegions oRegions = oSummary.Regions;
 
@@ -326,13 +326,13 @@ namespace TorraNor.FODDs.eicFOD
         RCDPublisherInterfaces.IRCDPublisher oRCDPublisher = null;
         // The firmware match ignores case and only needs "GS3" somewhere in the name, so any GS3
         // firmware label selects this exporter.
-        if (oProfile.Value.ToUpper().Contains("GS3"))
+        if (oFirmware.Value.ToUpper().Contains("GS3"))
         {
-          oRCDPublisher = new GS3RCDResourcesExport(m_sOutputPath, oConfiguration.Value);
+          oRCDPublisher = new GS3RCDResourcesExport(m_sOutputPath, oProfile.Value);
         }
         else
         {
-            throw new Exception("Firmware selection is not recognized: " + oProfile.Value);
+            throw new Exception("Firmware selection is not recognized: " + oFirmware.Value);
         }
 
         // Throws FormatException if the property holds anything other than a boolean string, which

@@ -424,37 +424,37 @@ namespace TorraNor.FODDs.eicFOD
 
                         try
                         {
-                            IFieldImportExportStream fieldISidStream = stream as IFieldImportExportStream;
+                            IFieldImportExportStream fieldStream = stream as IFieldImportExportStream;
 
-                            foreach (IABLine ablin in fieldISidStream.ABLines)
+                            foreach (IABLine abLine in fieldStream.ABLines)
                             {
                                 sWriter = new StringWriter(new System.Text.StringBuilder());
-                                String name = ablin.Name;
-                                XmlSerializer serializer = new XmlSerializer(ablin.GetType());
-                                serializer.Serialize(sWriter, ablin);
-                                eicGuidance guidance = new eicGuidance(ablin.Name, ablin.ID.ToString(),  sWriter.ToString(), "IABLine", fieldISidStream.Field.ID.ToString());                            
+                                String name = abLine.Name;
+                                XmlSerializer serializer = new XmlSerializer(abLine.GetType());
+                                serializer.Serialize(sWriter, abLine);
+                                eicGuidance guidance = new eicGuidance(abLine.Name, abLine.ID.ToString(),  sWriter.ToString(), "IABLine", fieldStream.Field.ID.ToString());                            
                                 retval.Add(guidance);
                             }
 
-                            foreach (ICircleTrack circle in fieldISidStream.CircleTracks)
+                            foreach (ICircleTrack circle in fieldStream.CircleTracks)
                             {
                                 sWriter = new StringWriter(new System.Text.StringBuilder());
                                 String name = circle.Name;
                                 XmlSerializer serializer = new XmlSerializer(circle.GetType());
                                 serializer.Serialize(sWriter, circle);
-                                eicGuidance guidance = new eicGuidance(circle.Name, circle.ID.ToString(), sWriter.ToString(), "ICircleTrack", fieldISidStream.Field.ID.ToString());
+                                eicGuidance guidance = new eicGuidance(circle.Name, circle.ID.ToString(), sWriter.ToString(), "ICircleTrack", fieldStream.Field.ID.ToString());
                                 retval.Add(guidance);
                             }
 
-                            if (fieldISidStream.CurvedTrackLine != null)
+                            if (fieldStream.CurvedTrackLine != null)
                             {
-                                ICurvedTrackLine cur = fieldISidStream.CurvedTrackLine;
+                                ICurvedTrackLine cur = fieldStream.CurvedTrackLine;
 
                                 sWriter = new StringWriter(new System.Text.StringBuilder());
                                 String name = cur.FileName;
                                 XmlSerializer serializer = new XmlSerializer(cur.GetType());
                                 serializer.Serialize(sWriter, cur);
-                                eicGuidance guidance = new eicGuidance(cur.FileName, cur.ID.ToString(), sWriter.ToString(), "ICurvedTrackLine", fieldISidStream.Field.ID.ToString());
+                                eicGuidance guidance = new eicGuidance(cur.FileName, cur.ID.ToString(), sWriter.ToString(), "ICurvedTrackLine", fieldStream.Field.ID.ToString());
                                 retval.Add(guidance);
                             }
                         }
@@ -487,7 +487,7 @@ namespace TorraNor.FODDs.eicFOD
 
             // Loaders that do not implement IfoSummaryLoader3 give null here, and that null is
             // what each per-file read receives.
-            IfoSummaryLoader3 summary = summaryLoader as IfoSummaryLoader3;
+            IfoSummaryLoader3 summaryLoader3 = summaryLoader as IfoSummaryLoader3;
 
             foreach (IfoFile file in files)
             {
@@ -504,7 +504,7 @@ namespace TorraNor.FODDs.eicFOD
                 if (callback != null) callback.Progress((double)(count * 100));
 
                 // Stops at the first file that could not be read.
-                bReturn = ReadSetupIntoLoader(summary, file.FullPath);
+                bReturn = ReadSetupIntoLoader(summaryLoader3, file.FullPath);
                 if (!bReturn) break;
             }
             if (callback != null) callback.EndProgress();
@@ -1003,11 +1003,11 @@ namespace TorraNor.FODDs.eicFOD
             String subType = "";
             Dictionary<Guid, String> typeNames = new Dictionary<Guid, String>();
 
-            XmlNodeList fertTypeList = xmlDoc.GetElementsByTagName("ChemicalType");
-            foreach (XmlNode ft in fertTypeList)
+            XmlNodeList chemTypeList = xmlDoc.GetElementsByTagName("ChemicalType");
+            foreach (XmlNode ct in chemTypeList)
             {
-                typeNames.Add((Guid)Common.XML_ValueFromAttribute("erid", ft, new Guid()),
-                              (String)Common.XML_ValueFromAttribute("name", ft, ""));
+                typeNames.Add((Guid)Common.XML_ValueFromAttribute("erid", ct, new Guid()),
+                              (String)Common.XML_ValueFromAttribute("name", ct, ""));
             }
 
             XmlNodeList theList = xmlDoc.GetElementsByTagName("Chemical");

@@ -127,13 +127,13 @@ namespace TorraNor.FODDs.eicFOD
 
         internal eicRxReader Create(string eridFolder, XmlNode prescription)
         {
-            eicRxReader read = new eicRxReader(eridFolder, prescription);
+            eicRxReader reader = new eicRxReader(eridFolder, prescription);
             // The first reader with a given Key wins; later layers with the same Key are
             // discarded.
-            if (this[read.Key] == null)
+            if (this[reader.Key] == null)
             {
-                _items.Add(read);
-                return read;
+                _items.Add(reader);
+                return reader;
             }
             else
             {
