@@ -165,14 +165,14 @@ namespace TorraNor.FODDs.eicFOD
                 {
                     if (callback != null)
                     {
-                        // Progress is reported on the first shape and then every 100 shapes; shapeCount
-                        // goes on from the file's earlier blocks, and is incremented only when a
-                        // callback is present.
+                        // Progress is reported on the first shape and then every 100 shapes;
+                        // shapeCount goes on from the file's earlier blocks, and is incremented
+                        // only when a callback is present.
                         if ((shapeCount++ % 100) == 0)
                         {
                             // The division is integer arithmetic on longs before widening to
-                            // double, so for example shapeCount = 250 of recordCount = 1000 gives 25, not
-                            // 25.0 increments; a recordCount of zero would throw
+                            // double, so for example shapeCount = 250 of recordCount = 1000 gives
+                            // 25, not 25.0 increments; a recordCount of zero would throw
                             // DivideByZeroException, but the loop only runs when at least one
                             // shape exists.
                             double progress = fileIdx + (shapeCount * 100 / recordCount);
@@ -230,8 +230,8 @@ namespace TorraNor.FODDs.eicFOD
                     uomElevation.LoadValue(taskRegion.SpatialLayer.Elevation.Value.SourceValue, elevUOM, MPS_UOM_Units.uomNone);
                     uomWidth.LoadValue(totalWidth, MPS_UOM_Units.uomInch, MPS_UOM_Units.uomNone);
 
-                    // isSwathEngaged is always true here, so the not-mappable branch is never taken and
-                    // every site starts as mappable.
+                    // isSwathEngaged is always true here, so the not-mappable branch is never
+                    // taken and every site starts as mappable.
                     if (!isSwathEngaged)
                     {
                         state = FODM_MappableStates.mpsNotMappable;

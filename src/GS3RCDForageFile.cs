@@ -106,7 +106,8 @@ namespace TorraNor.FODDs.eicFOD
                 _shapesRead = 0;
 
                 Boolean doHarvest = false;
-                // Only blocks with an operation of class dtiHarvest and type Forage_Harvest_OpType are read.
+                // Only blocks with an operation of class dtiHarvest and type
+                // Forage_Harvest_OpType are read.
                 // doHarvest is reset for each block so a previous match does not carry over.
                 foreach (ILogBlock block in _stream.LogBlocks)
                 {
